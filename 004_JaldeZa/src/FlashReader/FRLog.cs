@@ -1,0 +1,31 @@
+using System.IO;
+
+namespace FlashReader
+{
+    /// <summary>
+    /// Log lines are appended to a file in the working directory and flushed per call, so nothing
+    /// buffered is lost on a crash.
+    /// </summary>
+    public class FRLog
+    {
+        /// <summary>
+        /// Each instance opens a second writer on the same file while the static one stays open;
+        /// only the static writer is used by Write.
+        /// </summary>
+        public FRLog()
+        { 
+            FileName = "JaldeZa.txt";
+            stringWriter = new StreamWriter(FileName, true);
+        }
+        
+        public static void Write(string str)
+        {
+            stringWriter.WriteLine(str);
+            stringWriter.Flush();
+        }
+        
+        public static string FileName = "JaldeZa.txt";
+ 
+        private static TextWriter stringWriter = new StreamWriter(FileName, true);
+    }
+}

@@ -1,0 +1,7 @@
+using System.Windows;
+
+namespace RenvaTec {
+	public partial class App : System.Windows.Application {
+	}
+
+}

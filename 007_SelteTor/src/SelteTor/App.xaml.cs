@@ -1,0 +1,8 @@
+namespace SelteTor {
+
+    /// <summary>
+    /// App
+    /// </summary>
+    public partial class App : System.Windows.Application {
+    }
+}

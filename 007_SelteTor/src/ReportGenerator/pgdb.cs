@@ -28,6 +28,12 @@ namespace ReportGenerator
 
         object Locker = new object();
 
+        static PGDB()
+        {
+            // Кодовая страница 1251 для Encoding=windows-1251 в строке подключения
+            System.Text.Encoding.RegisterProvider(System.Text.CodePagesEncodingProvider.Instance);
+        }
+
         public PGDB()
         {
             Silent = false;
@@ -35,7 +41,7 @@ namespace ReportGenerator
             m_Connection = new NpgsqlConnection();
         }
 
-        public bool Connect(string Server, string Port, string DataBase, string User, string Password)
+        public bool Connect(string Server, string Port, string DataBase, string User, string Password, bool Pooling = true)
         {           
             m_Connection = new NpgsqlConnection();
 
@@ -46,8 +52,11 @@ namespace ReportGenerator
             m_BaseName = DataBase;
 
             // The parts are joined without escaping, so a ';' in any argument changes the
-            // connection string. CommandTimeout is 120 seconds.
-            m_Connection.ConnectionString = "Server=" + m_Server + ";Port=" + m_Port + ";User Id=" + m_Login + ";Password=" + m_Pass + ";Database=" + m_BaseName + ";CommandTimeout=120";
+            // connection string. CommandTimeout is 120 seconds. The client encoding is WIN1251,
+            // as every program sets it after connecting.
+            m_Connection.ConnectionString = "Server=" + m_Server + ";Port=" + m_Port + ";User Id=" + m_Login + ";Password=" + m_Pass + ";Database=" + m_BaseName + ";CommandTimeout=120;Encoding=windows-1251;Client Encoding=WIN1251";
+            if (!Pooling)
+                m_Connection.ConnectionString += ";Pooling=False";
             // The connection was just created above, so it is never open at this point.
             if (m_Connection.State == ConnectionState.Open)
                  Disconnect();
@@ -84,8 +93,12 @@ namespace ReportGenerator
 
         public bool Disconnect()
         {
-            // After a successful disconnect m_Connection is null, so a later Query or Disconnect
-            // throws until Connect runs again.
+            // After a successful disconnect m_Connection is null, so a later Query throws until
+            // Connect runs again. Pools are cleared so that a later Open starts a new session.
+            if (m_Connection == null)
+                return false;
+            NpgsqlConnection.ClearPool(m_Connection);
+            NpgsqlConnection.ClearAllPools();
             if (m_Connection.State != ConnectionState.Open)
                 return false;
 
@@ -119,6 +132,14 @@ namespace ReportGenerator
             return result;
         }
 
+        public DataTable Query(string Query, params NpgsqlParameter[] Parameters)
+        {
+            Dictionary<string, object> p = new Dictionary<string, object>();
+            foreach (NpgsqlParameter param in Parameters)
+                p[param.ParameterName] = param.Value;
+            return this.Query(Query, p);
+        }
+
         /// <summary>
         /// Returns null on any failure or when the connection is not open; callers must check for
         /// null. Errors is cleared on every call, so it holds only the last query's failures. A
@@ -150,12 +171,12 @@ namespace ReportGenerator
                 {
                     // Depth is 0 on the first call. Retries happen at Depth 0 and 1, so the third
                     // failure is reported.
-                    if (ne.BaseMessage.Contains("Backend") && Depth < 2)
+                    if (ne.Message.Contains("Backend") && Depth < 2)
                         return InnerQuery(Query, Parameters, Depth + 1);
                     if (Silent)
                         Errors.Add(ne.ToString());
                     else
-                        MessageBox.Show(ne.BaseMessage, "Ошибка");
+                        MessageBox.Show(ne.Message, "Ошибка");
                 }
                 catch (System.Exception e)
                 {

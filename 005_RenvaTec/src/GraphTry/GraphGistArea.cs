@@ -47,7 +47,7 @@ namespace GraphTry
 
         protected override System.Windows.Media.Visual GetVisualChild(int index)
         {
-            if (index < 0 || index > _children.Count)
+            if (index < 0 || index >= _children.Count)
                 throw new ArgumentOutOfRangeException(); return _children[index];
         }
 

@@ -81,8 +81,7 @@ namespace GraphTry
 
         protected override Visual GetVisualChild(int index)
         {
-            // Index equal to Count passes this check and then fails inside VisualCollection.
-            if (index < 0 || index > _children.Count)
+            if (index < 0 || index >= _children.Count)
             {
                 throw new ArgumentOutOfRangeException();
             }

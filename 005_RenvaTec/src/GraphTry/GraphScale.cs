@@ -94,7 +94,7 @@ namespace GraphTry
         protected override System.Windows.Media.Visual GetVisualChild(int index)
         {
             if (((index < 0) 
-                        || (index > this._children.Count)))
+                        || (index >= this._children.Count)))
             {
                 throw new System.ArgumentOutOfRangeException();
             }

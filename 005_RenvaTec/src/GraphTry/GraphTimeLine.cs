@@ -54,7 +54,7 @@ namespace GraphTry
 
         protected override Visual GetVisualChild(int index)
         {
-            if (index < 0 || index > _children.Count)
+            if (index < 0 || index >= _children.Count)
             {
                 throw new ArgumentOutOfRangeException();
             }

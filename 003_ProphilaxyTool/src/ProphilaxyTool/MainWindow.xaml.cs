@@ -270,7 +270,7 @@ namespace ProphilaxyTool
                         Res = this.CleanCounterMessage();
                         break;
                     case "CleanCurrent":
-                        // Only the date-range stages and BackupDelete read Check. An unchecked row
+                        // Only the date-range stages, BackupDelete and ServiceStart read Check. An unchecked row
                         // is marked as skipped, and continue bypasses both the failure check and
                         // the cancel check.
                         if (Tasks.Rows[i]["Check"].ToString() == "True")
@@ -377,7 +377,15 @@ namespace ProphilaxyTool
                         }
                         break;
                     case "ServiceStart":
-                        Res = this.ServiceStart();
+                        if (Tasks.Rows[i]["Check"].ToString() == "True")
+                        {
+                            Res = this.ServiceStart();
+                        }
+                        else
+                        {
+                            SetStage(Tasks.Rows[i]["id"].ToString(), "пропущено");
+                            continue;
+                        }
                         break;
                 }
                 // The cancel flag is checked only after a stage finishes, so a long delete or dump
@@ -552,17 +560,18 @@ namespace ProphilaxyTool
         }
 
         /// <summary>
-        /// Shared runner for a single SQL stage. Failure is detected through db.Errors, and only
-        /// the first error is shown.
+        /// Shared runner for a single SQL stage. The query runs silent, so failure is detected
+        /// through db.Errors, and only the first error is shown.
         /// </summary>
         public int ExecuteQueryStage(string Stage, string Query)
         {
+            db.Silent = true;
             System.Data.DataTable Result = db.Query(Query);
+            db.Silent = false;
             if (db.Errors.Count > 0)
             {
                 MessageBox.Show(db.Errors[0]);
                 SetStage(Stage, "ошибка");
-                Result.Dispose();
                 Result = null;
                 return -1;
             }
@@ -887,7 +896,8 @@ namespace ProphilaxyTool
             // template0 is required because the WIN1251 encoding may differ from template1's, and
             // PostgreSQL refuses to copy template1 under a different encoding.
             System.Data.DataTable dt = db.Query("CREATE DATABASE \"" + Base.Replace("\"", "\"\"") + "\" WITH ENCODING = 'WIN1251' TEMPLATE=template0;");
-            dt.Dispose();
+            if (dt != null)
+                dt.Dispose();
             dt = null;
             db.Silent = false;
             if (db.Errors.Count != 0)

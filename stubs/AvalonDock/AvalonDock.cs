@@ -1,6 +1,6 @@
 // Замена библиотеки AvalonDock 1.x (менеджер панелей главного окна программ 002, 005 и 007).
 // Написана по вызывающему коду: только типы и члены, которыми пользуются программы.
-// Панели делят место поровну (границу между ними можно тянуть мышью), панель показывает
+// Панели делят место по долям (границу между ними можно тянуть мышью), панель показывает
 // содержимое вкладками; перетаскивания панелей и плавающих окон нет.
 using System;
 using System.Collections.Generic;
@@ -163,14 +163,16 @@ namespace AvalonDock
             return null;
         }
 
-        // Текущей вкладкой может быть только показанное содержимое; пустая боковая панель сворачивается.
+        // Текущей вкладкой может быть только показанное содержимое; пустая боковая панель сворачивается
+        // (её последняя вкладка остаётся выбранной, чтобы повторный показ не загружал её заново).
         internal static void Refresh(TabControl pane)
         {
+            ManagedContent first = FirstShown(pane);
             ManagedContent sel = pane.SelectedItem as ManagedContent;
-            if (sel == null || !sel.Shown)
-                pane.SelectedItem = FirstShown(pane);
+            if ((sel == null || !sel.Shown) && (first != null || !(pane is DockablePane)))
+                pane.SelectedItem = first;
             if (!(pane is DockablePane)) return;
-            Visibility v = FirstShown(pane) != null ? Visibility.Visible : Visibility.Collapsed;
+            Visibility v = first != null ? Visibility.Visible : Visibility.Collapsed;
             if (pane.Visibility == v) return;
             pane.Visibility = v;
             for (ResizingPanel p = pane.Parent as ResizingPanel; p != null; p = p.Parent as ResizingPanel)

@@ -4,7 +4,8 @@ using System.Windows;
 using System.Windows.Controls;
 using System.ServiceProcess;
 using System.Reflection;
-using Hardcodet.Wpf.TaskbarNotification;
+using H.NotifyIcon;
+using H.NotifyIcon.Core;
 using System.IO;
 using System.IO.Pipes;
 using System.Timers;
@@ -48,6 +49,11 @@ namespace SEATrayIcon
 
         // инициализация таймера
         System.Timers.Timer tmr = new System.Timers.Timer();
+
+        static MainWindow()
+        {   // сообщения сервера приходят в кодовой странице 1251
+            Encoding.RegisterProvider(CodePagesEncodingProvider.Instance);
+        }
 
         /// <summary>
         /// Only one tray instance may run. The constructor counts processes whose main module is
@@ -142,6 +148,8 @@ namespace SEATrayIcon
             cm.Items.Add(MenuExit);
             // заполнение контекстного меню трея
             tbi.ContextMenu = cm;
+            // значок, созданный в коде, показывается только после ForceCreate
+            tbi.ForceCreate(false);
 
             // проверка, установлен ли сервис
             string s = "EServer " + v.Major + "." + v.Minor;
@@ -149,19 +157,18 @@ namespace SEATrayIcon
             // major.minor differs from the service's, the service is reported as not installed.
             service = new ServiceController(s);
             // Reading Status throws when no service by that name exists. That case leaves the menu
-            // disabled and returns early. The timer and the pipe thread are then never started, so
-            // the tray stays static until restarted.
+            // disabled; the timer still runs (maintenance reminder) and enables the menu once the
+            // service appears.
             try
             { state = service.Status; }
             catch (Exception e) // если нет службы
             {
                 ShowStatus("не установлен");
-                ShowMessage("Сервис не установлен", BalloonIcon.Error);
+                ShowMessage("Сервис не установлен", NotificationIcon.Error);
                 MenuStart.IsEnabled = false;
                 MenuStop.IsEnabled = false;
                 MenuConfig.IsEnabled = false;
                 MenuAbout.IsEnabled = false;
-                return;
             }
             // RefreshMenu must run after state is read, because it enables items from the current
             // state value.
@@ -174,21 +181,21 @@ namespace SEATrayIcon
                     break;
                 case ServiceControllerStatus.Paused:
                     ShowStatus("приостановлен");
-                    ShowMessage("Сервис приостановлен", BalloonIcon.Info);
+                    ShowMessage("Сервис приостановлен", NotificationIcon.Info);
                     break;
                 case ServiceControllerStatus.PausePending:
                     ShowStatus("приостановка");
                     break;
                 case ServiceControllerStatus.Running:
                     ShowStatus("запущен");
-                    ShowMessage("Сервис запущен", BalloonIcon.Info);
+                    ShowMessage("Сервис запущен", NotificationIcon.Info);
                     break;
                 case ServiceControllerStatus.StartPending:
                     ShowStatus("запуск");
                     break;
                 case ServiceControllerStatus.Stopped:
                     ShowStatus("остановлен");
-                    ShowMessage("Сервис остановлен", BalloonIcon.Info);
+                    ShowMessage("Сервис остановлен", NotificationIcon.Info);
                     break;
                 case ServiceControllerStatus.StopPending:
                     ShowStatus("останавливается");
@@ -209,13 +216,12 @@ namespace SEATrayIcon
                 // The client connects to the local pipe EServerMessages. The 1000 ms Connect
                 // throws TimeoutException if the server is not listening. That exception is
                 // swallowed here, and the background thread keeps retrying.
-                MessagePipe = new NamedPipeClientStream(@"\\.\", "EServerMessages", PipeDirection.InOut);
+                MessagePipe = new NamedPipeClientStream(".", "EServerMessages", PipeDirection.InOut);
                 MessagePipe.Connect(1000);
                 if (MessagePipe.IsConnected)
                 {
-                    // The reader uses Encoding.Default, the system ANSI code page, so the server
-                    // must write messages in the same code page.
-                    sr = new System.IO.StreamReader(MessagePipe, Encoding.Default);
+                    // The reader decodes code page 1251, the code page the server writes messages in.
+                    sr = new System.IO.StreamReader(MessagePipe, Encoding.GetEncoding(1251));
                     sw = new System.IO.StreamWriter(MessagePipe);
                 }
             }
@@ -367,11 +373,11 @@ namespace SEATrayIcon
         }
 
         // отображение сообщения
-        public void ShowMessage(String Message, BalloonIcon StateIcon) {
+        public void ShowMessage(String Message, NotificationIcon StateIcon) {
             if (DemoMode)
-                tbi.ShowBalloonTip("Сервер АСКУЭ \"Мираж\" (Демо) " + v.Major + "." + v.Minor, Message, StateIcon);
+                tbi.ShowNotification("Сервер АСКУЭ \"Мираж\" (Демо) " + v.Major + "." + v.Minor, Message, StateIcon);
             else
-                tbi.ShowBalloonTip("Сервер АСКУЭ \"Мираж\" " + v.Major + "." + v.Minor, Message, StateIcon);
+                tbi.ShowNotification("Сервер АСКУЭ \"Мираж\" " + v.Major + "." + v.Minor, Message, StateIcon);
         }
 
         // обновление контекстного меню
@@ -471,7 +477,7 @@ namespace SEATrayIcon
                         MessagePipe.Connect(1000);
                         if (MessagePipe.IsConnected)
                         {
-                            sr = new System.IO.StreamReader(MessagePipe, Encoding.Default);
+                            sr = new System.IO.StreamReader(MessagePipe, Encoding.GetEncoding(1251));
                             sw = new System.IO.StreamWriter(MessagePipe);
                         }
                     }
@@ -543,7 +549,7 @@ namespace SEATrayIcon
                                             {   
                                                 Alarm = true;
                                                 ShowStatus("ошибка: " + s1.Substring(1));
-                                                ShowMessage("ошибка: " + s1.Substring(1), BalloonIcon.Error);
+                                                ShowMessage("ошибка: " + s1.Substring(1), NotificationIcon.Error);
                                                 Uri iconUri = new Uri("/Resources/MainIconRed.ico", UriKind.RelativeOrAbsolute);
                                                 System.Drawing.Icon icon = new System.Drawing.Icon(System.Windows.Application.GetResourceStream(iconUri).Stream);
                                                 tbi.Icon = icon;
@@ -611,12 +617,17 @@ namespace SEATrayIcon
             // period 90, the reminder starts on day 90.
             if ((DateTime.Now >= LastProphilaxyDate.AddDays(ProphilaxyPeriod)) && (ProphilaxyLock != 2))
             {
-                ShowMessage("Профилактика не проводилась " + (DateTime.Now - LastProphilaxyDate).Days.ToString() + " дней", BalloonIcon.Info);
+                ShowMessage("Профилактика не проводилась " + (DateTime.Now - LastProphilaxyDate).Days.ToString() + " дней", NotificationIcon.Info);
             }
 
             // проверка состояния сервера
             service.Refresh();
-            if (this.state != service.Status)
+            ServiceControllerStatus st = this.state;
+            try
+            { st = service.Status; }
+            catch (Exception) // если нет службы
+            { }
+            if (this.state != st)
             {   // изменилось состояние сервера - отобразим
                 this.Dispatcher.Invoke(new System.Windows.Forms.MethodInvoker(
                     delegate ()
@@ -632,21 +643,21 @@ namespace SEATrayIcon
                                 break;
                             case ServiceControllerStatus.Paused:
                                 ShowStatus("приостановлен");
-                                ShowMessage("Сервис приостановлен", BalloonIcon.Info);
+                                ShowMessage("Сервис приостановлен", NotificationIcon.Info);
                                 break;
                             case ServiceControllerStatus.PausePending:
                                 ShowStatus("приостановка");
                                 break;
                             case ServiceControllerStatus.Running:
                                 ShowStatus("запущен");
-                                ShowMessage("Сервис запущен", BalloonIcon.Info);
+                                ShowMessage("Сервис запущен", NotificationIcon.Info);
                                 break;
                             case ServiceControllerStatus.StartPending:
                                 ShowStatus("запуск");
                                 break;
                             case ServiceControllerStatus.Stopped:
                                 ShowStatus("остановлен");
-                                ShowMessage("Сервис остановлен", BalloonIcon.Info);
+                                ShowMessage("Сервис остановлен", NotificationIcon.Info);
                                 break;
                             case ServiceControllerStatus.StopPending:
                                 ShowStatus("останавливается");
@@ -670,11 +681,8 @@ namespace SEATrayIcon
         bool Alarm;
         private void Window_Closed(object sender, EventArgs e)
         {
-            if (ServerThread != null)
-            {
-                // Abort breaks the thread out of a blocking ReadLine or Connect.
-                ServerThread.Abort();
-            }
+            // Поток сообщений фоновый (IsBackground) и завершается вместе с процессом:
+            // Thread.Abort в .NET не поддерживается.
         }
     }
 }

@@ -7,7 +7,6 @@ namespace SLibDLLLib
     [Guid("75746818-2646-460A-8A52-685383A47895")]
     [InterfaceType(ComInterfaceType.InterfaceIsIUnknown)]
     [ComImport]
-    [TypeIdentifier]
     public interface ICSLIB01
     {
         /// <summary>
@@ -54,7 +53,7 @@ namespace SLibDLLLib
     /// <summary>
     /// Describes the parameters of a remote method; In and Out are passed as Int32 flags.
     /// </summary>
-    [ComImport, Guid("FA048084-839C-4941-B76E-873E725079A9"), InterfaceType(ComInterfaceType.InterfaceIsIUnknown), TypeIdentifier]
+    [ComImport, Guid("FA048084-839C-4941-B76E-873E725079A9"), InterfaceType(ComInterfaceType.InterfaceIsIUnknown)]
     public interface IRMIMethod
     {
         /// <summary>
@@ -68,7 +67,7 @@ namespace SLibDLLLib
         
     }
 
-    [ComImport, Guid("74B7FBD1-8025-4799-90AE-BC40A9208556"), InterfaceType(ComInterfaceType.InterfaceIsIUnknown), TypeIdentifier]
+    [ComImport, Guid("74B7FBD1-8025-4799-90AE-BC40A9208556"), InterfaceType(ComInterfaceType.InterfaceIsIUnknown)]
     public interface IRMIReceiver
     {
         /// <summary>

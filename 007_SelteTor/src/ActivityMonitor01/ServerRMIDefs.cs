@@ -6,7 +6,6 @@ using System.Runtime.InteropServices;
 using System.Collections.Generic;
 using System.Xml;
 using SLibDLLLib;
-using SelteTor;
 using System.Diagnostics;
 
 using Microsoft.Win32;
@@ -21,6 +20,12 @@ namespace ActivityMonitor01
         private object PGClientLocker = new object();
         private object invokelock = new object();
 
+        // кодовая страница 1251 (GetAString) в .NET доступна только после регистрации поставщика
+        static ServerRMIDefs()
+            {
+            Encoding.RegisterProvider( CodePagesEncodingProvider.Instance );
+            }
+
           #region SLIB types
 
         public delegate void _OnNotification( [MarshalAs( UnmanagedType.LPWStr )] string Notification );
@@ -28,6 +33,21 @@ namespace ActivityMonitor01
         public delegate bool _OnUseConnection( UInt32 ModuleCookie, UInt32 ConnectionId, UInt32 Serial, [MarshalAs( UnmanagedType.LPWStr )] string Version, UInt32 BaseVersion, bool New, Int32 ConnectionType );
 
         public delegate void _OnUsedConnectionLost( UInt32 ModuleCookie, UInt32 ConnectionId );
+
+        // событие журнала сервера
+        public class EventNotification
+            {
+            public DateTime Time { get; set; }
+            public UInt32 ThreadId { get; set; }
+
+            public String ObjectType { get; set; }
+            public String EventType { get; set; }
+            public String ObjectName { get; set; }
+
+            public String Notification { get; set; }
+            }
+
+        public delegate void _OnEventNotification( EventNotification Notification );
 
           #endregion
 
@@ -41,6 +61,7 @@ namespace ActivityMonitor01
         public IRMIProto            ServerRMI      = null;
         public IRMIInterface        ServerInterface = null;
         public int                  ServerPort     = 0;
+        public string               ServerAddress  = "";
 
         public UInt16               Version_Major  = 0;
         public UInt16               Version_Minor  = 0;
@@ -49,8 +70,13 @@ namespace ActivityMonitor01
         public _OnNotification      OnNotification    = null;
         public _OnUseConnection     OnUseConnection   = null;
         public _OnUsedConnectionLost OnUsedConnectionLost = null;
+        public _OnEventNotification OnEventNotification = null;
 
-		public MainWindow Main = null;
+		public System.Windows.Window Main = null;
+
+        public bool ServerLost = false;
+        public bool RMILost = false;
+        public bool PGLost = false;
 
           #region base put/get operations
 
@@ -197,10 +223,9 @@ namespace ActivityMonitor01
             byte [] tmp = new byte[Size];
 
             Marshal.Copy( new IntPtr( Ptr ), tmp, 0, (int)Size );
+            // строка возвращается вместе с завершающим нулем, как и в GetAString;
+            // его отрезают те, кто разбирает ответ (GetDeviceList, GetPostgre, нотификации)
             Str = Encoding.Unicode.GetString( tmp, 0, (int)Size );
-            // восстановить null-terminated строку
-            if ( Str[Str.Length - 1] == 0 )
-                Str = Str.Remove( Str.Length - 1 );
 
             return Offs + 4;
             }
@@ -485,6 +510,58 @@ namespace ActivityMonitor01
                 ServerInterface._CreateMethod( "RemoveFirmware", out method                             );
                 method._AddScalarParam( 2, 1, 0, out param );
                 method._AddScalarParam( 2, 0, 1, out param );
+
+                // журнал сервера (001, 004)
+                ServerInterface._CreateMethod( "GetSysLog", out method );
+                method._AddScalarParam( 2, 0, 1, out param );
+                method._AddVectorParam( 0, 0, 1, out param );
+                method._AddScalarParam( 2, 0, 1, out param );
+
+                ServerInterface._CreateMethod( "SetSysLog", out method );
+                method._AddScalarParam( 2, 1, 0, out param );
+                method._AddVectorParam( 0, 1, 0, out param );
+                method._AddScalarParam( 2, 0, 1, out param );
+
+                ServerInterface._CreateMethod( "GetSysLogStats", out method );
+                method._AddScalarParam( 2, 0, 1, out param );
+                method._AddVectorParam( 0, 0, 1, out param );
+                method._AddScalarParam( 2, 0, 1, out param );
+                method._AddScalarParam( 2, 0, 1, out param );
+
+                ServerInterface._CreateMethod( "CleanLog", out method );
+                method._AddScalarParam( 2, 0, 1, out param );
+
+                ServerInterface._CreateMethod( "SetMonitorLog", out method );
+                method._AddScalarParam( 2, 1, 0, out param );
+                method._AddVectorParam( 0, 1, 0, out param );
+                method._AddScalarParam( 2, 0, 1, out param );
+
+                // дозвон и шаги задач (004)
+                ServerInterface._CreateMethod( "GetRedial", out method );
+                method._AddScalarParam( 2, 0, 1, out param );
+                method._AddScalarParam( 2, 0, 1, out param );
+                method._AddScalarParam( 2, 0, 1, out param );
+                method._AddScalarParam( 2, 0, 1, out param );
+                method._AddScalarParam( 2, 0, 1, out param );
+                method._AddScalarParam( 2, 0, 1, out param );
+
+                ServerInterface._CreateMethod( "SetRedial", out method );
+                method._AddScalarParam( 2, 1, 0, out param );
+                method._AddScalarParam( 2, 1, 0, out param );
+                method._AddScalarParam( 2, 1, 0, out param );
+                method._AddScalarParam( 2, 1, 0, out param );
+                method._AddScalarParam( 2, 1, 0, out param );
+                method._AddScalarParam( 2, 0, 1, out param );
+
+                ServerInterface._CreateMethod( "GetTaskSteps", out method );
+                method._AddScalarParam( 2, 0, 1, out param );
+                method._AddScalarParam( 2, 0, 1, out param );
+                method._AddScalarParam( 2, 0, 1, out param );
+
+                ServerInterface._CreateMethod( "SetTaskSteps", out method );
+                method._AddScalarParam( 2, 1, 0, out param );
+                method._AddScalarParam( 2, 1, 0, out param );
+                method._AddScalarParam( 2, 0, 1, out param );
                 }
                 catch ( Exception )
                 {
@@ -513,6 +590,7 @@ namespace ActivityMonitor01
             {
             // save connection data
             ServerPort = Port;
+            ServerAddress = Address;
             // create tcp client
             try
                 {
@@ -595,7 +673,7 @@ namespace ActivityMonitor01
                     {
                              IPGMSRVRouter Router = null;
                     SLib._CreatePGMSRVRouter( ServerHandle, StreamHandle,
-                                               SelteTor.Properties.Settings.Default.ServerAddress,
+                                               ServerAddress,
                                                ServerPort, "11111", out Router );
                     if ( Router == null )
                         {                        
@@ -635,6 +713,7 @@ namespace ActivityMonitor01
 
                     if ( ClientType == 14 )
                         {
+                        RMILost = true;
                         IRMIProto RMI = null;
                         SLib._GetRMIProtoSTREAM( StreamHandle, 0, out RMI );
                         IMSRVProto ParentMSRV = null;
@@ -648,6 +727,9 @@ namespace ActivityMonitor01
                         SLib._ReleaseMSRVProto( ParentMSRVHandle, 0 );
                         SLib._DestroyMSRVProto( ParentMSRVHandle, 0 );
                         }
+
+                    if ( ClientType == 15 )
+                        PGLost = true;
 
                     if ( ClientType == 15 && Device == Server )
                         {
@@ -665,6 +747,7 @@ namespace ActivityMonitor01
                     }
                 else if ( Device == PGClient )
                     {
+                    PGLost = true;
                     // release client router
                     IPGMSRVRouter Router = null;
                     SLib._GetPGMSRVRouter( StreamHandle, 0, out Router );
@@ -692,7 +775,8 @@ namespace ActivityMonitor01
 
                 string dir = (string)key.GetValue( "Directory" );
 
-                string ads = "\"" + dir + "\\SelteTor.exe\"";
+                // перезапускается исполняемый файл работающей программы
+                string ads = "\"" + dir + "\\" + System.IO.Path.GetFileName( Environment.ProcessPath ) + "\"";
 
                 Process pro = Process.Start( ads );
                 if ( pro == null )
@@ -764,8 +848,8 @@ namespace ActivityMonitor01
                         if ( isnew == 1 )
                             New = true;
 
-						
-                        offs = GetDWORD( ref buff, offs, ref ConnectionType );
+                        // за New идет выходной Accept (7 dword), ConnectionType - восьмым
+                        offs = GetDWORD( ref buff, offs + 4, ref ConnectionType );
 
                         if ( OnUseConnection != null )
                             {
@@ -1585,8 +1669,11 @@ namespace ActivityMonitor01
                 ServerRMI._Call( "GetPostgre", ref buff[0], buff.Length );
 
                 Int32 offs = GetString( ref buff, 4, 0, ref User );
+                User = User.Remove( User.Length - 1 );
                 offs = GetString( ref buff, offs + 4, offs, ref Password );
+                Password = Password.Remove( Password.Length - 1 );
                 offs = GetString( ref buff, offs + 4, offs, ref Source );
+                Source = Source.Remove( Source.Length - 1 );
                 }
             catch ( Exception e )
                 {
@@ -1804,6 +1891,277 @@ namespace ActivityMonitor01
                     return -2;
                 return -1;
                 }
+            }
+
+        // Журнал сервера: по 6 флагов (n, e, w, s, i, c) на каждый из 7 объектов
+        // (slib, device, stream, msrv, rmi, pgmsrv, msrvpg)
+
+        private void GetLogString( byte [] In, int Offs, ref string Out )
+            {
+            Out = "";
+            if ( In[Offs] == 1 )
+                Out += "n";
+            if ( In[Offs + 1] == 1 )
+                Out += "e";
+            if ( In[Offs + 2] == 1 )
+                Out += "w";
+            if ( In[Offs + 3] == 1 )
+                Out += "s";
+            if ( In[Offs + 4] == 1 )
+                Out += "i";
+            if ( In[Offs + 5] == 1 )
+                Out += "c";
+            }
+
+        private void PutLogString( string In, ref byte [] Out, int Offs )
+            {
+            for ( int i = 0; i < 6; i++ )
+                Out[Offs + i] = 0;
+
+            if ( In.IndexOf( 'n' ) != -1 )
+                Out[Offs] = 1;
+            if ( In.IndexOf( 'e' ) != -1 )
+                Out[Offs + 1] = 1;
+            if ( In.IndexOf( 'w' ) != -1 )
+                Out[Offs + 2] = 1;
+            if ( In.IndexOf( 's' ) != -1 )
+                Out[Offs + 3] = 1;
+            if ( In.IndexOf( 'i' ) != -1 )
+                Out[Offs + 4] = 1;
+            if ( In.IndexOf( 'c' ) != -1 )
+                Out[Offs + 5] = 1;
+            }
+
+        private byte [] PutLogStrings( string slib, string device, string stream, string msrv, string rmi, string pgmsrv, string msrvpg )
+            {
+            byte [] data = new byte[42];
+            PutLogString( slib, ref data, 0 );
+            PutLogString( device, ref data, 6 );
+            PutLogString( stream, ref data, 12 );
+            PutLogString( msrv, ref data, 18 );
+            PutLogString( rmi, ref data, 24 );
+            PutLogString( pgmsrv, ref data, 30 );
+            PutLogString( msrvpg, ref data, 36 );
+            return data;
+            }
+
+        // GetSysLog: [ bytes Log ] : uint Error
+
+        public int GetSysLog( ref string slib, ref string device, ref string stream, ref string msrv, ref string rmi,
+                               ref string pgmsrv, ref string msrvpg )
+            {
+            byte [] buff = new byte[60];
+
+            try
+                {
+                ServerRMI._Call( "GetSysLog", ref buff[0], buff.Length );
+
+                byte [] data = new byte[0];
+                GetVector( ref buff, 4, 0, ref data );
+
+                GetLogString( data, 0, ref slib );
+                GetLogString( data, 6, ref device );
+                GetLogString( data, 12, ref stream );
+                GetLogString( data, 18, ref msrv );
+                GetLogString( data, 24, ref rmi );
+                GetLogString( data, 30, ref pgmsrv );
+                GetLogString( data, 36, ref msrvpg );
+                }
+            catch ( Exception e )
+                {
+                if ( e is UnauthorizedAccessException )
+                    return -2;
+                return -1;
+                }
+
+            return 0;
+            }
+
+        // SetSysLog: [ bytes Log ] : uint Error
+
+        public int SetSysLog( string slib, string device, string stream, string msrv, string rmi, string pgmsrv, string msrvpg )
+            {
+            byte [] buff = new byte[12];
+
+            try
+                {
+                PutVector( ref buff, 4, 0, PutLogStrings( slib, device, stream, msrv, rmi, pgmsrv, msrvpg ) );
+
+                ServerRMI._Call( "SetSysLog", ref buff[0], buff.Length );
+                }
+            catch ( Exception e )
+                {
+                if ( e is UnauthorizedAccessException )
+                    return -2;
+                return -1;
+                }
+
+            return 0;
+            }
+
+        // GetSysLogStats: [ string Date, uint Size, uint Error ]
+
+        public int GetSysLogStats( ref string Date, ref UInt32 Size )
+            {
+            byte [] buff = new byte[16];
+
+            try
+                {
+                ServerRMI._Call( "GetSysLogStats", ref buff[0], buff.Length );
+
+                Int32 offs = GetString( ref buff, 4, 0, ref Date );
+                GetDWORD( ref buff, offs, ref Size );
+                }
+            catch ( Exception e )
+                {
+                if ( e is UnauthorizedAccessException )
+                    return -2;
+                return -1;
+                }
+
+            return 0;
+            }
+
+        // CleanLog: [ uint Error ]
+
+        public int CleanLog()
+            {
+            byte [] buff = new byte[16];
+
+            try
+                {
+                ServerRMI._Call( "CleanLog", ref buff[0], buff.Length );
+                }
+            catch ( Exception e )
+                {
+                if ( e is UnauthorizedAccessException )
+                    return -2;
+                return -1;
+                }
+
+            return 0;
+            }
+
+        // SetMonitorLog: [ bytes Log ] : uint Error - подписка на события журнала (нотификации <ev ...>)
+
+        public int SetMonitorLog( string slib, string device, string stream, string msrv, string rmi, string pgmsrv, string msrvpg )
+            {
+            byte [] buff = new byte[12];
+
+            try
+                {
+                PutVector( ref buff, 4, 0, PutLogStrings( slib, device, stream, msrv, rmi, pgmsrv, msrvpg ) );
+
+                ServerRMI._Call( "SetMonitorLog", ref buff[0], buff.Length );
+                }
+            catch ( Exception e )
+                {
+                if ( e is UnauthorizedAccessException )
+                    return -2;
+                return -1;
+                }
+
+            return 0;
+            }
+
+        // GetRedial: [ uint Type, uint Hour, uint Min, uint Duration, uint Interval, uint Error ]
+
+        public int GetRedial( ref UInt32 Type, ref UInt32 Hour, ref UInt32 Min, ref UInt32 Duration, ref UInt32 Interval )
+            {
+            byte [] buff = new byte[24];
+
+            try
+                {
+                ServerRMI._Call( "GetRedial", ref buff[0], buff.Length );
+
+                Int32 offs = 0;
+                offs = GetDWORD( ref buff, offs, ref Type );
+                offs = GetDWORD( ref buff, offs, ref Hour );
+                offs = GetDWORD( ref buff, offs, ref Min );
+                offs = GetDWORD( ref buff, offs, ref Duration );
+                       GetDWORD( ref buff, offs, ref Interval );
+                }
+            catch ( Exception e )
+                {
+                if ( e is UnauthorizedAccessException )
+                    return -2;
+                return -1;
+                }
+
+            return 0;
+            }
+
+        // SetRedial: [ uint Type, uint Hour, uint Min, uint Duration, uint Interval ] : uint Error
+
+        public int SetRedial( UInt32 Type, UInt32 Hour, UInt32 Min, UInt32 Duration, UInt32 Interval )
+            {
+            byte [] buff = new byte[24];
+
+            try
+                {
+                Int32 offs = 0;
+                offs = PutDWORD( ref buff, offs, Type );
+                offs = PutDWORD( ref buff, offs, Hour );
+                offs = PutDWORD( ref buff, offs, Min );
+                offs = PutDWORD( ref buff, offs, Duration );
+                       PutDWORD( ref buff, offs, Interval );
+
+                ServerRMI._Call( "SetRedial", ref buff[0], buff.Length );
+                }
+            catch ( Exception e )
+                {
+                if ( e is UnauthorizedAccessException )
+                    return -2;
+                return -1;
+                }
+
+            return 0;
+            }
+
+        // GetTaskSteps: [ uint CheckSerial, uint CheckDateTime, uint Error ]
+
+        public int GetTaskSteps( ref UInt32 CheckSerial, ref UInt32 CheckDateTime )
+            {
+            byte [] buff = new byte[12];
+
+            try
+                {
+                ServerRMI._Call( "GetTaskSteps", ref buff[0], buff.Length );
+
+                Int32 offs = GetDWORD( ref buff, 0, ref CheckSerial );
+                GetDWORD( ref buff, offs, ref CheckDateTime );
+                }
+            catch ( Exception e )
+                {
+                if ( e is UnauthorizedAccessException )
+                    return -2;
+                return -1;
+                }
+
+            return 0;
+            }
+
+        // SetTaskSteps: [ uint CheckSerial, uint CheckDateTime ] : uint Error
+
+        public int SetTaskSteps( UInt32 CheckSerial, UInt32 CheckDateTime )
+            {
+            byte [] buff = new byte[12];
+
+            try
+                {
+                Int32 offs = PutDWORD( ref buff, 0, CheckSerial );
+                PutDWORD( ref buff, offs, CheckDateTime );
+
+                ServerRMI._Call( "SetTaskSteps", ref buff[0], buff.Length );
+                }
+            catch ( Exception e )
+                {
+                if ( e is UnauthorizedAccessException )
+                    return -2;
+                return -1;
+                }
+
+            return 0;
             }
 
           #endregion

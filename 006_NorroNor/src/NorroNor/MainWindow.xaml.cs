@@ -296,7 +296,7 @@ namespace NorroNor
             // Single quotes are doubled so that a name containing a quote stays inside the string
             // literal. A null result means the query failed, and the stage then returns without
             // setting a status.
-            DataTable dt = Newdb.Query("select * from \"pg_database\" where \"datname\"='" + Base.Replace("'", "''") + "'" );
+            DataTable dt = Newdb.Query("select \"datname\" from \"pg_database\" where \"datname\"='" + Base.Replace("'", "''") + "'" );
             if (dt == null)
                 return -1;
 

@@ -1540,10 +1540,10 @@ namespace ActivityMonitor01
                 return;
             }
 
-            // The "t" attribute is taken as whole seconds from 0001-01-01. Multiplying by 10000 *
-            // 1000 turns it into 100-ns ticks, so t = 1 gives 10,000,000 ticks, which is one
-            // second past DateTime.MinValue.
-            _ev.Time = new DateTime((Int64)_t * 10000 * 1000);
+            // The "t" attribute is in whole seconds, counted like the connection times of
+            // ServerRMIDefs: multiplying by 10000 * 1000 turns it into 100-ns ticks, and 1969 years
+            // are added, as TextCreated and the other connection times do.
+            _ev.Time = new DateTime((Int64)_t * 10000 * 1000).AddYears(1969);
             _ev.ThreadId = _th;
 
             // Object codes 0..6 follow the same order as the SysLogParams rows added in
@@ -1788,23 +1788,23 @@ namespace ActivityMonitor01
                                 int i;
                                 int ret = 0;
 
-                                RMIServer.UsedConnectionSetActivity(this.ServerModuleCookie, this.ServerConnectionCookie, "Модемная операция", "0");
+                                RMIServer.UsedConnectionSetActivity(this.ServerModuleCookie, this.MyConnectionCookie, "Модемная операция", "0");
 
                                 // At most two rounds of command, read and 500 ms pause. The first
                                 // non-zero result ends the loop, and that code decides the release
                                 // below.
                                 for (i = 0; i < 2 && ret == 0; i++)
                                 {
-                                    RMIServer.UsedConnectionSetActivityStage(this.ServerModuleCookie, this.ServerConnectionCookie, i.ToString());
+                                    RMIServer.UsedConnectionSetActivityStage(this.ServerModuleCookie, this.MyConnectionCookie, i.ToString());
 
                                     byte[] _data = new byte[0];
 
-                                    ret = RMIServer.UsedConnectionCmd(this.ServerModuleCookie, this.ServerConnectionCookie, 1, 0, 14, _data);
+                                    ret = RMIServer.UsedConnectionCmd(this.ServerModuleCookie, this.MyConnectionCookie, 1, 0, 14, _data);
                                     if (ret != 0) break;
 
                                     Byte _staus = 0;
                                     Byte _reason = 0;
-                                    ret = RMIServer.UsedConnectionRead(this.ServerModuleCookie, this.ServerConnectionCookie, ref _staus, ref _reason, ref _data);
+                                    ret = RMIServer.UsedConnectionRead(this.ServerModuleCookie, this.MyConnectionCookie, ref _staus, ref _reason, ref _data);
                                     if (ret != 0) break;
 
                                     Byte _cs = _data[7];
@@ -1816,10 +1816,10 @@ namespace ActivityMonitor01
 
                                 if (ret != 11)
                                 {
-                                    RMIServer.UsedConnectionRelease(this.ServerModuleCookie, this.ServerConnectionCookie, 1);
+                                    RMIServer.UsedConnectionRelease(this.ServerModuleCookie, this.MyConnectionCookie, 1);
                                 }
 
-                                RMIServer.UsedConnectionRelease(this.ServerModuleCookie, this.ServerConnectionCookie, 1);
+                                RMIServer.UsedConnectionRelease(this.ServerModuleCookie, this.MyConnectionCookie, 1);
                             }
                             ));
                     _thr.Start();

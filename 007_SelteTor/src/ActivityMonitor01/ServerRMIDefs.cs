@@ -2347,7 +2347,7 @@ namespace ActivityMonitor01
 
         public class ServerConnection
             {
-            public int Id = 0;
+            public int Id { get; set; }
 
             public int Type { get; set; }
 
@@ -2554,7 +2554,7 @@ namespace ActivityMonitor01
                     return "Не определенно";
                     }
                 }
-            public int ClientType;
+            public int ClientType { get; set; }
             public string TextClientType
                 {
                 get
@@ -2598,7 +2598,7 @@ namespace ActivityMonitor01
                     }
                 }
             public int Network { get; set; }
-            public int ChannelType;
+            public int ChannelType { get; set; }
             public string TextChannelType
                 {
                 get

@@ -1169,9 +1169,9 @@ namespace SelteTor
 					{
 					DataTable d2 = db.Query("SELECT\r\n\t\"id\",\r\n\t\"Time\",\r\n\t(SELECT \"Activation\" FROM \"Task\" WHERE \"id\"=\"ServiceTaskEvent\".\"Task\") AS \"Activation\",\r\n\t(SELECT \"TargetType\" FROM \"Task\" WHERE \"id\"=\"ServiceTaskEvent\".\"Task\") AS \"TargetType\",\r\n\t(SELECT \"Serial\" FROM \"Controller\" WHERE \"id\"=\"ServiceTaskEvent\".\"Controller_id\") AS \"Controller\",\r\n\t(SELECT \"ControllerGroup_id\" FROM \"Task\" WHERE \"id\"=\"ServiceTaskEvent\".\"Task\") AS \"ControllerGroup\",\r\n\t(SELECT \"Comment\" FROM \"Task\" WHERE \"id\"=\"ServiceTaskEvent\".\"Task\") AS \"Comment\",\r\n\t(SELECT \"MeasureName\" FROM \"Task\" WHERE \"id\"=\"ServiceTaskEvent\".\"Task\") AS \"MeasureName\",\r\n\t\"Text\"\r\nFROM \"ServiceTaskEvent\" WHERE \"id\"="+id);
 					
-					// The global view shows only events whose task TargetType is "2".
-					// ShowGlobalTasks filters on 12, so other events here are dropped.
-					if (d2.Rows [0] ["TargetType"].ToString () != "2") return;
+					// The global view shows only events whose task TargetType is 12, as
+					// ShowGlobalTasks filters.
+					if (d2.Rows [0] ["TargetType"].ToString () != "12") return;
 					
 					if (Status == 0)
 						{
@@ -2137,9 +2137,7 @@ namespace SelteTor
 			
 			TasksPane.ResultsList.DataContext = db.Query("SELECT\r\n\t\"id\",\r\n\t\"Time\",\r\n\t(SELECT \"Activation\" FROM \"Task\" WHERE \"id\"=\"ServiceTaskEvent\".\"Task\") AS \"Activation\",\r\n\t(SELECT \"TargetType\" FROM \"Task\" WHERE \"id\"=\"ServiceTaskEvent\".\"Task\") AS \"TargetType\",\r\n\t(SELECT \"Serial\" FROM \"Controller\" WHERE \"id\"=\"ServiceTaskEvent\".\"Controller_id\") AS \"Serial\",\r\n\t(SELECT \"ControllerGroup_id\" FROM \"Task\" WHERE \"id\"=\"ServiceTaskEvent\".\"Task\") AS \"ControllerGroup\",\r\n\t(SELECT \"Comment\" FROM \"Task\" WHERE \"id\"=\"ServiceTaskEvent\".\"Task\") AS \"Comment\",\r\n\t(SELECT \"MeasureName\" FROM \"Task\" WHERE \"id\"=\"ServiceTaskEvent\".\"Task\") AS \"MeasureName\",\r\n\t\"Text\"\r\nFROM \"ServiceTaskEvent\" WHERE \"Status\">0 AND DATE(\"Time\")>=DATE('"+d+"') AND (SELECT \"TargetType\" FROM \"Task\" WHERE \"id\"=\"Task\")>=10 ORDER BY \"Time\"");
 			
-			// The sixth column here is named AccountPointGroup, not ControllerGroup as in the
-			// other running lists. Positional adds from notifications ignore the names.
-			TasksPane.RunningList.DataContext = db.Query("SELECT\r\n\t\"id\",\r\n\t\"Time\",\r\n\t(SELECT \"Activation\" FROM \"Task\" WHERE \"id\"=\"ServiceTaskEvent\".\"Task\") AS \"Activation\",\r\n\t(SELECT \"TargetType\" FROM \"Task\" WHERE \"id\"=\"ServiceTaskEvent\".\"Task\") AS \"TargetType\",\r\n\t(SELECT \"Serial\" FROM \"Controller\" WHERE \"id\"=\"ServiceTaskEvent\".\"Controller_id\") AS \"Serial\",\r\n\t(SELECT \"ControllerGroup_id\" FROM \"Task\" WHERE \"id\"=\"ServiceTaskEvent\".\"Task\") AS \"AccountPointGroup\",\r\n\t(SELECT \"Comment\" FROM \"Task\" WHERE \"id\"=\"ServiceTaskEvent\".\"Task\") AS \"Comment\",\r\n\t(SELECT \"MeasureName\" FROM \"Task\" WHERE \"id\"=\"ServiceTaskEvent\".\"Task\") AS \"MeasureName\",\r\n\t\"Text\"\r\nFROM \"ServiceTaskEvent\" WHERE \"Status\"=0 AND (SELECT \"TargetType\" FROM \"Task\" WHERE \"id\"=\"Task\")>=10 ORDER BY \"Time\"");
+			TasksPane.RunningList.DataContext = db.Query("SELECT\r\n\t\"id\",\r\n\t\"Time\",\r\n\t(SELECT \"Activation\" FROM \"Task\" WHERE \"id\"=\"ServiceTaskEvent\".\"Task\") AS \"Activation\",\r\n\t(SELECT \"TargetType\" FROM \"Task\" WHERE \"id\"=\"ServiceTaskEvent\".\"Task\") AS \"TargetType\",\r\n\t(SELECT \"Serial\" FROM \"Controller\" WHERE \"id\"=\"ServiceTaskEvent\".\"Controller_id\") AS \"Serial\",\r\n\t(SELECT \"ControllerGroup_id\" FROM \"Task\" WHERE \"id\"=\"ServiceTaskEvent\".\"Task\") AS \"ControllerGroup\",\r\n\t(SELECT \"Comment\" FROM \"Task\" WHERE \"id\"=\"ServiceTaskEvent\".\"Task\") AS \"Comment\",\r\n\t(SELECT \"MeasureName\" FROM \"Task\" WHERE \"id\"=\"ServiceTaskEvent\".\"Task\") AS \"MeasureName\",\r\n\t\"Text\"\r\nFROM \"ServiceTaskEvent\" WHERE \"Status\"=0 AND (SELECT \"TargetType\" FROM \"Task\" WHERE \"id\"=\"Task\")>=10 ORDER BY \"Time\"");
 				
 			return true;
 		}

@@ -218,7 +218,7 @@ namespace SelteTor
 				case 1: 	return;
 				case 2:		if (Main.LastController == 0)
 								return;
-							Main.db.Query("DELETE FROM \"ServiceTaskEvent\" WHERE \"AccountPoint_id\"=" + Main.LastController + " AND \"Status\">0");
+							Main.db.Query("DELETE FROM \"ServiceTaskEvent\" WHERE \"Controller_id\"=" + Main.LastController + " AND \"Status\">0");
 							if (ResultsList.DataContext != null)
 								((DataTable)ResultsList.DataContext).Clear();
 							break;

@@ -86,10 +86,9 @@ namespace SelteTor.Dialogs
                     UInt32 PacketSize = 1024;
 
                     UInt32 pos = 0;
-                    // Whole 1 KB packets only: a 2,500-byte file gives 2 chunks while the loop
-                    // sends 3 packets, so curPos can reach NumberOfChunks. A file under 1024 bytes
-                    // gives 0.
-                    UInt32 NumberOfChunks = (UInt32)fi.Length / PacketSize;
+                    // Packets of 1 KB, the last one partial: a 2,500-byte file gives 3 chunks, as
+                    // many as the loop sends.
+                    UInt32 NumberOfChunks = (UInt32)((fi.Length + PacketSize - 1) / PacketSize);
 
                     FileStream fs = new FileStream(dlg.FileName, FileMode.Open, FileAccess.Read);
                     int curPos=0;
@@ -113,8 +112,7 @@ namespace SelteTor.Dialogs
                             return;
                         }
                         pos=pos+rd;
-                        // Percent is packet index over whole chunks; with NumberOfChunks of 0 this
-                        // divides by zero.
+                        // Percent is packet index over the chunk count.
                         ProgressDlg.SetProgress((int)(100*curPos/(Int64)NumberOfChunks));
                         // Cancel is checked only after a packet has gone out, so at least one more
                         // packet is sent after the click.

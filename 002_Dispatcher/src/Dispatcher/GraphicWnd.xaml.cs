@@ -4,9 +4,6 @@ using System.Windows;
 using System.Windows.Controls;
 using Dispatcher.Dialogs;
 using Microsoft.Win32;
-using SolveRen;
-using MimeBex;
-using SolleLor;
 
 
 namespace Dispatcher

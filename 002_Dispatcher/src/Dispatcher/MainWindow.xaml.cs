@@ -18,6 +18,7 @@ using MenuItem = System.Windows.Controls.MenuItem;
 using ContextMenu = System.Windows.Controls.ContextMenu;
 using PrintDialog = System.Windows.Controls.PrintDialog;
 using MessageBox = System.Windows.MessageBox;
+using SEAGraphics = Dispatcher;
 
 namespace Dispatcher
 {
@@ -161,7 +162,7 @@ namespace Dispatcher
             // process.
             while (true)
             {
-                Dispatcher.Dialogs.ServerPropsWnd svr = new Dispatcher.Dialogs.ServerPropsWnd();
+                ServerPropsWnd svr = new ServerPropsWnd();
                 // Cancelling the server dialog ends the whole process.
                 if (svr.ShowDialog() == false)
                 {
@@ -353,7 +354,7 @@ namespace Dispatcher
 
 				// Notifications are switched on last, after the trees and database exist, because
 				// the handlers query the database.
-				this.RMIServer.OnNotification=(Dispatcher.ActivityMonitor01.ServerRMIDefs._OnNotification)OnNotification;
+				this.RMIServer.OnNotification=(ActivityMonitor01.ServerRMIDefs._OnNotification)OnNotification;
 				this.RMIServer.SetNotifications(true);
 				this.RMIServer.SetEventNotifications(true);
 				this.g_gnc.db=this.db;
@@ -425,15 +426,15 @@ namespace Dispatcher
 
 					for(int j=0;j<pane.Items.Count;j++)
 					{
-						if(pane.Items[j] is Dispatcher.SelteTor.CategoryTreeWnd)
+						if(pane.Items[j] is SelteTor.CategoryTreeWnd)
 						{
-							Dispatcher.SelteTor.CategoryTreeWnd wnd =(Dispatcher.SelteTor.CategoryTreeWnd)pane.Items[j];
+							SelteTor.CategoryTreeWnd wnd =(SelteTor.CategoryTreeWnd)pane.Items[j];
 							wnd.StateChanged+=new RoutedEventHandler(CategoryWnd_StateChanged);
 							wnd.Main=this;
 
 							// The lookup is by window title, so a renamed category is not found
 							// here and its tree is left as it is.
-							System.Data.DataTable dt=db.Query("SELECT * FROM \"Category\" WHERE \"Name\"='"+EscapeSql(((Dispatcher.SelteTor.CategoryTreeWnd)pane.Items[j]).Title)+"'");
+							System.Data.DataTable dt=db.Query("SELECT * FROM \"Category\" WHERE \"Name\"='"+EscapeSql(((SelteTor.CategoryTreeWnd)pane.Items[j]).Title)+"'");
 							if(dt!=null && dt.Rows.Count>0)
 							{
 								RefreshGroupTree(dt.Rows[0],wnd);
@@ -477,18 +478,18 @@ namespace Dispatcher
 
 					for(int j=0;j<pane.Items.Count;j++)
 					{
-						if(pane.Items[j] is Dispatcher.SelteTor.CategoryTreeWnd)
+						if(pane.Items[j] is SelteTor.CategoryTreeWnd)
 						{
-							Dispatcher.SelteTor.CategoryTreeWnd wnd =(Dispatcher.SelteTor.CategoryTreeWnd)pane.Items[j];
+							SelteTor.CategoryTreeWnd wnd =(SelteTor.CategoryTreeWnd)pane.Items[j];
 
 							// Looks up the window's category by id and refreshes the title from
 							// the database. A window whose category no longer exists is closed.
-							System.Data.DataTable dt=db.Query("SELECT * FROM \"Category\" WHERE \"id\"="+((Dispatcher.SelteTor.CategoryTreeWnd)pane.Items[j]).Category_id);
+							System.Data.DataTable dt=db.Query("SELECT * FROM \"Category\" WHERE \"id\"="+((SelteTor.CategoryTreeWnd)pane.Items[j]).Category_id);
 							if(dt!=null)
 							{
 								if(dt.Rows.Count>0)
 								{
-									((Dispatcher.SelteTor.CategoryTreeWnd)pane.Items[j]).Title=dt.Rows[0]["Name"].ToString();
+									((SelteTor.CategoryTreeWnd)pane.Items[j]).Title=dt.Rows[0]["Name"].ToString();
 
 									int i2=0;
 									while(i2<CategoriesMenu.Items.Count && !(CategoriesMenu.Items[i2] is System.Windows.Controls.Separator))
@@ -507,7 +508,7 @@ namespace Dispatcher
 								}
 								else
 								{
-									((Dispatcher.SelteTor.CategoryTreeWnd)pane.Items[j]).Close();
+									((SelteTor.CategoryTreeWnd)pane.Items[j]).Close();
 								}
 							}
 						}
@@ -536,9 +537,9 @@ namespace Dispatcher
 
 					for(int j=0;j<pane.Items.Count;j++)
 					{
-						if(pane.Items[j] is Dispatcher.SelteTor.CategoryTreeWnd)
+						if(pane.Items[j] is SelteTor.CategoryTreeWnd)
 						{
-							Dispatcher.SelteTor.CategoryTreeWnd wnd =(Dispatcher.SelteTor.CategoryTreeWnd)pane.Items[j];
+							SelteTor.CategoryTreeWnd wnd =(SelteTor.CategoryTreeWnd)pane.Items[j];
 
 							if(wnd.Title==Name)
 								return wnd;
@@ -550,7 +551,7 @@ namespace Dispatcher
 			return null;
 		}
 
-		public bool RefreshGroupTree(System.Data.DataRow Category, Dispatcher.SelteTor.CategoryTreeWnd Wnd)
+		public bool RefreshGroupTree(System.Data.DataRow Category, SelteTor.CategoryTreeWnd Wnd)
 		{
 			Thread th;
 			// Modal progress pattern: the worker thread starts the job on the UI thread once the
@@ -663,7 +664,7 @@ select ""Object_id"" from ""Element"" WHERE ""Type""=0 AND ""id"" in (select ""E
 
 			dt=db.Query(
 @"select  ""AccountPoint"".""id"",  (select ""Serial"" from ""Counter"" where ""Counter"".""AccountPoint""=""AccountPoint"".""id"") as ""Serial""
-from ""AccountPoint"" where exists (select * from ""Group_Element"" where ""Relation""=0 AND ""Group_id""="+Group_id+@"AND ""Element_id"" IN (SELECT ""id"" FROM ""Element"" WHERE ""Object_id""=""AccountPoint"".""id"" AND ""Type""=1))");
+from ""AccountPoint"" where exists (select * from ""Group_Element"" where ""Relation""=0 AND ""Group_id""="+Group_id+@" AND ""Element_id"" IN (SELECT ""id"" FROM ""Element"" WHERE ""Object_id""=""AccountPoint"".""id"" AND ""Type""=1))");
 			return dt;
 
 		}
@@ -713,7 +714,7 @@ select ""Object_id"" from ""Element"" WHERE ""Type""=0 AND ""id"" in (select ""E
 
 			dt = db.Query(
 @"select  ""AccountPoint"".""id"",  (select ""Serial"" from ""Counter"" where ""Counter"".""AccountPoint""=""AccountPoint"".""id"") as ""Serial""
-from ""AccountPoint"" where exists (select * from ""Group_Element"" where ""Relation""=0 AND ""Group_id""=" + Group_id + @"AND ""Element_id"" IN (SELECT ""id"" FROM ""Element"" WHERE ""Object_id""=""AccountPoint"".""id"" AND ""Type""=1)) and ""id""=" + Counter_id);
+from ""AccountPoint"" where exists (select * from ""Group_Element"" where ""Relation""=0 AND ""Group_id""=" + Group_id + @" AND ""Element_id"" IN (SELECT ""id"" FROM ""Element"" WHERE ""Object_id""=""AccountPoint"".""id"" AND ""Type""=1)) and ""id""=" + Counter_id);
 			if (dt.Rows.Count != 0)
 				return true;
 			else
@@ -1554,11 +1555,11 @@ from ""AccountPoint"" where exists (select * from ""Group_Element"" where ""Rela
 				AvalonDock.ResizingPanel root=(AvalonDock.ResizingPanel)pane;
 
                 // Если содержимое уже открыто, то выходим
-				Dispatcher.SelteTor.CategoryTreeWnd wnd=FindCategoryWnd(mi.Header.ToString(), root);
+				SelteTor.CategoryTreeWnd wnd=FindCategoryWnd(mi.Header.ToString(), root);
 				if(wnd!=null) return;
 			}
 
-			Dispatcher.SelteTor.CategoryTreeWnd wnd2=new Dispatcher.SelteTor.CategoryTreeWnd();
+			SelteTor.CategoryTreeWnd wnd2=new SelteTor.CategoryTreeWnd();
 			wnd2.Title=mi.Header.ToString();
 			wnd2.DockableStyle=(AvalonDock.DockableStyle)191;
 			wnd2.Main=this;
@@ -1596,7 +1597,7 @@ from ""AccountPoint"" where exists (select * from ""Group_Element"" where ""Rela
 
 		public void CategoryWnd_StateChanged(Object sender, RoutedEventArgs e)
 		{
-			Dispatcher.SelteTor.CategoryTreeWnd wnd=(Dispatcher.SelteTor.CategoryTreeWnd)sender;
+			SelteTor.CategoryTreeWnd wnd=(SelteTor.CategoryTreeWnd)sender;
 			// When a category window is hidden, its menu item is unchecked so it can be opened
 			// again from the menu.
 			if(wnd.State==AvalonDock.DockableContentState.Hidden)
@@ -1669,7 +1670,7 @@ from ""AccountPoint"" where exists (select * from ""Group_Element"" where ""Rela
 
 			while(true)
 			{
-				Dispatcher.Dialogs.ServerPropsWnd svr=new Dispatcher.Dialogs.ServerPropsWnd();
+				ServerPropsWnd svr=new ServerPropsWnd();
                 
 				try
 				{
@@ -1842,7 +1843,7 @@ from ""AccountPoint"" where exists (select * from ""Group_Element"" where ""Rela
 			dbThread.Join();
 			RefreshTrees();
 
-			RMIServer.OnNotification=(Dispatcher.ActivityMonitor01.ServerRMIDefs._OnNotification)OnNotification;
+			RMIServer.OnNotification=(ActivityMonitor01.ServerRMIDefs._OnNotification)OnNotification;
 			RMIServer.SetNotifications(true);
 			RMIServer.SetEventNotifications(true);
 			g_gnc.db=db;
@@ -1856,7 +1857,7 @@ from ""AccountPoint"" where exists (select * from ""Group_Element"" where ""Rela
 
 		private void MainMenu_About(object sender, RoutedEventArgs e)
 		{
-			Dispatcher.SelteTor.AboutWnd wnd=new Dispatcher.SelteTor.AboutWnd();
+			SelteTor.AboutWnd wnd=new SelteTor.AboutWnd();
 			wnd.ShowDialog();
 		}
 		#endregion
@@ -1940,7 +1941,7 @@ from ""AccountPoint"" where exists (select * from ""Group_Element"" where ""Rela
             LastAccountPoint = AccountPointId;
 			System.Data.DataTable dt=null;
 
-			dt=db.Query("SELECT * FROM \"Counter\" WHERE \"id\"="+AccountPointId);
+			dt=db.Query("SELECT * FROM \"Counter\" WHERE \"AccountPoint\"="+AccountPointId);
 			if(dt==null)
 			{
 				System.Windows.MessageBox.Show("Не удается отобразить свойства счетчика", "Ошибка");
@@ -2365,7 +2366,7 @@ select
 ) as ""Address"", (select ""Serial"" from ""Counter"" where ""Counter"".""AccountPoint""=""AccountPoint"".""id"") as ""Serial"",
 	(select ""Model"" from ""Counter"" where ""Counter"".""AccountPoint""=""AccountPoint"".""id"") as ""Model"",
 	(select ""Serial"" from ""Controller"" where ""AccountPoint"".""Controller_id""=""Controller"".""id"") as ""Controller""
-from ""AccountPoint"" where exists (select * from ""Group_Element"" where ""Group_id""=" + GroupId + @"AND ""Element_id"" IN (SELECT ""id"" FROM ""Element"" WHERE ""Object_id""=""AccountPoint"".""id"" AND ""Type""=1))");
+from ""AccountPoint"" where exists (select * from ""Group_Element"" where ""Group_id""=" + GroupId + @" AND ""Element_id"" IN (SELECT ""id"" FROM ""Element"" WHERE ""Object_id""=""AccountPoint"".""id"" AND ""Type""=1))");
             return dtAccounts;
         }
 
@@ -2640,10 +2641,10 @@ from ""AccountPoint"" where exists (select * from ""Group_Element"" where ""Grou
 
                     // A base of 0 means there is no earlier reading. For active energy received
                     // only, the counter's InSum is used as the base. Rows[0] assumes a Counter row
-                    // exists for this id.
+                    // exists for this account point.
                     if (StartSum == 0)
                     {
-                        dtStartValue = db.Query("select \"InSum\" from \"Counter\" where \"id\" = " + CounterId);
+                        dtStartValue = db.Query("select \"InSum\" from \"Counter\" where \"AccountPoint\" = " + CounterId);
 
                         StartSum = double.Parse(dtStartValue.Rows[0][0].ToString());
                     }
@@ -3290,7 +3291,6 @@ from ""AccountPoint"" where exists (select * from ""Group_Element"" where ""Grou
 
             gr.TimeLine.Now = Wnd.ProfileGraph.TimeLine.Now;
             gr.TimeLine.TimeScale = Wnd.ProfileGraph.TimeLine.TimeScale;
-            gr.GraphTitle = Wnd.ProfileGraph.GraphTitle;
             gr.Scale.ScaleTitle = Wnd.ProfileGraph.Scale.ScaleTitle;
 
             gr.LineArea.Units = Wnd.ProfileGraph.LineArea.Units;
@@ -3537,7 +3537,7 @@ from ""AccountPoint"" where exists (select * from ""Group_Element"" where ""Grou
 				range.Font.Color = 0xFFFFFF;
 
                 Microsoft.Office.Interop.Excel.ChartObjects xlCharts = (Microsoft.Office.Interop.Excel.ChartObjects)wSheet.ChartObjects(Type.Missing);
-				Microsoft.Office.Interop.Excel.ChartObject myChart = xlCharts.Add(50, 100, Wnd.ProfileGraph.ActualWidth, Wnd.ProfileGraph.ActualHeight);
+				Microsoft.Office.Interop.Excel.ChartObject myChart = xlCharts.Add(50, 100, Wnd.Dispatcher.Invoke(() => Wnd.ProfileGraph.ActualWidth), Wnd.Dispatcher.Invoke(() => Wnd.ProfileGraph.ActualHeight));
 
 				myChart.Activate();
 

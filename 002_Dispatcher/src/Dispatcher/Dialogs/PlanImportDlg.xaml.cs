@@ -7,7 +7,6 @@ using System.Windows.Data;
 using Dispatcher;
 using Npgsql;
 using System.Data;
-using Dispatcher.Reports;
 using Microsoft.Win32;
 using System.Threading;
 using SelteTor;
@@ -262,6 +261,49 @@ namespace Dispatcher.Dialogs
             }
 
             return result.ToString();
+        }
+
+        /// <summary>
+        /// Импорт плана из книги Excel в том виде, в каком план показывает это окно: на первом листе в строке 1,
+        /// начиная со столбца B, - даты, под каждой датой в строках 2-25 - значения за часы 1-24 (столбец A - номера
+        /// часов). Создаёт запись EnergyACPlan и по записи PlaneRecord на каждый заполненный час.
+        /// </summary>
+        public void ImportPlan(string FileName, string Name, string Comment)
+        {
+            try
+            {
+                Microsoft.Office.Interop.Excel.Application excelApp = new Microsoft.Office.Interop.Excel.Application();
+                Microsoft.Office.Interop.Excel.Workbook wBook = excelApp.Workbooks.Open(FileName);
+                Microsoft.Office.Interop.Excel.Worksheet wSheet = (Microsoft.Office.Interop.Excel.Worksheet)wBook.Worksheets[1];
+                DataTable dt = Main.db.Query(@"INSERT INTO ""EnergyACPlan""(""Name"", ""Comment"") VALUES (@name, @comment) RETURNING ""id""",
+                    new NpgsqlParameter("@name", Name), new NpgsqlParameter("@comment", Comment ?? ""));
+                if (dt != null)
+                {
+                    int planId = (int)dt.Rows[0][0];
+                    // столбцы до AZ (их покрывает GetCellAddress), до первой пустой даты
+                    for (int x = 1; x < 52; x++)
+                    {
+                        object date = wSheet.get_Range(GetCellAddress(x, 0)).Value2;
+                        if (date == null || date.ToString() == "")
+                            break;
+                        DateTime day = date is double ? DateTime.FromOADate((double)date) : DateTime.Parse(date.ToString());
+                        for (int y = 1; y <= 24; y++)
+                        {
+                            object value = wSheet.get_Range(GetCellAddress(x, y)).Value2;
+                            if (value == null || value.ToString() == "")
+                                continue;
+                            Main.db.Query(@"INSERT INTO ""PlaneRecord""(""Plan_id"", ""Date"", ""Value"") VALUES (@plan, @date, @value)",
+                                new NpgsqlParameter("@plan", planId), new NpgsqlParameter("@date", day.Date.AddHours(y - 1)),
+                                new NpgsqlParameter("@value", Convert.ToDouble(value)));
+                        }
+                    }
+                }
+                wBook.Close(false);
+            }
+            catch (Exception ex)
+            {
+                System.Windows.MessageBox.Show("Ошибка импорта плана: " + ex.Message, "Импорт");
+            }
         }
 
         private void DelBtn_Click(object sender, RoutedEventArgs e)

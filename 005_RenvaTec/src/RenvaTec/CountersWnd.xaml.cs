@@ -693,6 +693,193 @@ namespace RenvaTec
 
         }
 
+        /// <summary>
+        /// Выгрузка списка счетчиков в Excel (как печать: заголовок по виду списка, дата показаний,
+        /// время и пользователь, затем видимые столбцы, кроме состояния). Книга сохраняется в папке
+        /// отчетов. Выполняется в рабочем потоке; элементы окна читаются через Dispatcher.
+        /// </summary>
+        private void ExcelExport(object obj)
+        {
+            ExportProgressWnd epw = (ExportProgressWnd)obj;
+
+            Microsoft.Office.Interop.Excel.Application excelApp = null;
+            try
+            {
+                excelApp = new Microsoft.Office.Interop.Excel.Application();
+            }
+            catch (Exception)
+            {
+                excelApp = null;
+            }
+            if (excelApp == null)
+            {
+                MessageBox.Show("Не удалось создать экземпляр Excel, возможно это приложение не установлено.", "Ошибка", MessageBoxButton.OK, MessageBoxImage.Hand);
+                return;
+            }
+
+            Microsoft.Office.Interop.Excel.Workbook excelWorkbook = null;
+            try
+            {
+                excelApp.SheetsInNewWorkbook = 3;
+                excelWorkbook = excelApp.Workbooks.Add(Type.Missing);
+                Microsoft.Office.Interop.Excel.Worksheet excelWorksheet = excelWorkbook.Worksheets[1];
+
+                // осуществляем заголовок
+                Microsoft.Office.Interop.Excel.Range aRange = excelWorksheet.Range["B2", "B2"];
+                aRange.Value2 = "Список счетчиков";
+                aRange.Font.Size = 14;
+                aRange.Font.Bold = true;
+                int TableRow = 4;
+
+                int ShowType_SelectedIndex = 0;
+                DateTime Date = DateTime.Now;
+                Dispatcher.Invoke(new System.Windows.Forms.MethodInvoker(delegate () { ShowType_SelectedIndex = ShowType.SelectedIndex; Date = ResultsDate.SelectedDate ?? ResultsDate.DisplayDate; }));
+                string Name = "";
+                string Value = "";
+                switch (ShowType_SelectedIndex)
+                {
+                    case 0:
+                        Name = "Группа:";
+                        Value = Main.g_gnc.Convert(Main.LastGroup, null, null, null).ToString();
+                        break;
+                    case 1:
+                        Name = "Потребитель:";
+                        Value = Main.db.Query("select \"Name\" from \"Consumer\" where \"id\"=@id", new NpgsqlParameter("id", Main.LastConsumer)).Rows[0]["Name"].ToString();
+                        break;
+                    case 2:
+                        Name = "Контроллер:";
+                        Value = Main.db.Query("select \"Serial\" from \"Controller\" where \"id\"=@id", new NpgsqlParameter("id", Main.LastController)).Rows[0]["Serial"].ToString();
+                        break;
+                    case 3:
+                        Name = "Все счетчики";
+                        break;
+                }
+                excelWorksheet.Range["B" + TableRow, "B" + TableRow].Value2 = Name;
+                excelWorksheet.Range["C" + TableRow, "C" + TableRow].Value2 = Value;
+                TableRow++;
+
+                StringBuilder MyStr = new StringBuilder();
+                MyStr.AppendFormat("{0:dd}.{0:MM}.{0:yyyy}", Date);
+                excelWorksheet.Range["B" + TableRow, "B" + TableRow].Value2 = "Дата:";
+                excelWorksheet.Range["C" + TableRow, "C" + TableRow].Value2 = MyStr.ToString();
+                TableRow++;
+                MyStr.Clear();
+                MyStr.AppendFormat("{0:dd}.{0:MM}.{0:yyyy} {0:HH}:{0:mm}:{0:ss}", DateTime.Now);
+                excelWorksheet.Range["B" + TableRow, "B" + TableRow].Value2 = "Время формирования:";
+                excelWorksheet.Range["C" + TableRow, "C" + TableRow].Value2 = MyStr.ToString();
+                TableRow++;
+                excelWorksheet.Range["B" + TableRow, "B" + TableRow].Value2 = "Пользователь:";
+                excelWorksheet.Range["C" + TableRow, "C" + TableRow].Value2 = RenvaTec.Properties.Settings.Default.ServerUserName;
+                TableRow++;
+                TableRow++;
+
+                StringBuilder strb = new StringBuilder();
+                GridView gv = null;
+                double Total = 0.0;
+                int ColumnCount = 0;
+                double j1 = 0;
+                Dispatcher.Invoke(new System.Windows.Forms.MethodInvoker(delegate () {
+                    gv = (GridView)CountersList.View;
+                    Total = gv.Columns.Count * CountersList.Items.Count;
+                    ColumnCount = gv.Columns.Count;
+                }));
+                int i = 0;
+                int j2 = 0;
+                int ItemsCount = 0;
+                while (i < ColumnCount && !epw.IsCanceled)
+                {
+                    string ColumnName = "";
+                    bool isvisible = false;
+                    string FieldName = "";
+                    Dispatcher.Invoke((System.Windows.Forms.MethodInvoker)delegate () {
+                        ColumnName = ((GridViewColumnHeader)gv.Columns[i].Header).Content.ToString();
+                        isvisible = ((GridViewColumnHeader)gv.Columns[i].Header).IsVisible;
+                        ItemsCount = CountersList.Items.Count;
+                        if (gv.Columns[i].DisplayMemberBinding != null)
+                            FieldName = ((Binding)gv.Columns[i].DisplayMemberBinding).Path.Path;
+                    });
+                    // Столбец состояния, как и при печати, не выводится.
+                    if (isvisible && ColumnName != "Состояние")
+                    {
+                        strb.Clear();
+                        strb.AppendFormat("{0}{1:D}", (char)(66 + j2), TableRow);
+                        aRange = excelWorksheet.Range[strb.ToString(), strb.ToString()];
+                        aRange.HorizontalAlignment = Microsoft.Office.Interop.Excel.Constants.xlCenter;
+                        aRange.VerticalAlignment = Microsoft.Office.Interop.Excel.Constants.xlCenter;
+                        aRange.Value2 = ColumnName;
+
+                        int j = 0;
+                        while (j < ItemsCount && !epw.IsCanceled)
+                        {
+                            string CellValue = "";
+                            Dispatcher.Invoke((System.Windows.Forms.MethodInvoker)delegate () {
+                                CellValue = ((DataRowView)CountersList.Items[j])[FieldName].ToString();
+                            });
+                            // -1 - нет показания: пустая ячейка, как на экране и при печати.
+                            if (CellValue == "-1") CellValue = "";
+                            strb.Clear();
+                            strb.AppendFormat("{0}{1:D}", (char)(66 + j2), TableRow + j + 1);
+                            aRange = excelWorksheet.Range[strb.ToString(), strb.ToString()];
+                            aRange.NumberFormat = "@";
+                            aRange.HorizontalAlignment = Microsoft.Office.Interop.Excel.Constants.xlRight;
+                            aRange.VerticalAlignment = Microsoft.Office.Interop.Excel.Constants.xlCenter;
+                            aRange.Value2 = CellValue;
+                            j1++;
+                            epw.SetValue((int)(j1 / Total * 100.0));
+                            j++;
+                        }
+                        aRange.EntireColumn.AutoFit();
+                        j2++;
+                    }
+                    i++;
+                }
+
+                if (epw.IsCanceled)
+                {
+                    epw.SetOK();
+                    excelApp.Visible = true;
+                    return;
+                }
+
+                // оформляем рамками
+                strb.Clear();
+                strb.AppendFormat("{0}{1:D}", (char)(66 + j2 - 1), TableRow + ItemsCount);
+                aRange = excelWorksheet.Range["B" + TableRow, strb.ToString()];
+                Microsoft.Office.Interop.Excel.XlBordersIndex[] Edges = { Microsoft.Office.Interop.Excel.XlBordersIndex.xlEdgeLeft, Microsoft.Office.Interop.Excel.XlBordersIndex.xlEdgeTop,
+                    Microsoft.Office.Interop.Excel.XlBordersIndex.xlEdgeBottom, Microsoft.Office.Interop.Excel.XlBordersIndex.xlEdgeRight,
+                    Microsoft.Office.Interop.Excel.XlBordersIndex.xlInsideVertical, Microsoft.Office.Interop.Excel.XlBordersIndex.xlInsideHorizontal };
+                foreach (Microsoft.Office.Interop.Excel.XlBordersIndex Edge in Edges)
+                {
+                    aRange.Borders[Edge].LineStyle = xlContinuous;
+                    aRange.Borders[Edge].Weight = Microsoft.Office.Interop.Excel.XlBorderWeight.xlThin;
+                }
+            }
+            catch (Exception error)
+            {
+                epw.SetError(error.Message);
+                excelApp.Visible = true;
+                return;
+            }
+            epw.SetOK();
+            // Книга сохраняется в папке отчетов под именем dd_MM_yyyy_report_N.
+            StringBuilder timestr = new StringBuilder();
+            if (Main.ReportsDir[Main.ReportsDir.Length - 1] == '\\')
+                timestr.AppendFormat("{0:S}{1:dd}_{1:MM}_{1:yyyy}_report_{2:D}", Main.ReportsDir, DateTime.Now, Main.ReportsCount);
+            else
+                timestr.AppendFormat("{0:S}\\{1:dd}_{1:MM}_{1:yyyy}_report_{2:D}", Main.ReportsDir, DateTime.Now, Main.ReportsCount);
+            Main.ReportsCount++;
+            try
+            {
+                excelWorkbook.SaveAs(timestr.ToString(), System.Reflection.Missing.Value, System.Reflection.Missing.Value, System.Reflection.Missing.Value,
+                    System.Reflection.Missing.Value, System.Reflection.Missing.Value, Microsoft.Office.Interop.Excel.XlSaveAsAccessMode.xlNoChange,
+                    System.Reflection.Missing.Value, System.Reflection.Missing.Value, System.Reflection.Missing.Value, System.Reflection.Missing.Value, System.Reflection.Missing.Value);
+            }
+            catch (Exception)
+            {
+            }
+            excelApp.Visible = true;
+        }
+
         private void ExcelBtn_Click(object sender, RoutedEventArgs e)
         {
             // The "all counters" view needs no selection, so it is not checked.

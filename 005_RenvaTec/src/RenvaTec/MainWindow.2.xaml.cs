@@ -9,7 +9,6 @@ using System.Data.Sql;
 using Npgsql;
 using System.Xml;
 using SLibDLLLib;
-using CommDLLLib;
 using ReportGenerator;
 namespace RenvaTec
 {

@@ -4,16 +4,12 @@ using System.Windows;
 using System.Windows.Controls;
 using System.IO.Ports;
 using System.Data;
-using GS.sLib;
-using GS.Net;
 using Npgsql;
 using ReportGenerator;
 using System.Windows.Threading;
 using Microsoft.Win32;
 using System.Net.Sockets;
-using Watcher;
 using SLibDLLLib;
-using EmulatorExchange;
 
 
 

@@ -297,8 +297,7 @@ namespace RenvaTec
         }
 
         /// <summary>
-        /// Reads the meter through the row currently selected in CountersList rather than through
-        /// CounterId, so the call relies on that selection matching the id passed in.
+        /// CounterId is the id of the metering point (AccountPoint) whose meter is shown.
         /// </summary>
         public bool CounterChoosen(int CounterId)
         {
@@ -318,10 +317,9 @@ namespace RenvaTec
             }
             // Column 2 of the properties grid holds the meter editor.
             PropertiesPane.MainGrid.ColumnDefinitions[2].Width = new System.Windows.GridLength(1.0, System.Windows.GridUnitType.Star);
-            DataRow data = ((System.Data.DataRowView)CountersList.CountersList.SelectedItem).Row;
-            // The selected row's id is an AccountPoint id; the meter, address, consumer and
-            // controller are all looked up from that account point.
-            DataTable data2 = db.Query("SELECT * FROM \"AccountPoint\" WHERE \"id\"=" + data["id"]); // Информация о точке учета
+            // The meter, address, consumer and controller are all looked up from the account
+            // point.
+            DataTable data2 = db.Query("SELECT * FROM \"AccountPoint\" WHERE \"id\"=" + CounterId); // Информация о точке учета
             DataTable data3 = db.Query("SELECT * FROM \"Counter\" WHERE \"AccountPoint\"=" + data2.Rows[0]["id"]); // Информация о счетчике
             DataTable data4 = db.Query("SELECT * FROM \"Group\" WHERE \"id\"=" + data2.Rows[0]["Address_id"]); // Информация о адресе
             DataTable data5 = db.Query("SELECT * FROM \"Consumer\" WHERE \"id\"=" + data2.Rows[0]["Consumer_id"]); // Информация о потребителе
@@ -332,7 +330,7 @@ namespace RenvaTec
             if (data3.Rows.Count == 0)
             {
                 System.Windows.MessageBox.Show("Параметры точки учета заполнены с ошибкой, эта информация будет удалена");
-                db.Query("DELETE FROM \"AccountPoint\" WHERE \"id\"=" + data["id"]);
+                db.Query("DELETE FROM \"AccountPoint\" WHERE \"id\"=" + CounterId);
                 CountersList.ShowType_SelectionChanged(null, null);
                 return false;
             }

@@ -17,14 +17,11 @@ using SLibDLLLib;
 using ActivityMonitor01;
 using ReportGenerator;
 
-using ExcelReport;
 
-using MathExcel;
 
 
 using System.Windows.Markup;
 using System.ComponentModel;
-using MathExcel.DataStructs;
 using AvalonDock;
 
 

@@ -297,6 +297,157 @@ namespace RenvaTec
         }
 
         /// <summary>
+        /// Выгрузка отчета в Excel, как при печати: заголовок, группа или потребитель, дата
+        /// отчета, время и пользователь, затем многоуровневая шапка (PutNode) и строки отчета
+        /// (-1 - нет значения - пустая ячейка). Выполняется в рабочем потоке; окно читается через
+        /// Dispatcher. Книга сохраняется в папке отчетов.
+        /// </summary>
+        private void ExcelExport(object obj)
+        {
+            ExportProgressWnd epw = (ExportProgressWnd)obj;
+            Microsoft.Office.Interop.Excel.Application excelApp = null;
+            try
+            {
+                excelApp = new Microsoft.Office.Interop.Excel.Application();
+            }
+            catch (Exception)
+            {
+                excelApp = null;
+            }
+            if (excelApp == null)
+            {
+                epw.SetError("Не удалось создать экземпляр Excel, возможно это приложение не установлено.");
+                return;
+            }
+            Microsoft.Office.Interop.Excel.Workbook excelWorkbook = null;
+            try
+            {
+                excelApp.SheetsInNewWorkbook = 3;
+                excelWorkbook = excelApp.Workbooks.Add(Type.Missing);
+                Microsoft.Office.Interop.Excel.Worksheet sheet = excelWorkbook.Worksheets[1];
+                Microsoft.Office.Interop.Excel.Range aRange = sheet.Range["B2", "B2"];
+                aRange.Value2 = "Отчет по показаниям";
+                aRange.Font.Size = 14;
+                aRange.Font.Bold = true;
+
+                bool ByConsumer = false;
+                DateTime curDate = DateTime.Now;
+                Dispatcher.Invoke((System.Windows.Forms.MethodInvoker)delegate ()
+                {
+                    ByConsumer = ConsumerCheck.IsChecked == true;
+                    curDate = ReportDate.SelectedDate ?? ReportDate.DisplayDate;
+                });
+                int TableRow = 4;
+                if (ByConsumer)
+                {
+                    sheet.Range["B" + TableRow, "B" + TableRow].Value2 = "Потребитель:";
+                    sheet.Range["C" + TableRow, "C" + TableRow].Value2 = Main.db.Query("select \"Name\" from \"Consumer\" where \"id\"=@id", new Npgsql.NpgsqlParameter("id", ConsumerId)).Rows[0]["Name"].ToString();
+                }
+                else
+                {
+                    sheet.Range["B" + TableRow, "B" + TableRow].Value2 = "Группа:";
+                    sheet.Range["C" + TableRow, "C" + TableRow].Value2 = Main.g_gnc.Convert(ConsumerGroupId, null, null, null).ToString();
+                }
+                TableRow++;
+                StringBuilder MyStr = new StringBuilder();
+                MyStr.AppendFormat("{0:dd}.{0:MM}.{0:yyyy}", curDate);
+                sheet.Range["B" + TableRow, "B" + TableRow].Value2 = "Отчет на:";
+                sheet.Range["C" + TableRow, "C" + TableRow].Value2 = MyStr.ToString();
+                TableRow++;
+                MyStr.Clear();
+                MyStr.AppendFormat("{0:dd}.{0:MM}.{0:yyyy} {0:HH}:{0:mm}:{0:ss}", DateTime.Now);
+                sheet.Range["B" + TableRow, "B" + TableRow].Value2 = "Время формирования:";
+                sheet.Range["C" + TableRow, "C" + TableRow].Value2 = MyStr.ToString();
+                TableRow++;
+                sheet.Range["B" + TableRow, "B" + TableRow].Value2 = "Пользователь:";
+                sheet.Range["C" + TableRow, "C" + TableRow].Value2 = RenvaTec.Properties.Settings.Default.ServerUserName;
+                TableRow += 2;
+
+                // Шапка: видимые узлы верхнего уровня слева направо; строки отчета - ниже самой
+                // высокой из них. Значения - по видимым столбцам списка.
+                int HeaderRows = 0;
+                System.Collections.Generic.List<string[]> Rows = new System.Collections.Generic.List<string[]>();
+                Dispatcher.Invoke((System.Windows.Forms.MethodInvoker)delegate ()
+                {
+                    int col = 0;
+                    for (int i = 0; i < Report.Columns.Count; i++)
+                    {
+                        if (Report.Columns[i].border.Visibility != Visibility.Visible) continue;
+                        int rows = 0;
+                        int cols = 0;
+                        PutNode(sheet, Report.Columns[i], TableRow, col, ref rows, ref cols);
+                        col += cols;
+                        HeaderRows = Math.Max(HeaderRows, rows);
+                    }
+                    GridView gv = (GridView)Report.PART_List.View;
+                    System.Collections.Generic.List<string> Fields = new System.Collections.Generic.List<string>();
+                    for (int i = 0; i < gv.Columns.Count; i++)
+                        if (Report.GetHeaderNode(i).border.Visibility == Visibility.Visible && gv.Columns[i].DisplayMemberBinding != null)
+                            Fields.Add(((Binding)gv.Columns[i].DisplayMemberBinding).Path.Path);
+                    foreach (DataRowView Item in Report.PART_List.Items)
+                    {
+                        string[] Row = new string[Fields.Count];
+                        for (int i = 0; i < Fields.Count; i++)
+                            Row[i] = Item[Fields[i]].ToString() == "-1" ? "" : Item[Fields[i]].ToString();
+                        Rows.Add(Row);
+                    }
+                });
+                TableRow += HeaderRows;
+                for (int j = 0; j < Rows.Count && !epw.IsCanceled; j++)
+                {
+                    for (int i = 0; i < Rows[j].Length; i++)
+                    {
+                        aRange = sheet.Cells[TableRow + j, 2 + i];
+                        aRange.NumberFormat = "@";
+                        aRange.HorizontalAlignment = Microsoft.Office.Interop.Excel.Constants.xlRight;
+                        aRange.Value2 = Rows[j][i];
+                    }
+                    epw.SetValue((int)((j + 1) * 100.0 / Rows.Count));
+                }
+                if (epw.IsCanceled)
+                {
+                    epw.SetOK();
+                    excelApp.Visible = true;
+                    return;
+                }
+                if (Rows.Count > 0)
+                {
+                    // оформляем рамками шапку и строки
+                    aRange = sheet.Range[sheet.Cells[TableRow - HeaderRows, 2], sheet.Cells[TableRow + Rows.Count - 1, 1 + Rows[0].Length]];
+                    aRange.Borders[Microsoft.Office.Interop.Excel.XlBordersIndex.xlEdgeLeft].LineStyle = xlContinuous;
+                    aRange.Borders[Microsoft.Office.Interop.Excel.XlBordersIndex.xlEdgeTop].LineStyle = xlContinuous;
+                    aRange.Borders[Microsoft.Office.Interop.Excel.XlBordersIndex.xlEdgeBottom].LineStyle = xlContinuous;
+                    aRange.Borders[Microsoft.Office.Interop.Excel.XlBordersIndex.xlEdgeRight].LineStyle = xlContinuous;
+                    aRange.Borders[Microsoft.Office.Interop.Excel.XlBordersIndex.xlInsideVertical].LineStyle = xlContinuous;
+                    aRange.Borders[Microsoft.Office.Interop.Excel.XlBordersIndex.xlInsideHorizontal].LineStyle = xlContinuous;
+                }
+            }
+            catch (Exception error)
+            {
+                epw.SetError(error.Message);
+                excelApp.Visible = true;
+                return;
+            }
+            epw.SetOK();
+            // Книга сохраняется в папке отчетов под именем dd_MM_yyyy_report_N.
+            StringBuilder timestr = new StringBuilder();
+            if (Main.ReportsDir[Main.ReportsDir.Length - 1] == '\\')
+                timestr.AppendFormat("{0:S}{1:dd}_{1:MM}_{1:yyyy}_report_{2:D}", Main.ReportsDir, DateTime.Now, Main.ReportsCount);
+            else
+                timestr.AppendFormat("{0:S}\\{1:dd}_{1:MM}_{1:yyyy}_report_{2:D}", Main.ReportsDir, DateTime.Now, Main.ReportsCount);
+            Main.ReportsCount++;
+            try
+            {
+                excelWorkbook.SaveAs(timestr.ToString(), Missing.Value, Missing.Value, Missing.Value, Missing.Value, Missing.Value,
+                    Microsoft.Office.Interop.Excel.XlSaveAsAccessMode.xlNoChange, Missing.Value, Missing.Value, Missing.Value, Missing.Value, Missing.Value);
+            }
+            catch (Exception)
+            {
+            }
+            excelApp.Visible = true;
+        }
+
+        /// <summary>
         /// Writes one header node and, recursively, its visible children into the sheet, merging a
         /// rectangle for each node. Through rows and cols it reports the width and height that node
         /// took, so the caller can place the next sibling to the right.

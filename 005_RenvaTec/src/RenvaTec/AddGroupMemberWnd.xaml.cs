@@ -1,0 +1,91 @@
+using System;
+using System.Collections.Generic;
+using System.ComponentModel;
+using System.Data;
+using System.Windows;
+using System.Windows.Controls;
+using Npgsql;
+
+namespace RenvaTec
+{
+    /// <summary>
+    /// Выбор группы, в которую добавляется объект (элемент Element_id). Категории из Forbidden не предлагаются.
+    /// Результат - Group_id и Group_Name.
+    /// </summary>
+    public partial class AddGroupMemberWnd : Window
+    {
+        public List<int> Forbidden = new List<int>();
+        public MainWindow Main;
+        public int Element_id;
+        public string Group_Name;
+        public int Group_id;
+
+        public AddGroupMemberWnd()
+        {
+            InitializeComponent();
+            treeView1.Items.SortDescriptions.Add(new SortDescription("Header", ListSortDirection.Ascending));
+        }
+
+        private void Window_Loaded(object sender, RoutedEventArgs e)
+        {
+            DataTable D = Main.db.Query("SELECT * FROM \"Category\"");
+            comboBox1.Items.Clear();
+            for (int i = 0; i < D.Rows.Count; i++)
+            {
+                if (Forbidden.Contains(int.Parse(D.Rows[i]["id"].ToString()))) continue;
+                ComboBoxItem CI = new ComboBoxItem();
+                CI.Content = D.Rows[i]["Name"].ToString();
+                CI.Tag = int.Parse(D.Rows[i]["id"].ToString());
+                comboBox1.Items.Add(CI);
+            }
+            // Выбор категории заполняет дерево (comboBox1_SelectionChanged).
+            if (comboBox1.Items.Count > 0) comboBox1.SelectedIndex = 0;
+        }
+
+        private void comboBox1_SelectionChanged(object sender, SelectionChangedEventArgs e)
+        {
+            if (comboBox1.SelectedIndex == -1) return;
+            treeView1.Items.Clear();
+            // Группа верхнего уровня - та, у которой нет непосредственной надгруппы (Relation=0).
+            DataTable D = Main.db.Query("SELECT \"id\", \"Name\", (SELECT \"SuperGroup_id\" FROM \"Group_Group\" WHERE \"Group_Group\".\"SubGroup_id\"=\"Group\".\"id\" AND \"Group_Group\".\"Relation\"=0) AS \"Parent\" FROM \"Group\" WHERE \"Category_id\"=@id ORDER BY \"Name\"",
+                new NpgsqlParameter("id", ((ComboBoxItem)comboBox1.SelectedItem).Tag));
+            for (int i = 0; i < D.Rows.Count; i++)
+            {
+                if (D.Rows[i]["Parent"].ToString() != "") continue;
+                TreeViewItem NewItem = new TreeViewItem();
+                NewItem.Header = D.Rows[i]["Name"];
+                int Id = int.Parse(D.Rows[i]["id"].ToString());
+                NewItem.Tag = new object[] { Id, null };
+                NewItem.Items.SortDescriptions.Add(new SortDescription("Header", ListSortDirection.Ascending));
+                Main.RefreshGroup(NewItem, Id, D);
+                treeView1.Items.Add(NewItem);
+            }
+        }
+
+        private void button1_Click(object sender, RoutedEventArgs e)
+        {
+            if (treeView1.SelectedItem == null)
+            {
+                MessageBox.Show("Группа не выбрана", "Внимание");
+                return;
+            }
+            TreeViewItem Item = (TreeViewItem)treeView1.SelectedItem;
+            int Id = (int)((object[])Item.Tag)[0];
+            // Объект уже в группе: Relation 0 - непосредственно, иначе - через подгруппу.
+            DataTable D = Main.db.Query("SELECT * FROM \"Group_Element\" WHERE \"Element_id\"=@element AND \"Group_id\"=@group",
+                new NpgsqlParameter("element", Element_id), new NpgsqlParameter("group", Id));
+            if (D != null && D.Rows.Count > 0)
+            {
+                if (D.Rows[0]["Relation"].ToString() == "0")
+                    MessageBox.Show("Выбранный объект уже входит в выбранную группу", "Внимание");
+                else
+                    MessageBox.Show("Выбранный объект входит в выбранную группу как член одной из подгрупп", "Внимание");
+                return;
+            }
+            if (!Main.HaveARightOnGroup("rInsert", Main.MyUserId, Main.MyUserRoleId, Id, true)) return;
+            Group_Name = Item.Header.ToString();
+            Group_id = Id;
+            DialogResult = true;
+        }
+    }
+}

@@ -6,7 +6,6 @@ using System.Windows.Controls;
 using System.Windows.Documents;
 using System.Diagnostics;
 using System.Threading;
-using MethodInvoker = System.Windows.Forms.MethodInvoker;
 using System.Reflection;
 using System.Data;
 using System.Xml;
@@ -1091,10 +1090,13 @@ namespace JaldeZa
                 ModemStopBitsCombo.SelectedIndex = MDMDevice.StopBits;
                 ModemParityCombo.SelectedIndex = MDMDevice.Parity;
 
-                for (int i = 0; i < MDMDevice.Inits.Count; i++)
+                // Строк инициализации может быть больше, чем строк в списке, и меньше, чем у прежнего устройства
+                while (listBox1.Items.Count < MDMDevice.Inits.Count)
+                    listBox1.Items.Add(new ListBoxItem { HorizontalContentAlignment = HorizontalAlignment.Stretch, Content = new TextBox() });
+                for (int i = 0; i < listBox1.Items.Count; i++)
                 {
                     TextBox te = (TextBox)((ListBoxItem)listBox1.Items[i]).Content;
-                    te.Text = MDMDevice.Inits[i];
+                    te.Text = i < MDMDevice.Inits.Count ? MDMDevice.Inits[i] : "";
                 }
                 return;
             }
@@ -1803,7 +1805,7 @@ namespace JaldeZa
                     }
                     else
                     {
-                        DataTable acedt = db.Query("UPDATE \"ACE\" SET \"User_id\"=" + UsersDT.Rows[id]["id"].ToString() + ", \"rSelect\"=" + ((PermRecord)(PermsList.Items[0])).Permission + ", \"rInsert\"=" + ((PermRecord)(PermsList.Items[1])).Permission + ", \"rDelete\"=" + ((PermRecord)(PermsList.Items[2])).Permission + ", \"rAlter\"=" + ((PermRecord)(PermsList.Items[3])).Permission + "WHERE \"id\"=" + aceds.Rows[0]["id"].ToString());
+                        DataTable acedt = db.Query("UPDATE \"ACE\" SET \"User_id\"=" + UsersDT.Rows[id]["id"].ToString() + ", \"rSelect\"=" + ((PermRecord)(PermsList.Items[0])).Permission + ", \"rInsert\"=" + ((PermRecord)(PermsList.Items[1])).Permission + ", \"rDelete\"=" + ((PermRecord)(PermsList.Items[2])).Permission + ", \"rAlter\"=" + ((PermRecord)(PermsList.Items[3])).Permission + " WHERE \"id\"=" + aceds.Rows[0]["id"].ToString());
                         if (acedt == null)
                         {
                             System.Windows.MessageBox.Show("Ошибка при изменении прав доступа к группе");
@@ -2782,7 +2784,7 @@ namespace JaldeZa
                 return;
             }
             DataRow r = ((DataRowView)UserLogUsersList.SelectedItem).Row;
-            String query = "select * from \"UserEvent\" where \"User_id\"=" + r["id"] + " and DATE(\"Date\")>=DATE('" + (UserLogFrom.SelectedDate ?? UserLogFrom.DisplayDate).ToString() + "') AND DATE(\"Date\")<=DATE('" + (UserLogTill.SelectedDate ?? UserLogTill.DisplayDate).ToString() + "') ORDER BY \"Date\"";
+            String query = "select * from \"UserEvent\" where \"User_id\"=" + r["id"] + " and DATE(\"Date\")>=DATE('" + (UserLogFrom.SelectedDate ?? UserLogFrom.DisplayDate).ToString("yyyy-MM-dd") + "') AND DATE(\"Date\")<=DATE('" + (UserLogTill.SelectedDate ?? UserLogTill.DisplayDate).ToString("yyyy-MM-dd") + "') ORDER BY \"Date\"";
             DataTable dt = db.Query(query);
             UserLogEvents.DataContext = dt;
         }
@@ -2811,7 +2813,7 @@ namespace JaldeZa
                 return;
             }
             DataRow r = ((DataRowView)UserLogUsersList.SelectedItem).Row;
-            String query = "delete from \"UserEvent\" where \"User_id\"=" + r["id"] + " and DATE(\"Date\")>=DATE('" + (UserLogFrom.SelectedDate ?? UserLogFrom.DisplayDate).ToString() + "') AND DATE(\"Date\")<=DATE('" + (UserLogTill.SelectedDate ?? UserLogTill.DisplayDate).ToString() + "')";
+            String query = "delete from \"UserEvent\" where \"User_id\"=" + r["id"] + " and DATE(\"Date\")>=DATE('" + (UserLogFrom.SelectedDate ?? UserLogFrom.DisplayDate).ToString("yyyy-MM-dd") + "') AND DATE(\"Date\")<=DATE('" + (UserLogTill.SelectedDate ?? UserLogTill.DisplayDate).ToString("yyyy-MM-dd") + "')";
             DataTable dt = db.Query(query);
             ((DataTable)UserLogEvents.DataContext).Clear();
             UserEvent(MyUserId, "Очистка журанла действий пользователя");

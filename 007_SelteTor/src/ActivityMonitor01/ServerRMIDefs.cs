@@ -72,7 +72,7 @@ namespace ActivityMonitor01
         public _OnUsedConnectionLost OnUsedConnectionLost = null;
         public _OnEventNotification OnEventNotification = null;
 
-		public System.Windows.Window Main = null;
+		public System.Windows.Window Main;
 
         public bool ServerLost = false;
         public bool RMILost = false;

@@ -21,7 +21,8 @@ namespace Dispatcher.Panes {
 
         public bool GroupMode = false;
         /// <summary>
-        /// Not read or written by any code in this class.
+        /// Set by the first SetGroupMode or SetCounterMode; until then the window restores the saved
+        /// checks and layout on every selection.
         /// </summary>
         public bool ModeInitialized = false;
 
@@ -133,6 +134,7 @@ namespace Dispatcher.Panes {
             // Restored only after every box is loaded, so later user clicks update the G* set.
             Interactive = true;
             SaveBtn.IsEnabled = true;
+            ModeInitialized = true;
         }
 
         /// <summary>
@@ -178,6 +180,7 @@ namespace Dispatcher.Panes {
             FrequencyChk.IsChecked = CFrequencyChk;
             Interactive = true;
             SaveBtn.IsEnabled = true;
+            ModeInitialized = true;
         }
 
         /// <summary>

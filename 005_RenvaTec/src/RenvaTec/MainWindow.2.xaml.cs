@@ -293,7 +293,7 @@ namespace RenvaTec
                             }
                             if (MessagesPane.ShowType.SelectedIndex == 0)
                             {
-                                DataTable dtTemp = db.Query("SELECT \"Serial\" FROM \"Counter\" WHERE \"id\"=" + LastCounter);
+                                DataTable dtTemp = db.Query("SELECT \"Serial\" FROM \"Counter\" WHERE \"AccountPoint\"=" + LastCounter);
                                 if (dtTemp == null) return;
                                 if (dtTemp.Rows.Count == 0) return;
                                 // The notice is appended only when a meter is the last choice and
@@ -305,9 +305,9 @@ namespace RenvaTec
                                     if (dtMessagesList != null)
                                     {
                                         // This query is the same as the one for ShowType 2, except
-                                        // that the meter is taken from LastCounter instead of the
-                                        // message row. The result is the same row, because the
-                                        // serial was already matched above.
+                                        // that the meter is taken from LastCounter (its metering
+                                        // point) instead of the message row. The result is the
+                                        // same row, because the serial was already matched above.
                                         dtTemp = db.Query("SELECT \"id\", \"State\", \"Read\", \"Time\", \"Counter_id\", (select ARRAY_TO_STRING(ARRAY[\"Name4\", \"Name3\", \"Name2\", \"Name1\", \"Name0\"],', ') from\r\n" +
 "(\r\n" +
 "select \r\n" +
@@ -345,13 +345,13 @@ namespace RenvaTec
 "				from\r\n" +
 "					\"Group\"\r\n" +
 "				where\r\n" +
-"					\"id\" IN (SELECT \"Address_id\" FROM \"AccountPoint\" WHERE \"AccountPoint\".\"id\" IN (SELECT \"AccountPoint\" FROM \"Counter\" WHERE \"id\"=" + LastCounter + "))\r\n" +
+"					\"id\" IN (SELECT \"Address_id\" FROM \"AccountPoint\" WHERE \"AccountPoint\".\"id\" IN (SELECT \"AccountPoint\" FROM \"Counter\" WHERE \"AccountPoint\"=" + LastCounter + "))\r\n" +
 "				) as \"LQ0\"\r\n" +
 "			) as \"LQ2\"\r\n" +
 "		) as \"LQ3\"\r\n" +
 "	) as \"LQ4\"\r\n" +
 ") as \"LQ5\"\r\n" +
-") as \"Address\",  (SELECT \"Serial\" FROM \"Counter\" WHERE \"id\"=" + LastCounter + ") as \"Serial\",  \"Message\" FROM \"CounterMessage\" WHERE \"id\"=" + id);
+") as \"Address\",  (SELECT \"Serial\" FROM \"Counter\" WHERE \"AccountPoint\"=" + LastCounter + ") as \"Serial\",  \"Message\" FROM \"CounterMessage\" WHERE \"id\"=" + id);
                                         if (dtTemp == null) return;
                                         if (dtTemp.Rows.Count == 0) return;
                                         dtMessagesList.Rows.Add(new object[] { dtTemp.Rows[0]["id"], dtTemp.Rows[0]["State"], dtTemp.Rows[0]["Read"], dtTemp.Rows[0]["Time"], dtTemp.Rows[0]["Counter_id"], dtTemp.Rows[0]["Address"], dtTemp.Rows[0]["Serial"], dtTemp.Rows[0]["Message"] });

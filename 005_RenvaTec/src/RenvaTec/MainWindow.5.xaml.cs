@@ -31,9 +31,10 @@ namespace RenvaTec
             MessagesPane.MainGrid.ColumnDefinitions[0].Width = new GridLength(0);
             MessagesPane.MainGrid.ColumnDefinitions[1].Width = new GridLength(1, GridUnitType.Star);
 
-            // This lookup only confirms the counter exists and supplies the Serial for the header.
-            // The messages themselves come from the second query.
-            string query = "select * from \"Counter\" where \"id\"=" + CounterId;
+            // CounterId is the metering point (AccountPoint) id that the meters list and
+            // LastCounter hold. This lookup finds its counter, supplies the Serial for the header,
+            // and gives the counter id the messages are stored under.
+            string query = "select * from \"Counter\" where \"AccountPoint\"=" + CounterId;
 
             DataTable dt = db.Query(query);
 
@@ -52,6 +53,7 @@ namespace RenvaTec
                 MessagesPane.ShowName.Content = "Ни чего не выбрано";
                 return false;
             }
+            CounterId = int.Parse(dt.Rows[0]["id"].ToString());
 
             // Builds a readable address for the counter's metering point. The innermost level
             // takes the group named by the point's Address_id and its parent with Relation=0. Each

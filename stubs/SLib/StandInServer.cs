@@ -438,7 +438,8 @@ namespace SLibDLLLib
                 case "GetSysLogStats":
                     lock (Lock)
                     {
-                        R.SetStr(1, LogStart.ToString("dd.MM.yyyy HH:mm:ss"));
+                        // дата, как у ctime, кончается переводом строки (JaldeZa отрезает его вместе с нулем)
+                        R.SetStr(1, LogStart.ToString("dd.MM.yyyy HH:mm:ss") + "\n");
                         R.Set(2, (ulong)LogSize);
                     }
                     R.Set(3, 0);

@@ -8,7 +8,8 @@ namespace RenvaTec
 {
     /// <summary>
     /// Панель дерева групп одной категории (заголовок - имя категории). Дерево заполняет
-    /// MainWindow.RefreshGroupTree; Tag каждого узла - {id группы, узел надгруппы или null}.
+    /// MainWindow.RefreshGroupTree: Tag узла группы - {id группы, узел надгруппы или null},
+    /// узла "ROOT" - строка "ROOT", узла потребителя, контроллера и счётчика - его id.
     /// </summary>
     public partial class CategoryTreeWnd : AvalonDock.DockableContent
     {
@@ -18,6 +19,11 @@ namespace RenvaTec
         /// Группы категории, прочитанные при последнем заполнении дерева.
         /// </summary>
         public DataTable GroupDs;
+        /// <summary>
+        /// Связи "Category/Group", прочитанные загрузчиком; после заполнения дерева в них остаются
+        /// связи групп не этой категории.
+        /// </summary>
+        public DataTable CatGroupDs;
 
         public CategoryTreeWnd()
         {
@@ -37,8 +43,8 @@ namespace RenvaTec
         {
             TreeViewItem Item = (TreeViewItem)GroupTree.SelectedItem;
             if (Item == null) return;
-            // Группа, которую нельзя открыть (нет права), не остаётся выбранной.
-            if (!Main.GroupChoosen((int)((object[])Item.Tag)[0])) Item.IsSelected = false;
+            // Группа, которую нельзя открыть (нет права), и узел не группы не остаются выбранными.
+            if (!(Item.Tag is object[]) || !Main.GroupChoosen((int)((object[])Item.Tag)[0])) Item.IsSelected = false;
         }
 
         /// <summary>

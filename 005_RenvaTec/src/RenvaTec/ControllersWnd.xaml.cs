@@ -604,10 +604,8 @@ namespace RenvaTec
             Microsoft.Office.Interop.Excel.Application x;
             try
             {
-                // Creates Excel by its COM class id. Any failure, including Excel not being
-                // installed, leaves x null.
-                x = (Microsoft.Office.Interop.Excel.Application)Activator.CreateInstance(
-                    System.Type.GetTypeFromCLSID(new System.Guid("00024500-0000-0000-C000-000000000046")));
+                // Creates Excel. Any failure, including Excel not being installed, leaves x null.
+                x = new Microsoft.Office.Interop.Excel.Application();
             }
             catch (Exception e)
             {

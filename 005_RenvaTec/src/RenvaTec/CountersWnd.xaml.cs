@@ -184,6 +184,17 @@ namespace RenvaTec
 
         }
 
+        /// <summary>
+        /// Двойной щелчок по счетчику в дереве категории показывает его так же, как выбор в списке.
+        /// Tag узла - id счетчика, CounterChoosen ждет id его точки учета.
+        /// </summary>
+        public void CounterHeader_DoubleClicked(object sender, MouseButtonEventArgs e)
+        {
+            DataTable dt = Main.db.Query("select \"AccountPoint\" from \"Counter\" where \"id\"=@id", new NpgsqlParameter("id", ((TreeViewItem)sender).Tag));
+            if (dt != null && dt.Rows.Count > 0)
+                Main.CounterChoosen(int.Parse(dt.Rows[0]["AccountPoint"].ToString()));
+        }
+
         private void AddBtn_Click(object sender, RoutedEventArgs e)
         {
             // In demo mode, at most 3 AccountPoint rows can exist in total, counted across the

@@ -263,7 +263,7 @@ select
 	(select ""T5"" from ""EnergyAC"" where ""EnergyAC"".""AccountPoint""=""AccountPoint"".""id"" and DATE(""Date"")<=DATE(" + searchDate + @")  order by ""Date"" desc limit 1 offset 0) as ""T5"",
 	(select ""Date"" from ""EnergyAC"" where ""EnergyAC"".""AccountPoint""=""AccountPoint"".""id"" and DATE(""Date"")<=DATE(" + searchDate + @")  order by ""Date"" desc limit 1 offset 0) as ""Date"",
 	(select ""Serial"" from ""Controller"" where ""AccountPoint"".""Controller_id""=""Controller"".""id"") as ""Controller""
-from ""AccountPoint"" where exists (select * from ""Group_Element"" where ""Group_id""="+GroupId+"AND \"Element_id\" IN (SELECT \"id\" FROM \"Element\" WHERE \"Object_id\"=\"AccountPoint\".\"id\" AND \"Type\"=1))");
+from ""AccountPoint"" where exists (select * from ""Group_Element"" where ""Group_id""="+GroupId+" AND \"Element_id\" IN (SELECT \"id\" FROM \"Element\" WHERE \"Object_id\"=\"AccountPoint\".\"id\" AND \"Type\"=1))");
 
             // The same title walk as in the other branches, run for groups of any other category.
             String name1 = Result.Rows[0]["Name"].ToString();

@@ -521,28 +521,140 @@ namespace RenvaTec
                 // are gone before new ones are added.
                 Wnd.Dispatcher.BeginInvoke((System.Windows.Forms.MethodInvoker)delegate { Wnd.TreeList.Items.Clear(); });
 
-                // The groups of this category; Parent is the direct supergroup (Group_Group with
-                // Relation 0) and stays empty for a top-level group.
-                Wnd.GroupDs = db.Query("SELECT \"id\", \"Name\", (SELECT \"SuperGroup_id\" FROM \"Group_Group\" WHERE \"SubGroup_id\"=\"Group\".\"id\" AND \"Relation\"=0) AS \"Parent\" " +
-                                       "FROM \"Group\" WHERE \"Category_id\"=@id ORDER BY \"Name\"", new Npgsql.NpgsqlParameter("id", Wnd.Category_id));
+                DataTable GroupDs = db.Query("SELECT * FROM \"Group\" WHERE \"Del\"=0 ORDER BY \"Name\"");
+                DataTable CatGroupDs = Wnd.CatGroupDs = db.Query("SELECT * FROM \"Category/Group\"");
+                Wnd.GroupDs = db.Query("SELECT * FROM \"Group\" WHERE \"id\" IN(SELECT \"Group_id\" " +
+                                            "FROM \"Category/Group\" WHERE \"Category_id\"=" +
+                                            Category["id"].ToString() + ")");
 
-                // The tree items are created and added on the UI thread. Each top-level group
-                // gets Tag {group id, null} and its subgroups below it (RefreshGroup). Not.Close
+                DataTable ds = db.Query("SELECT * FROM \"Consumer\" ORDER BY \"Name\"");
+                DataTable ds2 = db.Query("SELECT * FROM \"Controller\" WHERE \"Del\"=0 ORDER BY \"Name\"");
+                DataTable ds3 = db.Query("SELECT * FROM \"Counter\" WHERE \"Del\"=0 ORDER BY \"Name\"");
+
+                // The tree items are created and added on the UI thread, which owns them. Not.Close
                 // comes last, so the modal notice stays up until the tree is filled.
                 Wnd.Dispatcher.BeginInvoke((System.Windows.Forms.MethodInvoker)delegate
                 {
-                    for (int i = 0; i < Wnd.GroupDs.Rows.Count; i++)
+                TreeViewItem Root = new TreeViewItem();
+                Root.Header = "ROOT";
+                Root.Tag = "ROOT";
+                Root.Items.SortDescriptions.Add(new SortDescription("Header", ListSortDirection.Ascending));
+
+                // Once the tree has been filled, rows of Wnd.CatGroupDs whose Group_id belongs to
+                // this category are removed on the UI thread. The k-- re-checks the row that
+                // shifted into the removed slot.
+                if (RefreshGroup(Root, -1, GroupDs))
+                    Wnd.Dispatcher.BeginInvoke((System.Windows.Forms.MethodInvoker)delegate
                     {
-                        if (Wnd.GroupDs.Rows[i]["Parent"].ToString() != "")
+                        for (int j = 0; j < Wnd.GroupDs.Rows.Count; j++)
+                        {
+                            int GroupId = int.Parse(Wnd.GroupDs.Rows[j]["id"].ToString());
+                            for (int k = 0; k < Wnd.CatGroupDs.Rows.Count; k++)
+                                if (Wnd.CatGroupDs.Rows[k]["Group_id"].ToString() == GroupId.ToString())
+                                {
+                                    Wnd.CatGroupDs.Rows.Remove(Wnd.CatGroupDs.Rows[k]);
+                                    k--;
+                                }
+                        }
+
+                    });
+
+                // Each Category/Group link becomes a node titled "<неизвестна : id >" under ROOT,
+                // holding the consumers, controllers and counters of that group. Its Tag is {group
+                // id, ROOT}, the same shape RefreshGroup uses.
+                for (int i = 0; i < CatGroupDs.Rows.Count; i++)
+                {
+                    int GroupId = int.Parse(CatGroupDs.Rows[i]["Group_id"].ToString());
+
+                    TreeViewItem TVI1 = new TreeViewItem();
+                    TVI1.Header = "<неизвестна : " + GroupId + " >";
+                    object[] ob = new object[2];
+                    ob[0] = GroupId;
+                    ob[1] = Root;
+                    TVI1.Tag = ob;
+                    TVI1.Items.SortDescriptions.Add(new SortDescription("Header", ListSortDirection.Ascending));
+
+                    for (int j = 0; j < ds.Rows.Count; j++)
+                    {
+                        if (ds.Rows[j]["Group_id"].ToString() != GroupId.ToString())
                             continue;
-                        int Group_id = int.Parse(Wnd.GroupDs.Rows[i]["id"].ToString());
+                        int Con_id = int.Parse(ds.Rows[j]["id"].ToString());
                         TreeViewItem TVI2 = new TreeViewItem();
-                        TVI2.Header = Wnd.GroupDs.Rows[i]["Name"];
+                        TVI2.Header = ds.Rows[j]["Name"];
+                        TVI2.Tag = Con_id;
+                        TVI1.Items.Add(TVI2);
+                    }
+
+                    for (int j = 0; j < ds2.Rows.Count; j++)
+                    {
+                        if (ds2.Rows[j]["Group_id"].ToString() != GroupId.ToString())
+                            continue;
+                        int Con_id = int.Parse(ds2.Rows[j]["id"].ToString());
+                        TreeViewItem TVI2 = new TreeViewItem();
+                        TVI2.Header = ds2.Rows[j]["Name"];
+                        TVI2.Tag = Con_id;
+                        TVI1.Items.Add(TVI2);
+                    }
+
+                    for (int j = 0; j < ds3.Rows.Count; j++)
+                    {
+                        if (ds3.Rows[j]["Group_id"].ToString() != GroupId.ToString())
+                            continue;
+                        int Cou_id = int.Parse(ds3.Rows[j]["id"].ToString());
+                        TreeViewItem TVI2 = new TreeViewItem();
+                        TVI2.Header = ds3.Rows[j]["Name"];
+                        TVI2.Tag = Cou_id;
+                        TVI2.MouseDoubleClick += new MouseButtonEventHandler(CountersList.CounterHeader_DoubleClicked);
+                        TVI1.Items.Add(TVI2);
+                    }
+                    Root.Items.Add(TVI1);
+                }
+                    for (int i = 0; i < GroupDs.Rows.Count; i++)
+                    {
+                        int Group_id = int.Parse(GroupDs.Rows[i]["id"].ToString());
+                        TreeViewItem TVI2 = new TreeViewItem();
+                        TVI2.Header = GroupDs.Rows[i]["Name"];
                         TVI2.Tag = new object[] { Group_id, null };
                         TVI2.Items.SortDescriptions.Add(new SortDescription("Header", ListSortDirection.Ascending));
-                        RefreshGroup(TVI2, Group_id, Wnd.GroupDs);
+
+                        for (int j = 0; j < ds.Rows.Count; j++)
+                        {
+                            if (ds.Rows[j]["Group_id"].ToString() != Group_id.ToString())
+                                continue;
+                            int Con_id = int.Parse(ds.Rows[j]["id"].ToString());
+                            TreeViewItem TVI3 = new TreeViewItem();
+                            TVI3.Header = ds.Rows[j]["Name"];
+                            TVI3.Tag = Con_id;
+                            TVI2.Items.Add(TVI3);
+                        }
+
+                        for (int j = 0; j < ds2.Rows.Count; j++)
+                        {
+                            if (ds2.Rows[j]["Group_id"].ToString() != Group_id.ToString())
+                                continue;
+                            int Con_id = int.Parse(ds2.Rows[j]["id"].ToString());
+                            TreeViewItem TVI3 = new TreeViewItem();
+                            TVI3.Header = ds2.Rows[j]["Name"];
+                            TVI3.Tag = Con_id;
+                            TVI2.Items.Add(TVI3);
+                        }
+
+                        for (int j = 0; j < ds3.Rows.Count; j++)
+                        {
+                            if (ds3.Rows[j]["Group_id"].ToString() != Group_id.ToString())
+                                continue;
+                            int Cou_id = int.Parse(ds3.Rows[j]["id"].ToString());
+                            TreeViewItem TVI3 = new TreeViewItem();
+                            TVI3.Header = ds3.Rows[j]["Name"];
+                            TVI3.Tag = Cou_id;
+                            TVI3.MouseDoubleClick += new MouseButtonEventHandler(CountersList.CounterHeader_DoubleClicked);
+                            TVI2.Items.Add(TVI3);
+                        }
+
                         Wnd.TreeList.Items.Add(TVI2);
+
                     }
+                    Wnd.TreeList.Items.Add(Root);
 
                     Not.Close();
 
@@ -554,8 +666,8 @@ namespace RenvaTec
             return true;
         }
         /// <summary>
-        /// Adds, recursively, every row whose Parent equals id. Each node's Tag is {group id,
-        /// parent item}. Recursion depth follows the length
+        /// Adds, recursively, every row whose Parent equals id, starting from -1 for top-level
+        /// groups. Each node's Tag is {group id, parent item}. Recursion depth follows the length
         /// of the Parent chain.
         /// </summary>
         public bool RefreshGroup(TreeViewItem root, int id, DataTable Rootds)

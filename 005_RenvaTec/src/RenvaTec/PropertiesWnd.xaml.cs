@@ -375,16 +375,17 @@ namespace RenvaTec
                         if (categoryTreeWnd.GroupTree.SelectedItem != null)
                         {
                             (categoryTreeWnd.GroupTree.SelectedItem as TreeViewItem).Header = GroupName.Text;
-                            // Each tree item's Tag is an object array whose element 1 is the
-                            // parent item. Walking that chain and expanding each level keeps the
-                            // renamed item visible before it takes focus.
+                            // Each group item's Tag is an object array whose element 1 is the
+                            // parent item; the chain ends at null or at the "ROOT" item. Walking
+                            // that chain and expanding each level keeps the renamed item visible
+                            // before it takes focus.
                             object[] list = (object[])(categoryTreeWnd.GroupTree.SelectedItem as TreeViewItem).Tag;
                             TreeViewItem prev = (TreeViewItem)list[1];
                             while (prev != null)
                             {
                                 prev.ExpandSubtree();
-                                list = (object[])prev.Tag;
-                                prev = (TreeViewItem)list[1];
+                                list = prev.Tag as object[];
+                                prev = list == null ? null : (TreeViewItem)list[1];
                             }
                             (categoryTreeWnd.GroupTree.SelectedItem as TreeViewItem).Focus();
                         }
@@ -2533,7 +2534,7 @@ namespace RenvaTec
             try
             {
                 // If Excel cannot be started, the user gets a message and nothing else is done.
-                ex1 = (Microsoft.Office.Interop.Excel.Application)Activator.CreateInstance(Type.GetTypeFromCLSID(new Guid("00024500-0000-0000-C000-000000000046")));
+                ex1 = new Microsoft.Office.Interop.Excel.Application();
             }
             catch (Exception)
             {

@@ -200,6 +200,7 @@ select
             }
         }
 
+        // Ищет узел группы по id; узлы "ROOT", потребителей, контроллеров и счётчиков пропускаются.
         TreeViewItem FindGroup(TreeView tree, TreeViewItem root, int id)
         {
 
@@ -207,8 +208,8 @@ select
             {
                 for (int i = 0; i < tree.Items.Count; i++)
                 {
-                    object[] tag = (object[])((TreeViewItem)tree.Items[i]).Tag;
-                    if ((int)tag[0] == id)
+                    object[] tag = ((TreeViewItem)tree.Items[i]).Tag as object[];
+                    if (tag != null && (int)tag[0] == id)
                     {
                         ((TreeViewItem)tree.Items[i]).ExpandSubtree();
                         return (TreeViewItem)tree.Items[i];
@@ -228,8 +229,8 @@ select
             {
                 for (int i = 0; i < root.Items.Count; i++)
                 {
-                    object[] tag = (object[])((TreeViewItem)root.Items[i]).Tag;
-                    if ((int)tag[0] == id)
+                    object[] tag = ((TreeViewItem)root.Items[i]).Tag as object[];
+                    if (tag != null && (int)tag[0] == id)
                     {
                         root.ExpandSubtree();
                         return (TreeViewItem)root.Items[i];

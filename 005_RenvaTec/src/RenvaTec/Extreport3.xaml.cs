@@ -516,130 +516,33 @@ namespace RenvaTec
         }
 
         /// <summary>
-        /// Выгрузка отчета в Excel, как при печати: заголовок, время формирования, пользователь,
-        /// год и месяц с условными обозначениями, затем таблица отчета (контроллер, дни).
-        /// Выполняется в рабочем потоке; окно читается через Dispatcher. Книга сохраняется в папке
-        /// отчетов.
+        /// Выгрузка отчета в Excel, как при печати (ExtReport.ExportTable): таблица отчета
+        /// (контроллер, дни). Выполняется в рабочем потоке; окно читается через Dispatcher.
         /// </summary>
         private void ExcelExport(object obj)
         {
-            ExportProgressWnd epw = (ExportProgressWnd)obj;
-            Microsoft.Office.Interop.Excel.Application excelApp = null;
-            try
+            List<string> Header = new List<string>();
+            List<string[]> Rows = new List<string[]>();
+            string Year = "";
+            string Month = "";
+            Dispatcher.Invoke((System.Windows.Forms.MethodInvoker)delegate ()
             {
-                excelApp = new Microsoft.Office.Interop.Excel.Application();
-            }
-            catch (Exception)
-            {
-                excelApp = null;
-            }
-            if (excelApp == null)
-            {
-                epw.SetError("Не удалось создать экземпляр Excel, возможно это приложение не установлено.");
-                return;
-            }
-            Microsoft.Office.Interop.Excel.Workbook excelWorkbook = null;
-            try
-            {
-                excelApp.SheetsInNewWorkbook = 3;
-                excelWorkbook = excelApp.Workbooks.Add(Type.Missing);
-                Microsoft.Office.Interop.Excel.Worksheet sheet = excelWorkbook.Worksheets[1];
-                Microsoft.Office.Interop.Excel.Range aRange = sheet.Range["B2", "B2"];
-                aRange.Value2 = "Отчет по выполнению заданий";
-                aRange.Font.Size = 14;
-                aRange.Font.Bold = true;
-
-                List<string> Header = new List<string>();
-                List<string[]> Rows = new List<string[]>();
-                string Year = "";
-                string Month = "";
-                Dispatcher.Invoke((System.Windows.Forms.MethodInvoker)delegate ()
+                Year = YearEdt.Text;
+                Month = MonthCombo.SelectedItem == null ? "" : ((ComboBoxItem)MonthCombo.SelectedItem).Content.ToString();
+                GridView gv = (GridView)ReportView.View;
+                for (int i = 0; i < gv.Columns.Count; i++)
+                    Header.Add(gv.Columns[i].Header.ToString());
+                // Столбец 0 - контроллер, столбец i от 1 - Results[i - 1].
+                foreach (ReportRecord rec in ReportView.Items)
                 {
-                    Year = YearEdt.Text;
-                    Month = MonthCombo.SelectedItem == null ? "" : ((ComboBoxItem)MonthCombo.SelectedItem).Content.ToString();
-                    GridView gv = (GridView)ReportView.View;
-                    for (int i = 0; i < gv.Columns.Count; i++)
-                        Header.Add(gv.Columns[i].Header.ToString());
-                    // Столбец 0 - контроллер, столбец i от 1 - Results[i - 1].
-                    foreach (ReportRecord rec in ReportView.Items)
-                    {
-                        string[] Row = new string[Header.Count];
-                        for (int i = 0; i < Header.Count; i++)
-                            Row[i] = i == 0 ? rec.Controller.ToString() : rec.Results[i - 1];
-                        Rows.Add(Row);
-                    }
-                });
-
-                StringBuilder MyStr = new StringBuilder();
-                MyStr.AppendFormat("{0:dd}.{0:MM}.{0:yyyy} {0:HH}:{0:mm}:{0:ss}", DateTime.Now);
-                string[,] Lines = { { "Время формирования:", MyStr.ToString() }, { "Пользователь:", Properties.Settings.Default.ServerUserName },
-                    { "Год:", Year + "    _ - контроллер не выходил на связь    * - успешно" },
-                    { "Месяц:", Month + "    O - ошибка" } };
-                int TableRow = 4;
-                for (int i = 0; i < Lines.GetLength(0); i++, TableRow++)
-                {
-                    sheet.Range["B" + TableRow, "B" + TableRow].Value2 = Lines[i, 0];
-                    sheet.Range["C" + TableRow, "C" + TableRow].Value2 = Lines[i, 1];
+                    string[] Row = new string[Header.Count];
+                    for (int i = 0; i < Header.Count; i++)
+                        Row[i] = i == 0 ? rec.Controller.ToString() : rec.Results[i - 1];
+                    Rows.Add(Row);
                 }
-                TableRow++;
-
-                double Total = Header.Count * (Rows.Count + 1);
-                double Done = 0;
-                for (int i = 0; i < Header.Count && !epw.IsCanceled; i++)
-                {
-                    aRange = sheet.Cells[TableRow, 2 + i];
-                    aRange.HorizontalAlignment = Microsoft.Office.Interop.Excel.Constants.xlCenter;
-                    aRange.Interior.Color = 14211288;
-                    aRange.Value2 = Header[i];
-                    for (int j = 0; j < Rows.Count && !epw.IsCanceled; j++)
-                    {
-                        aRange = sheet.Cells[TableRow + 1 + j, 2 + i];
-                        aRange.NumberFormat = "@";
-                        aRange.HorizontalAlignment = Microsoft.Office.Interop.Excel.Constants.xlRight;
-                        aRange.Value2 = Rows[j][i];
-                        epw.SetValue((int)(++Done / Total * 100.0));
-                    }
-                    aRange.EntireColumn.AutoFit();
-                }
-                if (epw.IsCanceled)
-                {
-                    epw.SetOK();
-                    excelApp.Visible = true;
-                    return;
-                }
-                // оформляем рамками
-                aRange = sheet.Range[sheet.Cells[TableRow, 2], sheet.Cells[TableRow + Rows.Count, 1 + Header.Count]];
-                aRange.Borders[Microsoft.Office.Interop.Excel.XlBordersIndex.xlEdgeLeft].LineStyle = xlContinuous;
-                aRange.Borders[Microsoft.Office.Interop.Excel.XlBordersIndex.xlEdgeTop].LineStyle = xlContinuous;
-                aRange.Borders[Microsoft.Office.Interop.Excel.XlBordersIndex.xlEdgeBottom].LineStyle = xlContinuous;
-                aRange.Borders[Microsoft.Office.Interop.Excel.XlBordersIndex.xlEdgeRight].LineStyle = xlContinuous;
-                aRange.Borders[Microsoft.Office.Interop.Excel.XlBordersIndex.xlInsideVertical].LineStyle = xlContinuous;
-                aRange.Borders[Microsoft.Office.Interop.Excel.XlBordersIndex.xlInsideHorizontal].LineStyle = xlContinuous;
-            }
-            catch (Exception error)
-            {
-                epw.SetError(error.Message);
-                excelApp.Visible = true;
-                return;
-            }
-            epw.SetOK();
-            // Книга сохраняется в папке отчетов под именем dd_MM_yyyy_report_N.
-            StringBuilder timestr = new StringBuilder();
-            if (Main.ReportsDir[Main.ReportsDir.Length - 1] == '\\')
-                timestr.AppendFormat("{0:S}{1:dd}_{1:MM}_{1:yyyy}_report_{2:D}", Main.ReportsDir, DateTime.Now, Main.ReportsCount);
-            else
-                timestr.AppendFormat("{0:S}\\{1:dd}_{1:MM}_{1:yyyy}_report_{2:D}", Main.ReportsDir, DateTime.Now, Main.ReportsCount);
-            Main.ReportsCount++;
-            try
-            {
-                excelWorkbook.SaveAs(timestr.ToString(), System.Reflection.Missing.Value, System.Reflection.Missing.Value, System.Reflection.Missing.Value,
-                    System.Reflection.Missing.Value, System.Reflection.Missing.Value, Microsoft.Office.Interop.Excel.XlSaveAsAccessMode.xlNoChange,
-                    System.Reflection.Missing.Value, System.Reflection.Missing.Value, System.Reflection.Missing.Value, System.Reflection.Missing.Value, System.Reflection.Missing.Value);
-            }
-            catch (Exception)
-            {
-            }
-            excelApp.Visible = true;
+            });
+            ExtReport.ExportTable((ExportProgressWnd)obj, Main, "Отчет по выполнению заданий",
+                Year + "    _ - контроллер не выходил на связь    * - успешно", Month + "    O - ошибка", Header, Rows);
         }
 
         private void ExcelBtn_Click(object sender, RoutedEventArgs e)

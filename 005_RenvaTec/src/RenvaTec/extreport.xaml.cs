@@ -565,18 +565,44 @@ namespace RenvaTec
         }
 
         /// <summary>
-        /// The selection checks repeat those of printing. The export runs on a worker thread while
-        /// the modal progress window, owned by the main window, waits for it.
-        /// </summary>
-        /// <summary>
-        /// Выгрузка отчета в Excel, как при печати: заголовок, время формирования, пользователь,
-        /// год и месяц с условными обозначениями, затем таблица отчета (счетчик, контроллер, дни).
-        /// Выполняется в рабочем потоке; окно читается через Dispatcher. Книга сохраняется в папке
-        /// отчетов.
+        /// Выгрузка отчета в Excel, как при печати: время формирования, пользователь, год и месяц
+        /// с условными обозначениями, затем таблица отчета (счетчик, контроллер, дни). Выполняется
+        /// в рабочем потоке; окно читается через Dispatcher.
         /// </summary>
         private void ExcelExport(object obj)
         {
-            ExportProgressWnd epw = (ExportProgressWnd)obj;
+            List<string> Header = new List<string>();
+            List<string[]> Rows = new List<string[]>();
+            string Year = "";
+            string Month = "";
+            Dispatcher.Invoke((System.Windows.Forms.MethodInvoker)delegate ()
+            {
+                Year = YearEdt.Text;
+                Month = MonthCombo.SelectedItem == null ? "" : ((ComboBoxItem)MonthCombo.SelectedItem).Content.ToString();
+                GridView gv = (GridView)ReportView.View;
+                for (int i = 0; i < gv.Columns.Count; i++)
+                    Header.Add(gv.Columns[i].Header.ToString());
+                // Столбцы 0 и 1 - счетчик и контроллер, столбец i от 2 - Results[i - 2].
+                foreach (ReportRecord rec in ReportView.Items)
+                {
+                    string[] Row = new string[Header.Count];
+                    for (int i = 0; i < Header.Count; i++)
+                        Row[i] = i == 0 ? rec.Counter : i == 1 ? rec.Controller.ToString() : rec.Results[i - 2];
+                    Rows.Add(Row);
+                }
+            });
+            ExportTable((ExportProgressWnd)obj, Main, "Отчет по выполненым заданиям",
+                Year + "    _-контроллер не выходил на связь    X-ошибка подкючения ко счетчику",
+                Month + "    O-разрыв соединения    *-успешно", Header, Rows);
+        }
+
+        /// <summary>
+        /// Общая выгрузка отчета по месяцу в Excel (ExtReport, ExtReport3): заголовок, время
+        /// формирования, пользователь, год и месяц с условными обозначениями, затем таблица.
+        /// Книга сохраняется в папке отчетов под именем dd_MM_yyyy_report_N.
+        /// </summary>
+        internal static void ExportTable(ExportProgressWnd epw, MainWindow Main, string Title, string YearLine, string MonthLine, List<string> Header, List<string[]> Rows)
+        {
             Microsoft.Office.Interop.Excel.Application excelApp = null;
             try
             {
@@ -598,36 +624,14 @@ namespace RenvaTec
                 excelWorkbook = excelApp.Workbooks.Add(Type.Missing);
                 Microsoft.Office.Interop.Excel.Worksheet sheet = excelWorkbook.Worksheets[1];
                 Microsoft.Office.Interop.Excel.Range aRange = sheet.Range["B2", "B2"];
-                aRange.Value2 = "Отчет по выполненым заданиям";
+                aRange.Value2 = Title;
                 aRange.Font.Size = 14;
                 aRange.Font.Bold = true;
-
-                List<string> Header = new List<string>();
-                List<string[]> Rows = new List<string[]>();
-                string Year = "";
-                string Month = "";
-                Dispatcher.Invoke((System.Windows.Forms.MethodInvoker)delegate ()
-                {
-                    Year = YearEdt.Text;
-                    Month = MonthCombo.SelectedItem == null ? "" : ((ComboBoxItem)MonthCombo.SelectedItem).Content.ToString();
-                    GridView gv = (GridView)ReportView.View;
-                    for (int i = 0; i < gv.Columns.Count; i++)
-                        Header.Add(gv.Columns[i].Header.ToString());
-                    // Столбцы 0 и 1 - счетчик и контроллер, столбец i от 2 - Results[i - 2].
-                    foreach (ReportRecord rec in ReportView.Items)
-                    {
-                        string[] Row = new string[Header.Count];
-                        for (int i = 0; i < Header.Count; i++)
-                            Row[i] = i == 0 ? rec.Counter : i == 1 ? rec.Controller.ToString() : rec.Results[i - 2];
-                        Rows.Add(Row);
-                    }
-                });
 
                 StringBuilder MyStr = new StringBuilder();
                 MyStr.AppendFormat("{0:dd}.{0:MM}.{0:yyyy} {0:HH}:{0:mm}:{0:ss}", DateTime.Now);
                 string[,] Lines = { { "Время формирования:", MyStr.ToString() }, { "Пользователь:", Properties.Settings.Default.ServerUserName },
-                    { "Год:", Year + "    _-контроллер не выходил на связь    X-ошибка подкючения ко счетчику" },
-                    { "Месяц:", Month + "    O-разрыв соединения    *-успешно" } };
+                    { "Год:", YearLine }, { "Месяц:", MonthLine } };
                 int TableRow = 4;
                 for (int i = 0; i < Lines.GetLength(0); i++, TableRow++)
                 {
@@ -676,7 +680,6 @@ namespace RenvaTec
                 return;
             }
             epw.SetOK();
-            // Книга сохраняется в папке отчетов под именем dd_MM_yyyy_report_N.
             StringBuilder timestr = new StringBuilder();
             if (Main.ReportsDir[Main.ReportsDir.Length - 1] == '\\')
                 timestr.AppendFormat("{0:S}{1:dd}_{1:MM}_{1:yyyy}_report_{2:D}", Main.ReportsDir, DateTime.Now, Main.ReportsCount);
@@ -695,6 +698,11 @@ namespace RenvaTec
             excelApp.Visible = true;
         }
 
+
+        /// <summary>
+        /// The selection checks repeat those of printing. The export runs on a worker thread while
+        /// the modal progress window, owned by the main window, waits for it.
+        /// </summary>
         private void ExcelBtn_Click(object sender, RoutedEventArgs e)
         {
             switch (Main.CountersList.ShowType.SelectedIndex)

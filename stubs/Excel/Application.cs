@@ -13,7 +13,6 @@ namespace Microsoft.Office.Interop.Excel
     /// </summary>
     public class Application
     {
-        private bool visible;
         internal int BooksCreated;
 
         public Application()
@@ -33,25 +32,14 @@ namespace Microsoft.Office.Interop.Excel
         /// </summary>
         public bool Visible
         {
-            get { return visible; }
             set
             {
-                visible = value;
                 if (value)
                 {
                     foreach (Workbook book in Workbooks.List)
                         book.Show();
                 }
             }
-        }
-
-        /// <summary>
-        /// Закрывает все книги без сохранения.
-        /// </summary>
-        public void Quit()
-        {
-            while (Workbooks.List.Count > 0)
-                Workbooks.List[0].Close(false);
         }
     }
 
@@ -66,11 +54,11 @@ namespace Microsoft.Office.Interop.Excel
         }
 
         /// <summary>
-        /// Книга по номеру (с 1) или по имени.
+        /// Книга по номеру (с 1).
         /// </summary>
-        public Workbook this[object Index]
+        public Workbook this[int Index]
         {
-            get { return Index is string name ? List.Find(b => b.Name == name) : List[Convert.ToInt32(Index) - 1]; }
+            get { return List[Index - 1]; }
         }
 
         /// <summary>
@@ -87,12 +75,9 @@ namespace Microsoft.Office.Interop.Excel
         }
 
         /// <summary>
-        /// Читает файл .xlsx; прочие параметры COM-вызова не используются.
+        /// Читает файл .xlsx.
         /// </summary>
-        public Workbook Open(string Filename, object UpdateLinks = null, object ReadOnly = null, object Format = null,
-            object Password = null, object WriteResPassword = null, object IgnoreReadOnlyRecommended = null,
-            object Origin = null, object Delimiter = null, object Editable = null, object Notify = null,
-            object Converter = null, object AddToMru = null, object Local = null, object CorruptLoad = null)
+        public Workbook Open(string Filename)
         {
             Workbook book = new Workbook(app, new XLWorkbook(Filename), Path.GetFileName(Filename));
             book.FullName = Path.GetFullPath(Filename);
@@ -138,12 +123,12 @@ namespace Microsoft.Office.Interop.Excel
         }
 
         /// <summary>
-        /// Закрывает книгу; при SaveChanges = true сначала сохраняет её (в Filename, если он задан).
+        /// Закрывает книгу; при SaveChanges = true сначала сохраняет её.
         /// </summary>
-        public void Close(object SaveChanges = null, object Filename = null, object RouteWorkbook = null)
+        public void Close(object SaveChanges)
         {
             if (SaveChanges is bool save && save)
-                SaveAs(Range.Given(Filename) ? Filename : FullName);
+                SaveAs(FullName);
             App.Workbooks.List.Remove(this);
             Xl.Dispose();
         }
@@ -178,11 +163,11 @@ namespace Microsoft.Office.Interop.Excel
         }
 
         /// <summary>
-        /// Лист по номеру (с 1) или по имени.
+        /// Лист по номеру (с 1).
         /// </summary>
-        public dynamic this[object Index]
+        public dynamic this[int Index]
         {
-            get { return Index is string name ? list.Find(s => s.Xl.Name == name) : list[Convert.ToInt32(Index) - 1]; }
+            get { return list[Index - 1]; }
         }
     }
 
@@ -218,11 +203,11 @@ namespace Microsoft.Office.Interop.Excel
         }
 
         /// <summary>
-        /// Без номера - все диаграммы листа, с номером (с 1) - одна.
+        /// Все диаграммы листа.
         /// </summary>
-        public dynamic ChartObjects(object Index = null)
+        public dynamic ChartObjects(object Index)
         {
-            return Range.Given(Index) ? Charts[Index] : Charts;
+            return Charts;
         }
     }
 }

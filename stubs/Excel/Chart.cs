@@ -15,11 +15,6 @@ namespace Microsoft.Office.Interop.Excel
             this.sheet = sheet;
         }
 
-        internal ChartObject this[object Index]
-        {
-            get { return list[Convert.ToInt32(Index) - 1]; }
-        }
-
         /// <summary>
         /// Новая диаграмма на листе в точках от левого верхнего угла.
         /// </summary>
@@ -58,7 +53,7 @@ namespace Microsoft.Office.Interop.Excel
 
     public interface _Chart
     {
-        dynamic SeriesCollection(object Index = null);
+        dynamic SeriesCollection(object Index);
     }
 
     public class Chart : _Chart
@@ -72,11 +67,11 @@ namespace Microsoft.Office.Interop.Excel
         public ChartTitle ChartTitle { get; } = new ChartTitle();
 
         /// <summary>
-        /// Без номера - все ряды, с номером (с 1) - один.
+        /// Все ряды диаграммы.
         /// </summary>
-        public dynamic SeriesCollection(object Index = null)
+        public dynamic SeriesCollection(object Index)
         {
-            return Range.Given(Index) ? series[Index] : series;
+            return series;
         }
     }
 
@@ -90,11 +85,6 @@ namespace Microsoft.Office.Interop.Excel
     public class SeriesCollection
     {
         private readonly List<Series> list = new List<Series>();
-
-        internal Series this[object Index]
-        {
-            get { return list[Convert.ToInt32(Index) - 1]; }
-        }
 
         public Series NewSeries()
         {

@@ -45,40 +45,28 @@ namespace Microsoft.Office.Interop.Excel
                         Math.Max(a.Row2, b.Row2), Math.Max(a.Col2, b.Col2));
                 }
                 int row = Row1 + Convert.ToInt32(RowIndex) - 1;
-                int col = Col1 + (Given(ColumnIndex) ? Convert.ToInt32(ColumnIndex) : 1) - 1;
+                int col = Col1 + Convert.ToInt32(ColumnIndex) - 1;
                 return new Range(Sheet, row, col, row, col);
             }
         }
 
         /// <summary>
-        /// Значение ячейки: null, string, double (даты - числом дней, как в Excel), bool;
-        /// у области из нескольких ячеек - массив object[,] с индексами от 1.
+        /// Значение левой верхней ячейки: null, string, double (даты - числом дней, как в Excel), bool;
+        /// запись ставит значение во все ячейки области.
         /// Строка, записанная в ячейку не текстового формата ("@"), разбирается как при вводе:
         /// число или дата становятся числом или датой.
         /// </summary>
         public dynamic Value2
         {
-            get
-            {
-                if (Row1 == Row2 && Col1 == Col2)
-                    return Get(Sheet.Xl.Cell(Row1, Col1));
-                object[,] values = (object[,])Array.CreateInstance(typeof(object),
-                    new[] { Row2 - Row1 + 1, Col2 - Col1 + 1 }, new[] { 1, 1 });
-                for (int r = Row1; r <= Row2; r++)
-                    for (int c = Col1; c <= Col2; c++)
-                        values[r - Row1 + 1, c - Col1 + 1] = Get(Sheet.Xl.Cell(r, c));
-                return values;
-            }
+            get { return Get(Sheet.Xl.Cell(Row1, Col1)); }
             set
             {
                 object given = value;
-                object[,] values = given as object[,];
                 for (int r = Row1; r <= Row2; r++)
                     for (int c = Col1; c <= Col2; c++)
                     {
                         IXLCell cell = Sheet.Xl.Cell(r, c);
-                        object v = values == null ? given
-                            : values[values.GetLowerBound(0) + r - Row1, values.GetLowerBound(1) + c - Col1];
+                        object v = given;
                         if (v is string s && cell.Style.NumberFormat.Format != "@")
                             v = Typed(s);
                         cell.Value = XLCellValue.FromObject(v, CultureInfo.CurrentCulture);
@@ -88,7 +76,6 @@ namespace Microsoft.Office.Interop.Excel
 
         public object NumberFormat
         {
-            get { return Xl.Style.NumberFormat.Format; }
             set { Xl.Style.NumberFormat.Format = value.ToString(); }
         }
 
@@ -124,7 +111,6 @@ namespace Microsoft.Office.Interop.Excel
         /// </summary>
         public object Orientation
         {
-            get { return Xl.Style.Alignment.TextRotation; }
             set { Xl.Style.Alignment.TextRotation = Convert.ToInt32(value); }
         }
 
@@ -215,12 +201,11 @@ namespace Microsoft.Office.Interop.Excel
     }
 
     /// <summary>
-    /// Шрифт области или заголовка диаграммы (у него значения только хранятся).
+    /// Шрифт области или заголовка диаграммы (диаграммы в файл не пишутся, и шрифт заголовка не хранится).
     /// </summary>
     public class Font
     {
         private readonly Range range;
-        private object size, bold, color;
 
         internal Font(Range range)
         {
@@ -229,10 +214,8 @@ namespace Microsoft.Office.Interop.Excel
 
         public object Size
         {
-            get { return size; }
             set
             {
-                size = value;
                 if (range != null)
                     range.Xl.Style.Font.FontSize = Convert.ToDouble(value);
             }
@@ -240,10 +223,8 @@ namespace Microsoft.Office.Interop.Excel
 
         public object Bold
         {
-            get { return bold; }
             set
             {
-                bold = value;
                 if (range != null)
                     range.Xl.Style.Font.Bold = Convert.ToBoolean(value);
             }
@@ -254,10 +235,8 @@ namespace Microsoft.Office.Interop.Excel
         /// </summary>
         public object Color
         {
-            get { return color; }
             set
             {
-                color = value;
                 if (range != null)
                     range.Xl.Style.Font.FontColor = Range.Ole(value);
             }

@@ -228,8 +228,7 @@ namespace SEATrayIcon
             catch (Exception ex)
             {
             }
-            // A background thread does not keep the process alive after the window closes. It is
-            // also aborted in Window_Closed.
+            // A background thread does not keep the process alive after the window closes.
             ServerThread = new System.Threading.Thread(ServerThreadProc);
             ServerThread.IsBackground = true;
             ServerThread.Start();

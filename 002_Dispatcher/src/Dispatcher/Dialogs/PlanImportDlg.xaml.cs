@@ -276,7 +276,7 @@ namespace Dispatcher.Dialogs
                 Microsoft.Office.Interop.Excel.Workbook wBook = excelApp.Workbooks.Open(FileName);
                 Microsoft.Office.Interop.Excel.Worksheet wSheet = (Microsoft.Office.Interop.Excel.Worksheet)wBook.Worksheets[1];
                 DataTable dt = Main.db.Query(@"INSERT INTO ""EnergyACPlan""(""Name"", ""Comment"") VALUES (@name, @comment) RETURNING ""id""",
-                    new NpgsqlParameter("@name", Name), new NpgsqlParameter("@comment", Comment ?? ""));
+                    new NpgsqlParameter("@name", Name), new NpgsqlParameter("@comment", Comment));
                 if (dt != null)
                 {
                     int planId = (int)dt.Rows[0][0];

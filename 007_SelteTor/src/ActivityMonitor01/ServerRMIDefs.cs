@@ -72,8 +72,6 @@ namespace ActivityMonitor01
 		public System.Windows.Window Main;
 
         public bool ServerLost = false;
-        public bool RMILost = false;
-        public bool PGLost = false;
 
           #region base put/get operations
 
@@ -710,7 +708,6 @@ namespace ActivityMonitor01
 
                     if ( ClientType == 14 )
                         {
-                        RMILost = true;
                         IRMIProto RMI = null;
                         SLib._GetRMIProtoSTREAM( StreamHandle, 0, out RMI );
                         IMSRVProto ParentMSRV = null;
@@ -724,9 +721,6 @@ namespace ActivityMonitor01
                         SLib._ReleaseMSRVProto( ParentMSRVHandle, 0 );
                         SLib._DestroyMSRVProto( ParentMSRVHandle, 0 );
                         }
-
-                    if ( ClientType == 15 )
-                        PGLost = true;
 
                     if ( ClientType == 15 && Device == Server )
                         {
@@ -744,7 +738,6 @@ namespace ActivityMonitor01
                     }
                 else if ( Device == PGClient )
                     {
-                    PGLost = true;
                     // release client router
                     IPGMSRVRouter Router = null;
                     SLib._GetPGMSRVRouter( StreamHandle, 0, out Router );

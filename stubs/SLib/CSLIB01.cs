@@ -97,11 +97,6 @@ namespace SLibDLLLib
             Lib.Log(2, Name, "Подключение к серверу " + s.Address + ":" + s.Port, false);
         }
 
-        public void _BlockStream(uint StreamHandle)
-        {
-            Get<TCPStream>(StreamHandle).Blocked = true;
-        }
-
         public void Close()
         {
             Accepting?.Stop();
@@ -118,7 +113,7 @@ namespace SLibDLLLib
         public string Address = "";
         public int Port;
         public Socket Socket;
-        public bool Connected, Blocked;
+        public bool Connected;
         public MSRVProto MSRV;
         public RMIProto RMI;
         public PGRouter Router;
@@ -126,7 +121,7 @@ namespace SLibDLLLib
         // потеря соединения сообщается слушателю устройства (в отдельном потоке, как из сети)
         public void Lost()
         {
-            if (Blocked || Device.Blocked) return;
+            if (Device.Blocked) return;
             new Thread(() =>
             {
                 try { Device.Listener._ConnectionLost(Device, this); }

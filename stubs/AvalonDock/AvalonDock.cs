@@ -85,8 +85,7 @@ namespace AvalonDock
 
     public class DockableContent : ManagedContent
     {
-        public DockableContent() { DockableStyle = DockableStyle.Dockable; }
-
+        /// <summary>Куда можно пристыковать; без перетаскивания панелей только хранится.</summary>
         public DockableStyle DockableStyle { get; set; }
 
         public DockableContentState State

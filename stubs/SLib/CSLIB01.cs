@@ -21,7 +21,6 @@ namespace SLibDLLLib
         static readonly Dictionary<uint, SlibObject> All = new Dictionary<uint, SlibObject>();
 
         public uint Handle;
-        public int Refs = 1;
 
         public SlibObject()
         {
@@ -142,14 +141,12 @@ namespace SLibDLLLib
     internal class MSRVProto : SlibObject, IMSRVProto
     {
         public TCPStream Stream;
-        public uint Serial;
         public int ClientType;
         bool Connected;
 
         public void _ConnectDevice(uint DeviceSerial, string Password, int Timeout)
         {
             if (!Stream.Connected) throw new COMException("Нет соединения с сервером", E_FAIL);
-            Serial = DeviceSerial;
             Connected = true;
         }
 
@@ -174,7 +171,6 @@ namespace SLibDLLLib
 
     internal class RMIInterface : SlibObject, IRMIInterface
     {
-        public string Name;
         public readonly List<RMIMethod> Methods = new List<RMIMethod>();
 
         public void _CreateMethod(string Name, out IRMIMethod Method)
@@ -373,10 +369,9 @@ namespace SLibDLLLib
             SlibObject.Get<TCPDevice>(DeviceHandle).Blocked = true;
         }
 
+        // ссылки на объекты ведет сборщик мусора; освобождает их _Destroy*
         public void _ReleaseDevice(uint DeviceHandle, uint Ctx)
         {
-            TCPDevice d = SlibObject.Find<TCPDevice>(DeviceHandle);
-            if (d != null) d.Refs--;
         }
 
         public void _DestroyDevice(uint DeviceHandle, uint Ctx)
@@ -394,8 +389,6 @@ namespace SLibDLLLib
 
         public void _ReleasePGMSRVRouter(uint RouterHandle)
         {
-            PGRouter r = SlibObject.Find<PGRouter>(RouterHandle);
-            if (r != null) r.Refs--;
         }
 
         public void _DestroyPGMSRVRouter(uint RouterHandle)
@@ -416,7 +409,7 @@ namespace SLibDLLLib
         public void _CreateMSRVProto(uint DeviceSerial, string Password, int ProtoVersion, uint StreamHandle, uint Ctx, out IMSRVProto Proto)
         {
             TCPStream s = SlibObject.Get<TCPStream>(StreamHandle);
-            s.MSRV = new MSRVProto { Stream = s, Serial = DeviceSerial };
+            s.MSRV = new MSRVProto { Stream = s };
             Proto = s.MSRV;
         }
 
@@ -427,8 +420,6 @@ namespace SLibDLLLib
 
         public void _ReleaseMSRVProto(uint ProtoHandle, uint Ctx)
         {
-            MSRVProto p = SlibObject.Find<MSRVProto>(ProtoHandle);
-            if (p != null) p.Refs--;
         }
 
         public void _DestroyMSRVProto(uint ProtoHandle, uint Ctx)
@@ -448,8 +439,6 @@ namespace SLibDLLLib
 
         public void _ReleaseRMIProto(uint ProtoHandle, uint Ctx)
         {
-            RMIProto r = SlibObject.Find<RMIProto>(ProtoHandle);
-            if (r != null) r.Refs--;
         }
 
         public void _DestroyRMIProto(uint ProtoHandle, uint Ctx)
@@ -464,7 +453,7 @@ namespace SLibDLLLib
 
         public void _CreateRMIInterface(string Name, out IRMIInterface RMIInterface)
         {
-            RMIInterface = new RMIInterface { Name = Name };
+            RMIInterface = new RMIInterface();
         }
 
         public void _AllocMemory(uint Size, out uint Chunk)

@@ -184,7 +184,6 @@ namespace SLibDLLLib
         readonly List<Session> Sessions = new List<Session>();
         readonly List<Module> Modules = new List<Module>();
         readonly Dictionary<uint, FirmwareFile> Transfers = new Dictionary<uint, FirmwareFile>();
-        readonly List<uint> ImmediateTasks = new List<uint>();
         int NextConn = 1;
         uint NextCookie = 1;
         byte[] SysLog = new byte[42];
@@ -397,7 +396,6 @@ namespace SLibDLLLib
                     R.Set(6, 0);
                     break;
                 case "NewImmediateTask":
-                    lock (Lock) ImmediateTasks.Add(R.DW(0));
                     Log(4, 0, "RMI", "Задание " + R.DW(0) + " поставлено на немедленное выполнение");
                     R.Set(1, 0);
                     break;

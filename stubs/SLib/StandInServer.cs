@@ -240,6 +240,7 @@ namespace SLibDLLLib
         }
 
         // событие журнала: объект 0..6 (slib, device, stream, msrv, rmi, msrvpg, pgmsrv), тип 0..5 (n, e, w, s, i, c)
+        // получают клиенты, включившие SetEventNotifications и подписанные SetMonitorLog
         public void Log(int Obj, int Ev, string Name, string Event)
         {
             List<Session> l;
@@ -247,7 +248,7 @@ namespace SLibDLLLib
             {
                 if (SysLog[Obj * 6 + Ev] == 1)
                     LogSize += Encoding.GetEncoding(1251).GetByteCount(DateTime.Now + "\t" + Name + "\t" + Event + "\r\n");
-                l = Sessions.Where(s => s.Monitor[Obj * 6 + Ev] == 1).ToList();
+                l = Sessions.Where(s => s.EventNotify && s.Monitor[Obj * 6 + Ev] == 1).ToList();
             }
             XElement ev = new XElement("ev", new XAttribute("t", Now()), new XAttribute("th", Environment.CurrentManagedThreadId),
                 new XAttribute("ot", Obj), new XAttribute("et", Ev), new XAttribute("n", Name), Event);

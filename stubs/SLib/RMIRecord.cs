@@ -60,11 +60,6 @@ namespace SLibDLLLib
         // память векторов, выделенная для ответа (освобождается владельцем записи)
         public List<uint> Allocated = new List<uint>();
 
-        static RMIRecord()
-        {
-            Encoding.RegisterProvider(CodePagesEncodingProvider.Instance);
-        }
-
         public RMIRecord(RMIMethod Method, byte[] Data)
         {
             if (Data.Length < Method.Size)
@@ -128,7 +123,8 @@ namespace SLibDLLLib
             Set(Idx, ptr);
         }
 
-        // строки отдаются с завершающим нулем: UTF-16 (GetString клиента) или cp1251 (GetAString)
+        // строки отдаются с завершающим нулем: UTF-16 (GetString клиента) или cp1251 (GetAString;
+        // поставщик кодировок регистрирует ServerRMIDefs, через который работают все клиенты)
         public void SetStr(int Idx, string S) { SetVector(Idx, Encoding.Unicode.GetBytes(S + "\0")); }
         public void SetAStr(int Idx, string S) { SetVector(Idx, Encoding.GetEncoding(1251).GetBytes(S + "\0")); }
     }

@@ -40,14 +40,11 @@ namespace SLibDLLLib
 
         public void _AddScalarParam(int Type, int In, int Out, out int Result)
         {
-            if (Type < 0 || Type > 3) throw new ArgumentException("Неизвестный тип параметра " + Type);
             Add(new Param { Type = Type, In = In != 0, Out = Out != 0 }, out Result);
         }
 
         public void _AddVectorParam(int SizeIdx, int In, int Out, out int Result)
         {
-            if (SizeIdx < 0 || SizeIdx >= Params.Count || Params[SizeIdx].SizeIdx >= 0)
-                throw new ArgumentException("Неверный параметр длины вектора " + SizeIdx);
             Add(new Param { SizeIdx = SizeIdx, In = In != 0, Out = Out != 0 }, out Result);
         }
     }

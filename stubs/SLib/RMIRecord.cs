@@ -17,6 +17,9 @@ namespace SLibDLLLib
             public int SizeIdx = -1; // для вектора: номер параметра с его длиной
             public bool In, Out;
             public int Offset;
+
+            // размер в записи: вектор - 32-битный указатель, скаляр - по типу
+            public int Width { get { return SizeIdx >= 0 ? 4 : Type == 0 ? 1 : Type == 1 ? 2 : Type == 2 ? 4 : 8; } }
         }
 
         public string Name;
@@ -33,7 +36,7 @@ namespace SLibDLLLib
         void Add(Param P, out int Result)
         {
             P.Offset = Size;
-            Size += P.SizeIdx >= 0 ? 4 : (P.Type == 0 ? 1 : P.Type == 1 ? 2 : P.Type == 2 ? 4 : 8);
+            Size += P.Width;
             Params.Add(P);
             Result = Params.Count - 1;
         }
@@ -82,9 +85,7 @@ namespace SLibDLLLib
 
         public void Set(int Idx, ulong Value)
         {
-            byte[] b = BitConverter.GetBytes(Value);
-            int len = Method.Params[Idx].SizeIdx >= 0 ? 4 : Method.Params[Idx].Type switch { 0 => 1, 1 => 2, 2 => 4, _ => 8 };
-            Array.Copy(b, 0, Data, Offs(Idx), len);
+            Array.Copy(BitConverter.GetBytes(Value), 0, Data, Offs(Idx), Method.Params[Idx].Width);
         }
 
         public byte[] Vector(int Idx)

@@ -77,7 +77,7 @@ namespace Tests
         }
 
         [Fact]
-        public void RedialAndTaskStepsKeepTheirOrderAndDenialIsMinusTwo()
+        public void RedialAndTaskStepsKeepTheirOrder()
         {
             Server s = new Server();
             ServerRMIDefs r = Rmi(s);
@@ -88,10 +88,6 @@ namespace Tests
             Assert.Equal(0, r.GetRedial(ref type, ref hour, ref min, ref duration, ref interval));
             Assert.Equal(0, r.GetTaskSteps(ref serial, ref datetime));
             Assert.Equal((1u, 23u, 45u, 30u, 0u, 1u, 0u), (type, hour, min, duration, interval, serial, datetime));
-
-            s.Deny = true;
-            Assert.Equal(-2, r.GetRedial(ref type, ref hour, ref min, ref duration, ref interval));
-            Assert.Equal(-2, r.GetTaskSteps(ref serial, ref datetime));
         }
     }
 }

@@ -1540,10 +1540,10 @@ namespace ActivityMonitor01
                 return;
             }
 
-            // The "t" attribute is in whole seconds, counted like the connection times of
-            // ServerRMIDefs: multiplying by 10000 * 1000 turns it into 100-ns ticks, and 1969 years
-            // are added, as TextCreated and the other connection times do.
-            _ev.Time = new DateTime((Int64)_t * 10000 * 1000).AddYears(1969);
+            // The "t" attribute is taken as whole seconds from 0001-01-01. Multiplying by 10000 *
+            // 1000 turns it into 100-ns ticks, so t = 1 gives 10,000,000 ticks, which is one
+            // second past DateTime.MinValue.
+            _ev.Time = new DateTime((Int64)_t * 10000 * 1000);
             _ev.ThreadId = _th;
 
             // Object codes 0..6 follow the same order as the SysLogParams rows added in

@@ -250,7 +250,8 @@ namespace SLibDLLLib
                     LogSize += Encoding.GetEncoding(1251).GetByteCount(DateTime.Now + "\t" + Name + "\t" + Event + "\r\n");
                 l = Sessions.Where(s => s.EventNotify && s.Monitor[Obj * 6 + Ev] == 1).ToList();
             }
-            XElement ev = new XElement("ev", new XAttribute("t", Now()), new XAttribute("th", Environment.CurrentManagedThreadId),
+            // время события - секунды от 01.01.0001 (так его читает ActivityMonitor01)
+            XElement ev = new XElement("ev", new XAttribute("t", DateTime.Now.Ticks / TimeSpan.TicksPerSecond), new XAttribute("th", Environment.CurrentManagedThreadId),
                 new XAttribute("ot", Obj), new XAttribute("et", Ev), new XAttribute("n", Name), Event);
             foreach (Session s in l) s.Post(Text(ev));
         }

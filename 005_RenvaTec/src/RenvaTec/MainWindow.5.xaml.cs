@@ -398,40 +398,12 @@ namespace RenvaTec
         }
 
         /// <summary>
-        /// Deletes the category whose tree is the current tab of the category pane, the same way
-        /// the categories dialog does: the links, rights and rows of its groups, then the category,
-        /// its menu item and its tree tab.
+        /// Categories are deleted in the categories dialog (CategoriesListWnd.DelBtn_Click); the
+        /// menu and the open trees are then refreshed as after editing.
         /// </summary>
         private void Categories_Delete_Click(object sender, RoutedEventArgs e)
         {
-            CategoryTreeWnd CatWnd = CategoryDockPane.SelectedItem as CategoryTreeWnd;
-            if (CatWnd == null || CatWnd.State == DockableContentState.Hidden)
-            {
-                MessageBox.Show("Не выбрана удаляемая категория", "Внимание");
-                return;
-            }
-            int CurCategory = CatWnd.Category_id;
-            if (CurCategory == 0 || CurCategory == 1)
-            {
-                MessageBox.Show("Нельзя изменить или удалить эту категорию", "Внимание");
-                return;
-            }
-            if (MessageBox.Show("Вы дейтвительно хотите удалить категорию " + CatWnd.Title + "?", "Внимание", MessageBoxButton.YesNo) != MessageBoxResult.Yes)
-                return;
-            db.Query("DELETE FROM \"Group_Element\" WHERE \"Group_id\" IN (SELECT \"id\" FROM \"Group\" WHERE \"Category_id\"=@id);" +
-                     "DELETE FROM \"Group_Group\" WHERE \"SubGroup_id\" IN (SELECT \"id\" FROM \"Group\" WHERE \"Category_id\"=@id);" +
-                     "DELETE FROM \"ACE\" WHERE \"Group_id\" IN (SELECT \"id\" FROM \"Group\" WHERE \"Category_id\"=@id);" +
-                     "DELETE FROM \"Group\" WHERE \"Category_id\"=@id;" +
-                     "DELETE FROM \"Category\" WHERE \"id\"=@id;", new Npgsql.NpgsqlParameter("id", CurCategory));
-            // Closing the tab unchecks its menu item (CategoryWnd_StateChanged); the item is
-            // then removed.
-            CatWnd.Close();
-            for (int i = CategoriesMenu.Items.Count - 1; i >= 0; i--)
-            {
-                MenuItem mi = CategoriesMenu.Items[i] as MenuItem;
-                if (mi != null && mi.Tag != null && mi.Tag.ToString() == CurCategory.ToString())
-                    CategoriesMenu.Items.RemoveAt(i);
-            }
+            Categories_Edit_Click(sender, e);
         }
 
         public bool ShowGlobalTasks()

@@ -540,9 +540,9 @@ namespace RenvaTec
                 Root.Tag = "ROOT";
                 Root.Items.SortDescriptions.Add(new SortDescription("Header", ListSortDirection.Ascending));
 
-                // Once the tree has been filled, rows of Wnd.CatGroupDs whose Group_id belongs to
-                // this category are removed on the UI thread. The k-- re-checks the row that
-                // shifted into the removed slot.
+                // Once the group hierarchy has been built, rows of Wnd.CatGroupDs whose Group_id
+                // belongs to this category are removed on the UI thread. The k-- re-checks the row
+                // that shifted into the removed slot.
                 if (RefreshGroup(Root, -1, GroupDs))
                     Wnd.Dispatcher.BeginInvoke((System.Windows.Forms.MethodInvoker)delegate
                     {

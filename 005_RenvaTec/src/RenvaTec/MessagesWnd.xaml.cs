@@ -71,8 +71,7 @@ namespace RenvaTec
         {
             if (CurSortCol != null)
             {
-                AdornerLayer OldLayer = AdornerLayer.GetAdornerLayer(CurSortCol);
-                if (OldLayer != null) OldLayer.Remove(CurAdorner);
+                AdornerLayer.GetAdornerLayer(CurSortCol).Remove(CurAdorner);
                 List.Items.SortDescriptions.Clear();
             }
             ListSortDirection newDir = ListSortDirection.Ascending;

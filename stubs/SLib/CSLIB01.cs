@@ -96,6 +96,11 @@ namespace SLibDLLLib
             Lib.Log(2, Name, "Подключение к серверу " + s.Address + ":" + s.Port, false);
         }
 
+        public void _BlockStream(uint StreamHandle)
+        {
+            Get<TCPStream>(StreamHandle).Blocked = true;
+        }
+
         public void Close()
         {
             Accepting?.Stop();
@@ -112,7 +117,7 @@ namespace SLibDLLLib
         public string Address = "";
         public int Port;
         public Socket Socket;
-        public bool Connected;
+        public bool Connected, Blocked;
         public MSRVProto MSRV;
         public RMIProto RMI;
         public PGRouter Router;
@@ -120,7 +125,7 @@ namespace SLibDLLLib
         // потеря соединения сообщается слушателю устройства (в отдельном потоке, как из сети)
         public void Lost()
         {
-            if (Device.Blocked) return;
+            if (Blocked || Device.Blocked) return;
             new Thread(() =>
             {
                 try { Device.Listener._ConnectionLost(Device, this); }

@@ -47,6 +47,7 @@ namespace SLibDLLLib
     public interface IMediaDevice
     {
         void _Connect([In] uint ConnectionHandle);
+        void _BlockStream([In] uint StreamHandle);
     }
 
     // протокол MSRV поверх потока

@@ -75,29 +75,70 @@ namespace SLibDLLLib
     }
 }
 
-// типы и коды ошибок сервера, которыми пользуется заменитель (stubs/SLib)
 namespace SLIBSTRUCTDEFS
 {
+    // типы скалярных параметров RMI
+    public enum PARAM_TYPE
+    {
+        RPT_BYTE = 0,
+        RPT_WORD = 1,
+        RPT_DWORD = 2,
+        RPT_LONGLONG = 3
+    }
+
+    public enum CLIENT_TYPE
+    {
+        CT_UNKNOWN = 0,
+        CT_CDMA = 1,
+        CT_GSM = 2,
+        CT_MIRAGE = 3,
+        CT_SIBIRE = 4,
+        CT_CONFIGURATOR = 5,
+        CT_SIBIRE_CONFIGURATOR = 6,
+        CT_ETHER = 7,
+        CT_STM = 8,
+        CT_GSM1 = 9,
+        CT_GSM2 = 10,
+        CT_CDMA1 = 11,
+        CT_CDMA2 = 12,
+        CT_USB = 13,
+        CT_RMI = 14,
+        CT_PG = 15
+    }
+
     public enum DEVICE_TYPE
     {
+        DT_NOT_DEFINED = 0,
+        DT_RS232 = 1,
         DT_TCP = 2,
-        DT_MODEM = 3
+        DT_MODEM = 3,
+        DT_USB = 4
     }
 
     public enum CONNECTION_TYPE
     {
+        CONNECTION_UNDEFINED = 0,
         CONNECTION_DEVICE = 1,
         CONNECTION_CLIENT = 2
     }
 
     public enum CHANNEL_TYPE
     {
-        SCT_GSM_DATA = 2
+        SCT_UNDEFINED = 0,
+        SCT_GSM_SMS = 1,
+        SCT_GSM_DATA = 2,
+        SCT_MI = 3,
+        SCT_ETHERNET = 4,
+        SCT_STM = 5,
+        SCT_GSM_VOICE = 6,
+        LCFG_CHANNEL = 7
     }
 
     public enum MSRV_ERROR
     {
-        MSRV_UNKNOWN_ERROR = 1
+        MSRV_ERROR_OK = 0,
+        MSRV_UNKNOWN_ERROR = 1,
+        MSRV_ERROR_ACCESS_DENIED = 2
     }
 
     public enum RMI_ERROR
@@ -108,5 +149,13 @@ namespace SLIBSTRUCTDEFS
         RMI_DEVICE_STILL_STARTED = 6,
         RMI_DEVICE_ALREADY_STOPPED = 7,
         RMI_ERROR_CANNOT_INTERPRET_XML = 8
+    }
+
+    // номера методов интерфейса "Common", вызываемых сервером у клиента
+    public enum method_p
+    {
+        NOTIFY_CLIENT = 4,
+        USE_CONNECTION = 13,
+        USED_CONNECTION_LOST = 18
     }
 }

@@ -1,4 +1,5 @@
 using System;
+using System.Runtime.InteropServices;
 using System.Text;
 using System.Xml;
 using ActivityMonitor01;
@@ -7,13 +8,20 @@ using Xunit;
 
 namespace Tests
 {
-    // Правила ServerRMIDefs, как их используют программы: XML устройств, коды ошибок, обратные вызовы сервера.
+    // Правила ServerRMIDefs, как их используют программы: записи RMI, строки, XML устройств, коды ошибок.
     // Память записей выделяет SLib._AllocMemory (32-битные адреса; в 64-битном тестовом процессе тоже).
     public class ServerRMIDefsTests
     {
         static ServerRMIDefs Rmi()
         {
             return new ServerRMIDefs { SLib = new CSLIB01() };
+        }
+
+        static byte[] Read(uint Ptr, int Size)
+        {
+            byte[] b = new byte[Size];
+            Marshal.Copy(new IntPtr(Ptr), b, 0, Size);
+            return b;
         }
 
         // вектор, положенный в память библиотеки, как его кладет сервер
@@ -23,6 +31,84 @@ namespace Tests
             R.SLib._AllocMemory((uint)Data.Length, out p);
             R.SLib._SetMemory(p, ref Data[0], 0, (uint)Data.Length);
             return p;
+        }
+
+        [Fact]
+        public void ScalarsArePackedLittleEndianOneAfterAnother()
+        {
+            ServerRMIDefs r = Rmi();
+            byte[] buff = new byte[17];
+            int offs = r.PutByte(ref buff, 0, 0x11);
+            offs = r.PutWORD(ref buff, offs, 0x2233);
+            offs = r.PutDWORD(ref buff, offs, 0x44556677);
+            offs = r.PutLONGLONG(ref buff, offs, 0x8899AABBCCDDEEFF);
+            offs = r.PutWORD(ref buff, offs, 1);
+            Assert.Equal(17, offs);
+            Assert.Equal(new byte[] { 0x11, 0x33, 0x22, 0x77, 0x66, 0x55, 0x44, 0xFF, 0xEE, 0xDD, 0xCC, 0xBB, 0xAA, 0x99, 0x88, 1, 0 }, buff);
+
+            byte b = 0; ushort w = 0; uint dw = 0; ulong ll = 0;
+            offs = r.GetByte(ref buff, 0, ref b);
+            offs = r.GetWORD(ref buff, offs, ref w);
+            offs = r.GetDWORD(ref buff, offs, ref dw);
+            r.GetLONGLONG(ref buff, offs, ref ll);
+            Assert.Equal((0x11, 0x2233, 0x44556677u, 0x8899AABBCCDDEEFFul), (b, w, dw, ll));
+        }
+
+        [Fact]
+        public void StringIsPutAsUtf16WithNulAndItsSizeBeforeThePointer()
+        {
+            ServerRMIDefs r = Rmi();
+            byte[] buff = new byte[16];
+            // как в Authorize: после 4 WORD длина (offs) и указатель (offs + 4)
+            int offs = r.PutString(ref buff, 8 + 4, 8, "Админ");
+            Assert.Equal(16, offs);
+            uint size = 0, ptr = 0;
+            r.GetDWORD(ref buff, 8, ref size);
+            r.GetDWORD(ref buff, 12, ref ptr);
+            Assert.Equal(12u, size);
+            Assert.Equal(Encoding.Unicode.GetBytes("Админ\0"), Read(ptr, 12));
+
+            string back = "";
+            r.GetString(ref buff, 12, 8, ref back);
+            Assert.Equal("Админ\0", back); // строка возвращается с завершающим нулем, как в GetAString
+
+            buff = new byte[8];
+            r.PutString(ref buff, 4, 0, "");
+            r.GetDWORD(ref buff, 0, ref size);
+            Assert.Equal(2u, size);
+        }
+
+        [Fact]
+        public void VectorRoundTripsAndEmptyOneHasZeroSize()
+        {
+            ServerRMIDefs r = Rmi();
+            byte[] buff = new byte[12];
+            r.PutVector(ref buff, 4, 0, new byte[] { 1, 2, 3 });
+            byte[] v = null;
+            Assert.Equal(8, r.GetVector(ref buff, 4, 0, ref v));
+            Assert.Equal(new byte[] { 1, 2, 3 }, v);
+
+            r.PutVector(ref buff, 4, 0, new byte[0]);
+            r.GetVector(ref buff, 4, 0, ref v);
+            Assert.Empty(v);
+
+            string s = "x";
+            r.GetString(ref buff, 4, 0, ref s);
+            Assert.Equal("", s);
+        }
+
+        [Fact]
+        public void AStringIsDecodedFromCodePage1251()
+        {
+            // без поставщика кодировок GetEncoding(1251) бросает, и строка осталась бы прежней
+            ServerRMIDefs r = Rmi();
+            byte[] text = { 0xCF, 0xF0, 0xE8, 0xE2, 0xE5, 0xF2, 0x3C, 0x63, 0x3E, 0 }; // "Привет<c>" в 1251
+            byte[] buff = new byte[8];
+            r.PutDWORD(ref buff, 0, (uint)text.Length);
+            r.PutDWORD(ref buff, 4, Put(r, text));
+            string s = "";
+            Assert.Equal(8, r.GetAString(ref buff, 4, 0, ref s));
+            Assert.Equal("Привет<c>\0", s);
         }
 
         static XmlElement Xml(string Text)
@@ -62,12 +148,19 @@ namespace Tests
             back.FromXML(Xml(d.ToXMLString()));
             Assert.Equal((d.Port, d.Speed, "Modem-0"), (back.Port, back.Speed, back.Name));
             Assert.Equal(new[] { "ATE0" }, back.Inits);
+
+            // тип неизвестного устройства и устройство USB читаются базовым классом
+            ServerRMIDefs.ServerDevice u = new ServerRMIDefs.ServerDevice();
+            u.FromXML(Xml("<device type=\"4\" name=\"USB-0\"><state>Запущено</state></device>"));
+            Assert.Equal(("USB", "Запущено"), (u.TextType, u.State));
+            Assert.Equal("<device type=\"0\" name=\"\">\n</device>", new ServerRMIDefs.ServerDevice().ToXMLString());
         }
 
         [Fact]
         public void ErrorCodesOfTheServerHaveTheirTexts()
         {
             ServerRMIDefs r = new ServerRMIDefs();
+            Assert.Equal("Отказано в доступе", r.ErrorToString(2));
             Assert.Equal("Устройство еще запущено", r.ErrorToString(6));
             Assert.Equal("не известная ошибка", r.ErrorToString(9));
         }
@@ -110,7 +203,6 @@ namespace Tests
             r.GetDWORD(ref rec, 8, ref reserved);
             Assert.Equal((12u, 0u), (lost, reserved));
 
-            // нотификация в cp1251: без поставщика кодировок в ServerRMIDefs она пришла бы пустой
             byte[] text = Encoding.GetEncoding(1251).GetBytes("<devicestate name=\"Модем\" state=\"Запущено\"/>\0");
             rec = new byte[8];
             r.PutDWORD(ref rec, 0, (uint)text.Length);

@@ -2784,7 +2784,7 @@ namespace JaldeZa
                 return;
             }
             DataRow r = ((DataRowView)UserLogUsersList.SelectedItem).Row;
-            String query = "select * from \"UserEvent\" where \"User_id\"=" + r["id"] + " and DATE(\"Date\")>=DATE('" + (UserLogFrom.SelectedDate ?? UserLogFrom.DisplayDate).ToString("yyyy-MM-dd") + "') AND DATE(\"Date\")<=DATE('" + (UserLogTill.SelectedDate ?? UserLogTill.DisplayDate).ToString("yyyy-MM-dd") + "') ORDER BY \"Date\"";
+            String query = "select * from \"UserEvent\" where \"User_id\"=" + r["id"] + " and DATE(\"Date\")>=DATE('" + (UserLogFrom.SelectedDate ?? UserLogFrom.DisplayDate).ToString() + "') AND DATE(\"Date\")<=DATE('" + (UserLogTill.SelectedDate ?? UserLogTill.DisplayDate).ToString() + "') ORDER BY \"Date\"";
             DataTable dt = db.Query(query);
             UserLogEvents.DataContext = dt;
         }
@@ -2813,7 +2813,7 @@ namespace JaldeZa
                 return;
             }
             DataRow r = ((DataRowView)UserLogUsersList.SelectedItem).Row;
-            String query = "delete from \"UserEvent\" where \"User_id\"=" + r["id"] + " and DATE(\"Date\")>=DATE('" + (UserLogFrom.SelectedDate ?? UserLogFrom.DisplayDate).ToString("yyyy-MM-dd") + "') AND DATE(\"Date\")<=DATE('" + (UserLogTill.SelectedDate ?? UserLogTill.DisplayDate).ToString("yyyy-MM-dd") + "')";
+            String query = "delete from \"UserEvent\" where \"User_id\"=" + r["id"] + " and DATE(\"Date\")>=DATE('" + (UserLogFrom.SelectedDate ?? UserLogFrom.DisplayDate).ToString() + "') AND DATE(\"Date\")<=DATE('" + (UserLogTill.SelectedDate ?? UserLogTill.DisplayDate).ToString() + "')";
             DataTable dt = db.Query(query);
             ((DataTable)UserLogEvents.DataContext).Clear();
             UserEvent(MyUserId, "Очистка журанла действий пользователя");

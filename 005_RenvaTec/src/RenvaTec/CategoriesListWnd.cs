@@ -100,19 +100,27 @@ namespace RenvaTec {
 				return;
 			}
 			if (MessageBox.Show("Вы дейтвительно хотите удалить категорию " + item.Content.ToString() + "?", "Внимание", MessageBoxButton.YesNo) == MessageBoxResult.Yes) {
-				// For every group in the category, its element links, parent links and ACE rows
-				// are deleted before the group itself. The category row is deleted last.
-				System.Data.DataTable Dt = db.Query("SELECT \"id\" FROM \"Group\" WHERE \"Category_id\"=" + CurCategory);
-				for (int i = 0;i < Dt.Rows.Count; i++) {
-					db.Query("DELETE FROM \"Group_Element\" WHERE \"Group_id\"=" + Dt.Rows[i]["id"]);
-					db.Query("DELETE FROM \"Group_Group\" WHERE \"SubGroup_id\"=" + Dt.Rows[i]["id"]);
-					db.Query("DELETE FROM \"ACE\" WHERE \"Group_id\"=" + Dt.Rows[i]["id"]);
-					db.Query("DELETE FROM \"Group\" WHERE \"id\"=" + Dt.Rows[i]["id"]);
-				}
-				db.Query("DELETE FROM \"Category\" WHERE \"id\"=" + CurCategory);
+				DeleteCategory(db, CurCategory);
 				// The item leaves the list only after the delete queries have run.
 				Categiries.Items.Remove(item);
 			}
+		}
+
+		/// <summary>
+		/// Удаляет категорию с её группами из базы (окно категорий и пункт меню «Удалить» главного окна).
+		/// </summary>
+		public static void DeleteCategory(ReportGenerator.PGDB db, int CurCategory)
+		{
+			// For every group in the category, its element links, parent links and ACE rows
+			// are deleted before the group itself. The category row is deleted last.
+			System.Data.DataTable Dt = db.Query("SELECT \"id\" FROM \"Group\" WHERE \"Category_id\"=" + CurCategory);
+			for (int i = 0;i < Dt.Rows.Count; i++) {
+				db.Query("DELETE FROM \"Group_Element\" WHERE \"Group_id\"=" + Dt.Rows[i]["id"]);
+				db.Query("DELETE FROM \"Group_Group\" WHERE \"SubGroup_id\"=" + Dt.Rows[i]["id"]);
+				db.Query("DELETE FROM \"ACE\" WHERE \"Group_id\"=" + Dt.Rows[i]["id"]);
+				db.Query("DELETE FROM \"Group\" WHERE \"id\"=" + Dt.Rows[i]["id"]);
+			}
+			db.Query("DELETE FROM \"Category\" WHERE \"id\"=" + CurCategory);
 		}
 	}
 }

@@ -398,12 +398,34 @@ namespace RenvaTec
         }
 
         /// <summary>
-        /// Categories are deleted in the categories dialog (CategoriesListWnd.DelBtn_Click); the
-        /// menu and the open trees are then refreshed as after editing.
+        /// Deletes the category whose tree is the current tab of the category pane, as the
+        /// categories dialog does (CategoriesListWnd.DeleteCategory), then its tree tab and its
+        /// menu item.
         /// </summary>
         private void Categories_Delete_Click(object sender, RoutedEventArgs e)
         {
-            Categories_Edit_Click(sender, e);
+            CategoryTreeWnd CatWnd = CategoryDockPane.SelectedItem as CategoryTreeWnd;
+            if (CatWnd == null || CatWnd.State == AvalonDock.DockableContentState.Hidden)
+            {
+                MessageBox.Show("Не выбрана удаляемая категория", "Внимание");
+                return;
+            }
+            int CurCategory = CatWnd.Category_id;
+            if (CurCategory == 0 || CurCategory == 1)
+            {
+                MessageBox.Show("Нельзя изменить или удалить эту категорию", "Внимание");
+                return;
+            }
+            if (MessageBox.Show("Вы дейтвительно хотите удалить категорию " + CatWnd.Title + "?", "Внимание", MessageBoxButton.YesNo) != MessageBoxResult.Yes)
+                return;
+            CategoriesListWnd.DeleteCategory(db, CurCategory);
+            CatWnd.Close();
+            for (int i = CategoriesMenu.Items.Count - 1; i >= 0; i--)
+            {
+                MenuItem mi = CategoriesMenu.Items[i] as MenuItem;
+                if (mi != null && mi.Tag != null && mi.Tag.ToString() == CurCategory.ToString())
+                    CategoriesMenu.Items.RemoveAt(i);
+            }
         }
 
         public bool ShowGlobalTasks()

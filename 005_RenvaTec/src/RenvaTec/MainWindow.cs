@@ -182,21 +182,20 @@ FROM ""TaskEvent"" WHERE ""id""=" + id);
 
                 XmlElement xRoot = xmlDoc.DocumentElement;
                 int id = Int32.Parse(xRoot.Attributes["id"].Value);
-                // The decimal point is replaced with a comma before Double.Parse, so parsing
-                // relies on the current culture using a comma separator. For example, "12.5"
-                // becomes "12,5".
-                string sSum = xRoot.Attributes["sum"].Value.ToString().Replace('.', ',');
-                double Sum = Double.Parse(sSum);
-                string st1 = xRoot.Attributes["t1"].Value.ToString().Replace('.', ',');
-                double T1 = Double.Parse(st1);
-                string st2 = xRoot.Attributes["t2"].Value.ToString().Replace('.', ',');
-                double T2 = Double.Parse(st2);
-                string st3 = xRoot.Attributes["t3"].Value.ToString().Replace('.', ',');
-                double T3 = Double.Parse(st3);
-                string st4 = xRoot.Attributes["t4"].Value.ToString().Replace('.', ',');
-                double T4 = Double.Parse(st4);
-                string st5 = xRoot.Attributes["t5"].Value.ToString().Replace('.', ',');
-                double T5 = Double.Parse(st5);
+                // The values come with a decimal point, for example "12.5", and are parsed
+                // independently of the current culture.
+                string sSum = xRoot.Attributes["sum"].Value.ToString();
+                double Sum = Double.Parse(sSum, System.Globalization.CultureInfo.InvariantCulture);
+                string st1 = xRoot.Attributes["t1"].Value.ToString();
+                double T1 = Double.Parse(st1, System.Globalization.CultureInfo.InvariantCulture);
+                string st2 = xRoot.Attributes["t2"].Value.ToString();
+                double T2 = Double.Parse(st2, System.Globalization.CultureInfo.InvariantCulture);
+                string st3 = xRoot.Attributes["t3"].Value.ToString();
+                double T3 = Double.Parse(st3, System.Globalization.CultureInfo.InvariantCulture);
+                string st4 = xRoot.Attributes["t4"].Value.ToString();
+                double T4 = Double.Parse(st4, System.Globalization.CultureInfo.InvariantCulture);
+                string st5 = xRoot.Attributes["t5"].Value.ToString();
+                double T5 = Double.Parse(st5, System.Globalization.CultureInfo.InvariantCulture);
 
                 Dispatcher.BeginInvoke((MethodInvoker)(() =>
                 {

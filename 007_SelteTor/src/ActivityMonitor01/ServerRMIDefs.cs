@@ -47,6 +47,8 @@ namespace ActivityMonitor01
             public String Notification { get; set; }
             }
 
+        public delegate void _OnEventNotification( EventNotification Notification );
+
           #endregion
 
         public ICSLIB01 SLib = null;
@@ -68,6 +70,7 @@ namespace ActivityMonitor01
         public _OnNotification      OnNotification    = null;
         public _OnUseConnection     OnUseConnection   = null;
         public _OnUsedConnectionLost OnUsedConnectionLost = null;
+        public _OnEventNotification OnEventNotification = null;
 
 		public System.Windows.Window Main;
 

@@ -75,6 +75,8 @@ namespace ActivityMonitor01
 		public System.Windows.Window Main;
 
         public bool ServerLost = false;
+        public bool RMILost = false;
+        public bool PGLost = false;
 
           #region base put/get operations
 
@@ -711,6 +713,7 @@ namespace ActivityMonitor01
 
                     if ( ClientType == 14 )
                         {
+                        RMILost = true;
                         IRMIProto RMI = null;
                         SLib._GetRMIProtoSTREAM( StreamHandle, 0, out RMI );
                         IMSRVProto ParentMSRV = null;
@@ -724,6 +727,9 @@ namespace ActivityMonitor01
                         SLib._ReleaseMSRVProto( ParentMSRVHandle, 0 );
                         SLib._DestroyMSRVProto( ParentMSRVHandle, 0 );
                         }
+
+                    if ( ClientType == 15 )
+                        PGLost = true;
 
                     if ( ClientType == 15 && Device == Server )
                         {
@@ -741,6 +747,7 @@ namespace ActivityMonitor01
                     }
                 else if ( Device == PGClient )
                     {
+                    PGLost = true;
                     // release client router
                     IPGMSRVRouter Router = null;
                     SLib._GetPGMSRVRouter( StreamHandle, 0, out Router );

@@ -680,8 +680,7 @@ namespace SEATrayIcon
         bool Alarm;
         private void Window_Closed(object sender, EventArgs e)
         {
-            // Поток сообщений фоновый (IsBackground) и завершается вместе с процессом:
-            // Thread.Abort в .NET не поддерживается.
+            // The message thread is a background thread and ends with the process.
         }
     }
 }

@@ -59,7 +59,6 @@ namespace SLibDLLLib
         public CSLIB01 Lib;
         public string Name = "";
         public ITCPDeviceListener Listener;
-        public bool Blocked;
         TcpListener Accepting;
         public readonly List<TCPStream> Streams = new List<TCPStream>();
 
@@ -78,9 +77,8 @@ namespace SLibDLLLib
                         TCPStream s = new TCPStream { Device = this, Socket = sock, Address = ((IPEndPoint)sock.RemoteEndPoint).Address.ToString() };
                         lock (Streams) Streams.Add(s);
                         Lib.Log(2, Name, "Входящее подключение " + sock.RemoteEndPoint, false);
-                        if (!Blocked)
-                            try { Listener._IncomingConnection(this, s); }
-                            catch (Exception e) { Lib.Log(2, Name, e.Message, true); }
+                        try { Listener._IncomingConnection(this, s); }
+                        catch (Exception e) { Lib.Log(2, Name, e.Message, true); }
                     }
                 }
                 catch (SocketException) { }
@@ -94,11 +92,6 @@ namespace SLibDLLLib
             StandInServer.Instance.CheckEndpoint(s.Address, s.Port);
             s.Connected = true;
             Lib.Log(2, Name, "Подключение к серверу " + s.Address + ":" + s.Port, false);
-        }
-
-        public void _BlockStream(uint StreamHandle)
-        {
-            Get<TCPStream>(StreamHandle).Blocked = true;
         }
 
         public void Close()
@@ -117,7 +110,7 @@ namespace SLibDLLLib
         public string Address = "";
         public int Port;
         public Socket Socket;
-        public bool Connected, Blocked;
+        public bool Connected;
         public MSRVProto MSRV;
         public RMIProto RMI;
         public PGRouter Router;
@@ -125,7 +118,6 @@ namespace SLibDLLLib
         // потеря соединения сообщается слушателю устройства (в отдельном потоке, как из сети)
         public void Lost()
         {
-            if (Blocked || Device.Blocked) return;
             new Thread(() =>
             {
                 try { Device.Listener._ConnectionLost(Device, this); }
@@ -371,7 +363,6 @@ namespace SLibDLLLib
 
         public void _BlockDevice(uint DeviceHandle)
         {
-            SlibObject.Get<TCPDevice>(DeviceHandle).Blocked = true;
         }
 
         // ссылки на объекты ведет сборщик мусора; освобождает их _Destroy*

@@ -13,7 +13,7 @@ namespace SLibDLLLib
     {
         internal class Param
         {
-            public int Type;        // PARAM_TYPE для скаляра
+            public int Type;        // RMITYPES для скаляра
             public int SizeIdx = -1; // для вектора: номер параметра с его длиной
             public bool In, Out;
             public int Offset;

@@ -3,7 +3,7 @@ using System;
 namespace Dispatcher
 {
     /// <summary>
-    /// Получатель событий окна графика: печать, экспорт в Excel и смена диапазона дат (его реализует MainWindow).
+    /// Receives the graph window's events: printing, export to Excel and a change of the date range (MainWindow implements it).
     /// </summary>
     public interface GraphicWndListener
     {

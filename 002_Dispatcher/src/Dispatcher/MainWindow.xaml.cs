@@ -3537,7 +3537,9 @@ from ""AccountPoint"" where exists (select * from ""Group_Element"" where ""Grou
 				range.Font.Color = 0xFFFFFF;
 
                 Microsoft.Office.Interop.Excel.ChartObjects xlCharts = (Microsoft.Office.Interop.Excel.ChartObjects)wSheet.ChartObjects(Type.Missing);
-				Microsoft.Office.Interop.Excel.ChartObject myChart = xlCharts.Add(50, 100, Wnd.Dispatcher.Invoke(() => Wnd.ProfileGraph.ActualWidth), Wnd.Dispatcher.Invoke(() => Wnd.ProfileGraph.ActualHeight));
+				double ChartWidth=0, ChartHeight=0;
+				Wnd.Dispatcher.Invoke(new MethodInvoker(delegate { ChartWidth=Wnd.ProfileGraph.ActualWidth; ChartHeight=Wnd.ProfileGraph.ActualHeight; }));
+				Microsoft.Office.Interop.Excel.ChartObject myChart = xlCharts.Add(50, 100, ChartWidth, ChartHeight);
 
 				myChart.Activate();
 

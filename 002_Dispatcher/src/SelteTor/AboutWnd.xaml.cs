@@ -7,7 +7,7 @@ using Dispatcher;
 namespace SelteTor
 {
     /// <summary>
-    /// Окно "О программе" Диспетчера: название и версия (старшая и младшая части версии файла).
+    /// The Dispatcher's "About" window: name and version (the major and minor parts of the file version).
     /// </summary>
     public partial class AboutWnd : Window
     {

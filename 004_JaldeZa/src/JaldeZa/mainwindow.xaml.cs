@@ -1092,7 +1092,12 @@ namespace JaldeZa
 
                 // Строк инициализации может быть больше, чем строк в списке, и меньше, чем у прежнего устройства
                 while (listBox1.Items.Count < MDMDevice.Inits.Count)
-                    listBox1.Items.Add(new ListBoxItem { HorizontalContentAlignment = HorizontalAlignment.Stretch, Content = new TextBox() });
+                {
+                    ListBoxItem it = new ListBoxItem();
+                    it.HorizontalContentAlignment = HorizontalAlignment.Stretch;
+                    it.Content = new TextBox();
+                    listBox1.Items.Add(it);
+                }
                 for (int i = 0; i < listBox1.Items.Count; i++)
                 {
                     TextBox te = (TextBox)((ListBoxItem)listBox1.Items[i]).Content;

@@ -1,13 +1,12 @@
 using System;
 using System.Runtime.InteropServices;
 
-// Объявления cslib, которых нет ни в одном файле: написаны по вызовам из программ 001, 002, 004, 005, 007,
-// только с вызываемыми членами. Идентификаторы (IID) этих интерфейсов в исходниках отсутствуют, поэтому
-// они объявлены как обычные интерфейсы и связываются только с библиотекой-заменителем (stubs/SLib).
+// cslib declarations with only the members the programs call. Interfaces whose IID is not known
+// are declared as plain interfaces.
 
 namespace SLibDLLLib
 {
-    // журнал событий библиотеки (реализуют главные окна программ)
+    // library event log (the programs' main windows implement it)
     public interface ISLIBEventLogger
     {
         void _LogNotify(UInt32 ObjectType, string ObjectName, string Event);
@@ -18,7 +17,7 @@ namespace SLibDLLLib
         void _LogCycle(UInt32 ObjectType, string ObjectName, string Event);
     }
 
-    // получатель событий TCP-устройства (реализует ServerRMIDefs)
+    // TCP device event receiver (ServerRMIDefs implements it)
     public interface ITCPDeviceListener
     {
         void _IncomingConnection(ITCPDevice Device, ITCPStream Stream);
@@ -40,17 +39,16 @@ namespace SLibDLLLib
         void _GetHandle(out UInt32 Handle);
     }
 
-    // устройство, приводимое из ITCPDevice
+    // device, cast from ITCPDevice
     [Guid("A0499E01-F137-470D-B1C8-5160718E7DC7")]
     [InterfaceType(ComInterfaceType.InterfaceIsIUnknown)]
     [ComImport]
     public interface IMediaDevice
     {
         void _Connect([In] uint ConnectionHandle);
-        void _BlockStream([In] uint StreamHandle);
     }
 
-    // протокол MSRV поверх потока
+    // MSRV protocol over a stream
     public interface IMSRVProto
     {
         void _ConnectDevice(UInt32 DeviceSerial, string Password, int Timeout);
@@ -59,7 +57,7 @@ namespace SLibDLLLib
         void _getClientType(out int ClientType);
     }
 
-    // протокол RMI: вызов метода по имени с записью параметров Data длиной Size
+    // RMI protocol: calls a method by name with the parameter record Data of length Size
     public interface IRMIProto
     {
         void _Call(string Name, ref byte Data, int Size);
@@ -67,7 +65,7 @@ namespace SLibDLLLib
         void _getProto(out IMSRVProto Proto);
     }
 
-    // интерфейс RMI: порядок _CreateMethod задает номер метода
+    // RMI interface: the order of _CreateMethod sets the method number
     public interface IRMIInterface
     {
         void _CreateMethod(string Name, out IRMIMethod Method);
@@ -77,35 +75,6 @@ namespace SLibDLLLib
 
 namespace SLIBSTRUCTDEFS
 {
-    // типы скалярных параметров RMI
-    public enum PARAM_TYPE
-    {
-        RPT_BYTE = 0,
-        RPT_WORD = 1,
-        RPT_DWORD = 2,
-        RPT_LONGLONG = 3
-    }
-
-    public enum CLIENT_TYPE
-    {
-        CT_UNKNOWN = 0,
-        CT_CDMA = 1,
-        CT_GSM = 2,
-        CT_MIRAGE = 3,
-        CT_SIBIRE = 4,
-        CT_CONFIGURATOR = 5,
-        CT_SIBIRE_CONFIGURATOR = 6,
-        CT_ETHER = 7,
-        CT_STM = 8,
-        CT_GSM1 = 9,
-        CT_GSM2 = 10,
-        CT_CDMA1 = 11,
-        CT_CDMA2 = 12,
-        CT_USB = 13,
-        CT_RMI = 14,
-        CT_PG = 15
-    }
-
     public enum DEVICE_TYPE
     {
         DT_NOT_DEFINED = 0,
@@ -149,13 +118,5 @@ namespace SLIBSTRUCTDEFS
         RMI_DEVICE_STILL_STARTED = 6,
         RMI_DEVICE_ALREADY_STOPPED = 7,
         RMI_ERROR_CANNOT_INTERPRET_XML = 8
-    }
-
-    // номера методов интерфейса "Common", вызываемых сервером у клиента
-    public enum method_p
-    {
-        NOTIFY_CLIENT = 4,
-        USE_CONNECTION = 13,
-        USED_CONNECTION_LOST = 18
     }
 }

@@ -6,7 +6,7 @@ using System.Windows;
 namespace RenvaTec
 {
     /// <summary>
-    /// Окно "О программе": название и версия (старшая и младшая части версии файла).
+    /// The "About" window: name and version (the major and minor parts of the file version).
     /// </summary>
     public partial class AboutWnd : Window
     {

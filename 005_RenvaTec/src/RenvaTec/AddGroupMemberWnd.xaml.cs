@@ -9,8 +9,8 @@ using Npgsql;
 namespace RenvaTec
 {
     /// <summary>
-    /// Выбор группы, в которую добавляется объект (элемент Element_id). Категории из Forbidden не предлагаются.
-    /// Результат - Group_id и Group_Name.
+    /// Chooses the group the object (element Element_id) is added to. Categories in Forbidden are not offered.
+    /// The result is Group_id and Group_Name.
     /// </summary>
     public partial class AddGroupMemberWnd : Window
     {
@@ -38,7 +38,7 @@ namespace RenvaTec
                 CI.Tag = int.Parse(D.Rows[i]["id"].ToString());
                 comboBox1.Items.Add(CI);
             }
-            // Выбор категории заполняет дерево (comboBox1_SelectionChanged).
+            // Choosing a category fills the tree (comboBox1_SelectionChanged).
             if (comboBox1.Items.Count > 0) comboBox1.SelectedIndex = 0;
         }
 
@@ -46,7 +46,7 @@ namespace RenvaTec
         {
             if (comboBox1.SelectedIndex == -1) return;
             treeView1.Items.Clear();
-            // Группа верхнего уровня - та, у которой нет непосредственной надгруппы (Relation=0).
+            // A top-level group is one with no direct supergroup (Relation=0).
             DataTable D = Main.db.Query("SELECT \"id\", \"Name\", (SELECT \"SuperGroup_id\" FROM \"Group_Group\" WHERE \"Group_Group\".\"SubGroup_id\"=\"Group\".\"id\" AND \"Group_Group\".\"Relation\"=0) AS \"Parent\" FROM \"Group\" WHERE \"Category_id\"=@id ORDER BY \"Name\"",
                 new NpgsqlParameter("id", ((ComboBoxItem)comboBox1.SelectedItem).Tag));
             for (int i = 0; i < D.Rows.Count; i++)
@@ -71,7 +71,7 @@ namespace RenvaTec
             }
             TreeViewItem Item = (TreeViewItem)treeView1.SelectedItem;
             int Id = (int)((object[])Item.Tag)[0];
-            // Объект уже в группе: Relation 0 - непосредственно, иначе - через подгруппу.
+            // The object is already in the group: Relation 0 - directly, otherwise - through a subgroup.
             DataTable D = Main.db.Query("SELECT * FROM \"Group_Element\" WHERE \"Element_id\"=@element AND \"Group_id\"=@group",
                 new NpgsqlParameter("element", Element_id), new NpgsqlParameter("group", Id));
             if (D != null && D.Rows.Count > 0)

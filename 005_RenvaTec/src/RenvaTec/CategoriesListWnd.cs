@@ -107,7 +107,7 @@ namespace RenvaTec {
 		}
 
 		/// <summary>
-		/// Удаляет категорию с её группами из базы (окно категорий и пункт меню «Удалить» главного окна).
+		/// Deletes the category with its groups from the database (the categories window and the main window's "Удалить" menu item).
 		/// </summary>
 		public static void DeleteCategory(ReportGenerator.PGDB db, int CurCategory)
 		{

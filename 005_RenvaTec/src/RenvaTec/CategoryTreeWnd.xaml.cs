@@ -7,21 +7,21 @@ using System.Windows.Input;
 namespace RenvaTec
 {
     /// <summary>
-    /// Панель дерева групп одной категории (заголовок - имя категории). Дерево заполняет
-    /// MainWindow.RefreshGroupTree: Tag узла группы - {id группы, узел надгруппы или null},
-    /// узла "ROOT" - строка "ROOT", узла потребителя, контроллера и счётчика - его id.
+    /// Pane with the group tree of one category (its title is the category name). The tree is filled by
+    /// MainWindow.RefreshGroupTree: the Tag of a group node is {group id, supergroup node or null},
+    /// of the "ROOT" node the string "ROOT", of a consumer, controller or counter node its id.
     /// </summary>
     public partial class CategoryTreeWnd : AvalonDock.DockableContent
     {
         public MainWindow Main;
         public int Category_id;
         /// <summary>
-        /// Группы категории, прочитанные при последнем заполнении дерева.
+        /// The category's groups, read when the tree was last filled.
         /// </summary>
         public DataTable GroupDs;
         /// <summary>
-        /// Связи "Category/Group", прочитанные загрузчиком; после заполнения дерева в них остаются
-        /// связи групп не этой категории.
+        /// "Category/Group" links read by the loader; once the tree is filled, the links of groups
+        /// outside this category remain in it.
         /// </summary>
         public DataTable CatGroupDs;
 
@@ -32,7 +32,7 @@ namespace RenvaTec
         }
 
         /// <summary>
-        /// Дерево, которое заполняет загрузчик, - то же, что читают поиск и панель свойств.
+        /// The tree the loader fills, the same one that the search and the properties pane read.
         /// </summary>
         public TreeView TreeList
         {
@@ -43,12 +43,12 @@ namespace RenvaTec
         {
             TreeViewItem Item = (TreeViewItem)GroupTree.SelectedItem;
             if (Item == null) return;
-            // Группа, которую нельзя открыть (нет права), и узел не группы не остаются выбранными.
+            // A group that cannot be opened (no right) and a node that is not a group do not stay selected.
             if (!(Item.Tag is object[]) || !Main.GroupChoosen((int)((object[])Item.Tag)[0])) Item.IsSelected = false;
         }
 
         /// <summary>
-        /// Щелчок по уже выбранной группе открывает её снова.
+        /// A click on the group already selected opens it again.
         /// </summary>
         private void GroupTree_MouseUp(object sender, MouseButtonEventArgs e)
         {

@@ -185,8 +185,8 @@ namespace RenvaTec
         }
 
         /// <summary>
-        /// Двойной щелчок по счетчику в дереве категории показывает его так же, как выбор в списке.
-        /// Tag узла - id счетчика, CounterChoosen ждет id его точки учета.
+        /// A double click on a counter in a category tree shows it the same way as choosing it in the list.
+        /// The node's Tag is the counter id; CounterChoosen expects the id of its metering point.
         /// </summary>
         public void CounterHeader_DoubleClicked(object sender, MouseButtonEventArgs e)
         {
@@ -705,9 +705,9 @@ namespace RenvaTec
         }
 
         /// <summary>
-        /// Выгрузка списка счетчиков в Excel (как печать: заголовок по виду списка, дата показаний,
-        /// время и пользователь, затем видимые столбцы, кроме состояния). Книга сохраняется в папке
-        /// отчетов. Выполняется в рабочем потоке; элементы окна читаются через Dispatcher.
+        /// Exports the counter list to Excel (as printing does: a title by the list view, the readings date,
+        /// the time and the user, then the visible columns except the state). The workbook is saved in the
+        /// reports folder. Runs on a worker thread; the window's controls are read through Dispatcher.
         /// </summary>
         private void ExcelExport(object obj)
         {
@@ -735,7 +735,7 @@ namespace RenvaTec
                 excelWorkbook = excelApp.Workbooks.Add(Type.Missing);
                 Microsoft.Office.Interop.Excel.Worksheet excelWorksheet = excelWorkbook.Worksheets[1];
 
-                // осуществляем заголовок
+                // write the title
                 Microsoft.Office.Interop.Excel.Range aRange = excelWorksheet.Range["B2", "B2"];
                 aRange.Value2 = "Список счетчиков";
                 aRange.Font.Size = 14;
@@ -809,7 +809,7 @@ namespace RenvaTec
                         if (gv.Columns[i].DisplayMemberBinding != null)
                             FieldName = ((Binding)gv.Columns[i].DisplayMemberBinding).Path.Path;
                     });
-                    // Столбец состояния, как и при печати, не выводится.
+                    // The state column is not written, as in printing.
                     if (isvisible && ColumnName != "Состояние")
                     {
                         strb.Clear();
@@ -826,7 +826,7 @@ namespace RenvaTec
                             Dispatcher.Invoke((System.Windows.Forms.MethodInvoker)delegate () {
                                 CellValue = ((DataRowView)CountersList.Items[j])[FieldName].ToString();
                             });
-                            // -1 - нет показания: пустая ячейка, как на экране и при печати.
+                            // -1 means no reading: an empty cell, as on screen and in printing.
                             if (CellValue == "-1") CellValue = "";
                             strb.Clear();
                             strb.AppendFormat("{0}{1:D}", (char)(66 + j2), TableRow + j + 1);
@@ -852,7 +852,7 @@ namespace RenvaTec
                     return;
                 }
 
-                // оформляем рамками
+                // draw the borders
                 strb.Clear();
                 strb.AppendFormat("{0}{1:D}", (char)(66 + j2 - 1), TableRow + ItemsCount);
                 aRange = excelWorksheet.Range["B" + TableRow, strb.ToString()];
@@ -872,7 +872,7 @@ namespace RenvaTec
                 return;
             }
             epw.SetOK();
-            // Книга сохраняется в папке отчетов под именем dd_MM_yyyy_report_N.
+            // The workbook is saved in the reports folder as dd_MM_yyyy_report_N.
             StringBuilder timestr = new StringBuilder();
             if (Main.ReportsDir[Main.ReportsDir.Length - 1] == '\\')
                 timestr.AppendFormat("{0:S}{1:dd}_{1:MM}_{1:yyyy}_report_{2:D}", Main.ReportsDir, DateTime.Now, Main.ReportsCount);

@@ -516,8 +516,8 @@ namespace RenvaTec
         }
 
         /// <summary>
-        /// Выгрузка отчета в Excel, как при печати (ExtReport.ExportTable): таблица отчета
-        /// (контроллер, дни). Выполняется в рабочем потоке; окно читается через Dispatcher.
+        /// Exports the report to Excel as printing does (ExtReport.ExportTable): the report table
+        /// (controller, days). Runs on a worker thread; the window is read through Dispatcher.
         /// </summary>
         private void ExcelExport(object obj)
         {
@@ -532,7 +532,7 @@ namespace RenvaTec
                 GridView gv = (GridView)ReportView.View;
                 for (int i = 0; i < gv.Columns.Count; i++)
                     Header.Add(gv.Columns[i].Header.ToString());
-                // Столбец 0 - контроллер, столбец i от 1 - Results[i - 1].
+                // Column 0 is the controller, column i from 1 is Results[i - 1].
                 foreach (ReportRecord rec in ReportView.Items)
                 {
                     string[] Row = new string[Header.Count];

@@ -8,14 +8,14 @@ using AvalonDock;
 namespace RenvaTec
 {
     /// <summary>
-    /// Панель сообщений: столбец 0 сетки - сообщения контроллеров (MessagesList),
-    /// столбец 1 - сообщения счетчиков (MessagesList2); показываемый столбец выбирает MainWindow.
+    /// Messages pane: grid column 0 holds the controllers' messages (MessagesList),
+    /// column 1 the counters' messages (MessagesList2); MainWindow chooses the column shown.
     /// </summary>
     public partial class MessagesWnd : DockableContent
     {
         public MainWindow Main;
         /// <summary>
-        /// Что выбрано последним: 0 - контроллер, 1 - счетчик.
+        /// What was chosen last: 0 - a controller, 1 - a counter.
         /// </summary>
         public int LastChoosen = 0;
         GridViewColumnHeader _CurSortCol = null;
@@ -31,7 +31,7 @@ namespace RenvaTec
 
         public void MyStateChanged(object sender, RoutedEventArgs e)
         {
-            // Отметка в меню "Вид" следует за тем, скрыта ли панель.
+            // The check in the "Вид" menu follows whether the pane is hidden.
             if (Main == null) return;
             Main.View_Messages.IsChecked = State != DockableContentState.Hidden;
         }
@@ -65,7 +65,7 @@ namespace RenvaTec
         }
 
         /// <summary>
-        /// Сортировка по столбцу, имя поля - в Tag заголовка; повторный щелчок меняет направление.
+        /// Sorts by a column whose field name is in the header's Tag; a repeated click reverses the direction.
         /// </summary>
         private void Sort(ListView List, GridViewColumnHeader column, ref GridViewColumnHeader CurSortCol, ref SortAdorner CurAdorner)
         {
@@ -79,7 +79,7 @@ namespace RenvaTec
                 newDir = ListSortDirection.Descending;
             CurSortCol = column;
             CurAdorner = new SortAdorner(CurSortCol, newDir);
-            // Заголовок ещё не показанной панели не имеет слоя украшений: тогда сортируется без стрелки.
+            // The header of a pane not shown yet has no adorner layer: then the list is sorted without an arrow.
             AdornerLayer Layer = AdornerLayer.GetAdornerLayer(CurSortCol);
             if (Layer != null) Layer.Add(CurAdorner);
             List.Items.SortDescriptions.Add(new SortDescription(column.Tag as string, newDir));

@@ -200,7 +200,7 @@ select
             }
         }
 
-        // Ищет узел группы по id; узлы "ROOT", потребителей, контроллеров и счётчиков пропускаются.
+        // Finds a group node by id; the "ROOT", consumer, controller and counter nodes are skipped.
         TreeViewItem FindGroup(TreeView tree, TreeViewItem root, int id)
         {
 

@@ -297,10 +297,10 @@ namespace RenvaTec
         }
 
         /// <summary>
-        /// Выгрузка отчета в Excel, как при печати: заголовок, группа или потребитель, дата
-        /// отчета, время и пользователь, затем многоуровневая шапка (PutNode) и строки отчета
-        /// (-1 - нет значения - пустая ячейка). Выполняется в рабочем потоке; окно читается через
-        /// Dispatcher. Книга сохраняется в папке отчетов.
+        /// Exports the report to Excel as printing does: the title, the group or consumer, the report
+        /// date, the time and the user, then the multi-level header (PutNode) and the report rows
+        /// (-1, no value, gives an empty cell). Runs on a worker thread; the window is read through
+        /// Dispatcher. The workbook is saved in the reports folder.
         /// </summary>
         private void ExcelExport(object obj)
         {
@@ -363,8 +363,8 @@ namespace RenvaTec
                 sheet.Range["C" + TableRow, "C" + TableRow].Value2 = RenvaTec.Properties.Settings.Default.ServerUserName;
                 TableRow += 2;
 
-                // Шапка: видимые узлы верхнего уровня слева направо; строки отчета - ниже самой
-                // высокой из них. Значения - по видимым столбцам списка.
+                // Header: the visible top-level nodes from left to right; the report rows go below
+                // the tallest of them. The values follow the visible columns of the list.
                 int HeaderRows = 0;
                 System.Collections.Generic.List<string[]> Rows = new System.Collections.Generic.List<string[]>();
                 Dispatcher.Invoke((System.Windows.Forms.MethodInvoker)delegate ()
@@ -412,7 +412,7 @@ namespace RenvaTec
                 }
                 if (Rows.Count > 0)
                 {
-                    // оформляем рамками шапку и строки
+                    // draw the borders of the header and rows
                     aRange = sheet.Range[sheet.Cells[TableRow - HeaderRows, 2], sheet.Cells[TableRow + Rows.Count - 1, 1 + Rows[0].Length]];
                     aRange.Borders[Microsoft.Office.Interop.Excel.XlBordersIndex.xlEdgeLeft].LineStyle = xlContinuous;
                     aRange.Borders[Microsoft.Office.Interop.Excel.XlBordersIndex.xlEdgeTop].LineStyle = xlContinuous;
@@ -429,7 +429,7 @@ namespace RenvaTec
                 return;
             }
             epw.SetOK();
-            // Книга сохраняется в папке отчетов под именем dd_MM_yyyy_report_N.
+            // The workbook is saved in the reports folder as dd_MM_yyyy_report_N.
             StringBuilder timestr = new StringBuilder();
             if (Main.ReportsDir[Main.ReportsDir.Length - 1] == '\\')
                 timestr.AppendFormat("{0:S}{1:dd}_{1:MM}_{1:yyyy}_report_{2:D}", Main.ReportsDir, DateTime.Now, Main.ReportsCount);

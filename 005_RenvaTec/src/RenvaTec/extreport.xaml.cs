@@ -565,9 +565,9 @@ namespace RenvaTec
         }
 
         /// <summary>
-        /// Выгрузка отчета в Excel, как при печати: время формирования, пользователь, год и месяц
-        /// с условными обозначениями, затем таблица отчета (счетчик, контроллер, дни). Выполняется
-        /// в рабочем потоке; окно читается через Dispatcher.
+        /// Exports the report to Excel as printing does: the creation time, the user, the year and month
+        /// with the legend, then the report table (counter, controller, days). Runs on a worker
+        /// thread; the window is read through Dispatcher.
         /// </summary>
         private void ExcelExport(object obj)
         {
@@ -582,7 +582,7 @@ namespace RenvaTec
                 GridView gv = (GridView)ReportView.View;
                 for (int i = 0; i < gv.Columns.Count; i++)
                     Header.Add(gv.Columns[i].Header.ToString());
-                // Столбцы 0 и 1 - счетчик и контроллер, столбец i от 2 - Results[i - 2].
+                // Columns 0 and 1 are the counter and controller, column i from 2 is Results[i - 2].
                 foreach (ReportRecord rec in ReportView.Items)
                 {
                     string[] Row = new string[Header.Count];
@@ -597,9 +597,9 @@ namespace RenvaTec
         }
 
         /// <summary>
-        /// Общая выгрузка отчета по месяцу в Excel (ExtReport, ExtReport3): заголовок, время
-        /// формирования, пользователь, год и месяц с условными обозначениями, затем таблица.
-        /// Книга сохраняется в папке отчетов под именем dd_MM_yyyy_report_N.
+        /// Shared export of a monthly report to Excel (ExtReport, ExtReport3): the title, the creation
+        /// time, the user, the year and month with the legend, then the table.
+        /// The workbook is saved in the reports folder as dd_MM_yyyy_report_N.
         /// </summary>
         internal static void ExportTable(ExportProgressWnd epw, MainWindow Main, string Title, string YearLine, string MonthLine, List<string> Header, List<string[]> Rows)
         {
@@ -664,7 +664,7 @@ namespace RenvaTec
                     excelApp.Visible = true;
                     return;
                 }
-                // оформляем рамками
+                // draw the borders
                 aRange = sheet.Range[sheet.Cells[TableRow, 2], sheet.Cells[TableRow + Rows.Count, 1 + Header.Count]];
                 aRange.Borders[Microsoft.Office.Interop.Excel.XlBordersIndex.xlEdgeLeft].LineStyle = xlContinuous;
                 aRange.Borders[Microsoft.Office.Interop.Excel.XlBordersIndex.xlEdgeTop].LineStyle = xlContinuous;

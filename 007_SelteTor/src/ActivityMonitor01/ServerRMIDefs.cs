@@ -20,7 +20,7 @@ namespace ActivityMonitor01
         private object PGClientLocker = new object();
         private object invokelock = new object();
 
-        // кодовая страница 1251 (GetAString) в .NET доступна только после регистрации поставщика
+        // register code page 1251 (GetAString)
         static ServerRMIDefs()
             {
             Encoding.RegisterProvider( CodePagesEncodingProvider.Instance );
@@ -34,7 +34,7 @@ namespace ActivityMonitor01
 
         public delegate void _OnUsedConnectionLost( UInt32 ModuleCookie, UInt32 ConnectionId );
 
-        // событие журнала сервера
+        // server log event
         public class EventNotification
             {
             public DateTime Time { get; set; }
@@ -223,8 +223,7 @@ namespace ActivityMonitor01
             byte [] tmp = new byte[Size];
 
             Marshal.Copy( new IntPtr( Ptr ), tmp, 0, (int)Size );
-            // строка возвращается вместе с завершающим нулем, как и в GetAString;
-            // его отрезают те, кто разбирает ответ (GetDeviceList, GetPostgre, нотификации)
+            // the string keeps its terminating null, as in GetAString
             Str = Encoding.Unicode.GetString( tmp, 0, (int)Size );
 
             return Offs + 4;
@@ -511,7 +510,7 @@ namespace ActivityMonitor01
                 method._AddScalarParam( 2, 1, 0, out param );
                 method._AddScalarParam( 2, 0, 1, out param );
 
-                // журнал сервера (001, 004)
+                // server log
                 ServerInterface._CreateMethod( "GetSysLog", out method );
                 method._AddScalarParam( 2, 0, 1, out param );
                 method._AddVectorParam( 0, 0, 1, out param );
@@ -536,7 +535,7 @@ namespace ActivityMonitor01
                 method._AddVectorParam( 0, 1, 0, out param );
                 method._AddScalarParam( 2, 0, 1, out param );
 
-                // дозвон и шаги задач (004)
+                // redial and task steps
                 ServerInterface._CreateMethod( "GetRedial", out method );
                 method._AddScalarParam( 2, 0, 1, out param );
                 method._AddScalarParam( 2, 0, 1, out param );
@@ -775,7 +774,7 @@ namespace ActivityMonitor01
 
                 string dir = (string)key.GetValue( "Directory" );
 
-                // перезапускается исполняемый файл работающей программы
+                // restart the executable of the running program
                 string ads = "\"" + dir + "\\" + System.IO.Path.GetFileName( Environment.ProcessPath ) + "\"";
 
                 Process pro = Process.Start( ads );
@@ -848,7 +847,7 @@ namespace ActivityMonitor01
                         if ( isnew == 1 )
                             New = true;
 
-                        // за New идет выходной Accept (7 dword), ConnectionType - восьмым
+                        // skip the output Accept (7 dword), ConnectionType follows it
                         offs = GetDWORD( ref buff, offs + 4, ref ConnectionType );
 
                         if ( OnUseConnection != null )
@@ -1893,7 +1892,7 @@ namespace ActivityMonitor01
                 }
             }
 
-        // Журнал сервера: по 6 флагов (n, e, w, s, i, c) на каждый из 7 объектов
+        // Server log: 6 flags (n, e, w, s, i, c) for each of 7 objects
         // (slib, device, stream, msrv, rmi, pgmsrv, msrvpg)
 
         private void GetLogString( byte [] In, int Offs, ref string Out )
@@ -2042,7 +2041,7 @@ namespace ActivityMonitor01
             return 0;
             }
 
-        // SetMonitorLog: [ bytes Log ] : uint Error - подписка на события журнала (нотификации <ev ...>)
+        // SetMonitorLog: [ bytes Log ] : uint Error - subscribes to log events (<ev ...> notifications)
 
         public int SetMonitorLog( string slib, string device, string stream, string msrv, string rmi, string pgmsrv, string msrvpg )
             {

@@ -30,7 +30,7 @@ namespace ReportGenerator
 
         static PGDB()
         {
-            // Кодовая страница 1251 для Encoding=windows-1251 в строке подключения
+            // Code page 1251 for Encoding=windows-1251 in the connection string
             System.Text.Encoding.RegisterProvider(System.Text.CodePagesEncodingProvider.Instance);
         }
 

@@ -11,16 +11,16 @@ using SelteTor.Dialogs;
 namespace SelteTor
 {
 	/// <summary>
-	/// Панель свойств. Колонки MainGrid: 0 - контроллер, 1 - группа, 3 - задание; главное окно
-	/// открывает нужную, сужая остальные до нуля.
+	/// Properties pane. MainGrid columns: 0 - controller, 1 - group, 3 - task; the main window
+	/// opens the one it needs and narrows the others to zero.
 	/// </summary>
 	public partial class PropertiesWnd : AvalonDock.DockableContent
 	{
 		public MainWindow Main;
-		// Задание новое: "Применить" добавляет его, а не меняет Main.LastTask
+		// The task is new: "Применить" adds it instead of changing Main.LastTask
 		public bool New = false;
 
-		// Параметры каналов: текущая конфигурация контроллера или конфигурация задания записи
+		// Channel parameters: the controller's current configuration or the configuration of a write task
 		public DATAProps SD1DATAprops = new DATAProps();
 		public SD1MIProps SD1MIprops = new SD1MIProps();
 		public SMSProps SD1SMSprops = new SMSProps();
@@ -30,7 +30,7 @@ namespace SelteTor
 		public SMSProps SD2SMSprops = new SMSProps();
 		public TRANSITProps SD2TRANSITprops = new TRANSITProps();
 
-		// Коды четности и стоповых бит RS-485 - индексы в этих списках
+		// RS-485 parity and stop bit codes are indexes into these lists
 		static readonly String[] Parity = { "нет", "нечет", "чет" };
 		static readonly String[] Stopbits = { "1", "1.5", "2" };
 		const String Unknown = "не известно";
@@ -40,7 +40,7 @@ namespace SelteTor
 			InitializeComponent();
 			this.StateChanged += new RoutedEventHandler(MyStateChanged);
 
-			// Модели контроллеров - все известные типы устройств, Tag - код типа
+			// Controller models: all known device types, Tag is the type code
 			DraneNex.DeviceTypeConverter dtc = new DraneNex.DeviceTypeConverter();
 			for (Int32 i = 0; i <= 101; i++)
 			{
@@ -90,7 +90,7 @@ namespace SelteTor
 		}
 
 		/// <summary>
-		/// Значение из таблицы записи конфигурации: при флаге b_ равном 0 оно не известно.
+		/// A value from a configuration write table: when its b_ flag is 0 the value is unknown.
 		/// </summary>
 		public String WTDBToString(Object Value, Object Flag)
 		{
@@ -98,7 +98,7 @@ namespace SelteTor
 		}
 
 		/// <summary>
-		/// Второй порт хранится смещением от первого, показывается портом: 5000 и 2 дают "5002".
+		/// The second port is stored as an offset from the first and shown as a port: 5000 and 2 give "5002".
 		/// </summary>
 		public String WTDBDeltaToString(Object Port, Object PortFlag, Object Delta, Object DeltaFlag)
 		{
@@ -117,7 +117,7 @@ namespace SelteTor
 			return (d - p).ToString();
 		}
 
-		// Число, записанное без лишних знаков, передается в запрос числом, остальное - строкой
+		// A number written without extra characters goes into the query as a number, anything else as a string
 		private static Object SqlValue(String Text)
 		{
 			Int32 n;
@@ -133,7 +133,7 @@ namespace SelteTor
 		}
 
 		/// <summary>
-		/// Заменяет строку задания Main.LastTask (столбец id) в таблице Table.
+		/// Replaces the row of task Main.LastTask (column id) in table Table.
 		/// </summary>
 		private bool WriteRow(String Table, Dictionary<String, Object> Row)
 		{
@@ -142,8 +142,8 @@ namespace SelteTor
 		}
 
 		/// <summary>
-		/// Строка таблицы записи конфигурации: флаги канала c_flag/b_flag (если есть) и для каждого
-		/// поля c_имя - значение, b_имя - 1; "не известно" пишется как b_имя = 0.
+		/// A row of a configuration write table: the channel flags c_flag/b_flag (if any) and for each
+		/// field c_name = value, b_name = 1; "не известно" is written as b_name = 0.
 		/// </summary>
 		private Dictionary<String, Object> ConfigRow(CheckBox Flag, CheckBox bFlag, params String[] NameValue)
 		{
@@ -185,14 +185,14 @@ namespace SelteTor
 		}
 
 		/// <summary>
-		/// Включает контроллер в группу (Relation 0) и во все ее надгруппы (Relation 1).
+		/// Adds the controller to the group (Relation 0) and to all its supergroups (Relation 1).
 		/// </summary>
 		private void CtrAddGroupBtn_Click(object sender, RoutedEventArgs e)
 		{
 			if (!Main.HaveARightOnObject("rAlter", Main.MyUserId, Main.MyUserRoleId, 3, Main.LastController, true))
 				return;
 
-			// Элемент контроллера (тип 3) создается при первом включении в группу
+			// The controller's element (type 3) is created when it first joins a group
 			DataTable dt = Main.db.Query("SELECT \"id\" FROM \"Element\" WHERE \"Type\"=3 AND \"Object_id\"=:c", Args("c", Main.LastController));
 			if (dt != null && dt.Rows.Count == 0)
 				dt = Main.db.Query("INSERT INTO \"Element\"(\"Type\", \"Object_id\") VALUES (3, :c) RETURNING \"id\"", Args("c", Main.LastController));
@@ -233,7 +233,7 @@ namespace SelteTor
 			if (!Main.HaveARightOnGroup("rDelete", Main.MyUserId, Main.MyUserRoleId, (Int32)li.Tag, true))
 				return;
 
-			// Контроллер выходит из группы и из ее надгрупп
+			// The controller leaves the group and its supergroups
 			if (Main.db.Query("DELETE FROM \"Group_Element\" WHERE \"Element_id\" IN (SELECT \"id\" FROM \"Element\" WHERE \"Type\"=3 AND \"Object_id\"=:c) AND (\"Group_id\"=:g OR \"Group_id\" IN (SELECT \"SuperGroup_id\" FROM \"Group_Group\" WHERE \"SubGroup_id\"=:g))",
 				Args("c", Main.LastController, "g", li.Tag)) == null)
 				return;
@@ -262,7 +262,7 @@ namespace SelteTor
 
 			Main.UserEvent(Main.MyUserId, "Изменение названия группы \"" + oldname + "\" на \"" + GroupName.Text + "\"");
 
-			// Новое имя - и в дереве категории группы ("Категория: " - 11 символов)
+			// The new name goes into the tree of the group's category too ("Категория: " is 11 characters)
 			if (Main.dockingManager.Content is AvalonDock.ResizingPanel)
 			{
 				CategoryTreeWnd ctw = Main.FindCategoryWnd(((String)GroupCategoryName.Content).Remove(0, 11), (AvalonDock.ResizingPanel)Main.dockingManager.Content);
@@ -334,8 +334,8 @@ namespace SelteTor
 		}
 
 		/// <summary>
-		/// Сохраняет задание: строку Task (TargetType 10 - контроллера, 11 - группы, 12 - глобальное;
-		/// Controller_id 0 и пустой ControllerGroup_id - не заданы) и параметры его действия.
+		/// Saves the task: the Task row (TargetType 10 - controller, 11 - group, 12 - global;
+		/// Controller_id 0 and an empty ControllerGroup_id mean not set) and its action's parameters.
 		/// </summary>
 		private void TaskApplyBtn_Click(object sender, RoutedEventArgs e)
 		{
@@ -379,7 +379,7 @@ namespace SelteTor
 				return;
 			}
 
-			// Дальше панель правит уже сохраненное задание
+			// From here on the pane edits the saved task
 			if (created)
 				Main.LastTask = Int32.Parse(dt.Rows[0][0].ToString());
 			New = false;
@@ -394,7 +394,7 @@ namespace SelteTor
 			if (measure == "ReadCRUCables")
 				ok = WriteRow("SD1_CRU_ReadConfig", Args("addr", SqlValue(ReadCRUnCables_CRUAddressEdt.Text)));
 
-			// Каналы: внешний флажок (b_flag) - записывать ли канал, вложенный (c_flag) - его значение
+			// Channels: the outer check box (b_flag) - whether to write the channel, the inner one (c_flag) - its value
 			if (measure == "WriteConfig")
 				ok = WriteRow("SD1_DATA_WriteConfig", ConfigRow(SD1_WriteConfig_ChannelsListDATAFlag, bSD1_WriteConfig_ChannelsListDATAFlag,
 						"tel1g", SD1DATAprops.phone1, "tel2g", SD1DATAprops.phone2, "tel1r", SD1DATAprops.phone3, "tel2r", SD1DATAprops.phone4))
@@ -426,14 +426,14 @@ namespace SelteTor
 			if (!ok)
 				return;
 
-			// Серверу сообщается о каждом новом задании, а о существующем - когда немедленное
-			// задание становится активным
+			// The server is told about every new task, and about an existing one when an immediate
+			// task becomes active
 			if (created || (wasActive == "0" && active == 1 && TaskActivationCombo.SelectedIndex == 0))
 				Main.RMIServer.NewImmediateTask((UInt32)Main.LastTask);
 		}
 
 		/// <summary>
-		/// Текущие параметры RS-485 контроллера Мираж-SD-01 (SD1_USART_Config).
+		/// Current RS-485 parameters of the Мираж-SD-01 controller (SD1_USART_Config).
 		/// </summary>
 		public class SD1_USART_RDProperties
 		{
@@ -444,7 +444,7 @@ namespace SelteTor
 		}
 
 		/// <summary>
-		/// Строковые свойства, сообщающие о своем изменении, - их показывает PropertyPanel.
+		/// String properties that report their changes; PropertyPanel shows them.
 		/// </summary>
 		public class PropsBag : INotifyPropertyChanged
 		{
@@ -533,8 +533,8 @@ namespace SelteTor
 	}
 
 	/// <summary>
-	/// Простейшая таблица свойств: подпись SelectedObjectName и по строке "имя - поле ввода" на
-	/// каждое открытое свойство SelectedObject; поля привязаны к свойствам в обе стороны.
+	/// The simplest property grid: the SelectedObjectName caption and a "name - edit box" row for
+	/// each public property of SelectedObject; the boxes are bound to the properties both ways.
 	/// </summary>
 	public class PropertyPanel : StackPanel
 	{

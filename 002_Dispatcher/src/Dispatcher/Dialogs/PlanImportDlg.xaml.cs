@@ -264,9 +264,9 @@ namespace Dispatcher.Dialogs
         }
 
         /// <summary>
-        /// Импорт плана из книги Excel в том виде, в каком план показывает это окно: на первом листе в строке 1,
-        /// начиная со столбца B, - даты, под каждой датой в строках 2-25 - значения за часы 1-24 (столбец A - номера
-        /// часов). Создаёт запись EnergyACPlan и по записи PlaneRecord на каждый заполненный час.
+        /// Imports a plan from an Excel workbook laid out as this window shows a plan: on the first sheet, row 1
+        /// from column B holds the dates, and under each date rows 2-25 hold the values for hours 1-24 (column A
+        /// holds the hour numbers). Creates an EnergyACPlan record and a PlaneRecord record for each filled hour.
         /// </summary>
         public void ImportPlan(string FileName, string Name, string Comment)
         {
@@ -280,7 +280,7 @@ namespace Dispatcher.Dialogs
                 if (dt != null)
                 {
                     int planId = (int)dt.Rows[0][0];
-                    // столбцы до AZ (их покрывает GetCellAddress), до первой пустой даты
+                    // columns up to AZ (GetCellAddress covers them), up to the first empty date
                     for (int x = 1; x < 52; x++)
                     {
                         object date = wSheet.get_Range(GetCellAddress(x, 0)).Value2;

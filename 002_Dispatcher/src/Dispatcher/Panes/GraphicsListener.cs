@@ -1,8 +1,8 @@
 namespace Dispatcher.Panes
 {
     /// <summary>
-    /// Получатель выбора графиков панели GraphicTypeWnd: показ/скрытие каждого из 17 графиков и сохранение набора
-    /// (его реализует MainWindow).
+    /// Receives the graph choices of the GraphicTypeWnd pane: showing/hiding each of the 17 graphs and saving the set
+    /// (MainWindow implements it).
     /// </summary>
     public interface GraphicsListener
     {

@@ -1,7 +1,7 @@
 namespace RenvaTec.Properties {
     
     
-    // Параметры пользователя программы (файла .settings в первой версии нет; состав - по обращениям кода).
+    // The program's user settings.
     [global::System.Runtime.CompilerServices.CompilerGeneratedAttribute()]
     [global::System.CodeDom.Compiler.GeneratedCodeAttribute("Microsoft.VisualStudio.Editors.SettingsDesigner.SettingsSingleFileGenerator", "10.0.0.0")]
     public sealed class Settings : global::System.Configuration.ApplicationSettingsBase {

@@ -816,6 +816,12 @@ namespace ActivityMonitor01
                 // is sent back on apply.
                 ModemParityCombo.SelectedIndex = _modemd.Parity;
 
+                // The previous device's init strings are cleared first.
+                for (int i2 = 0; i2 < listBox1.Items.Count; i2++)
+                {
+                    ((TextBox)((ListBoxItem)listBox1.Items[i2]).Content).Text = "";
+                }
+
                 // Init strings fill the four fixed text boxes in order. More than four entries
                 // would index past the list box and throw.
                 for (int i2 = 0; i2 < _modemd.Inits.Count; i2++)

@@ -640,10 +640,12 @@ namespace SLibDLLLib
             Broadcast(new XElement("newconnection", c.ToXml()));
             Log(2, 4, device, "Набор номера " + address + ", соединение " + c.Id);
 
-            // после дозвона соединение предлагается модулю, запросившему его (UseConnection)
+            // после дозвона соединение предлагается модулю, запросившему его (UseConnection);
+            // занятым им оно помечается до вызова: клиент начинает работать с ним прямо в обработчике
             new Thread(() =>
             {
                 Thread.Sleep(1000);
+                lock (Lock) { c.UsedBy = m; c.Module = m.Name; }
                 RMIRecord a = m.Session.Proto.Invoke("UseConnection", r =>
                 {
                     r.Set(0, m.Cookie); r.Set(1, (uint)c.Id); r.Set(2, c.Serial); r.SetStr(4, c.Firmware);
@@ -653,7 +655,7 @@ namespace SLibDLLLib
                 lock (Lock)
                 {
                     taken = a != null && a.DW(7) == 1 && Conns.Contains(c);
-                    if (taken) { c.UsedBy = m; c.Module = m.Name; }
+                    if (!taken) { c.UsedBy = null; c.Module = ""; }
                 }
                 if (taken)
                     Broadcast(new XElement("activitychanged", new XAttribute("id", c.Id), new XAttribute("module", c.Module), new XAttribute("activity", c.Activity), new XAttribute("stage", c.Stage)));

@@ -143,7 +143,7 @@ namespace SelteTor
 
 		/// <summary>
 		/// A row of a configuration write table: the channel flags c_flag/b_flag (if any) and for each
-		/// field c_name = value, b_name = 1; "не известно" is written as b_name = 0.
+		/// field c_name = value, b_name = 1; an empty value and "не известно" are written as b_name = 0.
 		/// </summary>
 		private Dictionary<String, Object> ConfigRow(CheckBox Flag, CheckBox bFlag, params String[] NameValue)
 		{
@@ -155,7 +155,7 @@ namespace SelteTor
 			}
 			for (Int32 i = 0; i < NameValue.Length; i += 2)
 			{
-				bool known = NameValue[i + 1] != null && NameValue[i + 1] != Unknown;
+				bool known = !String.IsNullOrEmpty(NameValue[i + 1]) && NameValue[i + 1] != Unknown;
 				row["c_" + NameValue[i]] = known ? SqlValue(NameValue[i + 1]) : DBNull.Value;
 				row["b_" + NameValue[i]] = known ? 1 : 0;
 			}

@@ -76,7 +76,7 @@ namespace RenvaTec
             if (PropertiesPane.TaskTargetTypeCombo.SelectedIndex == 0)
             {
                 DataTable DT2 = db.Query("SELECT \"id\", \"Serial\" FROM \"Counter\" WHERE \"AccountPoint\"=" + DT.Rows[0]["AccountPoint"]);
-                PropertiesPane.TaskCounterEdt.Tag = int.Parse(DT2.Rows[0][0].ToString());
+                PropertiesPane.TaskCounterEdt.Tag = int.Parse(DT.Rows[0]["AccountPoint"].ToString());
                 PropertiesPane.TaskCounterEdt.Text = DT2.Rows[0][1].ToString();
             }
             else

@@ -165,7 +165,7 @@ namespace RenvaTec
             if (ShowType.SelectedIndex == 2 && Main.LastCounter != 0)
             {
                 DataTable counter = Main.db.Query("SELECT \"id\", \"Serial\" FROM \"Counter\" WHERE \"AccountPoint\"=" + Main.LastCounter);
-                Main.PropertiesPane.TaskCounterEdt.Tag = int.Parse(counter.Rows[0][0].ToString());
+                Main.PropertiesPane.TaskCounterEdt.Tag = Main.LastCounter;
                 Main.PropertiesPane.TaskCounterEdt.Text = counter.Rows[0][1].ToString();
             }
         }

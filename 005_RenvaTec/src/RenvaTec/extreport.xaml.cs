@@ -190,13 +190,17 @@ namespace RenvaTec
             for (i = 0; (i < ItemsCount) && !pw.IsCanceled; i++)
             {
                 ReportRecord Record = null;
+                // The loop values are copied so that the queued delegates read the meter and the
+                // day that were current, not later values of i and j.
+                int Item = i;
                 this.Dispatcher.BeginInvoke(new System.Windows.Forms.MethodInvoker(delegate()
                 {
-                    Record = (ReportRecord)ReportView.Items[i];
+                    Record = (ReportRecord)ReportView.Items[Item];
                 }), null);
                 for (j = 0; (j < MonthDays) && !pw.IsCanceled; j++)
                 {
                     CurrentDay++;
+                    int Day = j;
                     this.Dispatcher.BeginInvoke(new System.Windows.Forms.MethodInvoker(delegate()
                     {
                         // The day's result is decided in a fixed order, and the first match wins:
@@ -210,7 +214,7 @@ namespace RenvaTec
                         {
                             // This builds a SQL date literal such as DATE('2024-03-05'). Month is
                             // zero-based, so 1 is added.
-                            sb.AppendFormat("DATE('{0:D4}-{1:D2}-{2:D2}')", Year, Month + 1, j + 1);
+                            sb.AppendFormat("DATE('{0:D4}-{1:D2}-{2:D2}')", Year, Month + 1, Day + 1);
                         }
                         catch (Exception) { }
                         // The same literal is used as both the lower and the upper bound, so the
@@ -219,41 +223,41 @@ namespace RenvaTec
 
                         if (dt.Rows.Count != 0)
                         {
-                            Record.Results[j] = "*";
+                            Record.Results[Day] = "*";
                             return;
                         }
                         DataTable dtx = Main.db.Query("select * from \"TaskEvent\" where \"AccountPoint_id\"=" + Record.id + " and \"Status\"=2 AND DATE(\"Time\")>=" + sb.ToString() + " AND DATE(\"Time\")<=" + sb.ToString() + " AND \"Text\" LIKE '%превышение%'");
                         if (dtx.Rows.Count != 0)
                         {
-                            Record.Results[j] = "X";
+                            Record.Results[Day] = "X";
                             return;
                         }
                         DataTable dt1 = Main.db.Query("select * from \"TaskEvent\" where \"AccountPoint_id\"=" + Record.id + " and \"Status\"=2 AND DATE(\"Time\")>=" + sb.ToString() + " AND DATE(\"Time\")<=" + sb.ToString());
                         if (dt1.Rows.Count != 0)
                         {
-                            Record.Results[j] = "O";
+                            Record.Results[Day] = "O";
                             return;
                         }
                         // Only past or current days can be marked as missing contact. Days after
                         // now are left blank rather than flagged.
-                        DateTime dt2 = new DateTime(Year, Month + 1, j + 1);
+                        DateTime dt2 = new DateTime(Year, Month + 1, Day + 1);
                         if (dt2 <= DateTime.Now)
                         {
                             DataTable dt3 = Main.db.Query("select * from \"TaskEvent\" where \"AccountPoint_id\"=" + Record.id + " AND DATE(\"Time\")>=" + sb.ToString() + " AND DATE(\"Time\")<=" + sb.ToString());
                             if (dt3.Rows.Count == 0)
                             {
-                                Record.Results[j] = "_";
+                                Record.Results[Day] = "_";
                                 return;
                             }
                         }
                         else
                         {
-                            Record.Results[j] = "";
+                            Record.Results[Day] = "";
                             return;
                         }
                         // This is reached when the day has events but none with status 1 or 2.
                         // Such days are shown as "O".
-                        Record.Results[j] = "O";
+                        Record.Results[Day] = "O";
                         ReportView.Items.Refresh();
                     }), null);
                     // The value is a whole percent from 0 to 100, counted per cell scheduled and

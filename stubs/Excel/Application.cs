@@ -123,12 +123,10 @@ namespace Microsoft.Office.Interop.Excel
         }
 
         /// <summary>
-        /// Закрывает книгу; при SaveChanges = true сначала сохраняет её.
+        /// Закрывает книгу без сохранения (программы передают SaveChanges = false).
         /// </summary>
         public void Close(object SaveChanges)
         {
-            if (SaveChanges is bool save && save)
-                SaveAs(FullName);
             App.Workbooks.List.Remove(this);
             Xl.Dispose();
         }

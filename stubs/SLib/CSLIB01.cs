@@ -361,6 +361,7 @@ namespace SLibDLLLib
             Stream = s;
         }
 
+        // устройства не блокируются: программы этого не вызывают
         public void _BlockDevice(uint DeviceHandle)
         {
         }

@@ -75,6 +75,11 @@ namespace SLibDLLLib
                 c.Add(new XElement("sft", Version), new XElement("clnt", ClientType), new XElement("u", User));
             return c;
         }
+
+        public XElement ActivityXml()
+        {
+            return new XElement("activitychanged", new XAttribute("id", Id), new XAttribute("module", Module), new XAttribute("activity", Activity), new XAttribute("stage", Stage));
+        }
     }
 
     internal class Module
@@ -483,6 +488,19 @@ namespace SLibDLLLib
             Count(S.Conn, true, R.Data.Length);
         }
 
+        // запрос к базе данных из настроек заменителя с параметрами (имя, значение, ...); первое значение ответа
+        static object Db(string Sql, params object[] NameValue)
+        {
+            using (NpgsqlConnection c = new NpgsqlConnection(StandInSettings.ConnectionString))
+            {
+                c.Open();
+                NpgsqlCommand cmd = new NpgsqlCommand(Sql, c);
+                for (int i = 0; i < NameValue.Length; i += 2)
+                    cmd.Parameters.AddWithValue((string)NameValue[i], NameValue[i + 1]);
+                return cmd.ExecuteScalar();
+            }
+        }
+
         // Authorize: логин и md5 пароля сверяются с таблицей "User" базы данных
         void Authorize(Session S, RMIRecord R)
         {
@@ -490,14 +508,7 @@ namespace SLibDLLLib
             long found;
             try
             {
-                using (NpgsqlConnection c = new NpgsqlConnection(StandInSettings.ConnectionString))
-                {
-                    c.Open();
-                    NpgsqlCommand cmd = new NpgsqlCommand("SELECT count(*) FROM \"User\" WHERE \"Login\"=@login AND \"Password\"=md5(@password)", c);
-                    cmd.Parameters.AddWithValue("login", user);
-                    cmd.Parameters.AddWithValue("password", R.Str(7));
-                    found = (long)cmd.ExecuteScalar();
-                }
+                found = (long)Db("SELECT count(*) FROM \"User\" WHERE \"Login\"=@login AND \"Password\"=md5(@password)", "login", user, "password", R.Str(7));
             }
             catch (Exception e)
             {
@@ -658,7 +669,7 @@ namespace SLibDLLLib
                     if (!taken) { c.UsedBy = null; c.Module = ""; }
                 }
                 if (taken)
-                    Broadcast(new XElement("activitychanged", new XAttribute("id", c.Id), new XAttribute("module", c.Module), new XAttribute("activity", c.Activity), new XAttribute("stage", c.Stage)));
+                    Broadcast(c.ActivityXml());
                 else
                     CloseConn(c, false);
             }) { IsBackground = true }.Start();
@@ -683,7 +694,7 @@ namespace SLibDLLLib
                     c.ActivityStart = Now();
                 }
                 c.Stage = Stage;
-                note = new XElement("activitychanged", new XAttribute("id", c.Id), new XAttribute("module", c.Module), new XAttribute("activity", c.Activity), new XAttribute("stage", c.Stage));
+                note = c.ActivityXml();
             }
             Broadcast(note);
             Log(2, 3, "Соединение " + Id, (Activity ?? "") + " " + Stage);
@@ -744,7 +755,7 @@ namespace SLibDLLLib
                 if (c == null) return (uint)MSRV_ERROR.MSRV_UNKNOWN_ERROR;
                 c.UsedBy = null;
                 c.Module = c.Activity = c.Stage = "";
-                note = new XElement("activitychanged", new XAttribute("id", c.Id), new XAttribute("module", ""), new XAttribute("activity", ""), new XAttribute("stage", ""));
+                note = c.ActivityXml();
             }
             if (Close != 0) CloseConn(c, false);
             else Broadcast(note);
@@ -757,13 +768,7 @@ namespace SLibDLLLib
             uint error = 0, cookie = 0;
             try
             {
-                using (NpgsqlConnection c = new NpgsqlConnection(StandInSettings.ConnectionString))
-                {
-                    c.Open();
-                    NpgsqlCommand cmd = new NpgsqlCommand("SELECT count(*) FROM \"Firmware\" WHERE \"FileName\"=@name", c);
-                    cmd.Parameters.AddWithValue("name", f.FileName);
-                    if ((long)cmd.ExecuteScalar() != 0) error = 1;
-                }
+                if ((long)Db("SELECT count(*) FROM \"Firmware\" WHERE \"FileName\"=@name", "name", f.FileName) != 0) error = 1;
             }
             catch (Exception e)
             {
@@ -802,15 +807,8 @@ namespace SLibDLLLib
             {
                 Directory.CreateDirectory(StandInSettings.FirmwareDir);
                 File.WriteAllBytes(Path.Combine(StandInSettings.FirmwareDir, Path.GetFileName(f.FileName)), all.Take((int)f.Size).ToArray());
-                using (NpgsqlConnection c = new NpgsqlConnection(StandInSettings.ConnectionString))
-                {
-                    c.Open();
-                    NpgsqlCommand cmd = new NpgsqlCommand("INSERT INTO \"Firmware\"(\"FileName\", \"Comment\", \"UserName\", \"Date\") VALUES (@name, @comment, @user, now())", c);
-                    cmd.Parameters.AddWithValue("name", f.FileName);
-                    cmd.Parameters.AddWithValue("comment", f.Comment);
-                    cmd.Parameters.AddWithValue("user", S.Conn.User);
-                    cmd.ExecuteNonQuery();
-                }
+                Db("INSERT INTO \"Firmware\"(\"FileName\", \"Comment\", \"UserName\", \"Date\") VALUES (@name, @comment, @user, now())",
+                    "name", f.FileName, "comment", f.Comment, "user", S.Conn.User);
             }
             catch (Exception e)
             {
@@ -825,15 +823,9 @@ namespace SLibDLLLib
         {
             try
             {
-                using (NpgsqlConnection c = new NpgsqlConnection(StandInSettings.ConnectionString))
-                {
-                    c.Open();
-                    NpgsqlCommand cmd = new NpgsqlCommand("DELETE FROM \"Firmware\" WHERE \"id\"=@id RETURNING \"FileName\"", c);
-                    cmd.Parameters.AddWithValue("id", (int)Id);
-                    string name = cmd.ExecuteScalar() as string;
-                    if (name == null) return 1;
-                    File.Delete(Path.Combine(StandInSettings.FirmwareDir, Path.GetFileName(name)));
-                }
+                string name = Db("DELETE FROM \"Firmware\" WHERE \"id\"=@id RETURNING \"FileName\"", "id", (int)Id) as string;
+                if (name == null) return 1;
+                File.Delete(Path.Combine(StandInSettings.FirmwareDir, Path.GetFileName(name)));
             }
             catch (Exception e)
             {

@@ -20,9 +20,9 @@ namespace ActivityMonitor01
 		{
 			string dateString = value.ToString();
 			if (dateString == "") return "";
-			// Adds 1969 years to the parsed date, then the local standard offset; BaseUtcOffset
-			// ignores daylight saving. A null value throws here.
-			DateTime date = DateTime.Parse(dateString).AddYears(1969).Add(TimeZoneInfo.Local.BaseUtcOffset);
+			// Adds 1969 years to the parsed date, then converts it from UTC to local time,
+			// daylight saving included. A null value throws here.
+			DateTime date = TimeZoneInfo.ConvertTimeFromUtc(DateTime.SpecifyKind(DateTime.Parse(dateString).AddYears(1969), DateTimeKind.Utc), TimeZoneInfo.Local);
 			
 			string str = String.Format("{0:D2}.{1:D2}.{2:D4} {3:D2}:{4:D2}:{5:D2}",date.Day,date.Month,date.Year,date.Hour,date.Minute,date.Second);
 			return str;

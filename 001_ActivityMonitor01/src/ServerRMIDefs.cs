@@ -210,13 +210,22 @@ namespace ActivityMonitor01
 		{
 			try
 			{
+				Exception threadError = null;
 				Thread ClientThread = new Thread(() =>
 				{
-					SLib = (SLibDLLLib.CSLIB01)System.Activator.CreateInstance(System.Type.GetTypeFromCLSID(new Guid("905A46A9-4982-468D-A5D2-9C8135FD1D64")));
+					try
+					{
+						SLib = (SLibDLLLib.CSLIB01)System.Activator.CreateInstance(System.Type.GetTypeFromCLSID(new Guid("905A46A9-4982-468D-A5D2-9C8135FD1D64")));
+					}
+					catch (Exception ex)
+					{
+						threadError = ex;
+					}
 				});
 				ClientThread.SetApartmentState(ApartmentState.MTA);
 				ClientThread.Start();
 				ClientThread.Join();
+				if (threadError != null) throw threadError;
 			}
 			catch (Exception e)
 			{
@@ -892,7 +901,7 @@ namespace ActivityMonitor01
 			{
 				string str;
 				str = "<device type=\"" + Type + "\" name=\"" + Name + "\">\n";
-				if (Type == 0) str += "</device>";
+				str += "</device>";
 
 				return str;
 			}
@@ -1042,7 +1051,7 @@ namespace ActivityMonitor01
 				{
 					var startdate = new DateTime(ActivityStart * 10000L * 1000L);
 					startdate = startdate.AddYears(1969);
-					startdate = startdate.Add(TimeZoneInfo.Local.BaseUtcOffset);
+					startdate = TimeZoneInfo.ConvertTimeFromUtc(startdate, TimeZoneInfo.Local);
 					StringBuilder dt = new StringBuilder();
 					dt.AppendFormat("{0:D2}:{1:D2}:{2:D2} {3:D2}/{4:D2}/{5:D4}",
 						startdate.Hour, startdate.Minute, startdate.Second,
@@ -1058,7 +1067,7 @@ namespace ActivityMonitor01
 				{
 					var startdate = new DateTime(CreateTime * 10000L * 1000L);
 					startdate = startdate.AddYears(1969);
-					startdate = startdate.Add(TimeZoneInfo.Local.BaseUtcOffset);
+					startdate = TimeZoneInfo.ConvertTimeFromUtc(startdate, TimeZoneInfo.Local);
 					StringBuilder dt = new StringBuilder();
 					dt.AppendFormat("{0:D2}:{1:D2}:{2:D2} {3:D2}/{4:D2}/{5:D4}",
 						startdate.Hour, startdate.Minute, startdate.Second,
@@ -1075,7 +1084,7 @@ namespace ActivityMonitor01
 				{
 					var startdate = new DateTime(SentTime * 10000L * 1000L);
 					startdate = startdate.AddYears(1969);
-					startdate = startdate.Add(TimeZoneInfo.Local.BaseUtcOffset);
+					startdate = TimeZoneInfo.ConvertTimeFromUtc(startdate, TimeZoneInfo.Local);
 					StringBuilder dt = new StringBuilder();
 					dt.AppendFormat("{0:D2}:{1:D2}:{2:D2} {3:D2}/{4:D2}/{5:D4}",
 						startdate.Hour, startdate.Minute, startdate.Second,
@@ -1092,7 +1101,7 @@ namespace ActivityMonitor01
 				{
 					var startdate = new DateTime(ReceivedTime * 10000L * 1000L);
 					startdate = startdate.AddYears(1969);
-					startdate = startdate.Add(TimeZoneInfo.Local.BaseUtcOffset);
+					startdate = TimeZoneInfo.ConvertTimeFromUtc(startdate, TimeZoneInfo.Local);
 					StringBuilder dt = new StringBuilder();
 					dt.AppendFormat("{0:D2}:{1:D2}:{2:D2} {3:D2}/{4:D2}/{5:D4}",
 						startdate.Hour, startdate.Minute, startdate.Second,
@@ -1827,7 +1836,7 @@ namespace ActivityMonitor01
 		//---------------------------------------------------------------------------------------------------
 		public int GetPostgre( ref string Source, ref string User, ref string Password )
 		{
-			byte[] buffer = new byte[20];
+			byte[] buffer = new byte[28];
 			try
 			{
 				ServerRMI._Call("GetPostgre", ref buffer[0], buffer.Length); // получаем от сервера данные о подключении

@@ -107,10 +107,10 @@ namespace GraphTry {
             // A zero or negative step draws no ticks, which avoids an endless loop. Accumulating a
             // fractional step can drift, so the tick at exactly ScaleMaximum may be skipped.
             for (Val = mVal; Step > 0 && Val <= MVal; Val += Step) {
-                // Positions use Val rather than Val minus the minimum, so a tick lands at its
-                // offset from zero. With the example above, the value 500 is drawn 250 px above
+                // Positions use Val minus the minimum, so a tick lands at its offset from
+                // ScaleMinimum. With the example above, the value 500 is drawn 250 px above
                 // the bottom.
-                double nx = this.ActualHeight - Val / scaleStep;
+                double nx = this.ActualHeight - (Val - mVal) / scaleStep;
                 dc.DrawLine(shotPen,new Point(x-2,nx),new Point(x+2,nx));
                 // Three decimals, grouped and separated according to the current culture.
                 string num = string.Format("{0:N3}", Val);

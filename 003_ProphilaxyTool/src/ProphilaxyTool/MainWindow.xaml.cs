@@ -815,6 +815,7 @@ namespace ProphilaxyTool
                 // cmd exits once the command finishes. Otherwise the output loop below would never
                 // reach end of stream.
                 p.StandardInput.WriteLine(Cmd);
+                p.StandardInput.WriteLine("exit %ERRORLEVEL%");
                 p.StandardInput.Flush();
                 p.StandardInput.Close();
                 string str;
@@ -826,6 +827,12 @@ namespace ProphilaxyTool
                     SetStage("BackupBase", str);
                 }
                 p.WaitForExit();
+                if (p.ExitCode != 0)
+                {
+                    MessageBox.Show("Процесс резервирования завершился с ошибкой");
+                    SetStage("BackupBase", "ошибка");
+                    return -1;
+                }
             }
             catch (Exception e)
             {
@@ -976,6 +983,7 @@ namespace ProphilaxyTool
                     return -1;
                 }
                 p.StandardInput.WriteLine(Cmd);
+                p.StandardInput.WriteLine("exit %ERRORLEVEL%");
                 p.StandardInput.Flush();
                 p.StandardInput.Close();
                 string str;
@@ -985,6 +993,12 @@ namespace ProphilaxyTool
                     SetStage("RestoreBase", str);
                 }
                 p.WaitForExit();
+                if (p.ExitCode != 0)
+                {
+                    MessageBox.Show("Процесс восстановления завершился с ошибкой");
+                    SetStage("RestoreBase", "ошибка");
+                    return -1;
+                }
             }
             catch (Exception e)
             {
@@ -1031,9 +1045,21 @@ namespace ProphilaxyTool
                 SetStage("ServiceStart", "ошибка");
                 return -1;
             }
-            // Runs outside the try block, so an error from Start is not turned into an "ошибка"
-            // result.
-            j.Start();
+            // Start is called only when the service is not already running, and an error from it
+            // is turned into an "ошибка" result.
+            if (Status != System.ServiceProcess.ServiceControllerStatus.Running)
+            {
+                try
+                {
+                    j.Start();
+                }
+                catch (Exception e)
+                {
+                    MessageBox.Show(e.Message);
+                    SetStage("ServiceStart", "ошибка");
+                    return -1;
+                }
+            }
             SetStage("ServiceStart", "успешно");
             return 0;
         }

@@ -33,6 +33,9 @@ namespace ReportGenerator{
 		/// Подключение к базе данных PostgreSQL
 		/// </summary>
 		public Boolean Connect(String Server, String Port, String DataBase, String User, String Password, bool Pooling=true) {
+			if (m_Connection != null && m_Connection.State == ConnectionState.Open) {
+				this.Disconnect();
+			}
 			m_Connection = new NpgsqlConnection();
 			m_Server = Server;
 			m_Port = Port;
@@ -47,10 +50,6 @@ namespace ReportGenerator{
 				+ ";CommandTimeout=120";
 			if (!Pooling){
 				m_Connection.ConnectionString += "; Pooling = False";
-			}
-
-			if (m_Connection.State == ConnectionState.Open) {
-				this.Disconnect();
 			}
 
 			try {
@@ -97,7 +96,6 @@ namespace ReportGenerator{
 			} else {
 				m_Connection.Close();
 				m_Connection.Dispose();
-				// After this, Query would dereference null, so Connect must run again first.
 				m_Connection = null;
 				NpgsqlConnection.ClearAllPools();
 				return true;
@@ -110,7 +108,7 @@ namespace ReportGenerator{
 		public DataTable Query(String Query) {    
 			long timeStart = DateTime.Now.Ticks;
 			// A closed connection returns null with no error recorded, the same as a failed query.
-			if (m_Connection.State == ConnectionState.Open) {
+			if (m_Connection != null && m_Connection.State == ConnectionState.Open) {
 				DataTable buff = new DataTable();
 				try {
 					NpgsqlCommand cmd = new NpgsqlCommand(Query, m_Connection);

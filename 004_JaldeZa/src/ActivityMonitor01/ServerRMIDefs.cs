@@ -164,7 +164,8 @@ namespace ActivityMonitor01
             UInt32 Ptr;
             SLib._AllocMemory((UInt32)Vector.Length + 2, out Ptr);
 
-            SLib._SetMemory(Ptr, ref Vector[0], 0, (UInt32)Vector.Length);
+            if (Vector.Length > 0)
+                SLib._SetMemory(Ptr, ref Vector[0], 0, (UInt32)Vector.Length);
 
             byte[] NullChars = new byte[2];
             NullChars[0] = 0;
@@ -224,14 +225,24 @@ namespace ActivityMonitor01
         {
             try
             {
+                Exception InitError = null;
                 Thread InitThread = new Thread(() =>
                 {
-                    SLib = new CSLIB01();
+                    try
+                    {
+                        SLib = new CSLIB01();
+                    }
+                    catch (Exception ex)
+                    {
+                        InitError = ex;
+                    }
                 });
 
                 InitThread.SetApartmentState(ApartmentState.MTA);
                 InitThread.Start();
                 InitThread.Join();
+                if (InitError != null)
+                    throw InitError;
             }
 
             catch (Exception)
@@ -925,7 +936,7 @@ namespace ActivityMonitor01
                             if (temp == 1)
                                 New = true;
 
-                            ByteOffset = GetDWORD(ref Message, ByteOffset, ref ConnectionType);
+                            ByteOffset = GetDWORD(ref Message, ByteOffset + 4, ref ConnectionType);
        
 
                             if (OnUseConnection != null)
@@ -1228,8 +1239,7 @@ namespace ActivityMonitor01
             {
                 string Out = "<device type=\"" + Type + "\" name=\"" + Name + "\">\n";
                 
-                if (Type == (int)DEVICE_TYPE.DT_NOT_DEFINED)
-                    Out += "</device>";
+                Out += "</device>";
 
                 return Out;
             }
@@ -1278,7 +1288,7 @@ namespace ActivityMonitor01
             public override string ToXMLString()
             {
                 string Out = "<device type=\"" + Type + "\" name=\"" + Name + "\">\n";
-                Out += "\t<port>" + Port + "</Port>\n";
+                Out += "\t<port>" + Port + "</port>\n";
                 Out += "</device>";
                 
                 return Out;
@@ -1344,7 +1354,7 @@ namespace ActivityMonitor01
             {
                 string Out = "<device type=\"" + Type + "\" name=\"" + Name + "\">\n";
 
-                Out += "\t<port>" + Port + "</Port>\n";
+                Out += "\t<port>" + Port + "</port>\n";
                 Out += "\t<speed>" + Speed + "</speed>\n";
                 Out += "\t<databits>" + DataBits + "</databits>\n";
                 Out += "\t<stopbits>" + StopBits + "</stopbits>\n";

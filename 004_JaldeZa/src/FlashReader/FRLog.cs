@@ -9,12 +9,13 @@ namespace FlashReader
     public class FRLog
     {
         /// <summary>
-        /// Each instance opens a second writer on the same file while the static one stays open;
+        /// Each instance closes the static writer and reopens it on the same file;
         /// only the static writer is used by Write.
         /// </summary>
         public FRLog()
         { 
             FileName = "JaldeZa.txt";
+            stringWriter.Dispose();
             stringWriter = new StreamWriter(FileName, true);
         }
         

@@ -29,6 +29,8 @@ namespace ReportGenerator
 
         public bool Connect(string Server, string Port, string DataBase, string User, string Password)
         {
+            if (m_Connection != null && m_Connection.State == ConnectionState.Open)
+                Disconnect();
             m_Connection = new NpgsqlConnection();
             m_Server = Server;
             m_Port = Port;
@@ -36,9 +38,6 @@ namespace ReportGenerator
             m_Pass = Password;
             m_BaseName = DataBase;
             m_Connection.ConnectionString = "Server=" + m_Server + ";Port=" + m_Port + ";User Id=" + m_Login + ";Password=" + m_Pass + ";Database=" + m_BaseName + ";CommandTimeout=120";
-
-            if (m_Connection.State == ConnectionState.Open)
-                Disconnect();
 
             try
             {
@@ -103,7 +102,7 @@ namespace ReportGenerator
         {
             Errors.Clear();
 
-            if (m_Connection.State != ConnectionState.Open)
+            if (m_Connection == null || m_Connection.State != ConnectionState.Open)
                 return null;
 
             DataTable dt = new DataTable();

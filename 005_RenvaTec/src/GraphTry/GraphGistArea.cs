@@ -171,9 +171,8 @@ namespace GraphTry
                             x2 = this.ActualWidth;
                         }
 
-                        // Bars grow up from the bottom edge; heights are measured from zero, not
-                        // from ScaleMinimum.
-                        Rect r2 = new Rect(x1, this.ActualHeight-(Datum[i].Y / PixelVert), x2 - x1, Datum[i].Y / PixelVert);
+                        // Bars grow up from the bottom edge; heights are measured from ScaleMinimum.
+                        Rect r2 = new Rect(x1, this.ActualHeight-((Datum[i].Y - vertmin) / PixelVert), x2 - x1, Math.Max(0, (Datum[i].Y - vertmin) / PixelVert));
                         dc.DrawRectangle(Brushes.LightBlue, null, r2);
                     }
                 }
@@ -234,11 +233,11 @@ namespace GraphTry
 
                         // Tall values are clamped at the top edge but the height is not reduced,
                         // so the rectangle can extend past the bottom.
-                        double y1 = this.ActualHeight - (Datum[i].Y / PixelVert);
+                        double y1 = this.ActualHeight - ((Datum[i].Y - vertmin) / PixelVert);
                         if (y1 < 0)
                             y1 = 0;
 
-                        double y2 = (Datum[i].Y / PixelVert);
+                        double y2 = ((Datum[i].Y - vertmin) / PixelVert);
                         if (y2 < 0)
                             y2 = 0;
 
@@ -267,11 +266,11 @@ namespace GraphTry
                             x2 = this.ActualWidth;
                         }
 
-                        double y1 = this.ActualHeight - (Datum2[i].Y / PixelVert);
+                        double y1 = this.ActualHeight - ((Datum2[i].Y - vertmin) / PixelVert);
                         if (y1 < 0)
                             y1 = 0;
 
-                        double y2 = (Datum2[i].Y / PixelVert);
+                        double y2 = ((Datum2[i].Y - vertmin) / PixelVert);
                         if (y2 < 0)
                             y2 = 0;
 
@@ -300,11 +299,11 @@ namespace GraphTry
                             x2 = this.ActualWidth;
                         }
 
-                        double y1 = this.ActualHeight - (Datum3[i].Y / PixelVert);
+                        double y1 = this.ActualHeight - ((Datum3[i].Y - vertmin) / PixelVert);
                         if (y1 < 0)
                             y1 = 0;
 
-                        double y2 = (Datum3[i].Y / PixelVert);
+                        double y2 = ((Datum3[i].Y - vertmin) / PixelVert);
                         if (y2 < 0)
                             y2 = 0;
 

@@ -221,9 +221,9 @@ namespace GraphTry
             {
                 if (Datum[i].X >= s1)
                 {
-                    // Y is measured from the bottom; scalemin is not subtracted, so values map
-                    // from zero.
-                    Point Arg = new Point((Datum[i].X - s1) / hstep, ((double)this.ActualHeight) - Datum[i].Y / vstep);
+                    // Y is measured from the bottom; scalemin is subtracted, so values map
+                    // from the scale minimum.
+                    Point Arg = new Point((Datum[i].X - s1) / hstep, ((double)this.ActualHeight) - (Datum[i].Y - scalemin) / vstep);
                     pln.Points.Add(Arg);
                 }
             }
@@ -233,7 +233,7 @@ namespace GraphTry
                 {
                     if (Datum2[i].X >= s1)
                     {
-                        Point Arg = new Point((Datum2[i].X - s1) / hstep, ((double)this.ActualHeight) - Datum2[i].Y / vstep);
+                        Point Arg = new Point((Datum2[i].X - s1) / hstep, ((double)this.ActualHeight) - (Datum2[i].Y - scalemin) / vstep);
                         pln2.Points.Add(Arg);
                     }
                 }
@@ -241,7 +241,7 @@ namespace GraphTry
                 {
                     if (Datum3[i].X >= s1)
                     {
-                        Point Arg = new Point((Datum3[i].X - s1) / hstep, ((double)this.ActualHeight) - Datum3[i].Y / vstep);
+                        Point Arg = new Point((Datum3[i].X - s1) / hstep, ((double)this.ActualHeight) - (Datum3[i].Y - scalemin) / vstep);
                         pln3.Points.Add(Arg);
                     }
                 }

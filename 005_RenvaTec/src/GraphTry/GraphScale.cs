@@ -172,9 +172,9 @@ namespace GraphTry
 			// A non-positive step draws no ticks, which prevents an endless loop.
 			while(scale_step>0&&cur_scale<=max_scale)
 			{
-				// y is measured from the bottom using cur_scale itself, not cur_scale-min_scale,
-				// so a non-zero minimum shifts every tick by min/scale_unit.
-				double pos_y=ActualHeight-cur_scale/scale_unit;
+				// y is measured from the bottom using cur_scale-min_scale,
+				// so the minimum sits at the bottom of the element.
+				double pos_y=ActualHeight-(cur_scale-min_scale)/scale_unit;
 				dc.DrawLine(p, new System.Windows.Point(pos_x-2,pos_y), new System.Windows.Point(pos_x+2,pos_y)); 
 
 				// N3 gives three decimals with the current culture's group separator, for example

@@ -115,7 +115,7 @@ namespace GraphTry
 
             // If every value is 0, or there are no points, MaxY becomes 1. This keeps ScaleStep
             // above zero. A negative maximum is still kept as is.
-            if (MaxY == 0.0)
+            if (MaxY == 0.0 || Datum.Count == 0)
             {
                 MaxY = 1;
             }
@@ -180,7 +180,7 @@ namespace GraphTry
                 }
             }
 
-            if (MaxY == 0.0)
+            if (MaxY == 0.0 || Datum.Count == 0)
             {
                 MaxY = 1;
             }

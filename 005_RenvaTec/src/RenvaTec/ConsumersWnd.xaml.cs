@@ -179,11 +179,11 @@ namespace RenvaTec
 
 			DataRow dr = ((DataRowView)ConsumersList.SelectedItem).Row;
 
-			DataTable dt = Main.db.Query("select * from \"Consumer\" where \"id\"=" + Main.LastConsumer);
+			DataTable dt = Main.db.Query("select * from \"Consumer\" where \"id\"=" + dr["id"]);
 
 			// Rights are checked before the user is asked to confirm, and on a failed check the
 			// handler just returns.
-			if (!Main.HaveARightOnObject("rDelete", Main.MyUserId, Main.MyUserRoleId, 0, Main.LastConsumer, true))
+			if (!Main.HaveARightOnObject("rDelete", Main.MyUserId, Main.MyUserRoleId, 0, Int32.Parse(dr["id"].ToString()), true))
 				return;
 			if (!Main.HaveARightOnGroup("rDelete", Main.MyUserId, Main.MyUserRoleId, Int32.Parse(dt.Rows[0]["Address_id"].ToString()), true))
 				return;
@@ -191,19 +191,6 @@ namespace RenvaTec
 			if (MessageBox.Show("Вы действительно хотите удалить потребителя " + dr["Name"] + "?", "Удаление",
 				MessageBoxButton.YesNo) == MessageBoxResult.Yes)
 			{
-				// достаем ID элемента, нужно его удалить из всех дочерних таблиц
-				DataTable dtELementsID = Main.db.Query("SELECT * FROM \"Element\" WHERE \"Type\"=0 AND \"Object_id\"=" + dr["id"]);
-				if (dtELementsID != null)
-				{
-					if (dtELementsID.Rows.Count > 0)
-					{
-						// Group links and access entries go first, then the element row itself.
-						Main.db.Query("DELETE FROM \"Group_Element\" WHERE \"Element_id\"=" + dtELementsID.Rows[0]["id"]);
-						Main.db.Query("DELETE FROM \"ACE\" WHERE \"Element_id\"=" + dtELementsID.Rows[0]["id"]);
-						Main.db.Query("DELETE FROM \"Element\" WHERE \"id\"=" + dtELementsID.Rows[0]["id"]);
-					}
-				}
-
 				Main.UserEvent(Main.MyUserId, "Удаление потребителя " + dr["Name"]);// пишем события
 				// Silent is set so the database layer reports the delete error here through
 				// Errors, and it is reset on both paths.
@@ -217,6 +204,18 @@ namespace RenvaTec
 					return;
 				}
 				Main.db.Silent = false;
+				// достаем ID элемента, нужно его удалить из всех дочерних таблиц
+				DataTable dtELementsID = Main.db.Query("SELECT * FROM \"Element\" WHERE \"Type\"=0 AND \"Object_id\"=" + dr["id"]);
+				if (dtELementsID != null)
+				{
+					if (dtELementsID.Rows.Count > 0)
+					{
+						// Group links and access entries go first, then the element row itself.
+						Main.db.Query("DELETE FROM \"Group_Element\" WHERE \"Element_id\"=" + dtELementsID.Rows[0]["id"]);
+						Main.db.Query("DELETE FROM \"ACE\" WHERE \"Element_id\"=" + dtELementsID.Rows[0]["id"]);
+						Main.db.Query("DELETE FROM \"Element\" WHERE \"id\"=" + dtELementsID.Rows[0]["id"]);
+					}
+				}
 				DataTable dtConsumers = (DataTable)ConsumersList.DataContext;
 				// The row is dropped from the bound table only after the delete succeeded, so list
 				// and database agree.
@@ -499,7 +498,7 @@ namespace RenvaTec
 			}
 			if (excelApp == null)
 			{
-				MessageBox.Show("Не удалось создать экземпляр Excel, возможно это приложение не установлено.", "Ошибка", MessageBoxButton.OK, MessageBoxImage.Hand);
+				epw.SetError("Не удалось создать экземпляр Excel, возможно это приложение не установлено.");
 				return;
 			}
 

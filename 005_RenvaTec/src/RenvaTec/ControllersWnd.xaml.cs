@@ -193,6 +193,22 @@ namespace RenvaTec
               // Удалять привязки к группам
               // Удалять сессии контроллера
 
+                // Silent mode makes the database layer collect errors in Errors instead of
+                // reporting them itself. The failure is then checked by count, and one specific
+                // message is shown. The flag is cleared again on both paths.
+                Main.db.Silent = true;
+                // The controller row is removed first. If other rows still reference it, this is
+                // the step that fails, and the links, messages and sessions below are kept.
+                Main.db.Query(@"DELETE FROM ""Controller"" WHERE ""id""=" + data["id"]);
+                if (Main.db.Errors.Count != 0)
+                {
+                    Main.db.Silent = false;
+                    MessageBox.Show("Не удалось удалить выбранный контроллер, возможно с ним связаны счетчики", "Внимание", MessageBoxButton.OK, MessageBoxImage.Hand);
+
+                    return;
+                }
+                Main.db.Silent = false;
+
                 DataTable el = Main.db.Query(@"SELECT * FROM ""Element"" WHERE ""Type""=3 AND ""Object_id""=" + data["id"]);
 
                 if (el != null && el.Rows.Count > 0)
@@ -218,22 +234,6 @@ namespace RenvaTec
                 Main.db.Query(@"DELETE FROM ""Session"" WHERE ""SerialNumber""=" + serialLiteral);
 
 
-                // Silent mode makes the database layer collect errors in Errors instead of
-                // reporting them itself. The failure is then checked by count, and one specific
-                // message is shown. The flag is cleared again on both paths.
-                Main.db.Silent = true;
-                // The controller row is removed last. If other rows still reference it, this is
-                // the step that fails. By then the links, messages and sessions above have already
-                // been deleted.
-                Main.db.Query(@"DELETE FROM ""Controller"" WHERE ""id""=" + data["id"]);
-                if (Main.db.Errors.Count != 0)
-                {
-                    Main.db.Silent = false;
-                    MessageBox.Show("Не удалось удалить выбранный контроллер, возможно с ним связаны счетчики", "Внимание", MessageBoxButton.OK, MessageBoxImage.Hand);
-
-                    return;
-                }
-                Main.db.Silent = false;
                 Main.UserEvent(Main.MyUserId, "Удаление контроллера " + data["Serial"]);
 
                 // The row is removed from the bound table only after the database delete
@@ -712,6 +712,7 @@ namespace RenvaTec
                 double Total = 0;
                 double TotalRow = 0;
                 int ColumnCount = 0;
+                int ItemsCount = 0;
 
                 Application.Current.Dispatcher.Invoke(
                         new System.Windows.Forms.MethodInvoker(delegate ()
@@ -720,6 +721,7 @@ namespace RenvaTec
                             // The progress total counts every column, including hidden and skipped
                             // ones. Progress therefore may stop below 100 percent.
                             Total = gv.Columns.Count * ControllersList.Items.Count;
+                            ItemsCount = ControllersList.Items.Count;
                             ColumnCount = gv.Columns.Count;
                         }
                         ));
@@ -830,7 +832,7 @@ namespace RenvaTec
 
                 str.Clear();
                 // The border range covers the caption row plus one row per list item.
-                str.AppendFormat("{0}{1:D}", (char)(66 + colnum - 1), row + this.ControllersList.Items.Count);
+                str.AppendFormat("{0}{1:D}", (char)(66 + colnum - 1), row + ItemsCount);
                 myRange = (Microsoft.Office.Interop.Excel.Range)ws.Range["B" + row, str.ToString()];
 
                 myRange.Borders[Microsoft.Office.Interop.Excel.XlBordersIndex.xlDiagonalDown].LineStyle = Microsoft.Office.Interop.Excel.XlLineStyle.xlLineStyleNone;

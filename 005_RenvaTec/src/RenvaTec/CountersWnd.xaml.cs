@@ -283,15 +283,15 @@ namespace RenvaTec
                 return;
             }
             DataRow dr = ((DataRowView)CountersList.SelectedItem).Row;
-            // The rights checks use the counter stored in Main.LastCounter, and an AccountPoint
-            // row with that id must exist, or Rows[0] throws. The list selection is used only for
-            // the serial and the row deletions below.
-            DataTable dt_ap = Main.db.Query("select * from \"AccountPoint\" where \"id\"=" + Main.LastCounter);
+            // The rights checks use the counter selected in the list, and an AccountPoint
+            // row with that id must exist, or Rows[0] throws.
+            int counter_id = int.Parse(dr["id"].ToString());
+            DataTable dt_ap = Main.db.Query("select * from \"AccountPoint\" where \"id\"=" + counter_id);
             int address_id = int.Parse(dt_ap.Rows[0]["Address_id"].ToString());
             int consumer_id = int.Parse(dt_ap.Rows[0]["Consumer_id"].ToString());
             // Delete rights are checked on the counter, its address group and its consumer, in
             // that order. The first refusal returns before any confirmation is shown.
-            if (!Main.HaveARightOnObject("rDelete", Main.MyUserId, Main.MyUserRoleId, 1, Main.LastCounter, true))
+            if (!Main.HaveARightOnObject("rDelete", Main.MyUserId, Main.MyUserRoleId, 1, counter_id, true))
                 return;
             if (!Main.HaveARightOnGroup("rDelete", Main.MyUserId, Main.MyUserRoleId, address_id, true))
                 return;

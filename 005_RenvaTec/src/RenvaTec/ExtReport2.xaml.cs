@@ -132,16 +132,16 @@ namespace RenvaTec
             StringBuilder till = new StringBuilder();
             createdt.AppendFormat("{0:D4}-{1:D2}-{2:D3}", dt1.Year, dt1.Month, dt1.Day);
             till.AppendFormat("{0:D4}-{1:D2}-{2:D3}", dt2.Year, dt2.Month, dt2.Day);
-            // The dates are inserted as text from DateTime.ToString(), so the SQL depends on the
-            // current culture's date format matching what the database's DATE() will parse. The
+            // The dates are inserted as yyyy-MM-dd text in the invariant culture, so the SQL does
+            // not depend on the current culture's date format. The
             // bounds compare whole days and include both ends.
             System.Data.DataTable dac = Main.db.Query("SELECT * FROM \"ProfileAC\" WHERE \"AccountPoint\"=" +
                 Counter + " AND DATE(\"Date\")>=DATE('" +
-                    dt1.ToString() + "') AND DATE(\"Date\")<=DATE('" + dt2.ToString() + "') ORDER BY \"Date\"");
+                    dt1.ToString("yyyy-MM-dd", System.Globalization.CultureInfo.InvariantCulture) + "') AND DATE(\"Date\")<=DATE('" + dt2.ToString("yyyy-MM-dd", System.Globalization.CultureInfo.InvariantCulture) + "') ORDER BY \"Date\"");
 
             System.Data.DataTable dtp = Main.db.Query("SELECT * FROM \"ProfileRC\" WHERE \"AccountPoint\"=" +
                 Counter + " AND DATE(\"Date\")>=DATE('" +
-                    dt1.ToString() + "') AND DATE(\"Date\")<=DATE('" + dt2.ToString() + "') ORDER BY \"Date\"");
+                    dt1.ToString("yyyy-MM-dd", System.Globalization.CultureInfo.InvariantCulture) + "') AND DATE(\"Date\")<=DATE('" + dt2.ToString("yyyy-MM-dd", System.Globalization.CultureInfo.InvariantCulture) + "') ORDER BY \"Date\"");
             List<Point> ac = new List<Point>();
             for (int i=0; i<dac.Rows.Count; i++)
             {
@@ -271,11 +271,11 @@ namespace RenvaTec
                     });
                     System.Data.DataTable dac = Main.db.Query("SELECT * FROM \"ProfileAC\" WHERE \"AccountPoint\"=" +
                         Counter + " AND DATE(\"Date\")>=DATE('" +
-                            Begin .ToString() + "') AND DATE(\"Date\")<=DATE('" +End.ToString() + "') ORDER BY \"Date\"");
+                            Begin.ToString("yyyy-MM-dd", System.Globalization.CultureInfo.InvariantCulture) + "') AND DATE(\"Date\")<=DATE('" +End.ToString("yyyy-MM-dd", System.Globalization.CultureInfo.InvariantCulture) + "') ORDER BY \"Date\"");
 
                     System.Data.DataTable dtp = Main.db.Query("SELECT * FROM \"ProfileRC\" WHERE \"AccountPoint\"=" +
                         Counter + " AND DATE(\"Date\")>=DATE('" +
-                           Begin.ToString() + "') AND DATE(\"Date\")<=DATE('" + End.ToString() + "') ORDER BY \"Date\"");
+                           Begin.ToString("yyyy-MM-dd", System.Globalization.CultureInfo.InvariantCulture) + "') AND DATE(\"Date\")<=DATE('" + End.ToString("yyyy-MM-dd", System.Globalization.CultureInfo.InvariantCulture) + "') ORDER BY \"Date\"");
 
                     StringBuilder sb = new StringBuilder();
 

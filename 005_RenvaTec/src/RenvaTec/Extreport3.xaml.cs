@@ -283,6 +283,11 @@ namespace RenvaTec
                         //позиционируем прогресс
                         epw.SetValue((Int32)((percent / (double)total) * (double)100));
                     }
+                    else
+                    {
+                        rr.Results[j] = "";
+                        rr.Color[j] = Brushes.White;
+                    }
                 }
 
             }
@@ -305,6 +310,8 @@ namespace RenvaTec
             try
             {
                 Year = int.Parse(YearEdt.Text);
+                if (Year < DateTime.MinValue.Year || Year > DateTime.MaxValue.Year)
+                    throw new ArgumentOutOfRangeException();
             }
             catch (Exception) {
                 MessageBox.Show("Не верно задан год", "Ошибка", MessageBoxButton.OK, MessageBoxImage.Error);
@@ -396,7 +403,11 @@ namespace RenvaTec
 
                     MonthStr = ((ComboBoxItem)MonthCombo.SelectedItem).Content.ToString();
 
-                    Year = int.Parse(YearEdt.Text);
+                    if (!int.TryParse(YearEdt.Text, out Year))
+                    {
+                        MessageBox.Show("Не верно задан год", "Ошибка", MessageBoxButton.OK, MessageBoxImage.Error);
+                        return;
+                    }
 
                     Main.CountersList.AddCell(tb, Line, "Год:");
                     Main.CountersList.AddCell(tb, Line, Year.ToString() + "\t\t\t_ - контроллер не выходил на связь");

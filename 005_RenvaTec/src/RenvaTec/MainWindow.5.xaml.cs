@@ -566,7 +566,7 @@ namespace RenvaTec
             // The header shows the Serial of the first counter found on the metering point.
             DataTable dt2 = db.Query("SELECT * FROM \"Counter\" WHERE \"AccountPoint\"=" + APId);
 
-            TasksPane.ShowName.Content = "Задания счетчика: " + dt2.Rows[0]["Serial"];
+            TasksPane.ShowName.Content = "Задания счетчика: " + ((dt2 != null && dt2.Rows.Count > 0) ? dt2.Rows[0]["Serial"] : "");
             string sDate;
 
             {

@@ -33,7 +33,7 @@ namespace RenvaTec
 			if (!long.TryParse(groupId.Trim(), out groupIdValue))
 				return "";
 			// Nested subqueries climb up to four levels of Group_Group above the group. Name0 is
-			// the group itself and Name4 is the highest ancestor. Only level 0 filters on
+			// the group itself and Name4 is the highest ancestor. Every level filters on
 			// Relation=0.
 			string sQuery = "select ";
 			sQuery = sQuery + " (select \"Name\" from \"Group\" where \"id\"=\"L3\") as \"Name4\",";
@@ -48,20 +48,20 @@ namespace RenvaTec
 			sQuery = sQuery + "  \"Name2\",";
 			sQuery = sQuery + "  \"Name1\",";
 			sQuery = sQuery + "  \"Name0\",";
-			sQuery = sQuery + "  (select \"SuperGroup_id\" from \"Group_Group\" where \"SubGroup_id\"=\"L2\") as \"L3\"";
+			sQuery = sQuery + "  (select \"SuperGroup_id\" from \"Group_Group\" where \"SubGroup_id\"=\"L2\" and \"Relation\"=0) as \"L3\"";
 			sQuery = sQuery + " from ";
 			sQuery = sQuery + " (";
 			sQuery = sQuery + " select ";
 			sQuery = sQuery + "  (select \"Name\" from \"Group\" where \"id\"=\"L1\") as \"Name2\", ";
 			sQuery = sQuery + "  \"Name1\",";
 			sQuery = sQuery + "  \"Name0\",";
-			sQuery = sQuery + "  (select \"SuperGroup_id\" from \"Group_Group\" where \"SubGroup_id\"=\"L1\") as \"L2\"";
+			sQuery = sQuery + "  (select \"SuperGroup_id\" from \"Group_Group\" where \"SubGroup_id\"=\"L1\" and \"Relation\"=0) as \"L2\"";
 			sQuery = sQuery + "  from";
 			sQuery = sQuery + " (";
 			sQuery = sQuery + "  select";
 			sQuery = sQuery + "   (select \"Name\" from \"Group\" where \"id\"=\"L0\") AS \"Name1\",";
 			sQuery = sQuery + "   \"Name0\",";
-			sQuery = sQuery + "   (select \"SuperGroup_id\" from \"Group_Group\" where \"SubGroup_id\"=\"L0\") as \"L1\"";
+			sQuery = sQuery + "   (select \"SuperGroup_id\" from \"Group_Group\" where \"SubGroup_id\"=\"L0\" and \"Relation\"=0) as \"L1\"";
 			sQuery = sQuery + "  from";
 			sQuery = sQuery + "  (";
 			sQuery = sQuery + "  select";

@@ -75,20 +75,20 @@ namespace RenvaTec
 				"		\"Name2\",\r\n"+
 				"		\"Name1\",\r\n"+
 				"		\"Name0\",\r\n"+
-				"		(select \"SuperGroup_id\" from \"Group_Group\" where \"SubGroup_id\"=\"L2\") as \"L3\"\r\n"+
+				"		(select \"SuperGroup_id\" from \"Group_Group\" where \"SubGroup_id\"=\"L2\" and \"Relation\"=0) as \"L3\"\r\n"+
 				"	from\r\n"+
 				"		(\r\n"+
 				"		select \r\n"+
 				"			(select \"Name\" from \"Group\" where \"id\"=\"L1\") as \"Name2\",\r\n"+
 				"			\"Name1\",\r\n"+
 				"			\"Name0\",\r\n"+
-				"			(select \"SuperGroup_id\" from \"Group_Group\" where \"SubGroup_id\"=\"L1\") as \"L2\"\r\n"+
+				"			(select \"SuperGroup_id\" from \"Group_Group\" where \"SubGroup_id\"=\"L1\" and \"Relation\"=0) as \"L2\"\r\n"+
 				"		from\r\n"+
 				"			(\r\n"+
 				"			select\r\n"+
 				"				(select \"Name\" from \"Group\" where \"id\"=\"L0\") AS \"Name1\",\r\n"+
 				"				\"Name0\",\r\n"+
-				"				(select \"SuperGroup_id\" from \"Group_Group\" where \"SubGroup_id\"=\"L0\") as \"L1\"\r\n"+
+				"				(select \"SuperGroup_id\" from \"Group_Group\" where \"SubGroup_id\"=\"L0\" and \"Relation\"=0) as \"L1\"\r\n"+
 				"			from\r\n"+
 				"				(\r\n"+
 				"				select\r\n"+

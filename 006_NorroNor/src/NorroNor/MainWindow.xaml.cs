@@ -437,19 +437,27 @@ namespace NorroNor
         // Создание ролей пользователей
         public int RolesCreate()
         {
-            // A null result marks the stage as an error but still returns 0, so the run continues
-            // and the status is then overwritten by "успешно".
+            // A null result marks the stage as an error and returns -1, which stops the run.
             DataTable dt = Newdb.Query("INSERT INTO \"Role\"(\"id\", \"Name\") VALUES (0, 'Администраторы');");
             if (dt == null)
+            {
                 SetStage("RolesCreate", "ошибка");
+                return -1;
+            }
 
             dt = Newdb.Query("INSERT INTO \"Role\"(\"id\", \"Name\") VALUES (1, 'Операторы');");
             if (dt == null)
+            {
                 SetStage("RolesCreate", "ошибка");
+                return -1;
+            }
 
             dt = Newdb.Query("INSERT INTO \"Role\"(\"id\", \"Name\") VALUES (2, 'Диспетчеры');");
             if (dt == null)
+            {
                 SetStage("RolesCreate", "ошибка");
+                return -1;
+            }
 
             SetStage("RolesCreate", "успешно");
             return 0;
@@ -461,7 +469,10 @@ namespace NorroNor
             DataTable dt = Newdb.Query("INSERT INTO \"User\"(\"Login\", \"Password\", \"Name\", \"Role_id\")" +
                 "VALUES ( 'Администратор', md5('qwerty'), '', 0);");
             if (dt == null)
+            {
                 SetStage("AdminCreate", "ошибка");
+                return -1;
+            }
 
             // User_id 1 is the administrator inserted just before, which assumes the User id
             // sequence starts at 1 in the new database.
@@ -473,7 +484,10 @@ namespace NorroNor
     "            1, 1, 1, 1, 1, 1, 1, \r\n" +
     "            1, 1, 1, 1, 1);");
             if (dt == null)
+            {
                 SetStage("AdminCreate", "ошибка");
+                return -1;
+            }
 
             SetStage("AdminCreate", "успешно");
             return 0; 
@@ -497,7 +511,10 @@ namespace NorroNor
 
             DataTable dt = Newdb.Query(Query);
             if (dt == null)
+            {
                 SetStage("RolesACESetting", "ошибка");
+                return -1;
+            }
 
 
 
@@ -513,7 +530,10 @@ namespace NorroNor
 
             dt = Newdb.Query(Query);
             if (dt == null)
+            {
                 SetStage("RolesACESetting", "ошибка");
+                return -1;
+            }
 
 
 
@@ -529,7 +549,10 @@ namespace NorroNor
 
             dt = Newdb.Query(Query);
             if (dt == null)
+            {
                 SetStage("RolesACESetting", "ошибка");
+                return -1;
+            }
             
             SetStage("RolesACESetting", "успешно");
             return 0; 

@@ -9,7 +9,7 @@ namespace ReportGenerator
     public class PGDB
     {
         /// <summary>
-        /// Public and replaced on every Connect; after Disconnect it is null, so Query or
+        /// Public and replaced on every Connect; after Disconnect it is null, so
         /// Disconnect called before a new Connect would fail.
         /// </summary>
         public NpgsqlConnection m_Connection;
@@ -37,6 +37,8 @@ namespace ReportGenerator
         // Подключение к базе данных
         public bool Connect(String Server, String Port, String DataBase, String User, String Password)
         {
+            if (m_Connection != null && m_Connection.State == ConnectionState.Open)
+                Disconnect();
             m_Connection = new NpgsqlConnection();
             m_Server = Server;
             m_Port = Port;
@@ -47,8 +49,6 @@ namespace ReportGenerator
             // Values are concatenated unescaped, so a ';' in any field would change the connection
             // string. CommandTimeout is 120 seconds, which covers the long schema script.
             m_Connection.ConnectionString = "Server=" + m_Server + ";Port=" + m_Port + ";User Id=" + m_Login + ";Password=" + m_Pass + ";Database=" + m_BaseName + ";CommandTimeout=120";
-            if (m_Connection.State == ConnectionState.Open)
-                Disconnect();
 
             try
             {
@@ -102,7 +102,7 @@ namespace ReportGenerator
 
             // A closed connection returns null with no message even when Silent is false, and it
             // adds nothing to Errors.
-            if (m_Connection.State == ConnectionState.Open)
+            if (m_Connection != null && m_Connection.State == ConnectionState.Open)
             {
                 DataTable table = new DataTable();
                 try

@@ -46,6 +46,7 @@ namespace SelteTor
         private void Window_Loaded(object sender, RoutedEventArgs e)
         {
             DataTable D = Main.db.Query("SELECT * FROM \"Category\"");
+            if (D == null) { return; }
             comboBox1.Items.Clear();
             for(int i = 0; i < D.Rows.Count; i++)
             {
@@ -80,6 +81,7 @@ namespace SelteTor
             // a subgroup.
             DataTable D = Main.db.Query("SELECT \"id\", \"Name\", (SELECT \"SuperGroup_id\" FROM \"Group_Group\" WHERE \"Group_Group\".\"SubGroup_id\"=\"Group\".\"id\" AND \"Group_Group\".\"Relation\"=0) AS \"Parent\" FROM \"Group\" WHERE \"Category_id\"=" + ((ComboBoxItem)comboBox1.SelectedItem).Tag +
                                     " ORDER BY \"Name\"");
+            if (D == null) { return; }
             for (int i = 0; i < D.Rows.Count; i++)
             {
                 if (D.Rows[i]["Parent"].ToString() == "")

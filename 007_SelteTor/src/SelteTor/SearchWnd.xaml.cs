@@ -93,8 +93,8 @@ namespace SelteTor
                 case 0:
                     {
                         // Builds one row per account point. Address joins up to five group names,
-                        // from the top ancestor down to the address group, with ", ". Only the
-                        // first parent link uses Relation=0; the higher links take any relation.
+                        // from the top ancestor down to the address group, with ", ". Every
+                        // parent link uses Relation=0, the direct parent.
                         string q = @"select  ""Comment"", (select ""State"" from ""Counter"" where ""Counter"".""AccountPoint""=""AccountPoint"".""id"") as ""State"", ""AccountPoint"".""id"",
 		(select ""Name"" from ""Consumer"" where ""Consumer"".""id""=""AccountPoint"".""Consumer_id"") as ""Consumer"",(select ARRAY_TO_STRING(ARRAY[""Name4"", ""Name3"", ""Name2"", ""Name1"", ""Name0""],', ') from
 (
@@ -111,20 +111,20 @@ select
 		""Name2"",
 		""Name1"",
 		""Name0"",
-		(select ""SuperGroup_id"" from ""Group_Group"" where ""SubGroup_id""=""L2"") as ""L3""
+		(select ""SuperGroup_id"" from ""Group_Group"" where ""SubGroup_id""=""L2"" and ""Relation""=0) as ""L3""
 	from
 		(
 		select 
 			(select ""Name"" from ""Group"" where ""id""=""L1"") as ""Name2"",
 			""Name1"",
 			""Name0"",
-			(select ""SuperGroup_id"" from ""Group_Group"" where ""SubGroup_id""=""L1"") as ""L2""
+			(select ""SuperGroup_id"" from ""Group_Group"" where ""SubGroup_id""=""L1"" and ""Relation""=0) as ""L2""
 		from
 			(
 			select
 				(select ""Name"" from ""Group"" where ""id""=""L0"") AS ""Name1"",
 				""Name0"",
-				(select ""SuperGroup_id"" from ""Group_Group"" where ""SubGroup_id""=""L0"") as ""L1""
+				(select ""SuperGroup_id"" from ""Group_Group"" where ""SubGroup_id""=""L0"" and ""Relation""=0) as ""L1""
 			from
 				(
 				select
@@ -184,20 +184,20 @@ select
 		""Name2"",
 		""Name1"",
 		""Name0"",
-		(select ""SuperGroup_id"" from ""Group_Group"" where ""SubGroup_id""=""L2"") as ""L3""
+		(select ""SuperGroup_id"" from ""Group_Group"" where ""SubGroup_id""=""L2"" and ""Relation""=0) as ""L3""
 	from
 		(
 		select 
 			(select ""Name"" from ""Group"" where ""id""=""L1"") as ""Name2"",
 			""Name1"",
 			""Name0"",
-			(select ""SuperGroup_id"" from ""Group_Group"" where ""SubGroup_id""=""L1"") as ""L2""
+			(select ""SuperGroup_id"" from ""Group_Group"" where ""SubGroup_id""=""L1"" and ""Relation""=0) as ""L2""
 		from
 			(
 			select
 				(select ""Name"" from ""Group"" where ""id""=""L0"") AS ""Name1"",
 				""Name0"",
-				(select ""SuperGroup_id"" from ""Group_Group"" where ""SubGroup_id""=""L0"") as ""L1""
+				(select ""SuperGroup_id"" from ""Group_Group"" where ""SubGroup_id""=""L0"" and ""Relation""=0) as ""L1""
 			from
 				(
 				select

@@ -240,15 +240,32 @@ namespace SEATrayIcon
         public void MenuStart_Click(System.Object sender, RoutedEventArgs e)
         {   // запуск службы
             // Start and Stop may throw if the state changed since the menu was refreshed, or if
-            // the user lacks rights to control the service. The menu states from RefreshMenu only
-            // narrow that window.
-            service.Start();
+            // the user lacks rights to control the service; the error is shown as a tray message.
+            // A paused service is continued rather than started.
+            try
+            {
+                if (state == ServiceControllerStatus.Paused)
+                    service.Continue();
+                else
+                    service.Start();
+            }
+            catch (Exception ex)
+            {
+                ShowMessage(ex.Message, NotificationIcon.Error);
+            }
         }
 
         public void MenuStop_Click(System.Object sender, RoutedEventArgs e)
         {
             // остановка службы
-            service.Stop();
+            try
+            {
+                service.Stop();
+            }
+            catch (Exception ex)
+            {
+                ShowMessage(ex.Message, NotificationIcon.Error);
+            }
         }
 
         /// <summary>
@@ -473,6 +490,8 @@ namespace SEATrayIcon
                 {
                     if (!MessagePipe.IsConnected)
                     {
+                        MessagePipe.Dispose();
+                        MessagePipe = new NamedPipeClientStream(".", "EServerMessages", PipeDirection.InOut);
                         MessagePipe.Connect(1000);
                         if (MessagePipe.IsConnected)
                         {
@@ -575,8 +594,10 @@ namespace SEATrayIcon
         public void tmr_Elapsed(Object o, ElapsedEventArgs e)
         {
             // The timer is disabled during the handler so a slow file or service call cannot start
-            // overlapping passes. It is re-enabled at the end.
+            // overlapping passes. It is re-enabled in the finally block, also when the pass throws.
             tmr.Enabled = false;
+            try
+            {
             // проверка на необходимость проведения профилактики
             DateTime LastProphilaxyDate = DateTime.Now;
             int ProphilaxyPeriod = 90;
@@ -674,7 +695,11 @@ namespace SEATrayIcon
                     }
                     ));
             }
-            tmr.Enabled = true;
+            }
+            finally
+            {
+                tmr.Enabled = true;
+            }
         }
 
         bool Alarm;

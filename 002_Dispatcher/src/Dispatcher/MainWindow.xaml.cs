@@ -2225,20 +2225,20 @@ select
 		""Name2"",
 		""Name1"",
 		""Name0"",
-		(select ""SuperGroup_id"" from ""Group_Group"" where ""SubGroup_id""=""L2"") as ""L3""
+		(select ""SuperGroup_id"" from ""Group_Group"" where ""SubGroup_id""=""L2"" and ""Relation""=0) as ""L3""
 	from
 		(
 		select 
 			(select ""Name"" from ""Group"" where ""id""=""L1"") as ""Name2"",
 			""Name1"",
 			""Name0"",
-			(select ""SuperGroup_id"" from ""Group_Group"" where ""SubGroup_id""=""L1"") as ""L2""
+			(select ""SuperGroup_id"" from ""Group_Group"" where ""SubGroup_id""=""L1"" and ""Relation""=0) as ""L2""
 		from
 			(
 			select
 				(select ""Name"" from ""Group"" where ""id""=""L0"") AS ""Name1"",
 				""Name0"",
-				(select ""SuperGroup_id"" from ""Group_Group"" where ""SubGroup_id""=""L0"") as ""L1""
+				(select ""SuperGroup_id"" from ""Group_Group"" where ""SubGroup_id""=""L0"" and ""Relation""=0) as ""L1""
 			from
 				(
 				select
@@ -2280,20 +2280,20 @@ select
 		""Name2"",
 		""Name1"",
 		""Name0"",
-		(select ""SuperGroup_id"" from ""Group_Group"" where ""SubGroup_id""=""L2"") as ""L3""
+		(select ""SuperGroup_id"" from ""Group_Group"" where ""SubGroup_id""=""L2"" and ""Relation""=0) as ""L3""
 	from
 		(
 		select 
 			(select ""Name"" from ""Group"" where ""id""=""L1"") as ""Name2"",
 			""Name1"",
 			""Name0"",
-			(select ""SuperGroup_id"" from ""Group_Group"" where ""SubGroup_id""=""L1"") as ""L2""
+			(select ""SuperGroup_id"" from ""Group_Group"" where ""SubGroup_id""=""L1"" and ""Relation""=0) as ""L2""
 		from
 			(
 			select
 				(select ""Name"" from ""Group"" where ""id""=""L0"") AS ""Name1"",
 				""Name0"",
-				(select ""SuperGroup_id"" from ""Group_Group"" where ""SubGroup_id""=""L0"") as ""L1""
+				(select ""SuperGroup_id"" from ""Group_Group"" where ""SubGroup_id""=""L0"" and ""Relation""=0) as ""L1""
 			from
 				(
 				select
@@ -2335,20 +2335,20 @@ select
 		""Name2"",
 		""Name1"",
 		""Name0"",
-		(select ""SuperGroup_id"" from ""Group_Group"" where ""SubGroup_id""=""L2"") as ""L3""
+		(select ""SuperGroup_id"" from ""Group_Group"" where ""SubGroup_id""=""L2"" and ""Relation""=0) as ""L3""
 	from
 		(
 		select 
 			(select ""Name"" from ""Group"" where ""id""=""L1"") as ""Name2"",
 			""Name1"",
 			""Name0"",
-			(select ""SuperGroup_id"" from ""Group_Group"" where ""SubGroup_id""=""L1"") as ""L2""
+			(select ""SuperGroup_id"" from ""Group_Group"" where ""SubGroup_id""=""L1"" and ""Relation""=0) as ""L2""
 		from
 			(
 			select
 				(select ""Name"" from ""Group"" where ""id""=""L0"") AS ""Name1"",
 				""Name0"",
-				(select ""SuperGroup_id"" from ""Group_Group"" where ""SubGroup_id""=""L0"") as ""L1""
+				(select ""SuperGroup_id"" from ""Group_Group"" where ""SubGroup_id""=""L0"" and ""Relation""=0) as ""L1""
 			from
 				(
 				select

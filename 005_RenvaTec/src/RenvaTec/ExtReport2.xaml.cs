@@ -58,20 +58,20 @@ namespace RenvaTec
         "\t\t\"Name2\",\r\n" +
         "\t\t\"Name1\",\r\n" +
         "\t\t\"Name0\",\r\n" +
-        "\t\t(select \"SuperGroup_id\" from \"Group_Group\" where \"SubGroup_id\"=\"L2\") as \"L3\"\r\n" +
+        "\t\t(select \"SuperGroup_id\" from \"Group_Group\" where \"SubGroup_id\"=\"L2\" and \"Relation\"=0) as \"L3\"\r\n" +
         "\tfrom\r\n" +
         "\t\t(\r\n" +
         "\t\tselect \r\n" +
         "\t\t\t(select \"Name\" from \"Group\" where \"id\"=\"L1\") as \"Name2\",\r\n" +
         "\t\t\t\"Name1\",\r\n" +
         "\t\t\t\"Name0\",\r\n" +
-        "\t\t\t(select \"SuperGroup_id\" from \"Group_Group\" where \"SubGroup_id\"=\"L1\") as \"L2\"\r\n" +
+        "\t\t\t(select \"SuperGroup_id\" from \"Group_Group\" where \"SubGroup_id\"=\"L1\" and \"Relation\"=0) as \"L2\"\r\n" +
         "\t\tfrom\r\n" +
         "\t\t\t(\r\n" +
         "\t\t\tselect\r\n" +
         "\t\t\t\t(select \"Name\" from \"Group\" where \"id\"=\"L0\") AS \"Name1\",\r\n" +
         "\t\t\t\t\"Name0\",\r\n" +
-        "\t\t\t\t(select \"SuperGroup_id\" from \"Group_Group\" where \"SubGroup_id\"=\"L0\") as \"L1\"\r\n" +
+        "\t\t\t\t(select \"SuperGroup_id\" from \"Group_Group\" where \"SubGroup_id\"=\"L0\" and \"Relation\"=0) as \"L1\"\r\n" +
         "\t\t\tfrom\r\n" +
         "\t\t\t\t(\r\n" +
         "\t\t\t\tselect\r\n" +

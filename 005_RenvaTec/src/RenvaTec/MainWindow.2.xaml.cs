@@ -238,7 +238,7 @@ namespace RenvaTec
                                 // The Address column joins up to five group names with ", ". The
                                 // outermost group comes first, down to the group the meter's
                                 // account point belongs to. Each level climbs one step through
-                                // Group_Group from SubGroup to SuperGroup. Only the first step
+                                // Group_Group from SubGroup to SuperGroup. Every step
                                 // requires Relation=0. A missing level yields a null name, which
                                 // ARRAY_TO_STRING leaves out.
                                 DataTable Temp = db.Query("SELECT \"id\", \"State\", \"Read\", \"Time\", \"Counter_id\", (select ARRAY_TO_STRING(ARRAY[\"Name4\", \"Name3\", \"Name2\", \"Name1\", \"Name0\"],', ') from\r\n" +
@@ -256,20 +256,20 @@ namespace RenvaTec
 "		\"Name2\",\r\n" +
 "		\"Name1\",\r\n" +
 "		\"Name0\",\r\n" +
-"		(select \"SuperGroup_id\" from \"Group_Group\" where \"SubGroup_id\"=\"L2\") as \"L3\"\r\n" +
+"		(select \"SuperGroup_id\" from \"Group_Group\" where \"SubGroup_id\"=\"L2\" and \"Relation\"=0) as \"L3\"\r\n" +
 "	from\r\n" +
 "		(\r\n" +
 "		select \r\n" +
 "			(select \"Name\" from \"Group\" where \"id\"=\"L1\") as \"Name2\",\r\n" +
 "			\"Name1\",\r\n" +
 "			\"Name0\",\r\n" +
-"			(select \"SuperGroup_id\" from \"Group_Group\" where \"SubGroup_id\"=\"L1\") as \"L2\"\r\n" +
+"			(select \"SuperGroup_id\" from \"Group_Group\" where \"SubGroup_id\"=\"L1\" and \"Relation\"=0) as \"L2\"\r\n" +
 "		from\r\n" +
 "			(\r\n" +
 "			select\r\n" +
 "				(select \"Name\" from \"Group\" where \"id\"=\"L0\") AS \"Name1\",\r\n" +
 "				\"Name0\",\r\n" +
-"				(select \"SuperGroup_id\" from \"Group_Group\" where \"SubGroup_id\"=\"L0\") as \"L1\"\r\n" +
+"				(select \"SuperGroup_id\" from \"Group_Group\" where \"SubGroup_id\"=\"L0\" and \"Relation\"=0) as \"L1\"\r\n" +
 "			from\r\n" +
 "				(\r\n" +
 "				select\r\n" +
@@ -323,20 +323,20 @@ namespace RenvaTec
 "		\"Name2\",\r\n" +
 "		\"Name1\",\r\n" +
 "		\"Name0\",\r\n" +
-"		(select \"SuperGroup_id\" from \"Group_Group\" where \"SubGroup_id\"=\"L2\") as \"L3\"\r\n" +
+"		(select \"SuperGroup_id\" from \"Group_Group\" where \"SubGroup_id\"=\"L2\" and \"Relation\"=0) as \"L3\"\r\n" +
 "	from\r\n" +
 "		(\r\n" +
 "		select \r\n" +
 "			(select \"Name\" from \"Group\" where \"id\"=\"L1\") as \"Name2\",\r\n" +
 "			\"Name1\",\r\n" +
 "			\"Name0\",\r\n" +
-"			(select \"SuperGroup_id\" from \"Group_Group\" where \"SubGroup_id\"=\"L1\") as \"L2\"\r\n" +
+"			(select \"SuperGroup_id\" from \"Group_Group\" where \"SubGroup_id\"=\"L1\" and \"Relation\"=0) as \"L2\"\r\n" +
 "		from\r\n" +
 "			(\r\n" +
 "			select\r\n" +
 "				(select \"Name\" from \"Group\" where \"id\"=\"L0\") AS \"Name1\",\r\n" +
 "				\"Name0\",\r\n" +
-"				(select \"SuperGroup_id\" from \"Group_Group\" where \"SubGroup_id\"=\"L0\") as \"L1\"\r\n" +
+"				(select \"SuperGroup_id\" from \"Group_Group\" where \"SubGroup_id\"=\"L0\" and \"Relation\"=0) as \"L1\"\r\n" +
 "			from\r\n" +
 "				(\r\n" +
 "				select\r\n" +

@@ -53,8 +53,8 @@ namespace RenvaTec
             if (Result.Rows[0]["Category_id"].ToString() == "1")
             {
                 // The Address column climbs from the point's address group through up to five
-                // levels of Group_Group parents. Only the first step requires Relation=0, and
-                // later steps take any parent link. ARRAY_TO_STRING drops NULL names, so a chain
+                // levels of Group_Group parents. Every step requires Relation=0.
+                // ARRAY_TO_STRING drops NULL names, so a chain
                 // that is only two groups deep gives "Parent, Group" rather than empty slots.
                 // Names above the fifth level are cut off.
                 CountersList.CountersList.DataContext = db.Query(@"select  ""Comment"", (select ""State"" from ""Counter"" where ""Counter"".""AccountPoint""=""AccountPoint"".""id"") as ""State"", ""AccountPoint"".""id"",
@@ -73,20 +73,20 @@ select
 		""Name2"",
 		""Name1"",
 		""Name0"",
-		(select ""SuperGroup_id"" from ""Group_Group"" where ""SubGroup_id""=""L2"") as ""L3""
+		(select ""SuperGroup_id"" from ""Group_Group"" where ""SubGroup_id""=""L2"" and ""Relation""=0) as ""L3""
 	from
 		(
 		select 
 			(select ""Name"" from ""Group"" where ""id""=""L1"") as ""Name2"",
 			""Name1"",
 			""Name0"",
-			(select ""SuperGroup_id"" from ""Group_Group"" where ""SubGroup_id""=""L1"") as ""L2""
+			(select ""SuperGroup_id"" from ""Group_Group"" where ""SubGroup_id""=""L1"" and ""Relation""=0) as ""L2""
 		from
 			(
 			select
 				(select ""Name"" from ""Group"" where ""id""=""L0"") AS ""Name1"",
 				""Name0"",
-				(select ""SuperGroup_id"" from ""Group_Group"" where ""SubGroup_id""=""L0"") as ""L1""
+				(select ""SuperGroup_id"" from ""Group_Group"" where ""SubGroup_id""=""L0"" and ""Relation""=0) as ""L1""
 			from
 				(
 				select
@@ -154,20 +154,20 @@ select
 		""Name2"",
 		""Name1"",
 		""Name0"",
-		(select ""SuperGroup_id"" from ""Group_Group"" where ""SubGroup_id""=""L2"") as ""L3""
+		(select ""SuperGroup_id"" from ""Group_Group"" where ""SubGroup_id""=""L2"" and ""Relation""=0) as ""L3""
 	from
 		(
 		select 
 			(select ""Name"" from ""Group"" where ""id""=""L1"") as ""Name2"",
 			""Name1"",
 			""Name0"",
-			(select ""SuperGroup_id"" from ""Group_Group"" where ""SubGroup_id""=""L1"") as ""L2""
+			(select ""SuperGroup_id"" from ""Group_Group"" where ""SubGroup_id""=""L1"" and ""Relation""=0) as ""L2""
 		from
 			(
 			select
 				(select ""Name"" from ""Group"" where ""id""=""L0"") AS ""Name1"",
 				""Name0"",
-				(select ""SuperGroup_id"" from ""Group_Group"" where ""SubGroup_id""=""L0"") as ""L1""
+				(select ""SuperGroup_id"" from ""Group_Group"" where ""SubGroup_id""=""L0"" and ""Relation""=0) as ""L1""
 			from
 				(
 				select
@@ -225,20 +225,20 @@ select
 		""Name2"",
 		""Name1"",
 		""Name0"",
-		(select ""SuperGroup_id"" from ""Group_Group"" where ""SubGroup_id""=""L2"") as ""L3""
+		(select ""SuperGroup_id"" from ""Group_Group"" where ""SubGroup_id""=""L2"" and ""Relation""=0) as ""L3""
 	from
 		(
 		select 
 			(select ""Name"" from ""Group"" where ""id""=""L1"") as ""Name2"",
 			""Name1"",
 			""Name0"",
-			(select ""SuperGroup_id"" from ""Group_Group"" where ""SubGroup_id""=""L1"") as ""L2""
+			(select ""SuperGroup_id"" from ""Group_Group"" where ""SubGroup_id""=""L1"" and ""Relation""=0) as ""L2""
 		from
 			(
 			select
 				(select ""Name"" from ""Group"" where ""id""=""L0"") AS ""Name1"",
 				""Name0"",
-				(select ""SuperGroup_id"" from ""Group_Group"" where ""SubGroup_id""=""L0"") as ""L1""
+				(select ""SuperGroup_id"" from ""Group_Group"" where ""SubGroup_id""=""L0"" and ""Relation""=0) as ""L1""
 			from
 				(
 				select
@@ -315,20 +315,20 @@ select
 		""Name2"",
 		""Name1"",
 		""Name0"",
-		(select ""SuperGroup_id"" from ""Group_Group"" where ""SubGroup_id""=""L2"") as ""L3""
+		(select ""SuperGroup_id"" from ""Group_Group"" where ""SubGroup_id""=""L2"" and ""Relation""=0) as ""L3""
 	from
 		(
 		select 
 			(select ""Name"" from ""Group"" where ""id""=""L1"") as ""Name2"",
 			""Name1"",
 			""Name0"",
-			(select ""SuperGroup_id"" from ""Group_Group"" where ""SubGroup_id""=""L1"") as ""L2""
+			(select ""SuperGroup_id"" from ""Group_Group"" where ""SubGroup_id""=""L1"" and ""Relation""=0) as ""L2""
 		from
 			(
 			select
 				(select ""Name"" from ""Group"" where ""id""=""L0"") AS ""Name1"",
 				""Name0"",
-				(select ""SuperGroup_id"" from ""Group_Group"" where ""SubGroup_id""=""L0"") as ""L1""
+				(select ""SuperGroup_id"" from ""Group_Group"" where ""SubGroup_id""=""L0"" and ""Relation""=0) as ""L1""
 			from
 				(
 				select

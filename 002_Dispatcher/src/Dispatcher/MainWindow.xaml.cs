@@ -3331,8 +3331,7 @@ from ""AccountPoint"" where exists (select * from ""Group_Element"" where ""Grou
 			// and the workbook is never built.
 			if(excelApp==null)
 			{
-				MessageBox.Show("Не удалось создать экземпляр Excel, возможно это приложение не установлено.",
-					"Ошибка", MessageBoxButton.OK, MessageBoxImage.Hand);
+				wnd.SetError("Не удалось создать экземпляр Excel, возможно это приложение не установлено.");
 				return;
 			}
 

@@ -614,7 +614,7 @@ namespace RenvaTec
 
             if (x == null)
             {
-                MessageBox.Show("Не удалось создать экземпляр Excel, возможно это приложение не установлено.", "Ошибка", MessageBoxButton.OK, MessageBoxImage.Hand);
+                p.SetError("Не удалось создать экземпляр Excel, возможно это приложение не установлено.");
                 return;
 
             }

@@ -724,7 +724,7 @@ namespace RenvaTec
             }
             if (excelApp == null)
             {
-                MessageBox.Show("Не удалось создать экземпляр Excel, возможно это приложение не установлено.", "Ошибка", MessageBoxButton.OK, MessageBoxImage.Hand);
+                epw.SetError("Не удалось создать экземпляр Excel, возможно это приложение не установлено.");
                 return;
             }
 

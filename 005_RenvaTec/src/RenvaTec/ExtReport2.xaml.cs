@@ -209,8 +209,7 @@ namespace RenvaTec
             }
             if (oXL == null)
             {
-                System.Windows.MessageBox.Show("Не удалось создать экземпляр Excel, возможно это приложение не установлено.",
-                    "Ошибка", MessageBoxButton.OK, MessageBoxImage.Error);
+                wnd.SetError("Не удалось создать экземпляр Excel, возможно это приложение не установлено.");
                 return;
             }
 

@@ -2540,7 +2540,7 @@ namespace RenvaTec
             {
                 ex1 = null;
             }
-            if (ex1 == null) { System.Windows.MessageBox.Show("Не удалось создать экземпляр Excel, возможно это приложение не установлено.", "Ошибка", MessageBoxButton.OK, MessageBoxImage.Hand); return; }
+            if (ex1 == null) { ew.SetError("Не удалось создать экземпляр Excel, возможно это приложение не установлено."); return; }
 
             Microsoft.Office.Interop.Excel.Workbook wb;
             try

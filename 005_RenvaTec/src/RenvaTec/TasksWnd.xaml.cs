@@ -654,7 +654,7 @@ namespace RenvaTec
             }
             if (excel == null)
             {
-                MessageBox.Show("Не удалось создать экземпляр Excel, возможно это приложение не установлено.", "Ошибка", MessageBoxButton.OK, MessageBoxImage.Error);
+                progress.SetError("Не удалось создать экземпляр Excel, возможно это приложение не установлено.");
                 return;
             }
 

@@ -568,6 +568,7 @@ namespace RenvaTec
 				GridView gv = null;
 				double Total = 0.0;
 				int ColumnCount = 0;
+				int RowsCount = 0;
 				double j1 = 0;
 
 				Dispatcher.Invoke(new System.Windows.Forms.MethodInvoker(delegate() {
@@ -576,6 +577,7 @@ namespace RenvaTec
 					// and 10 rows give 70, and each written cell adds 1/70 to the bar.
 					Total = gv.Columns.Count * ConsumersList.Items.Count;
 					ColumnCount = gv.Columns.Count;
+					RowsCount = ConsumersList.Items.Count;
 				}));
 				int i = 0;
 				int j2 = 0;
@@ -654,7 +656,7 @@ namespace RenvaTec
 				// оформяем рамками
 				strb.Clear();
 				// The bordered block runs from the header row down by one row per list item.
-				strb.AppendFormat("{0}{1:D}", (char)(66 + j2 - 1), TableRow + ConsumersList.Items.Count);
+				strb.AppendFormat("{0}{1:D}", (char)(66 + j2 - 1), TableRow + RowsCount);
 				aRange = excelWorksheet.Range["B" + TableRow, strb.ToString()];
 				aRange.Borders[Microsoft.Office.Interop.Excel.XlBordersIndex.xlDiagonalDown].LineStyle = Microsoft.Office.Interop.Excel.Constants.xlNone;
 				aRange.Borders[Microsoft.Office.Interop.Excel.XlBordersIndex.xlDiagonalUp].LineStyle = Microsoft.Office.Interop.Excel.Constants.xlNone;

@@ -2637,9 +2637,10 @@ namespace RenvaTec
                 double total = 0;
                 double curr = 0;
                 int colcount = 0;
+                int rowcount = 0;
                 // total is the number of cells, used for the progress percentage. For example, 4
                 // columns × 10 rows gives 40; after 10 cells the bar shows 25.
-                Dispatcher.Invoke(new System.Windows.Forms.MethodInvoker(() => { gv = (GridView)mList.View; total = gv.Columns.Count * mList.Items.Count; colcount = gv.Columns.Count; }));
+                Dispatcher.Invoke(new System.Windows.Forms.MethodInvoker(() => { gv = (GridView)mList.View; total = gv.Columns.Count * mList.Items.Count; colcount = gv.Columns.Count; rowcount = mList.Items.Count; }));
 
                 int i = 0;
                 int hitem = 0;
@@ -2781,7 +2782,7 @@ namespace RenvaTec
                 r.Interior.Color = System.Drawing.ColorTranslator.ToOle(System.Drawing.Color.FromArgb(217, 217, 217));
                 gbuilder.Clear();
                 // Borders cover the header row plus one row per list item.
-                gbuilder.AppendFormat("{0}{1:D}", (char)(66 + hitem - 1), rowindex + mList.Items.Count);
+                gbuilder.AppendFormat("{0}{1:D}", (char)(66 + hitem - 1), rowindex + rowcount);
                 r = ws.Range["B" + rowindex, gbuilder.ToString()];
                 r.Borders[XlBordersIndex.xlDiagonalDown].LineStyle = XlLineStyle.xlLineStyleNone;
                 r.Borders[XlBordersIndex.xlDiagonalUp].LineStyle = XlLineStyle.xlLineStyleNone;
@@ -2827,21 +2828,21 @@ namespace RenvaTec
                     // The chart assumes the layout of the exported table: column B holds the dates
                     // and C, D and E the values. D and E are added only when the graph holds
                     // second and third series, as in mix mode.
-                    srs.XValues = ws.Range["B" + (rowindex + 1), "B" + (rowindex + mList.Items.Count)];
-                    srs.Values = ws.Range["C" + (rowindex + 1), "C" + (rowindex + mList.Items.Count)];
+                    srs.XValues = ws.Range["B" + (rowindex + 1), "B" + (rowindex + rowcount)];
+                    srs.Values = ws.Range["C" + (rowindex + 1), "C" + (rowindex + rowcount)];
 
                     if ((gr.LineArea.Datum2 as System.Collections.Generic.List<System.Windows.Point>).Count > 0)
                     {
                         srs = coll.NewSeries();
-                        srs.XValues = ws.Range["B" + (rowindex + 1), "B" + (rowindex + mList.Items.Count)];
-                        srs.Values = ws.Range["D" + (rowindex + 1), "D" + (rowindex + mList.Items.Count)];
+                        srs.XValues = ws.Range["B" + (rowindex + 1), "B" + (rowindex + rowcount)];
+                        srs.Values = ws.Range["D" + (rowindex + 1), "D" + (rowindex + rowcount)];
                     }
 
                     if ((gr.LineArea.Datum3 as System.Collections.Generic.List<System.Windows.Point>).Count > 0)
                     {
                         srs = coll.NewSeries();
-                        srs.XValues = ws.Range["B" + (rowindex + 1), "B" + (rowindex + mList.Items.Count)];
-                        srs.Values = ws.Range["E" + (rowindex + 1), "E" + (rowindex + mList.Items.Count)];
+                        srs.XValues = ws.Range["B" + (rowindex + 1), "B" + (rowindex + rowcount)];
+                        srs.Values = ws.Range["E" + (rowindex + 1), "E" + (rowindex + rowcount)];
 
                     }
                 }

@@ -769,6 +769,7 @@ namespace RenvaTec
                 double total = 0;
                 double done = 0;
                 int columnCount = 0;
+                int rowsCount = 0;
                 Dispatcher.Invoke(new System.Windows.Forms.MethodInvoker(delegate
                 {
                     view = (GridView)ResultsList.View;
@@ -776,6 +777,7 @@ namespace RenvaTec
                     // for cells actually written.
                     total = view.Columns.Count * ResultsList.Items.Count;
                     columnCount = view.Columns.Count;
+                    rowsCount = ResultsList.Items.Count;
                 }));
                 TaskActivationConverter activationConverter = new TaskActivationConverter();
                 TaskTargetConverter targetConverter = new TaskTargetConverter();
@@ -889,7 +891,7 @@ namespace RenvaTec
                 cellName.Clear();
                 // The bordered block runs from the header row down to the last data row. For
                 // example, header row 10 with 4 items gives B10..D14.
-                cellName.AppendFormat("{0}{1:D}", (char)(66 + column - 1), row + ResultsList.Items.Count);
+                cellName.AppendFormat("{0}{1:D}", (char)(66 + column - 1), row + rowsCount);
                 range = sheet.Range["B" + row, cellName.ToString()];
                 range.Borders[Excel.XlBordersIndex.xlDiagonalDown].LineStyle = Excel.Constants.xlNone;
                 range.Borders[Excel.XlBordersIndex.xlDiagonalUp].LineStyle = Excel.Constants.xlNone;

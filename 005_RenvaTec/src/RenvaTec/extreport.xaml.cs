@@ -282,6 +282,8 @@ namespace RenvaTec
             try
             {
                 Year = int.Parse(YearEdt.Text);
+                if (Year < DateTime.MinValue.Year || Year > DateTime.MaxValue.Year)
+                    throw new ArgumentOutOfRangeException();
             }
             catch (Exception)
             {
@@ -461,7 +463,11 @@ namespace RenvaTec
             string Month = "";
             int Year = DateTime.Now.Year;
             Month = ((ComboBoxItem)MonthCombo.SelectedItem).Content.ToString();
-            Year = int.Parse(YearEdt.Text);
+            if (!int.TryParse(YearEdt.Text, out Year))
+            {
+                MessageBox.Show("Не верно задан год", "Ошибка", MessageBoxButton.OK, MessageBoxImage.Error);
+                return;
+            }
             
             Main.CountersList.AddCell(table, curRow, "Год:");
             // The legend is appended to the year and month values so that it sits beside them in

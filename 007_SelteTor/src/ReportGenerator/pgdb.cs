@@ -43,6 +43,8 @@ namespace ReportGenerator
 
         public bool Connect(string Server, string Port, string DataBase, string User, string Password, bool Pooling = true)
         {           
+            if (m_Connection != null && m_Connection.State == ConnectionState.Open)
+                Disconnect();
             m_Connection = new NpgsqlConnection();
 
             m_Server = Server;
@@ -57,9 +59,6 @@ namespace ReportGenerator
             m_Connection.ConnectionString = "Server=" + m_Server + ";Port=" + m_Port + ";User Id=" + m_Login + ";Password=" + m_Pass + ";Database=" + m_BaseName + ";CommandTimeout=120;Encoding=windows-1251;Client Encoding=WIN1251";
             if (!Pooling)
                 m_Connection.ConnectionString += ";Pooling=False";
-            // The connection was just created above, so it is never open at this point.
-            if (m_Connection.State == ConnectionState.Open)
-                 Disconnect();
             try
             {
                 m_Connection.Open();
@@ -93,8 +92,7 @@ namespace ReportGenerator
 
         public bool Disconnect()
         {
-            // After a successful disconnect m_Connection is null, so a later Query throws until
-            // Connect runs again. Pools are cleared so that a later Open starts a new session.
+            // After a successful disconnect m_Connection is null until Connect runs again. Pools are cleared so that a later Open starts a new session.
             if (m_Connection == null)
                 return false;
             NpgsqlConnection.ClearPool(m_Connection);
@@ -149,7 +147,7 @@ namespace ReportGenerator
         {
             Errors.Clear();
 
-            if (m_Connection.State == ConnectionState.Open)
+            if (m_Connection != null && m_Connection.State == ConnectionState.Open)
             {
                 try
                 {

@@ -153,6 +153,9 @@ namespace Tests
             ServerRMIDefs.ServerDevice u = new ServerRMIDefs.ServerDevice();
             u.FromXML(Xml("<device type=\"4\" name=\"USB-0\"><state>Запущено</state></device>"));
             Assert.Equal(("USB", "Запущено"), (u.TextType, u.State));
+            ServerRMIDefs.ServerDevice uback = new ServerRMIDefs.ServerDevice();
+            uback.FromXML(Xml(u.ToXMLString()));
+            Assert.Equal((4, "USB-0"), (uback.Type, uback.Name));
             Assert.Equal("<device type=\"0\" name=\"\">\n</device>", new ServerRMIDefs.ServerDevice().ToXMLString());
         }
 

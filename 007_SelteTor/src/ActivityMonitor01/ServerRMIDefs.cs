@@ -2221,10 +2221,7 @@ namespace ActivityMonitor01
             public virtual string ToXMLString()
                 {
                 string str = "<device type=\"" + Type + "\" name=\"" + Name + "\">\n";
-                if ( Type == 0 )
-                    {
-                    str += "</device>";
-                    }
+                str += "</device>";
 
                 return str;
                 }

@@ -160,13 +160,12 @@ namespace RenvaTec
             // the new-task editor.
             Main.PropertiesPane.MainGrid.ColumnDefinitions[3].Width = new GridLength(1, GridUnitType.Star);
             Main.PropertiesPane.TaskShowName.Content = "Новая задача";
-            // In counter mode the new task is pre-filled with the selected counter. It relies on
-            // that account point having at least one Counter row.
+            // In counter mode the new task is pre-filled with the selected counter.
             if (ShowType.SelectedIndex == 2 && Main.LastCounter != 0)
             {
                 DataTable counter = Main.db.Query("SELECT \"id\", \"Serial\" FROM \"Counter\" WHERE \"AccountPoint\"=" + Main.LastCounter);
                 Main.PropertiesPane.TaskCounterEdt.Tag = Main.LastCounter;
-                Main.PropertiesPane.TaskCounterEdt.Text = counter.Rows[0][1].ToString();
+                Main.PropertiesPane.TaskCounterEdt.Text = (counter != null && counter.Rows.Count > 0) ? counter.Rows[0][1].ToString() : "";
             }
         }
 

@@ -811,9 +811,9 @@ namespace ProphilaxyTool
                     SetStage("BackupBase", "ошибка");
                     return -1;
                 }
-                // The command is sent to cmd as one line, and stdin is closed afterwards so that
-                // cmd exits once the command finishes. Otherwise the output loop below would never
-                // reach end of stream.
+                // The command is sent to cmd as one line, followed by an exit that passes on its
+                // error level, and stdin is closed afterwards so that cmd exits once the command
+                // finishes. Otherwise the output loop below would never reach end of stream.
                 p.StandardInput.WriteLine(Cmd);
                 p.StandardInput.WriteLine("exit %ERRORLEVEL%");
                 p.StandardInput.Flush();

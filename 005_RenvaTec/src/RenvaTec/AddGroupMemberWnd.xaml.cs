@@ -29,6 +29,7 @@ namespace RenvaTec
         private void Window_Loaded(object sender, RoutedEventArgs e)
         {
             DataTable D = Main.db.Query("SELECT * FROM \"Category\"");
+            if (D == null) return;
             comboBox1.Items.Clear();
             for (int i = 0; i < D.Rows.Count; i++)
             {
@@ -49,6 +50,7 @@ namespace RenvaTec
             // A top-level group is one with no direct supergroup (Relation=0).
             DataTable D = Main.db.Query("SELECT \"id\", \"Name\", (SELECT \"SuperGroup_id\" FROM \"Group_Group\" WHERE \"Group_Group\".\"SubGroup_id\"=\"Group\".\"id\" AND \"Group_Group\".\"Relation\"=0) AS \"Parent\" FROM \"Group\" WHERE \"Category_id\"=@id ORDER BY \"Name\"",
                 new NpgsqlParameter("id", ((ComboBoxItem)comboBox1.SelectedItem).Tag));
+            if (D == null) return;
             for (int i = 0; i < D.Rows.Count; i++)
             {
                 if (D.Rows[i]["Parent"].ToString() != "") continue;

@@ -522,7 +522,16 @@ namespace ProphilaxyTool
             }
             if (Status == System.ServiceProcess.ServiceControllerStatus.Running)
             {
-                j.Stop();
+                try
+                {
+                    j.Stop();
+                }
+                catch (Exception e)
+                {
+                    MessageBox.Show(e.Message);
+                    SetStage("StopService", "ошибка");
+                    return -1;
+                }
                 // Waits without a timeout. The next stage only starts after the service has really
                 // stopped.
                 j.WaitForStatus(System.ServiceProcess.ServiceControllerStatus.Stopped);

@@ -23,7 +23,7 @@ using SEAGraphics = Dispatcher;
 namespace Dispatcher
 {
 	/// <summary>
-	/// Interaction logic for Window1.xaml
+	/// Interaction logic for MainWindow.xaml
 	/// </summary>
 	public partial class MainWindow : Window, SLibDLLLib.ISLIBEventLogger, Dispatcher.Panes.GraphicsListener, SEAGraphics.GraphicWndListener
 	{
@@ -354,7 +354,7 @@ namespace Dispatcher
 
 				// Notifications are switched on last, after the trees and database exist, because
 				// the handlers query the database.
-				this.RMIServer.OnNotification=(ActivityMonitor01.ServerRMIDefs._OnNotification)OnNotification;
+				this.RMIServer.OnNotification=OnNotification;
 				this.RMIServer.SetNotifications(true);
 				this.RMIServer.SetEventNotifications(true);
 				this.g_gnc.db=this.db;
@@ -1843,7 +1843,7 @@ from ""AccountPoint"" where exists (select * from ""Group_Element"" where ""Rela
 			dbThread.Join();
 			RefreshTrees();
 
-			RMIServer.OnNotification=(ActivityMonitor01.ServerRMIDefs._OnNotification)OnNotification;
+			RMIServer.OnNotification=OnNotification;
 			RMIServer.SetNotifications(true);
 			RMIServer.SetEventNotifications(true);
 			g_gnc.db=db;
@@ -2396,17 +2396,17 @@ from ""AccountPoint"" where exists (select * from ""Group_Element"" where ""Grou
             {
                 int Account_id = (int)dtAccounts.Rows[j]["id"];
                 DateTime TheTime = DateTime.Now;
-                List<Point> index = GetCounterDatum(null, Begin, End, Account_id, Type, ref TheTime);
-                pnts.Add(index);
+                List<Point> Datum = GetCounterDatum(null, Begin, End, Account_id, Type, ref TheTime);
+                pnts.Add(Datum);
                 //	Сформируем список доступных меток времени
 
-                for (int i = 0; i < index.Count; i++)
+                for (int i = 0; i < Datum.Count; i++)
                 {
                     // Builds the union of timestamps over all points. IndexOf is linear, so this
                     // step is quadratic in the number of timestamps.
-                    if (times.IndexOf(index[i].X) == -1)
+                    if (times.IndexOf(Datum[i].X) == -1)
                     {
-                        times.Add(index[i].X);
+                        times.Add(Datum[i].X);
                     }
                 }
                 if (CurTime > TheTime)
@@ -2613,7 +2613,7 @@ from ""AccountPoint"" where exists (select * from ""Group_Element"" where ""Grou
             System.Data.DataTable dtStartValue = null;
 
             double StartSum = 0;
-            string index = "Value";
+            string ValueColumn = "Value";
 
             switch (Type)
             {
@@ -2629,14 +2629,14 @@ from ""AccountPoint"" where exists (select * from ""Group_Element"" where ""Grou
                     // Names the column read in the loop below. Energy types read "Sum", power
                     // types read "Consumed" or "Generated", and the rest read the phase or "Value"
                     // column.
-                    index = "Sum";
+                    ValueColumn = "Sum";
                     // Takes the last cumulative sum recorded before the first day of the range as
                     // the base, so the first increment inside the range is measured from it.
                     dtStartValue =
                         db.Query("SELECT \"Date\", \"Sum\" FROM \"EnergyAC\" WHERE \"AccountPoint\"=" + CounterId + " AND DATE(\"Date\")<DATE('" + Begin.ToString() + "') ORDER BY \"Date\" DESC LIMIT 1");
                     if (dtStartValue != null && dtStartValue.Rows.Count > 0)
                     {
-                        StartSum = double.Parse(dtStartValue.Rows[0][index].ToString());
+                        StartSum = double.Parse(dtStartValue.Rows[0][ValueColumn].ToString());
                     }
 
                     // A base of 0 means there is no earlier reading. For active energy received
@@ -2659,12 +2659,12 @@ from ""AccountPoint"" where exists (select * from ""Group_Element"" where ""Grou
                         Wnd.ProfileGraph.LineArea.Units = "кВА";
                         Wnd.ProfileGraph.GistArea.Units = "кВА";
                     }
-                    index = "Sum";
+                    ValueColumn = "Sum";
                     dtStartValue =
                         db.Query("SELECT \"Date\", \"Sum\" FROM \"EnergyRC\" WHERE \"AccountPoint\"=" + CounterId + " AND DATE(\"Date\")<DATE('" + Begin.ToString() + "') ORDER BY \"Date\" DESC LIMIT 1");
                     if (dtStartValue != null && dtStartValue.Rows.Count > 0)
                     {
-                        StartSum = double.Parse(dtStartValue.Rows[0][index].ToString());
+                        StartSum = double.Parse(dtStartValue.Rows[0][ValueColumn].ToString());
                     }
                     break;
 
@@ -2677,12 +2677,12 @@ from ""AccountPoint"" where exists (select * from ""Group_Element"" where ""Grou
                         Wnd.ProfileGraph.LineArea.Units = "кВт";
                         Wnd.ProfileGraph.GistArea.Units = "кВт";
                     }
-                    index = "Sum";
+                    ValueColumn = "Sum";
                     dtStartValue =
                         db.Query("SELECT \"Date\", \"Sum\" FROM \"EnergyAT\" WHERE \"AccountPoint\"=" + CounterId + " AND DATE(\"Date\")<DATE('" + Begin.ToString() + "') ORDER BY \"Date\" DESC LIMIT 1");
                     if (dtStartValue != null && dtStartValue.Rows.Count > 0)
                     {
-                        StartSum = double.Parse(dtStartValue.Rows[0][index].ToString());
+                        StartSum = double.Parse(dtStartValue.Rows[0][ValueColumn].ToString());
                     }
                     break;
 
@@ -2695,12 +2695,12 @@ from ""AccountPoint"" where exists (select * from ""Group_Element"" where ""Grou
                         Wnd.ProfileGraph.LineArea.Units = "кВА";
                         Wnd.ProfileGraph.GistArea.Units = "кВА";
                     }
-                    index = "Sum";
+                    ValueColumn = "Sum";
                     dtStartValue =
                         db.Query("SELECT \"Date\", \"Sum\" FROM \"EnergyRT\" WHERE \"AccountPoint\"=" + CounterId + " AND DATE(\"Date\")<DATE('" + Begin.ToString() + "') ORDER BY \"Date\" DESC LIMIT 1");
                     if (dtStartValue != null && dtStartValue.Rows.Count > 0)
                     {
-                        StartSum = double.Parse(dtStartValue.Rows[0][index].ToString());
+                        StartSum = double.Parse(dtStartValue.Rows[0][ValueColumn].ToString());
                     }
                     break;
 
@@ -2713,7 +2713,7 @@ from ""AccountPoint"" where exists (select * from ""Group_Element"" where ""Grou
                         Wnd.ProfileGraph.LineArea.Units = "кВт";
                         Wnd.ProfileGraph.GistArea.Units = "кВт";
                     }
-                    index = "Consumed";
+                    ValueColumn = "Consumed";
                     break;
 
                 case MeasureType.PowerRC:
@@ -2725,7 +2725,7 @@ from ""AccountPoint"" where exists (select * from ""Group_Element"" where ""Grou
                         Wnd.ProfileGraph.LineArea.Units = "кВА";
                         Wnd.ProfileGraph.GistArea.Units = "кВА";
                     }
-                    index = "Consumed";
+                    ValueColumn = "Consumed";
                     break;
 
                 case MeasureType.PowerAT:
@@ -2737,7 +2737,7 @@ from ""AccountPoint"" where exists (select * from ""Group_Element"" where ""Grou
                         Wnd.ProfileGraph.LineArea.Units = "кВт";
                         Wnd.ProfileGraph.GistArea.Units = "кВт";
                     }
-                    index = "Generated";
+                    ValueColumn = "Generated";
                     break;
 
                 case MeasureType.PowerRT:
@@ -2749,7 +2749,7 @@ from ""AccountPoint"" where exists (select * from ""Group_Element"" where ""Grou
                         Wnd.ProfileGraph.LineArea.Units = "кВА";
                         Wnd.ProfileGraph.GistArea.Units = "кВА";
                     }
-                    index = "Generated";
+                    ValueColumn = "Generated";
                     break;
 
                 case MeasureType.ProfileA:
@@ -2761,7 +2761,7 @@ from ""AccountPoint"" where exists (select * from ""Group_Element"" where ""Grou
                         Wnd.ProfileGraph.LineArea.Units = "кВт";
                         Wnd.ProfileGraph.GistArea.Units = "кВт";
                     }
-                    index = "Value";
+                    ValueColumn = "Value";
                     break;
 
                 case MeasureType.ProfileR:
@@ -2773,7 +2773,7 @@ from ""AccountPoint"" where exists (select * from ""Group_Element"" where ""Grou
                         Wnd.ProfileGraph.LineArea.Units = "кВА";
                         Wnd.ProfileGraph.GistArea.Units = "кВА";
                     }
-                    index = "Value";
+                    ValueColumn = "Value";
                     break;
 
                 case MeasureType.CurrentA:
@@ -2785,7 +2785,7 @@ from ""AccountPoint"" where exists (select * from ""Group_Element"" where ""Grou
                         Wnd.ProfileGraph.LineArea.Units = "А";
                         Wnd.ProfileGraph.GistArea.Units = "А";
                     }
-                    index = "A";
+                    ValueColumn = "A";
                     break;
 
                 case MeasureType.VoltageA:
@@ -2797,7 +2797,7 @@ from ""AccountPoint"" where exists (select * from ""Group_Element"" where ""Grou
                         Wnd.ProfileGraph.LineArea.Units = "В";
                         Wnd.ProfileGraph.GistArea.Units = "В";
                     }
-                    index = "A";
+                    ValueColumn = "A";
                     break;
 
                 case MeasureType.CurrentB:
@@ -2809,7 +2809,7 @@ from ""AccountPoint"" where exists (select * from ""Group_Element"" where ""Grou
                         Wnd.ProfileGraph.LineArea.Units = "А";
                         Wnd.ProfileGraph.GistArea.Units = "А";
                     }
-                    index = "B";
+                    ValueColumn = "B";
                     break;
 
                 case MeasureType.VoltageB:
@@ -2821,7 +2821,7 @@ from ""AccountPoint"" where exists (select * from ""Group_Element"" where ""Grou
                         Wnd.ProfileGraph.LineArea.Units = "В";
                         Wnd.ProfileGraph.GistArea.Units = "В";
                     }
-                    index = "B";
+                    ValueColumn = "B";
                     break;
 
                 case MeasureType.CurrentC:
@@ -2833,7 +2833,7 @@ from ""AccountPoint"" where exists (select * from ""Group_Element"" where ""Grou
                         Wnd.ProfileGraph.LineArea.Units = "А";
                         Wnd.ProfileGraph.GistArea.Units = "А";
                     }
-                    index = "C";
+                    ValueColumn = "C";
                     break;
 
                 case MeasureType.VoltageC:
@@ -2845,7 +2845,7 @@ from ""AccountPoint"" where exists (select * from ""Group_Element"" where ""Grou
                         Wnd.ProfileGraph.LineArea.Units = "В";
                         Wnd.ProfileGraph.GistArea.Units = "В";
                     }
-                    index = "C";
+                    ValueColumn = "C";
                     break;
 
                 case MeasureType.Frequency:
@@ -2857,7 +2857,7 @@ from ""AccountPoint"" where exists (select * from ""Group_Element"" where ""Grou
                         Wnd.ProfileGraph.LineArea.Units = "Гц";
                         Wnd.ProfileGraph.GistArea.Units = "Гц";
                     }
-                    index = "Value";
+                    ValueColumn = "Value";
                     break;
             }
 
@@ -2873,13 +2873,13 @@ from ""AccountPoint"" where exists (select * from ""Group_Element"" where ""Grou
                     // and 112 gives points 5 and 7.
                     for (int i = 0; i < dtCounterData.Rows.Count; i++)
                     {
-                        double LastSum = double.Parse(dtCounterData.Rows[i][index].ToString());
+                        double LastSum = double.Parse(dtCounterData.Rows[i][ValueColumn].ToString());
                         long time = DateTime.Parse(dtCounterData.Rows[i]["Date"].ToString()).Ticks;
-                        double TimeDelta = LastSum - StartSum;
+                        double Value = LastSum - StartSum;
                         // Carries this reading forward as the base for the next increment.
                         StartSum = LastSum;
 
-                        RetData.Add(new Point(time, TimeDelta));
+                        RetData.Add(new Point(time, Value));
                     }
 
                     break;
@@ -2888,11 +2888,11 @@ from ""AccountPoint"" where exists (select * from ""Group_Element"" where ""Grou
                     for (int i = 0; i < dtCounterData.Rows.Count; i++)
                     {
 
-                        DateTime TimeNow = DateTime.Parse(dtCounterData.Rows[i]["Date"].ToString());
-                        long time = TimeNow.Ticks;
-                        double TimeDelta = double.Parse(dtCounterData.Rows[i][index].ToString());
+                        DateTime Date = DateTime.Parse(dtCounterData.Rows[i]["Date"].ToString());
+                        long time = Date.Ticks;
+                        double Value = double.Parse(dtCounterData.Rows[i][ValueColumn].ToString());
 
-                        RetData.Add(new Point(time, TimeDelta));
+                        RetData.Add(new Point(time, Value));
                     }
                     break;
             }
@@ -3061,7 +3061,6 @@ from ""AccountPoint"" where exists (select * from ""Group_Element"" where ""Grou
         {
             XmlDocument doc = new XmlDocument();
             doc.XmlResolver = null;
-            string[] args = Environment.GetCommandLineArgs();
             try
             {
                 // A missing or unreadable file leaves the checkboxes unchanged.
@@ -3215,7 +3214,6 @@ from ""AccountPoint"" where exists (select * from ""Group_Element"" where ""Grou
             docTable.RowGroups.Add(new System.Windows.Documents.TableRowGroup());
             docTable.RowGroups[0].Rows.Add(new System.Windows.Documents.TableRow());
 
-            DraneNex.TaskMeasureConverter cnvMsr = new DraneNex.TaskMeasureConverter();
 
             System.Windows.Documents.TableCell cl1 = new System.Windows.Documents.TableCell();
             Paragraph par = new Paragraph();
@@ -3344,7 +3342,7 @@ from ""AccountPoint"" where exists (select * from ""Group_Element"" where ""Grou
 
 				String LastConsumer="";
 				int StartRow=2;
-				double MinimumValue=0;
+				double TotalSteps=0;
 				
 
 				range = wSheet.get_Range("B"+18, "B"+22);
@@ -3381,11 +3379,11 @@ from ""AccountPoint"" where exists (select * from ""Group_Element"" where ""Grou
 				int dc1, dc2;
 				StringBuilder sb = new StringBuilder();
                 Double StepCount = 0.0;
-                if (MinimumValue == 0)
+                if (TotalSteps == 0)
                 {
                     // Progress is measured against 8 steps per actual data point. Example: 50
                     // points give 400, and after 100 written cells the bar shows 25.
-                    MinimumValue = 8 * Wnd.ProfileGraph.LineArea.Datum.Count;
+                    TotalSteps = 8 * Wnd.ProfileGraph.LineArea.Datum.Count;
                 }
 				for(dc1=0, dc2=0;dc1<2 && !wnd.IsCanceled;dc1++)
 				{
@@ -3446,7 +3444,7 @@ from ""AccountPoint"" where exists (select * from ""Group_Element"" where ""Grou
 						range.VerticalAlignment=Microsoft.Office.Interop.Excel.Constants.xlCenter;
                         
                         StepCount = StepCount + 1;
-                        wnd.SetValue((int)((StepCount / MinimumValue) * 100));
+                        wnd.SetValue((int)((StepCount / TotalSteps) * 100));
 					}
 
 					range.EntireColumn.AutoFit();
@@ -3516,7 +3514,7 @@ from ""AccountPoint"" where exists (select * from ""Group_Element"" where ""Grou
 						range.VerticalAlignment=Microsoft.Office.Interop.Excel.Constants.xlCenter;
                         
                         StepCount = StepCount + 1;
-                        wnd.SetValue((int)((StepCount / MinimumValue) * 100));
+                        wnd.SetValue((int)((StepCount / TotalSteps) * 100));
 					}
 
 					range.EntireColumn.AutoFit();
@@ -3531,7 +3529,7 @@ from ""AccountPoint"" where exists (select * from ""Group_Element"" where ""Grou
 				}
 
 				sb.Clear();
-				sb.AppendFormat("{0}{1:D}", (char)('G'), (StartRow + Wnd.ProfileGraph.LineArea.Datum.Count));
+				sb.AppendFormat("{0}{1:D}", 'G', (StartRow + Wnd.ProfileGraph.LineArea.Datum.Count));
 				range = wSheet.get_Range("B6", sb.ToString());
 				range.Font.Color = 0xFFFFFF;
 

@@ -36,7 +36,7 @@ namespace RenvaTec
                 PD.PageRangeSelection = PageRangeSelection.AllPages;
                 PD.UserPageRangeEnabled = true;
 
-                if ((bool)PD.ShowDialog().GetValueOrDefault())
+                if (PD.ShowDialog().GetValueOrDefault())
                 {
                     // The same page setup and chart scaling also run when the dialog is cancelled,
                     // using the dialog's default printable area.

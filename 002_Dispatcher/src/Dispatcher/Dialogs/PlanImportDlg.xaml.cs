@@ -179,7 +179,7 @@ namespace Dispatcher.Dialogs
                         not.Message.Text = "Импорт плана потребления ...";
                         // dlg and propsDlg are captured by the delegate, and their FileName and
                         // plan properties are read on the worker thread.
-                        Thread exportThread = new Thread(new ThreadStart(delegate()
+                        Thread importThread = new Thread(new ThreadStart(delegate()
                         {
                             // импортируем план
                             ImportPlan(dlg.FileName, propsDlg.PlanName, propsDlg.PlanComment);
@@ -191,7 +191,7 @@ namespace Dispatcher.Dialogs
                                 System.Windows.MessageBox.Show("Импорт завершен", "Импорт", System.Windows.MessageBoxButton.OK, MessageBoxImage.Information);
                             }));
                         }));
-                        exportThread.Start();
+                        importThread.Start();
                         // ShowDialog blocks until the import thread closes this window through
                         // Invoke. The list is therefore refreshed only after the import has
                         // finished.

@@ -506,13 +506,13 @@ namespace ProphilaxyTool
         public int StopService()
         {
             string s = "EServer " + v.Major.ToString() + "." + v.Minor.ToString();
-            System.ServiceProcess.ServiceController j = new System.ServiceProcess.ServiceController(s);
+            System.ServiceProcess.ServiceController service = new System.ServiceProcess.ServiceController(s);
             System.ServiceProcess.ServiceControllerStatus Status;
             // ServiceController reports a service that is not installed by throwing when Status is
             // read, not when the controller is created.
             try
             {
-                Status = j.Status;
+                Status = service.Status;
             }
             catch (Exception)
             {
@@ -524,7 +524,7 @@ namespace ProphilaxyTool
             {
                 try
                 {
-                    j.Stop();
+                    service.Stop();
                 }
                 catch (Exception e)
                 {
@@ -534,7 +534,7 @@ namespace ProphilaxyTool
                 }
                 // Waits without a timeout. The next stage only starts after the service has really
                 // stopped.
-                j.WaitForStatus(System.ServiceProcess.ServiceControllerStatus.Stopped);
+                service.WaitForStatus(System.ServiceProcess.ServiceControllerStatus.Stopped);
             }
             SetStage("StopService", "успешно");
             return 0;
@@ -1042,11 +1042,11 @@ namespace ProphilaxyTool
         public int ServiceStart()
         {
             string s = "EServer " + v.Major.ToString() + "." + v.Minor.ToString();
-            System.ServiceProcess.ServiceController j = new System.ServiceProcess.ServiceController(s);
+            System.ServiceProcess.ServiceController service = new System.ServiceProcess.ServiceController(s);
             System.ServiceProcess.ServiceControllerStatus Status;
             try
             {
-                Status = j.Status;
+                Status = service.Status;
             }
             catch (Exception)
             {
@@ -1060,7 +1060,7 @@ namespace ProphilaxyTool
             {
                 try
                 {
-                    j.Start();
+                    service.Start();
                 }
                 catch (Exception e)
                 {

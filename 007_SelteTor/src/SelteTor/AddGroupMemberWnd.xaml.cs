@@ -88,15 +88,15 @@ namespace SelteTor
                 {
                     TreeViewItem NewItem = new TreeViewItem();
                     NewItem.Header = D.Rows[i]["Name"];
-                    Int32 Tmp = Int32.Parse(D.Rows[i]["id"].ToString());
-                    Object[] Obj = { Tmp, null };
+                    Int32 GroupId = Int32.Parse(D.Rows[i]["id"].ToString());
+                    Object[] Obj = { GroupId, null };
                     NewItem.Tag = Obj;
                     // Rows are consumed as they are placed, and RefreshGroup presumably removes
                     // rows too, so indexes shift; restarting the scan at 0 (i = -1 then ++) keeps
                     // any row from being skipped.
                     D.Rows.RemoveAt(i);
                     i = -1;
-                    Main.RefreshGroup(NewItem, Tmp, D);
+                    Main.RefreshGroup(NewItem, GroupId, D);
                     treeView1.Items.Add(NewItem);
                 }
             }

@@ -68,7 +68,7 @@ namespace SelteTor
         {
             GridView gridView = (GridView)ControllersList.View;
 
-            Binding b = (Binding)((GridViewColumn)gridView.Columns[5]).DisplayMemberBinding;
+            Binding b = (Binding)gridView.Columns[5].DisplayMemberBinding;
             b.Converter = DateConverter;
 
             // Sorts by Serial on load by simulating a header click; e is unused by the handler, so

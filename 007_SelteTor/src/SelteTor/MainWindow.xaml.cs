@@ -858,7 +858,7 @@ namespace SelteTor
 			    
 			    XmlElement e = d.DocumentElement;
 			    
-			    String Serial = e.Attributes ["serial"].Value.ToString();
+			    String Serial = e.Attributes ["serial"].Value;
 			    Int32  State = Int32.Parse (e.Attributes ["state"].Value);
 			    
 				Dispatcher.BeginInvoke (new MethodInvoker(delegate (){
@@ -899,7 +899,7 @@ namespace SelteTor
 			    
 			    XmlElement e = d.DocumentElement;
 			    
-			    String Serial = e.Attributes ["serial"].Value.ToString();
+			    String Serial = e.Attributes ["serial"].Value;
 			    Int32  State = Int32.Parse (e.Attributes ["state"].Value);
 			    
 				Dispatcher.BeginInvoke (new MethodInvoker(delegate (){
@@ -2212,7 +2212,6 @@ namespace SelteTor
 			
 			PropertiesPane.TaskCommentEdt.Text = dt.Rows[0]["Comment"].ToString();
 			
-			DraneNex.TaskMeasureConverter tmc = new DraneNex.TaskMeasureConverter();
 			
 			for (Int32 i = 0; i < PropertiesPane.TaskMeasureEdt.Items.Count; i++)
 			{

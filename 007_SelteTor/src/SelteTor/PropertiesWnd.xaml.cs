@@ -121,7 +121,7 @@ namespace SelteTor
 		private static Object SqlValue(String Text)
 		{
 			Int32 n;
-			return (Int32.TryParse(Text, out n) && n.ToString() == Text) ? (Object)n : Text;
+			return (Int32.TryParse(Text, out n) && n.ToString() == Text) ? n : Text;
 		}
 
 		private Dictionary<String, Object> Args(params Object[] NameValue)
@@ -356,7 +356,7 @@ namespace SelteTor
 
 			Int32 active = (TaskActiveCheck.IsChecked == true) ? 1 : 0;
 			Dictionary<String, Object> args = Args("id", Main.LastTask, "Activation", TaskActivationCombo.SelectedIndex, "TargetType", target + 10,
-				"Controller_id", (target == 0) ? controller : 0, "ControllerGroup_id", (target == 1) ? (Object)group : DBNull.Value,
+				"Controller_id", (target == 0) ? controller : 0, "ControllerGroup_id", (target == 1) ? group : DBNull.Value,
 				"Comment", TaskCommentEdt.Text, "MeasureName", measure, "Active", active);
 
 			bool created = New;

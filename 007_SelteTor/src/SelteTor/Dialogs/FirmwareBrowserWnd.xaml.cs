@@ -113,7 +113,7 @@ namespace SelteTor.Dialogs
                         }
                         pos=pos+rd;
                         // Percent is packet index over the chunk count.
-                        ProgressDlg.SetProgress((int)(100*curPos/(Int64)NumberOfChunks));
+                        ProgressDlg.SetProgress((int)(100*curPos/NumberOfChunks));
                         // Cancel is checked only after a packet has gone out, so at least one more
                         // packet is sent after the click.
                         if (ProgressDlg.IsCanceled)

@@ -234,7 +234,6 @@ namespace ActivityMonitor01
         //
         public int GetAString( ref byte [] InStruct, int Offs, int SizeOffs, ref string Str )
             {
-            long Marker = DateTime.Now.Ticks;
 
             UInt32 Size = 0;
             GetDWORD( ref InStruct, SizeOffs, ref Size );
@@ -685,9 +684,9 @@ namespace ActivityMonitor01
 									
                     }
                 }
-            catch ( Exception read )
+            catch ( Exception e )
                 {
-                System.Windows.MessageBox.Show( "Ошибка создания PG подключения: " + read.Message );
+                System.Windows.MessageBox.Show( "Ошибка создания PG подключения: " + e.Message );
                 }
             }
 
@@ -807,7 +806,7 @@ namespace ActivityMonitor01
 
             lock ( invokelock )
                 {
-                byte [] buff = new byte[(Int32)Size];
+                byte [] buff = new byte[Size];
                 fixed ( byte* p = &Data )
                 {
                 Marshal.Copy( new IntPtr( p ), buff, 0, Size );

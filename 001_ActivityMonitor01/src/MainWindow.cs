@@ -667,7 +667,7 @@ namespace ActivityMonitor01
                                 // Type 1 connections go to devices, 2 to clients and 3 to the
                                 // database list. Any other type is dropped; OnNewConnectionNotify
                                 // uses the same codes.
-                                switch ((Int32)DL[i].Type)
+                                switch (DL[i].Type)
                                 {
                                     case 1:
                                         DeviceConnectionsList.Add(DL[i]);
@@ -699,7 +699,7 @@ namespace ActivityMonitor01
         public void _Log(UInt32 Level, UInt32 ObjectType, String ObjectName, string Event)
         {
             StringBuilder _st = new StringBuilder();
-            _st.AppendFormat("{0:D}\t0x{1:X8}\t{2:D}\t{3:D}\t{4:S}\t{5:S}\n", DateTime.Now, Thread.CurrentThread.ManagedThreadId, (UInt32)Level, (UInt32)ObjectType, ObjectName, Event);
+            _st.AppendFormat("{0:D}\t0x{1:X8}\t{2:D}\t{3:D}\t{4:S}\t{5:S}\n", DateTime.Now, Thread.CurrentThread.ManagedThreadId, Level, ObjectType, ObjectName, Event);
         }
 
         public void _LogNotify(UInt32 ObjectType, String ObjectName, string Event)
@@ -829,7 +829,7 @@ namespace ActivityMonitor01
                     TextBox _tb;
 
                     _tb = (TextBox)((ListBoxItem)listBox1.Items[i2]).Content;
-                    _tb.Text = (String)_modemd.Inits[i2];
+                    _tb.Text = _modemd.Inits[i2];
                 }
             }
             else
@@ -865,7 +865,7 @@ namespace ActivityMonitor01
 
                     _c.FromXML(xL[i] as XmlElement);
 
-                    switch ((int)_c.Type)
+                    switch (_c.Type)
                     {
                         case 1:
                             ServerRMIDefs.ServerDeviceConnection _devc = new ServerRMIDefs.ServerDeviceConnection();
@@ -1258,7 +1258,7 @@ namespace ActivityMonitor01
                 ServerRMIDefs.ServerDevice _dev = new ServerRMIDefs.ServerDevice();
                 _dev.FromXML(xRoot);
 
-                switch ((int)_dev.Type)
+                switch (_dev.Type)
                 {
                     case 2:
                         ServerRMIDefs.ServerTCPDevice _tcpdevice = new ServerRMIDefs.ServerTCPDevice();
@@ -1404,7 +1404,7 @@ namespace ActivityMonitor01
 
                 // If no listed device had the old name, _cdev is null and the cast line throws.
                 // The exception is caught below and reported.
-                switch ((int)_dev.Type)
+                switch (_dev.Type)
                 {
                     case 2:
                         ServerRMIDefs.ServerTCPDevice _tcpd = (ServerRMIDefs.ServerTCPDevice)_cdev;
@@ -1417,7 +1417,7 @@ namespace ActivityMonitor01
                         _modemd.Name = _modemd.NewName;
                         break;
                     case 4:
-                        ServerRMIDefs.ServerDevice _device = (ServerRMIDefs.ServerDevice)_cdev;
+                        ServerRMIDefs.ServerDevice _device = _cdev;
                         _device.FromXML(xRoot);
                         _device.Name = _device.NewName;
                         break;
@@ -1554,7 +1554,7 @@ namespace ActivityMonitor01
 
             // Object codes 0..6 follow the same order as the SysLogParams rows added in
             // Window_Loaded. An unknown code leaves ObjectType unset.
-            switch ((UInt32)_ot)
+            switch (_ot)
             {
                 case 0:
                     _ev.ObjectType = "SLIB";
@@ -1580,7 +1580,7 @@ namespace ActivityMonitor01
             }
 
             // Event codes 0..5; an unknown code leaves EventType unset.
-            switch ((UInt32)_et)
+            switch (_et)
             {
                 case 0:
                     _ev.EventType = "NOTIFY";
@@ -1702,7 +1702,7 @@ namespace ActivityMonitor01
 
             // Config is sent as XML. "name" is the current name, and <newname> carries the name
             // from the edit box, which may be the same.
-            switch ((int)_dev.Type)
+            switch (_dev.Type)
             {
                 case 2:
                     if (TCPNameEdt.Text == "")

@@ -497,7 +497,7 @@ namespace JaldeZa
                         });
                     }
 
-                    this.Dispatcher.BeginInvoke((MethodInvoker)mi);
+                    this.Dispatcher.BeginInvoke(mi);
                 }
                 catch (Exception)
                 {
@@ -2263,7 +2263,7 @@ namespace JaldeZa
 
         private void ComboBox_SelectionChanged(object sender, SelectionChangedEventArgs e)
         {
-            int id = (int)(((ComboBox)(object)(((ComboBoxItem)(e.AddedItems[0])).Parent)).Tag);
+            int id = (int)(((ComboBox)(((ComboBoxItem)(e.AddedItems[0])).Parent)).Tag);
             PermRecord rec = (PermRecord)(PermsList.Items[id]);
 
             // Проверка

@@ -15,18 +15,18 @@ namespace FlashReader
         public FRLog()
         { 
             FileName = "JaldeZa.txt";
-            stringWriter.Dispose();
-            stringWriter = new StreamWriter(FileName, true);
+            logWriter.Dispose();
+            logWriter = new StreamWriter(FileName, true);
         }
         
         public static void Write(string str)
         {
-            stringWriter.WriteLine(str);
-            stringWriter.Flush();
+            logWriter.WriteLine(str);
+            logWriter.Flush();
         }
         
         public static string FileName = "JaldeZa.txt";
  
-        private static TextWriter stringWriter = new StreamWriter(FileName, true);
+        private static TextWriter logWriter = new StreamWriter(FileName, true);
     }
 }

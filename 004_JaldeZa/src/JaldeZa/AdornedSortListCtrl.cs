@@ -127,9 +127,9 @@ namespace JaldeZa
         public object Convert(object value, Type targetType,
             object parameter, CultureInfo culture)
         {
-            string eventtype = value.ToString();
+            string objecttype = value.ToString();
             string ret = "";
-            switch (eventtype)
+            switch (objecttype)
             {
                 case "0":
                     ret = "SERVER";

@@ -351,15 +351,15 @@ namespace JaldeZa
                     continue;
 
                 // Запрос параметров журнала протоколирования и заполнение полей
-                string slog = "";
-                string clog = "";
-                string wlog = "";
-                string dlog = "";
-                string alog = "";
-                string elog = "";
-                string flog = "";
+                string slibLog = "";
+                string deviceLog = "";
+                string streamLog = "";
+                string msrvLog = "";
+                string rmiLog = "";
+                string pgmsrvLog = "";
+                string msrvpgLog = "";
 
-                int ret = RMIServer.GetSysLog(ref slog, ref clog, ref wlog, ref dlog, ref alog, ref elog, ref flog);
+                int ret = RMIServer.GetSysLog(ref slibLog, ref deviceLog, ref streamLog, ref msrvLog, ref rmiLog, ref pgmsrvLog, ref msrvpgLog);
                 if (ret != 0)
                 {
                     if (ret == -2)
@@ -375,13 +375,13 @@ namespace JaldeZa
                 }
 
 
-                TranslateLogString(slog, serveri);
-                TranslateLogString(clog, serveri);
-                TranslateLogString(wlog, connectioni);
-                TranslateLogString(dlog, connectioni);
-                TranslateLogString(alog, connectioni);
-                TranslateLogString(elog, dbi);
-                TranslateLogString(flog, dbi);
+                TranslateLogString(slibLog, serveri);
+                TranslateLogString(deviceLog, serveri);
+                TranslateLogString(streamLog, connectioni);
+                TranslateLogString(msrvLog, connectioni);
+                TranslateLogString(rmiLog, connectioni);
+                TranslateLogString(pgmsrvLog, dbi);
+                TranslateLogString(msrvpgLog, dbi);
 
                 date = "";
                 size = 0;
@@ -445,7 +445,7 @@ namespace JaldeZa
                     return;
                 }
 
-                DataTable sdt = db.Query("SET client_encoding = 'WIN1251';");
+                db.Query("SET client_encoding = 'WIN1251';");
 
                 DataTable dt = db.Query("select * from \"User\" where \"Login\"='" + SqlText(JaldeZa.Properties.Settings.Default.ServerUserName) + "'");
                 MyUserId = int.Parse(dt.Rows[0]["id"].ToString());
@@ -733,15 +733,15 @@ namespace JaldeZa
                     continue;
 
                 // Запрос параметров журнала протоколирования и заполнение полей
-                string slog = "";
-                string clog = "";
-                string wlog = "";
-                string dlog = "";
-                string alog = "";
-                string elog = "";
-                string flog = "";
+                string slibLog = "";
+                string deviceLog = "";
+                string streamLog = "";
+                string msrvLog = "";
+                string rmiLog = "";
+                string pgmsrvLog = "";
+                string msrvpgLog = "";
 
-                int ret = RMIServer.GetSysLog(ref slog, ref clog, ref wlog, ref dlog, ref alog, ref elog, ref flog);
+                int ret = RMIServer.GetSysLog(ref slibLog, ref deviceLog, ref streamLog, ref msrvLog, ref rmiLog, ref pgmsrvLog, ref msrvpgLog);
                 if (ret != 0)
                 {
                     if (ret == -2)
@@ -757,13 +757,13 @@ namespace JaldeZa
                 }
 
 
-                TranslateLogString(slog, serveri);
-                TranslateLogString(clog, serveri);
-                TranslateLogString(wlog, connectioni);
-                TranslateLogString(dlog, connectioni);
-                TranslateLogString(alog, connectioni);
-                TranslateLogString(elog, dbi);
-                TranslateLogString(flog, dbi);
+                TranslateLogString(slibLog, serveri);
+                TranslateLogString(deviceLog, serveri);
+                TranslateLogString(streamLog, connectioni);
+                TranslateLogString(msrvLog, connectioni);
+                TranslateLogString(rmiLog, connectioni);
+                TranslateLogString(pgmsrvLog, dbi);
+                TranslateLogString(msrvpgLog, dbi);
 
                 date = "";
                 size = 0;
@@ -824,7 +824,7 @@ namespace JaldeZa
                     return;
                 }
 
-                DataTable sdt = db.Query("SET client_encoding = 'WIN1251';");
+                db.Query("SET client_encoding = 'WIN1251';");
 
                 DataTable dt = db.Query("select * from \"User\" where \"Login\"='" + SqlText(JaldeZa.Properties.Settings.Default.ServerUserName) + "'");
                 MyUserId = int.Parse(dt.Rows[0]["id"].ToString());
@@ -2431,7 +2431,7 @@ namespace JaldeZa
             wnd.db = db;
             if (wnd.ShowDialog() == true)
             {
-                DataTable dt = db.Query("UPDATE \"Controller\" SET \"Debug\"=1 WHERE \"id\"=" + wnd.SelectedId);
+                db.Query("UPDATE \"Controller\" SET \"Debug\"=1 WHERE \"id\"=" + wnd.SelectedId);
                 RefreshDebug();
             }
 
@@ -2454,7 +2454,7 @@ namespace JaldeZa
 
             }
             DebugItem it1 = (DebugItem)DebugList.SelectedItem;
-            DataTable dt = db.Query("UPDATE \"Controller\" SET \"Debug\"=0 WHERE \"id\"=" + it1.Id);
+            db.Query("UPDATE \"Controller\" SET \"Debug\"=0 WHERE \"id\"=" + it1.Id);
             RefreshDebug();
 
             UserEvent(MyUserId, "Удаление отладки контроллера");
@@ -2501,7 +2501,7 @@ namespace JaldeZa
                         str += 'c';
                     }
 
-                    DataTable dt = db.Query("UPDATE \"Controller\" SET \"DebugMask\"='" + str + "' WHERE \"id\"=" + it1.Id + ";");
+                    db.Query("UPDATE \"Controller\" SET \"DebugMask\"='" + str + "' WHERE \"id\"=" + it1.Id + ";");
                     UserEvent(MyUserId, "Изменение параметров отладки контроллера");
                     return;
                 }
@@ -2709,7 +2709,7 @@ namespace JaldeZa
             if (dt.Rows.Count == 0)
                 return false;
 
-            DataTable dt2 = db.Query("INSERT INTO \"UserEvent\"(\"User_id\", \"UserName\", \"Event\", \"Date\") VALUES (" + User_id + ", '" + SqlText(dt.Rows[0]["Login"].ToString()) + " (" + SqlText(dt.Rows[0]["Name"].ToString()) + ")', '" + SqlText(Event) + "',current_timestamp)");
+            db.Query("INSERT INTO \"UserEvent\"(\"User_id\", \"UserName\", \"Event\", \"Date\") VALUES (" + User_id + ", '" + SqlText(dt.Rows[0]["Login"].ToString()) + " (" + SqlText(dt.Rows[0]["Name"].ToString()) + ")', '" + SqlText(Event) + "',current_timestamp)");
 
             return true;
         }
@@ -2722,7 +2722,7 @@ namespace JaldeZa
                 return;
             }
 
-            DataTable dt = db.Query("delete from \"SessionEvent\"; delete from \"Session\";");
+            db.Query("delete from \"SessionEvent\"; delete from \"Session\";");
             if (SessionsList.DataContext != null) ((DataTable)SessionsList.DataContext).Clear();
             if (SessionEventList.DataContext != null) ((DataTable)SessionEventList.DataContext).Clear();
         }
@@ -2819,7 +2819,7 @@ namespace JaldeZa
             }
             DataRow r = ((DataRowView)UserLogUsersList.SelectedItem).Row;
             String query = "delete from \"UserEvent\" where \"User_id\"=" + r["id"] + " and DATE(\"Date\")>=DATE('" + (UserLogFrom.SelectedDate ?? UserLogFrom.DisplayDate).ToString() + "') AND DATE(\"Date\")<=DATE('" + (UserLogTill.SelectedDate ?? UserLogTill.DisplayDate).ToString() + "')";
-            DataTable dt = db.Query(query);
+            db.Query(query);
             ((DataTable)UserLogEvents.DataContext).Clear();
             UserEvent(MyUserId, "Очистка журанла действий пользователя");
         }
@@ -2838,8 +2838,8 @@ namespace JaldeZa
                 return;
             }
 
-            DataTable dt = db.Query("delete from \"SessionEvent\"");
-            dt = db.Query("delete from \"Session\"");
+            db.Query("delete from \"SessionEvent\"");
+            db.Query("delete from \"Session\"");
             RefreshDebug();
             if (SessionsList.DataContext != null) ((DataTable)SessionsList.DataContext).Clear();
             if (SessionEventList.DataContext != null) ((DataTable)SessionEventList.DataContext).Clear();

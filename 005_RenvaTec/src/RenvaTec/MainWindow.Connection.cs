@@ -141,7 +141,7 @@ namespace RenvaTec
 			public void Authorize()
 			{
 				this.state.dw.RMIServer.GetVersion();
-				int num = this.state.dw.RMIServer.Authorize(3, this.state.v.Major, this.state.v.Minor, this.state.v.Build, Properties.Settings.Default.ServerUserName, Properties.Settings.Default.ServerUserPsw);
+				int num = this.state.dw.RMIServer.Authorize(Client_Type, this.state.v.Major, this.state.v.Minor, this.state.v.Build, Properties.Settings.Default.ServerUserName, Properties.Settings.Default.ServerUserPsw);
 				// Zero means success. -2 is reported as access denied, and any other nonzero code
 				// as a generic authorization error.
 				if (num != 0)

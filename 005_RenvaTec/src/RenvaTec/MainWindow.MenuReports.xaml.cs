@@ -279,7 +279,7 @@ namespace RenvaTec
                 // the UI thread once that thread pumps messages, which it does inside
                 // NotWnd.ShowDialog below. The delegate closes the dialog on every path, which is
                 // what lets ShowDialog return.
-                Thread BackTest1 = new Thread(delegate()
+                Thread ConnectThread = new Thread(delegate()
                 {
                     Thread.Sleep(100);
                     Dispatcher.Invoke((System.Windows.Forms.MethodInvoker)delegate
@@ -301,20 +301,20 @@ namespace RenvaTec
                         NotWnd.Close();
                     }, null);
                 });
-                BackTest1.Start();
+                ConnectThread.Start();
                 NotWnd.ShowDialog();
                 if (!cnt)
                 {
                     JaldeZa.ProcessNotifyWnd NotWnd1 = new JaldeZa.ProcessNotifyWnd();
                     NotWnd1.Message.Text = "Авторизация пользователя ...";
                     bool cnt1 = false;
-                    Thread BackTest2 = new Thread(delegate()
+                    Thread AuthorizeThread = new Thread(delegate()
                     {
                         Thread.Sleep(100);
                         Dispatcher.Invoke((System.Windows.Forms.MethodInvoker)delegate
                         {
                             RMIServer.GetVersion();
-                            int res = RMIServer.Authorize(3, v.Major, v.Minor, v.Build, RenvaTec.Properties.Settings.Default.ServerUserName, RenvaTec.Properties.Settings.Default.ServerUserPsw);
+                            int res = RMIServer.Authorize(Client_Type, v.Major, v.Minor, v.Build, RenvaTec.Properties.Settings.Default.ServerUserName, RenvaTec.Properties.Settings.Default.ServerUserPsw);
                             // Any non-zero result fails authorization. -2 is reported as access
                             // denied, and every other code as a generic authorization error.
                             if (res != 0)
@@ -342,14 +342,14 @@ namespace RenvaTec
                             NotWnd1.Close();
                         }, null);
                     });
-                    BackTest2.Start();
+                    AuthorizeThread.Start();
                     NotWnd1.ShowDialog();
                     if (!cnt1)
                     {
                         JaldeZa.ProcessNotifyWnd NotWnd2 = new JaldeZa.ProcessNotifyWnd();
                         NotWnd2.Message.Text = "Запрос параметров сервера ...";
                         bool cnt2 = false;
-                        Thread BackTest3 = new Thread(delegate()
+                        Thread ServerParametersRequestThread = new Thread(delegate()
                         {
                             Thread.Sleep(100);
                             Dispatcher.Invoke((System.Windows.Forms.MethodInvoker)delegate
@@ -374,7 +374,7 @@ namespace RenvaTec
                                 NotWnd2.Close();
                             }, null);
                         });
-                        BackTest3.Start();
+                        ServerParametersRequestThread.Start();
                         NotWnd2.ShowDialog();
                         if (!cnt2) break;
                     }
@@ -403,7 +403,7 @@ namespace RenvaTec
             // The database connection and user lookup run on a worker thread. Join blocks the UI
             // thread until it finishes, so the trees below load only after MyUserId and
             // MyUserRoleId are set.
-            Thread BackTest4 = new Thread(delegate()
+            Thread ConnectDatabaseThread = new Thread(delegate()
             {
                 // Waits before connecting so the router opened just above has time to start.
                 Thread.Sleep(1500);
@@ -433,15 +433,15 @@ namespace RenvaTec
                     }
                 }
                 // Sets the session encoding before the first query that sends a user name.
-                DataTable Test = db.Query("SET client_encoding = 'WIN1251';");
-                Test = db.Query("select * from \"User\" where \"Login\"='" + SqlText(RenvaTec.Properties.Settings.Default.ServerUserName) + "'");
+                DataTable User = db.Query("SET client_encoding = 'WIN1251';");
+                User = db.Query("select * from \"User\" where \"Login\"='" + SqlText(RenvaTec.Properties.Settings.Default.ServerUserName) + "'");
                 // Expects exactly one matching user row. An empty result throws here on the worker
                 // thread.
-                MyUserId = int.Parse(Test.Rows[0]["id"].ToString());
-                MyUserRoleId = int.Parse(Test.Rows[0]["Role_id"].ToString());
+                MyUserId = int.Parse(User.Rows[0]["id"].ToString());
+                MyUserRoleId = int.Parse(User.Rows[0]["Role_id"].ToString());
             });
-            BackTest4.Start();
-            BackTest4.Join();
+            ConnectDatabaseThread.Start();
+            ConnectDatabaseThread.Join();
 
             RefreshTrees();
             RefreshMeasureTree();

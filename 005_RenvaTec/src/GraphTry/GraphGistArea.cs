@@ -27,7 +27,7 @@ namespace GraphTry
 
         public GraphGistArea()
         {
-            _children = new VisualCollection((Visual)this); 
+            _children = new VisualCollection(this); 
             tt = new ToolTip();
             tt.Content = "Подведите курсор к точке, для получения информации";
             tt.Placement = System.Windows.Controls.Primitives.PlacementMode.Mouse;
@@ -53,8 +53,6 @@ namespace GraphTry
 
         protected override Size MeasureOverride(Size availableSize)
         {
-            DateTime n = DateTime.Now;
-            var sst = n.Ticks;
 
             Size size = new Size(availableSize.Width, availableSize.Height);
             if (availableSize.Width == Double.NegativeInfinity || availableSize.Width == Double.PositiveInfinity)
@@ -75,8 +73,6 @@ namespace GraphTry
 
         protected override Size ArrangeOverride(Size finalSize)
         {
-            DateTime n = DateTime.Now;
-            var sst = n.Ticks;
 
             // Gap positions depend on ActualWidth and ActualHeight, so they are refreshed on every
             // arrange.
@@ -94,8 +90,6 @@ namespace GraphTry
 
         protected override void OnRender(DrawingContext dc)
         {
-            DateTime n = DateTime.Now;
-            var sst = n.Ticks;
 
             Color cc_ = new Color();
             cc_.A = 255;
@@ -119,10 +113,9 @@ namespace GraphTry
 
             // Ticks per pixel: TimeScale minutes span px pixels. For TimeScale 60 and px 40 that
             // is 60*60*1000*10000/40 = 900,000,000 ticks, i.e. 90 seconds per pixel.
-            double msPixel = (((double)TimeLine.TimeScale * 60.0 * 1000) * 10000.0 / (px));
+            double msPixel = ((TimeLine.TimeScale * 60.0 * 1000) * 10000.0 / (px));
 
             long todayticks = TimeLine.Now.Ticks;	//	с этого момента начинаем рисовать
-            double Width = this.ActualWidth;
 
             double vertmin = Scale.ScaleMinimum;
             double vertmax = Scale.ScaleMaximum;
@@ -327,10 +320,9 @@ namespace GraphTry
                 px = 40;
             }
 
-            double msPixel = (((double)TimeLine.TimeScale * 60.0 * 1000) * 10000.0 / (px));
+            double msPixel = ((TimeLine.TimeScale * 60.0 * 1000) * 10000.0 / (px));
 
             long todayticks = TimeLine.Now.Ticks;	//	с этого момента начинаем рисовать
-            double Width = this.ActualWidth;
 
             double vertmin = Scale.ScaleMinimum;
             double vertmax = Scale.ScaleMaximum;
@@ -363,7 +355,7 @@ namespace GraphTry
             {
                 px = 40;
             }
-            double msPixel = (((double)TimeLine.TimeScale * 60.0 * 1000) * 10000.0 / (px));
+            double msPixel = ((TimeLine.TimeScale * 60.0 * 1000) * 10000.0 / (px));
 
             long todayticks = TimeLine.Now.Ticks;	//	с этого момента начинаем 
             long maxticks = (long)(todayticks + (msPixel * this.ActualWidth));		//	заканчиваем
@@ -396,7 +388,7 @@ namespace GraphTry
                     {
                         px = 40;
                     }
-                    msPixel = (((double)TimeLine.TimeScale * 60.0 * 1000) * 10000.0 / (px));
+                    msPixel = ((TimeLine.TimeScale * 60.0 * 1000) * 10000.0 / (px));
 
                     todayticks = TimeLine.Now.Ticks;	//	с этого момента начинаем 
                     long newmaxticks = (long)(todayticks + (msPixel * this.ActualWidth));		//	заканчиваем
@@ -405,7 +397,7 @@ namespace GraphTry
                     // Shifts the left edge by half the change in visible span, keeping the centre
                     // of the view roughly in place. Going from 60 to 180 minutes on 800 pixels
                     // widens the span from 20 to 60 hours, moving the start 20 hours earlier.
-                    TimeLine.Now = TimeLine.Now.AddTicks((long)((maxticks - newmaxticks) / 2));
+                    TimeLine.Now = TimeLine.Now.AddTicks((maxticks - newmaxticks) / 2);
                     TimeLine.InvalidateVisual();
                     OnDatumChanged();
                 }
@@ -422,13 +414,13 @@ namespace GraphTry
                     {
                         px = 40;
                     }
-                    msPixel = (((double)TimeLine.TimeScale * 60.0 * 1000) * 10000.0 / (px));
+                    msPixel = ((TimeLine.TimeScale * 60.0 * 1000) * 10000.0 / (px));
 
                     todayticks = TimeLine.Now.Ticks;	//	с этого момента начинаем 
                     long newmaxticks = (long)(todayticks + (msPixel * this.ActualWidth));		//	заканчиваем
                     double newwidth = (maxticks - todayticks) / msPixel;
 
-                    TimeLine.Now = TimeLine.Now.AddTicks((long)((maxticks - newmaxticks) / 2));
+                    TimeLine.Now = TimeLine.Now.AddTicks((maxticks - newmaxticks) / 2);
                     TimeLine.InvalidateVisual();
                     OnDatumChanged();
                 }
@@ -467,7 +459,7 @@ namespace GraphTry
                     px = 40;
                 }
 
-                double msPixel = (((double)TimeLine.TimeScale * 60.0 * 1000) * 10000.0 / (px));
+                double msPixel = ((TimeLine.TimeScale * 60.0 * 1000) * 10000.0 / (px));
 
                 long todayticks = TimeLine.Now.Ticks;	//	с этого момента начинаем 
                 // Dragging right moves the window earlier in time by dx pixels' worth of ticks;
@@ -487,7 +479,7 @@ namespace GraphTry
             {
                 px_ = 40;
             }
-            double msPixel_ = (((double)TimeLine.TimeScale * 60.0 * 1000) * 10000.0 / (px_));
+            double msPixel_ = ((TimeLine.TimeScale * 60.0 * 1000) * 10000.0 / (px_));
 
             long todayticks_ = TimeLine.Now.Ticks;	//	с этого момента начинаем 
 

@@ -107,7 +107,6 @@ namespace GraphTry
         /// </summary>
         protected override System.Windows.Size MeasureOverride(System.Windows.Size availableSize)
         {
-        	long start=System.DateTime.Now.Ticks;
             System.Windows.Size desiredSize=new System.Windows.Size(availableSize.Width,availableSize.Height);
            
 			if((desiredSize.Width==double.NegativeInfinity)||(desiredSize.Width==double.PositiveInfinity))
@@ -127,7 +126,6 @@ namespace GraphTry
         
         protected override System.Windows.Size ArrangeOverride(System.Windows.Size finalSize)
         {
-			long start=System.DateTime.Now.Ticks;
             System.Windows.Size returnSize=new System.Windows.Size(finalSize.Width,finalSize.Height);
             
             foreach (System.Windows.UIElement obj in this._children)
@@ -141,7 +139,6 @@ namespace GraphTry
         
         protected override void OnRender(System.Windows.Media.DrawingContext dc)
         {
-            long start=System.DateTime.Now.Ticks;
 
             System.Windows.Media.Pen p = new System.Windows.Media.Pen(System.Windows.Media.Brushes.Black, 1);
             double pos_x=ActualWidth;

@@ -37,7 +37,7 @@ namespace RenvaTec
                     // 1 is null for roots, and OKBtn_Click relies on that to walk upward.
                     object[] tag = new object[2];
                     tag[0] = int.Parse(dt.Rows[i]["id"].ToString());
-                    tag[1] = (TreeViewItem)null;
+                    tag[1] = null;
                     tmp.Tag = tag;
                     tmp.Items.SortDescriptions.Add(new SortDescription("Header", ListSortDirection.Ascending));
                     // Removing a row shifts the later rows, and RefreshGroup receives the table

@@ -127,7 +127,7 @@ namespace RenvaTec
 
 			_CurSortCol = column;
 			_CurAdorner = new SortAdorner(_CurSortCol, newDir);
-			System.Windows.Documents.AdornerLayer myLayer = System.Windows.Documents.AdornerLayer.GetAdornerLayer(_CurSortCol as Visual);
+			System.Windows.Documents.AdornerLayer myLayer = System.Windows.Documents.AdornerLayer.GetAdornerLayer(_CurSortCol);
 			// The adorner layer can be missing before the header is shown; sorting still applies
 			// without the arrow.
 			if (myLayer != null)

@@ -283,7 +283,7 @@ namespace RenvaTec
             GridView g = ControllersList.View as GridView;
             for (int i = 0; i < g.Columns.Count; i++)
             {
-                if (((g.Columns[i] as GridViewColumn).Header as GridViewColumnHeader).Content.ToString() == item.Header.ToString())
+                if ((g.Columns[i].Header as GridViewColumnHeader).Content.ToString() == item.Header.ToString())
                 {
 
 
@@ -292,12 +292,12 @@ namespace RenvaTec
                     if (item.IsChecked)
                     {
                         gc.Width = 100;
-                        ((g.Columns[i] as GridViewColumn).Header as GridViewColumnHeader).Visibility = Visibility.Visible;
+                        (g.Columns[i].Header as GridViewColumnHeader).Visibility = Visibility.Visible;
                     }
                     else
                     {
                         gc.Width = 0;
-                        ((g.Columns[i] as GridViewColumn).Header as GridViewColumnHeader).Visibility = Visibility.Hidden;
+                        (g.Columns[i].Header as GridViewColumnHeader).Visibility = Visibility.Hidden;
                     }
 
                     break;
@@ -348,10 +348,10 @@ namespace RenvaTec
             {
 
                 MenuItem item = new MenuItem();
-                item.Header = ((g.Columns[i] as GridViewColumn).Header as GridViewColumnHeader).Content;
+                item.Header = (g.Columns[i].Header as GridViewColumnHeader).Content;
                 item.IsCheckable = true;
                 item.Click += new RoutedEventHandler(Header_Click);
-                if (((g.Columns[i] as GridViewColumn).Header as GridViewColumnHeader).IsVisible)
+                if ((g.Columns[i].Header as GridViewColumnHeader).IsVisible)
                     item.IsChecked = true;
                 menu.Items.Add(item);
 
@@ -500,15 +500,11 @@ namespace RenvaTec
 
             StringBuilder str = new StringBuilder();
             GridView gv = null;
-            int j;
 
             double Total = 0;
             int dd = 0;
             int ColumnCount = 0;
             gv = ControllersList.View as GridView;
-            // Only ColumnCount is used for the loop. RowCount holds the column count too.
-            int RowCount = gv.Columns.Count;
-            int ItemsCount = ControllersList.Items.Count;
             ColumnCount = gv.Columns.Count;
 
             DeviceTypeConverter TypeConv = new DeviceTypeConverter();
@@ -521,13 +517,13 @@ namespace RenvaTec
                 string FieldName = "";
                 double w = 100;
 
-                ColumnName = ((gv.Columns[i] as GridViewColumn).Header as GridViewColumnHeader).Content.ToString();
-                isvisible = ((gv.Columns[i] as GridViewColumn).Header as GridViewColumnHeader).IsVisible;
-                w = ((gv.Columns[i] as GridViewColumn).Header as GridViewColumnHeader).ActualWidth;
+                ColumnName = (gv.Columns[i].Header as GridViewColumnHeader).Content.ToString();
+                isvisible = (gv.Columns[i].Header as GridViewColumnHeader).IsVisible;
+                w = (gv.Columns[i].Header as GridViewColumnHeader).ActualWidth;
 
                 RowsCount = ControllersList.Items.Count;
-                if ((gv.Columns[i] as GridViewColumn).DisplayMemberBinding as Binding != null)
-                    FieldName = ((gv.Columns[i] as GridViewColumn).DisplayMemberBinding as Binding).Path.Path;
+                if (gv.Columns[i].DisplayMemberBinding as Binding != null)
+                    FieldName = (gv.Columns[i].DisplayMemberBinding as Binding).Path.Path;
 
                 // Состояние has no display binding, so it has no field to read and is left out.
                 if (ColumnName != "Состояние")
@@ -742,11 +738,11 @@ namespace RenvaTec
                     Application.Current.Dispatcher.Invoke(
                             new System.Windows.Forms.MethodInvoker(delegate ()
                             {
-                                ColumnName = ((gv.Columns[i] as GridViewColumn).Header as GridViewColumnHeader).Content.ToString();
-                                isvisible = ((gv.Columns[i] as GridViewColumn).Header as GridViewColumnHeader).IsVisible;
+                                ColumnName = (gv.Columns[i].Header as GridViewColumnHeader).Content.ToString();
+                                isvisible = (gv.Columns[i].Header as GridViewColumnHeader).IsVisible;
                                 RowsCount = ControllersList.Items.Count; ;
-                                if ((gv.Columns[i] as GridViewColumn).DisplayMemberBinding as Binding != null)
-                                    FieldName = ((gv.Columns[i] as GridViewColumn).DisplayMemberBinding as Binding).Path.Path;
+                                if (gv.Columns[i].DisplayMemberBinding as Binding != null)
+                                    FieldName = (gv.Columns[i].DisplayMemberBinding as Binding).Path.Path;
                             }
                             ));
 
@@ -825,7 +821,7 @@ namespace RenvaTec
                 // The last filled column is colnum - 1. The caption row is shaded from B to that
                 // column.
                 str.AppendFormat("{0}{1:D}", (char)(66 + colnum - 1), row);
-                myRange = (Microsoft.Office.Interop.Excel.Range)ws.Range["B" + row, str.ToString()];
+                myRange = ws.Range["B" + row, str.ToString()];
                 myRange.Interior.Pattern = Microsoft.Office.Interop.Excel.XlPattern.xlPatternSolid;
                 myRange.Interior.PatternColorIndex = Microsoft.Office.Interop.Excel.XlPattern.xlPatternAutomatic;
                 myRange.Interior.Color = 14211288;
@@ -833,7 +829,7 @@ namespace RenvaTec
                 str.Clear();
                 // The border range covers the caption row plus one row per list item.
                 str.AppendFormat("{0}{1:D}", (char)(66 + colnum - 1), row + ItemsCount);
-                myRange = (Microsoft.Office.Interop.Excel.Range)ws.Range["B" + row, str.ToString()];
+                myRange = ws.Range["B" + row, str.ToString()];
 
                 myRange.Borders[Microsoft.Office.Interop.Excel.XlBordersIndex.xlDiagonalDown].LineStyle = Microsoft.Office.Interop.Excel.XlLineStyle.xlLineStyleNone;
                 myRange.Borders[Microsoft.Office.Interop.Excel.XlBordersIndex.xlDiagonalUp].LineStyle = Microsoft.Office.Interop.Excel.XlLineStyle.xlLineStyleNone;

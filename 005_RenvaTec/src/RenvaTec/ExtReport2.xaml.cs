@@ -201,7 +201,7 @@ namespace RenvaTec
             {
                 // Creating the Excel COM object throws when Excel is not installed. That failure
                 // is mapped to null and reported below.
-                oXL = ( new Microsoft.Office.Interop.Excel .Application()) as Microsoft.Office.Interop.Excel.Application;
+                oXL = new Microsoft.Office.Interop.Excel.Application();
             }
             catch (Exception )
             {

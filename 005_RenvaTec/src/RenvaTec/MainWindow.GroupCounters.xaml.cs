@@ -31,7 +31,7 @@ namespace RenvaTec
             DateTime cTime;
             // With no date picked, the month the calendar is showing is used instead, so the query
             // always has a cut-off date.
-            if (CountersList.ResultsDate.SelectedDate == null) cTime = (DateTime)CountersList.ResultsDate.DisplayDate;
+            if (CountersList.ResultsDate.SelectedDate == null) cTime = CountersList.ResultsDate.DisplayDate;
             else cTime = (DateTime)CountersList.ResultsDate.SelectedDate;
             // Builds a quoted SQL date literal without zero padding, e.g. 5 March 2014 gives
             // '2014-3-5'. The queries wrap it in DATE(), so PostgreSQL parses it as a date and not
@@ -296,7 +296,7 @@ from ""AccountPoint"" where exists (select * from ""Group_Element"" where ""Grou
             // The date is read only after the consumer is found, so an unknown consumer clears the
             // list without running the long query.
             DateTime cTime;
-            if (CountersList.ResultsDate.SelectedDate == null) cTime = (DateTime)CountersList.ResultsDate.DisplayDate;
+            if (CountersList.ResultsDate.SelectedDate == null) cTime = CountersList.ResultsDate.DisplayDate;
             else cTime = (DateTime)CountersList.ResultsDate.SelectedDate;
             String searchDate = "'" + cTime.Year + "-" + cTime.Month + "-" + cTime.Day + "'";
             CountersList.CountersList.DataContext = db.Query(@"select  ""Comment"", (select ""State"" from ""Counter"" where ""Counter"".""AccountPoint""=""AccountPoint"".""id"") as ""State"", ""AccountPoint"".""id"",

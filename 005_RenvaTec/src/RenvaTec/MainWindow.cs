@@ -184,18 +184,12 @@ FROM ""TaskEvent"" WHERE ""id""=" + id);
                 int id = Int32.Parse(xRoot.Attributes["id"].Value);
                 // The values come with a decimal point, for example "12.5", and are parsed
                 // independently of the current culture.
-                string sSum = xRoot.Attributes["sum"].Value.ToString();
-                double Sum = Double.Parse(sSum, System.Globalization.CultureInfo.InvariantCulture);
-                string st1 = xRoot.Attributes["t1"].Value.ToString();
-                double T1 = Double.Parse(st1, System.Globalization.CultureInfo.InvariantCulture);
-                string st2 = xRoot.Attributes["t2"].Value.ToString();
-                double T2 = Double.Parse(st2, System.Globalization.CultureInfo.InvariantCulture);
-                string st3 = xRoot.Attributes["t3"].Value.ToString();
-                double T3 = Double.Parse(st3, System.Globalization.CultureInfo.InvariantCulture);
-                string st4 = xRoot.Attributes["t4"].Value.ToString();
-                double T4 = Double.Parse(st4, System.Globalization.CultureInfo.InvariantCulture);
-                string st5 = xRoot.Attributes["t5"].Value.ToString();
-                double T5 = Double.Parse(st5, System.Globalization.CultureInfo.InvariantCulture);
+                double Sum = Double.Parse(xRoot.Attributes["sum"].Value, System.Globalization.CultureInfo.InvariantCulture);
+                double T1 = Double.Parse(xRoot.Attributes["t1"].Value, System.Globalization.CultureInfo.InvariantCulture);
+                double T2 = Double.Parse(xRoot.Attributes["t2"].Value, System.Globalization.CultureInfo.InvariantCulture);
+                double T3 = Double.Parse(xRoot.Attributes["t3"].Value, System.Globalization.CultureInfo.InvariantCulture);
+                double T4 = Double.Parse(xRoot.Attributes["t4"].Value, System.Globalization.CultureInfo.InvariantCulture);
+                double T5 = Double.Parse(xRoot.Attributes["t5"].Value, System.Globalization.CultureInfo.InvariantCulture);
 
                 Dispatcher.BeginInvoke((MethodInvoker)(() =>
                 {

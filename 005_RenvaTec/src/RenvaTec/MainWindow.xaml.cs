@@ -447,7 +447,6 @@ namespace RenvaTec
                     {
                         if (TabsPane.Items[ii] is CategoryTreeWnd)
                         {
-                            CategoryTreeWnd Tree = (CategoryTreeWnd)TabsPane.Items[ii];
                             DataTable CategoryDs = db.Query("SELECT * FROM \"Category\" WHERE \"id\"=" + ((CategoryTreeWnd)TabsPane.Items[ii]).Category_id);
                             if (CategoryDs != null)
                             {

@@ -136,28 +136,28 @@ namespace RenvaTec
                 // Раслинкуем от старых групп
                 for (int i = 0; i < MinusGroups.Count; i++)
                 {
-                    System.Data.DataTable sg = Main.db.Query("SELECT * FROM \"Group_Group\" WHERE \"SubGroup_id\"=" + (int)MinusGroups[i]);
+                    System.Data.DataTable sg = Main.db.Query("SELECT * FROM \"Group_Group\" WHERE \"SubGroup_id\"=" + MinusGroups[i]);
                     for (int j = 0; j < sg.Rows.Count; j++)
                     {
                         Main.db.Query("DELETE FROM \"Group_Element\" WHERE \"Group_id\"=" + sg.Rows[j]["SuperGroup_id"] + " AND \"Element_id\"=" + elt.Rows[0]["id"]);
                     }
-                    Main.db.Query("DELETE FROM \"Group_Element\" WHERE \"Group_id\"=" + (int)MinusGroups[i] + " AND \"Element_id\"=" + elt.Rows[0]["id"]);
-                    string grname = (string)Main.g_gnc.Convert((int)MinusGroups[i], null, null, null);
+                    Main.db.Query("DELETE FROM \"Group_Element\" WHERE \"Group_id\"=" + MinusGroups[i] + " AND \"Element_id\"=" + elt.Rows[0]["id"]);
+                    string grname = (string)Main.g_gnc.Convert(MinusGroups[i], null, null, null);
                     Main.UserEvent(Main.MyUserId, "Удаление контроллера " + CtrSerialEdt.Text + " из группы " + grname);
                 }
 
                 // Привязываемся к новым группам
                 for (int i = 0; i < PlusGroups.Count; i++)
                 {
-                    System.Data.DataTable sg = Main.db.Query("SELECT * FROM \"Group_Group\" WHERE \"SubGroup_id\"=" + (int)PlusGroups[i]);
+                    System.Data.DataTable sg = Main.db.Query("SELECT * FROM \"Group_Group\" WHERE \"SubGroup_id\"=" + PlusGroups[i]);
                     for (int j = 0; j < sg.Rows.Count; j++)
                     {
                         Main.db.Silent = true;
                         Main.db.Query("INSERT INTO \"Group_Element\"(\"Group_id\", \"Element_id\", \"Relation\")VALUES (" + sg.Rows[j]["SuperGroup_id"] + ", " + elt.Rows[0]["id"] + ", 1);");
                     }
                     Main.db.Silent = false;
-                    Main.db.Query("INSERT INTO \"Group_Element\"(\"Group_id\", \"Element_id\", \"Relation\")VALUES (" + (int)PlusGroups[i] + ", " + elt.Rows[0]["id"] + ", 0);");
-                    string grname = (string)Main.g_gnc.Convert((int)PlusGroups[i], null, null, null);
+                    Main.db.Query("INSERT INTO \"Group_Element\"(\"Group_id\", \"Element_id\", \"Relation\")VALUES (" + PlusGroups[i] + ", " + elt.Rows[0]["id"] + ", 0);");
+                    string grname = (string)Main.g_gnc.Convert(PlusGroups[i], null, null, null);
                     Main.UserEvent(Main.MyUserId, "Добавление контроллера " + CtrSerialEdt.Text + " в группу " + grname);
                 }
 
@@ -202,15 +202,15 @@ namespace RenvaTec
                 System.Data.DataTable elt = Main.db.Query("SELECT * FROM \"Element\" WHERE \"Type\"=3 AND \"Object_id\"=" + dt.Rows[0][0].ToString());
                 for (int i = 0; i < PlusGroups.Count; i++)
                 {
-                    System.Data.DataTable sg = Main.db.Query("SELECT * FROM \"Group_Group\" WHERE \"SubGroup_id\"=" + (int)PlusGroups[i]);
+                    System.Data.DataTable sg = Main.db.Query("SELECT * FROM \"Group_Group\" WHERE \"SubGroup_id\"=" + PlusGroups[i]);
                     Main.db.Silent = true;
                     for (int j = 0; j < sg.Rows.Count; j++)
                     {
                         Main.db.Query("INSERT INTO \"Group_Element\"(\"Group_id\", \"Element_id\", \"Relation\")VALUES (" + sg.Rows[j]["SuperGroup_id"] + ", " + elt.Rows[0]["id"] + ", 1);");
                     }
                     Main.db.Silent = false;
-                    Main.db.Query("INSERT INTO \"Group_Element\"(\"Group_id\", \"Element_id\", \"Relation\")VALUES (" + (int)PlusGroups[i] + ", " + elt.Rows[0]["id"] + ", 0);");
-                    string grname = (string)Main.g_gnc.Convert((int)PlusGroups[i], null, null, null);
+                    Main.db.Query("INSERT INTO \"Group_Element\"(\"Group_id\", \"Element_id\", \"Relation\")VALUES (" + PlusGroups[i] + ", " + elt.Rows[0]["id"] + ", 0);");
+                    string grname = (string)Main.g_gnc.Convert(PlusGroups[i], null, null, null);
                     Main.UserEvent(Main.MyUserId, "Добавление контроллера " + CtrSerialEdt.Text + " в группу " + grname);
                 }
 
@@ -597,28 +597,28 @@ namespace RenvaTec
                 // Раслинкуем от старых групп
                 for (int i = 0; i < MinusGroups.Count; i++)
                 {
-                    System.Data.DataTable sg = Main.db.Query("SELECT * FROM \"Group_Group\" WHERE \"SubGroup_id\"=" + (int)MinusGroups[i]);
+                    System.Data.DataTable sg = Main.db.Query("SELECT * FROM \"Group_Group\" WHERE \"SubGroup_id\"=" + MinusGroups[i]);
                     for (int j = 0; j < sg.Rows.Count; j++)
                     {
                         Main.db.Query("DELETE FROM \"Group_Element\" WHERE \"Group_id\"=" + sg.Rows[j]["SuperGroup_id"] + " AND \"Element_id\"=" + elt.Rows[0]["id"]);
                     }
-                    Main.db.Query("DELETE FROM \"Group_Element\" WHERE \"Group_id\"=" + (int)MinusGroups[i] + " AND \"Element_id\"=" + elt.Rows[0]["id"]);
-                    string grname = (string)Main.g_gnc.Convert((int)MinusGroups[i], null, null, null);
+                    Main.db.Query("DELETE FROM \"Group_Element\" WHERE \"Group_id\"=" + MinusGroups[i] + " AND \"Element_id\"=" + elt.Rows[0]["id"]);
+                    string grname = (string)Main.g_gnc.Convert(MinusGroups[i], null, null, null);
                     Main.UserEvent(Main.MyUserId, "Удаление счетчика " + CESerialEdt.Text + " из группы " + grname);
                 }
 
                 // Привязываемся к новым группам
                 for (int i = 0; i < PlusGroups.Count; i++)
                 {
-                    System.Data.DataTable sg = Main.db.Query("SELECT * FROM \"Group_Group\" WHERE \"SubGroup_id\"=" + (int)PlusGroups[i]);
+                    System.Data.DataTable sg = Main.db.Query("SELECT * FROM \"Group_Group\" WHERE \"SubGroup_id\"=" + PlusGroups[i]);
                     Main.db.Silent = true;
                     for (int j = 0; j < sg.Rows.Count; j++)
                     {
                         Main.db.Query("INSERT INTO \"Group_Element\"(\"Group_id\", \"Element_id\", \"Relation\")VALUES (" + sg.Rows[j]["SuperGroup_id"] + ", " + elt.Rows[0]["id"] + ", 1);");
                     }
                     Main.db.Silent = false;
-                    Main.db.Query("INSERT INTO \"Group_Element\"(\"Group_id\", \"Element_id\", \"Relation\")VALUES (" + (int)PlusGroups[i] + ", " + elt.Rows[0]["id"] + ", 0);");
-                    string grname = (string)Main.g_gnc.Convert((int)PlusGroups[i], null, null, null);
+                    Main.db.Query("INSERT INTO \"Group_Element\"(\"Group_id\", \"Element_id\", \"Relation\")VALUES (" + PlusGroups[i] + ", " + elt.Rows[0]["id"] + ", 0);");
+                    string grname = (string)Main.g_gnc.Convert(PlusGroups[i], null, null, null);
                     Main.UserEvent(Main.MyUserId, "Добавление счетчика " + CESerialEdt.Text + " в группу " + grname);
                 }
 
@@ -662,15 +662,15 @@ namespace RenvaTec
                 System.Data.DataTable elt = Main.db.Query("SELECT * FROM \"Element\" WHERE \"Type\"=1 AND \"Object_id\"=" + dt.Rows[0][0]);
                 for (int i = 0; i < PlusGroups.Count; i++)
                 {
-                    System.Data.DataTable sg = Main.db.Query("SELECT * FROM \"Group_Group\" WHERE \"SubGroup_id\"=" + (int)PlusGroups[i]);
+                    System.Data.DataTable sg = Main.db.Query("SELECT * FROM \"Group_Group\" WHERE \"SubGroup_id\"=" + PlusGroups[i]);
                     Main.db.Silent = true;
                     for (int j = 0; j < sg.Rows.Count; j++)
                     {
                         Main.db.Query("INSERT INTO \"Group_Element\"(\"Group_id\", \"Element_id\", \"Relation\")VALUES (" + sg.Rows[j]["SuperGroup_id"] + ", " + elt.Rows[0]["id"] + ", 1);");
                     }
                     Main.db.Silent = false;
-                    Main.db.Query("INSERT INTO \"Group_Element\"(\"Group_id\", \"Element_id\", \"Relation\")VALUES (" + (int)PlusGroups[i] + ", " + elt.Rows[0]["id"] + ", 0);");
-                    string grname = (string)Main.g_gnc.Convert((int)PlusGroups[i], null, null, null);
+                    Main.db.Query("INSERT INTO \"Group_Element\"(\"Group_id\", \"Element_id\", \"Relation\")VALUES (" + PlusGroups[i] + ", " + elt.Rows[0]["id"] + ", 0);");
+                    string grname = (string)Main.g_gnc.Convert(PlusGroups[i], null, null, null);
                     Main.UserEvent(Main.MyUserId, "Добавление счетчика " + CESerialEdt.Text + " в группу " + grname);
                 }
 
@@ -2069,28 +2069,28 @@ namespace RenvaTec
                 // Раслинкуем от старых групп
                 for (int i = 0; i < MinusGroups.Count; i++)
                 {
-                    System.Data.DataTable sg = Main.db.Query("SELECT * FROM \"Group_Group\" WHERE \"SubGroup_id\"=" + (int)MinusGroups[i]);
+                    System.Data.DataTable sg = Main.db.Query("SELECT * FROM \"Group_Group\" WHERE \"SubGroup_id\"=" + MinusGroups[i]);
                     for (int j = 0; j < sg.Rows.Count; j++)
                     {
                         Main.db.Query("DELETE FROM \"Group_Element\" WHERE \"Group_id\"=" + sg.Rows[j]["SuperGroup_id"] + " AND \"Element_id\"=" + elt.Rows[0]["id"]);
                     }
-                    Main.db.Query("DELETE FROM \"Group_Element\" WHERE \"Group_id\"=" + (int)MinusGroups[i] + " AND \"Element_id\"=" + elt.Rows[0]["id"]);
-                    string grname = (string)Main.g_gnc.Convert((int)MinusGroups[i], null, null, null);
+                    Main.db.Query("DELETE FROM \"Group_Element\" WHERE \"Group_id\"=" + MinusGroups[i] + " AND \"Element_id\"=" + elt.Rows[0]["id"]);
+                    string grname = (string)Main.g_gnc.Convert(MinusGroups[i], null, null, null);
                     Main.UserEvent(Main.MyUserId, "Удаление потребителя " + ConsmerNameEdt.Text + " из группы " + grname);
                 }
 
                 // Привязываемся к новым группам
                 for (int i = 0; i < PlusGroups.Count; i++)
                 {
-                    System.Data.DataTable sg = Main.db.Query("SELECT * FROM \"Group_Group\" WHERE \"SubGroup_id\"=" + (int)PlusGroups[i]);
+                    System.Data.DataTable sg = Main.db.Query("SELECT * FROM \"Group_Group\" WHERE \"SubGroup_id\"=" + PlusGroups[i]);
                     for (int j = 0; j < sg.Rows.Count; j++)
                     {
                         Main.db.Silent = true;
                         Main.db.Query("INSERT INTO \"Group_Element\"(\"Group_id\", \"Element_id\", \"Relation\")VALUES (" + sg.Rows[j]["SuperGroup_id"] + ", " + elt.Rows[0]["id"] + ", 1);");
                     }
                     Main.db.Silent = false;
-                    Main.db.Query("INSERT INTO \"Group_Element\"(\"Group_id\", \"Element_id\", \"Relation\")VALUES (" + (int)PlusGroups[i] + ", " + elt.Rows[0]["id"] + ", 0);");
-                    string grname = (string)Main.g_gnc.Convert((int)PlusGroups[i], null, null, null);
+                    Main.db.Query("INSERT INTO \"Group_Element\"(\"Group_id\", \"Element_id\", \"Relation\")VALUES (" + PlusGroups[i] + ", " + elt.Rows[0]["id"] + ", 0);");
+                    string grname = (string)Main.g_gnc.Convert(PlusGroups[i], null, null, null);
 
                     Main.UserEvent(Main.MyUserId, "Добавение потребителя " + ConsmerNameEdt.Text + " в группу " + grname);
                 }
@@ -2123,15 +2123,15 @@ namespace RenvaTec
                 System.Data.DataTable elt = Main.db.Query("SELECT * FROM \"Element\" WHERE \"Type\"=0 AND \"Object_id\"=" + dt.Rows[0][0].ToString());
                 for (int i = 0; i < PlusGroups.Count; i++)
                 {
-                    System.Data.DataTable sg = Main.db.Query("SELECT * FROM \"Group_Group\" WHERE \"SubGroup_id\"=" + (int)PlusGroups[i]);
+                    System.Data.DataTable sg = Main.db.Query("SELECT * FROM \"Group_Group\" WHERE \"SubGroup_id\"=" + PlusGroups[i]);
                     for (int j = 0; j < sg.Rows.Count; j++)
                     {
                         Main.db.Silent = true;
                         Main.db.Query("INSERT INTO \"Group_Element\"(\"Group_id\", \"Element_id\", \"Relation\")VALUES (" + sg.Rows[j]["SuperGroup_id"] + ", " + elt.Rows[0]["id"] + ", 1);");
                     }
                     Main.db.Silent = false;
-                    Main.db.Query("INSERT INTO \"Group_Element\"(\"Group_id\", \"Element_id\", \"Relation\")VALUES (" + (int)PlusGroups[i] + ", " + elt.Rows[0]["id"] + ", 0);");
-                    string grname = (string)Main.g_gnc.Convert((int)PlusGroups[i], null, null, null);
+                    Main.db.Query("INSERT INTO \"Group_Element\"(\"Group_id\", \"Element_id\", \"Relation\")VALUES (" + PlusGroups[i] + ", " + elt.Rows[0]["id"] + ", 0);");
+                    string grname = (string)Main.g_gnc.Convert(PlusGroups[i], null, null, null);
                     Main.UserEvent(Main.MyUserId, "Добавение потребителя " + ConsmerNameEdt.Text + " в группу " + grname);
                 }
 
@@ -2831,14 +2831,14 @@ namespace RenvaTec
                     srs.XValues = ws.Range["B" + (rowindex + 1), "B" + (rowindex + rowcount)];
                     srs.Values = ws.Range["C" + (rowindex + 1), "C" + (rowindex + rowcount)];
 
-                    if ((gr.LineArea.Datum2 as System.Collections.Generic.List<System.Windows.Point>).Count > 0)
+                    if (gr.LineArea.Datum2.Count > 0)
                     {
                         srs = coll.NewSeries();
                         srs.XValues = ws.Range["B" + (rowindex + 1), "B" + (rowindex + rowcount)];
                         srs.Values = ws.Range["D" + (rowindex + 1), "D" + (rowindex + rowcount)];
                     }
 
-                    if ((gr.LineArea.Datum3 as System.Collections.Generic.List<System.Windows.Point>).Count > 0)
+                    if (gr.LineArea.Datum3.Count > 0)
                     {
                         srs = coll.NewSeries();
                         srs.XValues = ws.Range["B" + (rowindex + 1), "B" + (rowindex + rowcount)];

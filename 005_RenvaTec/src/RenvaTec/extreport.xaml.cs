@@ -500,10 +500,7 @@ namespace RenvaTec
             double Total = 0;
             int ColumnCount = 0;
             gv = (GridView)ReportView.View;
-            int temp = gv.Columns.Count;
-            temp = ReportView.Items.Count;
             ColumnCount = gv.Columns.Count;
-            int ColumnInd = 0;
             int ColumnsTotal = 0;
             for (int i = 0; i < ColumnCount; i++)
             {

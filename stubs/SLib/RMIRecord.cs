@@ -5,6 +5,7 @@ using System;
 using System.Collections.Generic;
 using System.Runtime.InteropServices;
 using System.Text;
+using ActivityMonitor01;
 
 namespace SLibDLLLib
 {
@@ -19,7 +20,7 @@ namespace SLibDLLLib
             public int Offset;
 
             // размер в записи: вектор - 32-битный указатель, скаляр - по типу
-            public int Width { get { return SizeIdx >= 0 ? 4 : Type == 0 ? 1 : Type == 1 ? 2 : Type == 2 ? 4 : 8; } }
+            public int Width { get { return SizeIdx >= 0 ? 4 : Type == (int)RMITYPES.RMI_PARAMTYPE_BYTE ? 1 : Type == (int)RMITYPES.RMI_PARAMTYPE_WORD ? 2 : Type == (int)RMITYPES.RMI_PARAMTYPE_DWORD ? 4 : 8; } }
         }
 
         public string Name;
@@ -74,9 +75,9 @@ namespace SLibDLLLib
         {
             switch (Method.Params[Idx].Type)
             {
-                case 0: return Data[Offs(Idx)];
-                case 1: return BitConverter.ToUInt16(Data, Offs(Idx));
-                case 2: return BitConverter.ToUInt32(Data, Offs(Idx));
+                case (int)RMITYPES.RMI_PARAMTYPE_BYTE: return Data[Offs(Idx)];
+                case (int)RMITYPES.RMI_PARAMTYPE_WORD: return BitConverter.ToUInt16(Data, Offs(Idx));
+                case (int)RMITYPES.RMI_PARAMTYPE_DWORD: return BitConverter.ToUInt32(Data, Offs(Idx));
                 default: return BitConverter.ToUInt64(Data, Offs(Idx));
             }
         }

@@ -67,11 +67,11 @@ namespace SLibDLLLib
                 new XElement("aty", Activity), new XElement("as", Stage), new XElement("strt", ActivityStart),
                 new XElement("crtt", CreateTime), new XElement("snt", Sent), new XElement("sntt", SentTime),
                 new XElement("rcd", Received), new XElement("rcdt", ReceivedTime));
-            if (Type == 1)
+            if (Type == (int)CONNECTION_TYPE.CONNECTION_DEVICE)
                 // тип устройства и сеть неизвестны, пока устройство не назвалось (0)
                 c.Add(new XElement("srl", Serial), new XElement("dt", 0), new XElement("ntk", 0),
                       new XElement("ch", Channel), new XElement("fw", Firmware));
-            if (Type == 2)
+            if (Type == (int)CONNECTION_TYPE.CONNECTION_CLIENT)
                 c.Add(new XElement("sft", Version), new XElement("clnt", ClientType), new XElement("u", User));
             return c;
         }
@@ -331,7 +331,7 @@ namespace SLibDLLLib
         void LoseConnections(string DeviceName)
         {
             List<Conn> l;
-            lock (Lock) l = Conns.Where(c => c.Type == 1 && c.Device == DeviceName).ToList();
+            lock (Lock) l = Conns.Where(c => c.Type == (int)CONNECTION_TYPE.CONNECTION_DEVICE && c.Device == DeviceName).ToList();
             foreach (Conn c in l) CloseConn(c, true);
         }
 
@@ -539,7 +539,7 @@ namespace SLibDLLLib
             {
                 XElement cfg = XElement.Parse(Params);
                 d.Name = (string)cfg.Attribute("name");
-                if (d.Name == null || !int.TryParse((string)cfg.Attribute("type"), out d.Type) || d.Type < 2 || d.Type > 4 || !d.Apply(cfg))
+                if (d.Name == null || !int.TryParse((string)cfg.Attribute("type"), out d.Type) || d.Type < (int)DEVICE_TYPE.DT_TCP || d.Type > (int)DEVICE_TYPE.DT_USB || !d.Apply(cfg))
                     return (uint)RMI_ERROR.RMI_ERROR_CANNOT_INTERPRET_XML;
             }
             catch (XmlException)
@@ -611,7 +611,7 @@ namespace SLibDLLLib
                 note = d.ToXml("devconfig");
                 note.SetAttributeValue("name", name);
                 note.Add(new XElement("newname", newname));
-                foreach (Conn c in Conns.Where(c => c.Type == 1 && c.Device == name)) c.Device = newname;
+                foreach (Conn c in Conns.Where(c => c.Type == (int)CONNECTION_TYPE.CONNECTION_DEVICE && c.Device == name)) c.Device = newname;
             }
             Broadcast(note);
             Log(1, 0, newname, "Изменена конфигурация устройства " + name);

@@ -6,6 +6,7 @@ using System.Runtime.InteropServices;
 using System.Collections.Generic;
 using System.Xml;
 using SLibDLLLib;
+using SLIBSTRUCTDEFS;
 using System.Diagnostics;
 
 using Microsoft.Win32;
@@ -896,23 +897,23 @@ namespace ActivityMonitor01
             {
             switch ( Err )
                 {
-                case 0:
+                case (int)MSRV_ERROR.MSRV_ERROR_OK:
                     return "OK";
-                case 1:
+                case (int)MSRV_ERROR.MSRV_UNKNOWN_ERROR:
                     return "Неизвестная ошибка";
-                case 2:
+                case (int)MSRV_ERROR.MSRV_ERROR_ACCESS_DENIED:
                     return "Отказано в доступе";
-                case 3:
+                case (int)RMI_ERROR.RMI_DEVICE_NOT_FOUND:
                     return "Устройство не найдено";
-                case 4:
+                case (int)RMI_ERROR.RMI_DEVICE_ALREADY_EXISTS:
                     return "Устройство уже существует";
-                case 5:
+                case (int)RMI_ERROR.RMI_DEVICE_ALREADY_STARTED:
                     return "Устройство уже запущено";
-                case 6:
+                case (int)RMI_ERROR.RMI_DEVICE_STILL_STARTED:
                     return "Устройство еще запущено";
-                case 7:
+                case (int)RMI_ERROR.RMI_DEVICE_ALREADY_STOPPED:
                     return "Устройство уже остановлено";
-                case 8:
+                case (int)RMI_ERROR.RMI_ERROR_CANNOT_INTERPRET_XML:
                     return "Ошибка инерпретации XML";
                 }
 
@@ -1026,21 +1027,21 @@ namespace ActivityMonitor01
 
                     switch ( ss.Type )
                         {
-                        case 2:
+                        case (int)DEVICE_TYPE.DT_TCP:
                             {
                             ServerTCPDevice d = new ServerTCPDevice();
                             d.FromXML( dl[i] as XmlElement );
                             list.Add( d );
                             }
                             break;
-                        case 3:
+                        case (int)DEVICE_TYPE.DT_MODEM:
                             {
                             ServerModemDevice d = new ServerModemDevice();
                             d.FromXML( dl[i] as XmlElement );
                             list.Add( d );
                             }
                             break;
-                        case 4:
+                        case (int)DEVICE_TYPE.DT_USB:
                             {
                             ServerDevice d = new ServerDevice();
                             d.FromXML( dl[i] as XmlElement );
@@ -1116,17 +1117,17 @@ namespace ActivityMonitor01
 
                     cc.FromXML( dl[i] as XmlElement );
 
-                    if ( cc.Type == 0 ) // MSRV
+                    if ( cc.Type == (int)CONNECTION_TYPE.CONNECTION_UNDEFINED ) // MSRV
                         {
                         ConLIst.Add( cc );
                         }
-                    else if ( cc.Type == 1 ) // Device
+                    else if ( cc.Type == (int)CONNECTION_TYPE.CONNECTION_DEVICE ) // Device
                         {
                         ServerDeviceConnection dc = new ServerDeviceConnection();
                         dc.FromXML( dl[i] as XmlElement );
                         ConLIst.Add( dc );
                         }
-                    else if ( cc.Type == 2 ) // Client
+                    else if ( cc.Type == (int)CONNECTION_TYPE.CONNECTION_CLIENT ) // Client
                         {
                         ServerClientConnection cec = new ServerClientConnection();
                         cec.FromXML( dl[i] as XmlElement );
@@ -2176,13 +2177,13 @@ namespace ActivityMonitor01
                     {
                     switch ( Type )
                         {
-                        case 1:
+                        case (int)DEVICE_TYPE.DT_RS232:
                             return "RS232";
-                        case 2:
+                        case (int)DEVICE_TYPE.DT_TCP:
                             return "TCP";
-                        case 3:
+                        case (int)DEVICE_TYPE.DT_MODEM:
                             return "Modem";
-                        case 4:
+                        case (int)DEVICE_TYPE.DT_USB:
                             return "USB";
                         }
                     return "не известно";
@@ -2192,7 +2193,7 @@ namespace ActivityMonitor01
 
             public ServerDevice()
                 {
-                Type = 0;
+                Type = (int)DEVICE_TYPE.DT_NOT_DEFINED;
                 Name = "";
                 }
 
@@ -2232,7 +2233,7 @@ namespace ActivityMonitor01
 
             public ServerTCPDevice()
                 {
-                Type = 2;
+                Type = (int)DEVICE_TYPE.DT_TCP;
                 Port = 0;
                 }
 
@@ -2283,7 +2284,7 @@ namespace ActivityMonitor01
 
             public ServerModemDevice()
                 {
-                Type = 3;
+                Type = (int)DEVICE_TYPE.DT_MODEM;
                 Port = "COM1";
                 Speed = 9600;
                 DataBits = 8;
@@ -2396,7 +2397,7 @@ namespace ActivityMonitor01
 
             public ServerConnection()
                 {
-                Type = 0;
+                Type = (int)CONNECTION_TYPE.CONNECTION_UNDEFINED;
                 }
             public virtual bool FromXML( XmlElement root )
                 {
@@ -2600,21 +2601,21 @@ namespace ActivityMonitor01
                     {
                     switch ( ChannelType )
                         {
-                        case 0:
+                        case (int)CHANNEL_TYPE.SCT_UNDEFINED:
                             return "неопределен";
-                        case 1:
+                        case (int)CHANNEL_TYPE.SCT_GSM_SMS:
                             return "SMS";
-                        case 2:
+                        case (int)CHANNEL_TYPE.SCT_GSM_DATA:
                             return "DATA";
-                        case 3:
+                        case (int)CHANNEL_TYPE.SCT_MI:
                             return "MI (GPRS)";
-                        case 4:
+                        case (int)CHANNEL_TYPE.SCT_ETHERNET:
                             return "Ethernet";
-                        case 5:
+                        case (int)CHANNEL_TYPE.SCT_STM:
                             return "STM (ГТС)";
-                        case 6:
+                        case (int)CHANNEL_TYPE.SCT_GSM_VOICE:
                             return "VOICE";
-                        case 7:
+                        case (int)CHANNEL_TYPE.LCFG_CHANNEL:
                             return "LCFG (локально)";
                         }
                     return "неопределен";
@@ -2625,7 +2626,7 @@ namespace ActivityMonitor01
             public ServerDeviceConnection()
                 : base()
                 {
-                Type = 1;
+                Type = (int)CONNECTION_TYPE.CONNECTION_DEVICE;
                 }
 
             public virtual bool FromXML( XmlElement root )
@@ -2674,7 +2675,7 @@ namespace ActivityMonitor01
             public ServerClientConnection()
                 : base()
                 {
-                Type = 2;
+                Type = (int)CONNECTION_TYPE.CONNECTION_CLIENT;
                 }
 
             public override bool FromXML( XmlElement root )

@@ -52,8 +52,8 @@ namespace ActivityMonitor01
         private ServerRMIDefs RMIServer = new ServerRMIDefs();
 
         /// <summary>
-        /// All three connection lists are changed by notification handlers and by RefreshThread
-        /// without any locking.
+        /// All three connection lists and the event list are changed by notification handlers, by
+        /// RefreshThread and on the UI thread, so the code here that reads or changes one locks it.
         /// </summary>
         private List<ServerRMIDefs.ServerConnection> DeviceConnectionsList = new List<ServerRMIDefs.ServerConnection>();
         private List<ServerRMIDefs.ServerConnection> ClientConnectionsList = new List<ServerRMIDefs.ServerConnection>();
@@ -265,6 +265,11 @@ namespace ActivityMonitor01
             System.Diagnostics.FileVersionInfo _version = System.Diagnostics.FileVersionInfo.GetVersionInfo(assembly.Location);
             _v = new System.Version(_version.FileMajorPart, _version.FileMinorPart, _version.FileBuildPart);
             
+            // The poll thread is stopped as in Window_Closing, and waited for, before the server
+            // object is disposed; a new one is started after sign-in below.
+            InWork = false;
+            RefreshTh.Join();
+
             // Notifications are stopped before the server object is replaced, so that callbacks do
             // not run against lists that are being cleared below.
             RMIServer.AcceptNotification = false;
@@ -293,9 +298,9 @@ namespace ActivityMonitor01
             // The device list is cleared here because RefreshDevices only appends. Without this,
             // every device would appear twice after reconnecting.
             DevicesList.Items.Clear();
-            DeviceConnectionsList.Clear();
-            ClientConnectionsList.Clear();
-            PGConnectionsList.Clear();
+            lock (DeviceConnectionsList) DeviceConnectionsList.Clear();
+            lock (ClientConnectionsList) ClientConnectionsList.Clear();
+            lock (PGConnectionsList) PGConnectionsList.Clear();
 
             System.Threading.Thread.Sleep(1000);
 
@@ -428,7 +433,12 @@ namespace ActivityMonitor01
                     {
                         ServerRMIDefs.ServerDeviceConnection _c;
 
-                        _c = (ServerRMIDefs.ServerDeviceConnection)DeviceConnectionsList[i];
+                        // A notification may have shortened the list since the loop test.
+                        lock (DeviceConnectionsList)
+                        {
+                            if (i >= DeviceConnectionsList.Count) break;
+                            _c = (ServerRMIDefs.ServerDeviceConnection)DeviceConnectionsList[i];
+                        }
 
                         UInt32 _Sent = 0;
                         UInt64 _SentTime = 0;
@@ -440,7 +450,9 @@ namespace ActivityMonitor01
                         // the connection is gone, so it is removed.
                         if (_ret != 0)
                         {
-                            DeviceConnectionsList.RemoveAt(i);
+                            // The lock is not held over the server call, so _c is removed by
+                            // reference: a notification may have moved it meanwhile.
+                            lock (DeviceConnectionsList) DeviceConnectionsList.Remove(_c);
                             // Stepping i back keeps the next element, which shifted into slot i,
                             // from being skipped.
                             i--;
@@ -458,7 +470,7 @@ namespace ActivityMonitor01
                         // from the view.
                         if (_Sent == 0)
                         {
-                            DeviceConnectionsList.RemoveAt(i);
+                            lock (DeviceConnectionsList) DeviceConnectionsList.Remove(_c);
                             i--;
                             continue;
                         }
@@ -468,7 +480,12 @@ namespace ActivityMonitor01
                     {
                         ServerRMIDefs.ServerClientConnection _c;
 
-                        _c = (ServerRMIDefs.ServerClientConnection)ClientConnectionsList[i];
+                        // A notification may have shortened the list since the loop test.
+                        lock (ClientConnectionsList)
+                        {
+                            if (i >= ClientConnectionsList.Count) break;
+                            _c = (ServerRMIDefs.ServerClientConnection)ClientConnectionsList[i];
+                        }
 
                         UInt32 _Sent = 0;
                         UInt64 _SentTime = 0;
@@ -484,7 +501,7 @@ namespace ActivityMonitor01
 
                         if (_Sent == 0)
                         {
-                            ClientConnectionsList.RemoveAt(i);
+                            lock (ClientConnectionsList) ClientConnectionsList.Remove(_c);
                             i--;
                             continue;
                         }
@@ -494,7 +511,12 @@ namespace ActivityMonitor01
                     {
                         ServerRMIDefs.ServerPGConnection _c;
 
-                        _c = (ServerRMIDefs.ServerPGConnection)PGConnectionsList[i];
+                        // A notification may have shortened the list since the loop test.
+                        lock (PGConnectionsList)
+                        {
+                            if (i >= PGConnectionsList.Count) break;
+                            _c = (ServerRMIDefs.ServerPGConnection)PGConnectionsList[i];
+                        }
 
                         UInt32 _Sent = 0;
                         UInt64 _SentTime = 0;
@@ -510,7 +532,7 @@ namespace ActivityMonitor01
 
                         if (_Sent == 0)
                         {
-                            PGConnectionsList.RemoveAt(i);
+                            lock (PGConnectionsList) PGConnectionsList.Remove(_c);
                             i--;
                             continue;
                         }
@@ -522,10 +544,10 @@ namespace ActivityMonitor01
                         Dispatcher.BeginInvoke(new System.Windows.Forms.MethodInvoker(
                         () =>
                         {
-                            _DeviceConnectionsList.Items.Refresh();
-                            _ClientConnectionsList.Items.Refresh();
-                            _PGConnectionsList.Items.Refresh();
-                            _EventsList.Items.Refresh();
+                            lock (DeviceConnectionsList) _DeviceConnectionsList.Items.Refresh();
+                            lock (ClientConnectionsList) _ClientConnectionsList.Items.Refresh();
+                            lock (PGConnectionsList) _PGConnectionsList.Items.Refresh();
+                            lock (EventsList) _EventsList.Items.Refresh();
                         }));
                 }
                 catch (Exception)
@@ -545,6 +567,7 @@ namespace ActivityMonitor01
         {
             try
             {
+                lock (DeviceConnectionsList)
                 for (int i = 0; i < DeviceConnectionsList.Count; i++)
                 {
                     ServerRMIDefs.ServerDeviceConnection _c;
@@ -562,6 +585,7 @@ namespace ActivityMonitor01
                     _c.ReceivedTime = (Int32)_ReceivedTime;
                 }
 
+                lock (ClientConnectionsList)
                 for (int i = 0; i < ClientConnectionsList.Count; i++)
                 {
                     ServerRMIDefs.ServerClientConnection _c;
@@ -579,6 +603,7 @@ namespace ActivityMonitor01
                     _c.ReceivedTime = (Int32)_ReceivedTime;
                 }
 
+                lock (PGConnectionsList)
                 for (int i = 0; i < PGConnectionsList.Count; i++)
                 {
                     ServerRMIDefs.ServerPGConnection _c;
@@ -670,13 +695,13 @@ namespace ActivityMonitor01
                                 switch (DL[i].Type)
                                 {
                                     case 1:
-                                        DeviceConnectionsList.Add(DL[i]);
+                                        lock (DeviceConnectionsList) DeviceConnectionsList.Add(DL[i]);
                                         break;
                                     case 2:
-                                        ClientConnectionsList.Add(DL[i]);
+                                        lock (ClientConnectionsList) ClientConnectionsList.Add(DL[i]);
                                         break;
                                     case 3:
-                                        PGConnectionsList.Add(DL[i]);
+                                        lock (PGConnectionsList) PGConnectionsList.Add(DL[i]);
                                         break;
                                 }
                             }
@@ -870,17 +895,17 @@ namespace ActivityMonitor01
                         case 1:
                             ServerRMIDefs.ServerDeviceConnection _devc = new ServerRMIDefs.ServerDeviceConnection();
                             _devc.FromXML(xL[i] as XmlElement);
-                            DeviceConnectionsList.Add(_devc);
+                            lock (DeviceConnectionsList) DeviceConnectionsList.Add(_devc);
                             break;
                         case 2:
                             ServerRMIDefs.ServerClientConnection _cnlc = new ServerRMIDefs.ServerClientConnection();
                             _cnlc.FromXML(xL[i] as XmlElement);
-                            ClientConnectionsList.Add(_cnlc);
+                            lock (ClientConnectionsList) ClientConnectionsList.Add(_cnlc);
                             break;
                         case 3:
                             ServerRMIDefs.ServerPGConnection _pgc = new ServerRMIDefs.ServerPGConnection();
                             _pgc.FromXML(xL[i] as XmlElement);
-                            PGConnectionsList.Add(_pgc);
+                            lock (PGConnectionsList) PGConnectionsList.Add(_pgc);
                             break;
                     }
                 }
@@ -917,6 +942,7 @@ namespace ActivityMonitor01
                     // is added for that element or any element after it.
                     int _oldid = System.Int32.Parse((xL[i] as XmlElement).Attributes["oldid"].Value);
 
+                    lock (DeviceConnectionsList)
                     for (int i2 = 0; i2 < DeviceConnectionsList.Count; i2++)
                     {
                         if ((DeviceConnectionsList[i2] as ServerRMIDefs.ServerDeviceConnection).Id == _oldid)
@@ -926,7 +952,7 @@ namespace ActivityMonitor01
                         }
                     }
 
-                    PGConnectionsList.Add(_pgc);
+                    lock (PGConnectionsList) PGConnectionsList.Add(_pgc);
                 }
             }
             catch (Exception)
@@ -958,6 +984,7 @@ namespace ActivityMonitor01
 
                     int _oldid = System.Int32.Parse((xL[i] as XmlElement).Attributes["oldid"].Value);
 
+                    lock (DeviceConnectionsList)
                     for (int i2 = 0; i2 < DeviceConnectionsList.Count; i2++)
                     {
                         if ((DeviceConnectionsList[i2] as ServerRMIDefs.ServerDeviceConnection).Id == _oldid)
@@ -967,7 +994,7 @@ namespace ActivityMonitor01
                         }
                     }
 
-                    ClientConnectionsList.Add(_cltc);
+                    lock (ClientConnectionsList) ClientConnectionsList.Add(_cltc);
                 }
             }
             catch (Exception)
@@ -994,6 +1021,7 @@ namespace ActivityMonitor01
                 int _id = System.Int32.Parse(xRoot.Attributes["id"].Value);
                 int _serial = System.Int32.Parse(xRoot.Attributes["serial"].Value);
 
+                lock (DeviceConnectionsList)
                 for (int i2 = 0; i2 < DeviceConnectionsList.Count; i2++)
                 {
                     if ((DeviceConnectionsList[i2] as ServerRMIDefs.ServerDeviceConnection).Id == _id)
@@ -1023,6 +1051,7 @@ namespace ActivityMonitor01
                 int _id = System.Int32.Parse(xRoot.Attributes["id"].Value);
                 String _user = xRoot.Attributes["user"].Value;
 
+                lock (ClientConnectionsList)
                 for (int i2 = 0; i2 < ClientConnectionsList.Count; i2++)
                 {
                     if ((ClientConnectionsList[i2] as ServerRMIDefs.ServerClientConnection).Id == _id)
@@ -1055,6 +1084,7 @@ namespace ActivityMonitor01
                 int _Network = System.Int32.Parse(xRoot.Attributes["network"].Value);
                 int _Channel = System.Int32.Parse(xRoot.Attributes["channel"].Value);
 
+                lock (DeviceConnectionsList)
                 for (int i2 = 0; i2 < DeviceConnectionsList.Count; i2++)
                 {
                     if ((DeviceConnectionsList[i2] as ServerRMIDefs.ServerDeviceConnection).Id == _id)
@@ -1091,6 +1121,7 @@ namespace ActivityMonitor01
                 int _ClientType = System.Int32.Parse(xRoot.Attributes["clienttype"].Value);
                 String _version = xRoot.Attributes["version"].Value;
 
+                lock (ClientConnectionsList)
                 for (int i2 = 0; i2 < ClientConnectionsList.Count; i2++)
                 {
                     if ((ClientConnectionsList[i2] as ServerRMIDefs.ServerClientConnection).Id == _id)
@@ -1131,6 +1162,7 @@ namespace ActivityMonitor01
                 int _id = System.Int32.Parse(xRoot.Attributes["id"].Value);
 
                 bool _found = false;
+                lock (DeviceConnectionsList)
                 for (int i2 = 0; i2 < DeviceConnectionsList.Count; i2++)
                 {
                     if ((DeviceConnectionsList[i2] as ServerRMIDefs.ServerDeviceConnection).Id == _id)
@@ -1141,6 +1173,7 @@ namespace ActivityMonitor01
                     }
                 }
 
+                lock (ClientConnectionsList)
                 for (int i2 = 0; i2 < ClientConnectionsList.Count && !_found; i2++)
                 {
                     if ((ClientConnectionsList[i2] as ServerRMIDefs.ServerClientConnection).Id == _id)
@@ -1151,6 +1184,7 @@ namespace ActivityMonitor01
                     }
                 }
 
+                lock (PGConnectionsList)
                 for (int i2 = 0; i2 < PGConnectionsList.Count && !_found; i2++)
                 {
                     if ((PGConnectionsList[i2] as ServerRMIDefs.ServerPGConnection).Id == _id)
@@ -1184,6 +1218,7 @@ namespace ActivityMonitor01
                 String _Frimware = xRoot.Attributes["frimware"].Value;
                 int _Base = System.Int32.Parse(xRoot.Attributes["base"].Value);
 
+                lock (DeviceConnectionsList)
                 for (int i2 = 0; i2 < DeviceConnectionsList.Count; i2++)
                 {
                     if ((DeviceConnectionsList[i2] as ServerRMIDefs.ServerDeviceConnection).Id == _id)
@@ -1219,6 +1254,7 @@ namespace ActivityMonitor01
                 String _Activity = xRoot.Attributes["activity"].Value;
                 String _Stage = xRoot.Attributes["stage"].Value;
 
+                lock (DeviceConnectionsList)
                 for (int i2 = 0; i2 < DeviceConnectionsList.Count; i2++)
                 {
                     if ((DeviceConnectionsList[i2] as ServerRMIDefs.ServerDeviceConnection).Id == _id)
@@ -1391,45 +1427,50 @@ namespace ActivityMonitor01
                 ServerRMIDefs.ServerDevice _dev = new ServerRMIDefs.ServerDevice();
                 _dev.FromXML(xRoot);
 
-                ServerRMIDefs.ServerDevice _cdev = null;
-
-                for (int i = 0; i < DevicesList.Items.Count; i++)
-                {
-                    if (((ServerRMIDefs.ServerDevice)DevicesList.Items[i]).Name == _dev.Name)
-                    {
-                        _cdev = (ServerRMIDefs.ServerDevice)DevicesList.Items[i];
-                        break;
-                    }
-                }
-
-                // If no listed device had the old name, _cdev is null and the cast line throws.
-                // The exception is caught below and reported.
-                switch (_dev.Type)
-                {
-                    case 2:
-                        ServerRMIDefs.ServerTCPDevice _tcpd = (ServerRMIDefs.ServerTCPDevice)_cdev;
-                        _tcpd.FromXML(xRoot);
-                        _tcpd.Name = _tcpd.NewName;
-                        break;
-                    case 3:
-                        ServerRMIDefs.ServerModemDevice _modemd = (ServerRMIDefs.ServerModemDevice)_cdev;
-                        _modemd.FromXML(xRoot);
-                        _modemd.Name = _modemd.NewName;
-                        break;
-                    case 4:
-                        ServerRMIDefs.ServerDevice _device = _cdev;
-                        _device.FromXML(xRoot);
-                        _device.Name = _device.NewName;
-                        break;
-                }
-
+                // DevicesList items may only be read on the UI thread, so the lookup and the update
+                // run there, as in OnDeviceStateChangedNotification.
                 Dispatcher.BeginInvoke(new System.Windows.Forms.MethodInvoker(() =>
+                    {
+                        ServerRMIDefs.ServerDevice _cdev = null;
+
+                        for (int i = 0; i < DevicesList.Items.Count; i++)
                         {
-                            DevicesList.Items.Refresh();
-                            // Refreshes the properties panel for the current selection so that the
-                            // new settings show.
-                            DevicesList_SelectionChanged(null, null);
-                        }));
+                            if (((ServerRMIDefs.ServerDevice)DevicesList.Items[i]).Name == _dev.Name)
+                            {
+                                _cdev = (ServerRMIDefs.ServerDevice)DevicesList.Items[i];
+                                break;
+                            }
+                        }
+
+                        // A device that is not listed (such as "Postgre") is skipped, as in
+                        // OnDeviceStateChangedNotification: an exception here would not reach the
+                        // catch below.
+                        if (_cdev == null) return;
+
+                        switch (_dev.Type)
+                        {
+                            case 2:
+                                ServerRMIDefs.ServerTCPDevice _tcpd = (ServerRMIDefs.ServerTCPDevice)_cdev;
+                                _tcpd.FromXML(xRoot);
+                                _tcpd.Name = _tcpd.NewName;
+                                break;
+                            case 3:
+                                ServerRMIDefs.ServerModemDevice _modemd = (ServerRMIDefs.ServerModemDevice)_cdev;
+                                _modemd.FromXML(xRoot);
+                                _modemd.Name = _modemd.NewName;
+                                break;
+                            case 4:
+                                ServerRMIDefs.ServerDevice _device = _cdev;
+                                _device.FromXML(xRoot);
+                                _device.Name = _device.NewName;
+                                break;
+                        }
+
+                        DevicesList.Items.Refresh();
+                        // Refreshes the properties panel for the current selection so that the
+                        // new settings show.
+                        DevicesList_SelectionChanged(null, null);
+                    }));
 
             }
             catch (Exception)
@@ -1607,7 +1648,7 @@ namespace ActivityMonitor01
 
             // The row appears on screen only on RefreshThread's next pass, which refreshes the
             // events view.
-            EventsList.Add(_ev);
+            lock (EventsList) EventsList.Add(_ev);
         }
              
         private void AddDeviceBtn_Click(object sender, RoutedEventArgs e)
@@ -1976,7 +2017,7 @@ namespace ActivityMonitor01
 
         private void CleanEventList_Click(object sender, RoutedEventArgs e)
         {
-            EventsList.Clear();
+            lock (EventsList) EventsList.Clear();
         }
 
         private void SelectAllEvents_Click(object sender, RoutedEventArgs e)

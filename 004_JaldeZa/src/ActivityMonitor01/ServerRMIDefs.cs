@@ -851,6 +851,9 @@ namespace ActivityMonitor01
                         SLib._ReleasePGMSRVRouter(hPGMSRVROuter);
                         SLib._DestroyPGMSRVRouter(hPGMSRVROuter);
                     }
+
+                    // a local PG client closing its connection is no loss of the server: no restart
+                    return;
                 }
             }
                 

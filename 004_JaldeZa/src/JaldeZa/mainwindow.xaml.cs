@@ -1772,7 +1772,7 @@ namespace JaldeZa
                 }
                 if (pcash)
                 {
-                    DataTable dt22 = db.Query("UPDATE \"UserPrevs\" SET \"adddevice\"=" + (adddevice.IsChecked == true ? 1 : 0) + ", listdevices=" + (listdevices.IsChecked == true ? 1 : 0) + ", stopdevice=" + (stopdevice.IsChecked == true ? 1 : 0) + ", changedevice=" + (configdevices.IsChecked == true ? 1 : 0) + ", listconns=" + (listconns.IsChecked == true ? 1 : 0) + ", addconns=" + (addconns.IsChecked == true ? 1 : 0) + ", delconns=" + (delconns.IsChecked == true ? 1 : 0) + ", usemodule=1, useconn=1, settask=1, listusers=" + (listusers.IsChecked == true ? 1 : 0) + ", addusers=" + (addusers.IsChecked == true ? 1 : 0) + ", delusers=" + (delusers.IsChecked == true ? 1 : 0) + ", alterusers=" + (configusers.IsChecked == true ? 1 : 0) + ", startdevice=" + (startdevice.IsChecked == true ? 1 : 0) + ", deldevice=" + (deldevice.IsChecked == true ? 1 : 0) + " WHERE \"User_id\"=" + UsersDT.Rows[id]["id"].ToString());
+                    DataTable dt22 = db.Query("UPDATE \"UserPrevs\" SET \"adddevice\"=" + (adddevice.IsChecked == true ? 1 : 0) + ", listdevices=" + (listdevices.IsChecked == true ? 1 : 0) + ", stopdevice=" + (stopdevice.IsChecked == true ? 1 : 0) + ", changedevice=" + (configdevices.IsChecked == true ? 1 : 0) + ", listconns=" + (listconns.IsChecked == true ? 1 : 0) + ", addconns=" + (addconns.IsChecked == true ? 1 : 0) + ", delconns=" + (delconns.IsChecked == true ? 1 : 0) + ", usemodule=1, listusers=" + (listusers.IsChecked == true ? 1 : 0) + ", addusers=" + (addusers.IsChecked == true ? 1 : 0) + ", delusers=" + (delusers.IsChecked == true ? 1 : 0) + ", alterusers=" + (configusers.IsChecked == true ? 1 : 0) + ", startdevice=" + (startdevice.IsChecked == true ? 1 : 0) + ", deldevice=" + (deldevice.IsChecked == true ? 1 : 0) + " WHERE \"User_id\"=" + UsersDT.Rows[id]["id"].ToString());
                     if (dt22 == null)
                     {
                         System.Windows.MessageBox.Show("Ошибка при изменении прав пользователя");
@@ -1900,10 +1900,12 @@ namespace JaldeZa
             if (tabControl1.SelectedIndex == 4) // НСД
             {
                 uint Type = (uint)NSDTypeCombo.SelectedIndex;
-                uint Hour = uint.Parse(NSDHourEdt.Text);
-                uint Min = uint.Parse(NSDMinEdt.Text);
-                uint Duration = uint.Parse(NSDDurationEdt.Text);
-                uint Interval = uint.Parse(NSDIntervalEdt.Text);
+                uint Hour, Min, Duration, Interval;
+                if (!uint.TryParse(NSDHourEdt.Text, out Hour) || !uint.TryParse(NSDMinEdt.Text, out Min) || !uint.TryParse(NSDDurationEdt.Text, out Duration) || !uint.TryParse(NSDIntervalEdt.Text, out Interval))
+                {
+                    System.Windows.MessageBox.Show("Не верный формат числа в параметрах времени соединения");
+                    return;
+                }
                 bool CheckSerialCheck_IsChecked = CheckSerialCheck.IsChecked == true;
                 bool CheckDateTimeCheck_IsChecked = CheckDateTimeCheck.IsChecked == true;
 

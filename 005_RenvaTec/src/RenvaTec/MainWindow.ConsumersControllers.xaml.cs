@@ -141,12 +141,14 @@ namespace RenvaTec
             PropertiesPane.MainGrid.ColumnDefinitions[4].Width = new System.Windows.GridLength(1.0, System.Windows.GridUnitType.Star);
             PropertiesPane.ConsumerShowName.Content = "Потребитель: " + data.Rows[0]["Name"];
             PropertiesPane.ConsmerNameEdt.Text = data.Rows[0]["Name"].ToString();
-            DataTable grp = db.Query("SELECT * FROM \"Group\" WHERE \"id\"=" + data.Rows[0]["Address_id"]);
+            DataTable grp = db.Query("SELECT * FROM \"Group\" WHERE \"id\"=@id", new Npgsql.NpgsqlParameter("id", data.Rows[0]["Address_id"]));
             
             // Составление полного пути
 
-            String name =grp.Rows[0]["Name"].ToString();
-            int parent = int.Parse(grp.Rows[0]["id"].ToString());
+            // A consumer without an address, or whose address group was removed, gets an empty
+            // address, as a new consumer does.
+            String name = grp.Rows.Count == 0 ? "" : grp.Rows[0]["Name"].ToString();
+            int parent = grp.Rows.Count == 0 ? 0 : int.Parse(grp.Rows[0]["id"].ToString());
 
             // Walks up the group tree through Group_Group links with Relation=0, prepending each
             // parent's name until a group has no parent. For a chain House <- Street <- City the
@@ -161,9 +163,9 @@ namespace RenvaTec
             }
 
             PropertiesPane.ConsumerAddressEdt.Text = name;
-            // The tag keeps the address group id so the editor can refer back to it; the unboxing
-            // cast requires the "id" column to come back as a 32-bit integer.
-            PropertiesPane.ConsumerAddressEdt.Tag = (int)grp.Rows[0]["id"];
+            // The tag keeps the address group id so the editor can refer back to it, 0 when there is
+            // none; the unboxing cast requires the "id" column to come back as a 32-bit integer.
+            PropertiesPane.ConsumerAddressEdt.Tag = grp.Rows.Count == 0 ? 0 : (int)grp.Rows[0]["id"];
             PropertiesPane.ConsumerAddressCommentEdt.Text = data.Rows[0]["Address_Comment"].ToString();
             PropertiesPane.ConsmerContactEdt.Text = data.Rows[0]["Contact"].ToString();
             PropertiesPane.ConsmerAccountEdt.Text = data.Rows[0]["Account"].ToString();
@@ -321,12 +323,13 @@ namespace RenvaTec
             // point.
             DataTable data2 = db.Query("SELECT * FROM \"AccountPoint\" WHERE \"id\"=" + CounterId); // Информация о точке учета
             DataTable data3 = db.Query("SELECT * FROM \"Counter\" WHERE \"AccountPoint\"=" + data2.Rows[0]["id"]); // Информация о счетчике
-            DataTable data4 = db.Query("SELECT * FROM \"Group\" WHERE \"id\"=" + data2.Rows[0]["Address_id"]); // Информация о адресе
-            DataTable data5 = db.Query("SELECT * FROM \"Consumer\" WHERE \"id\"=" + data2.Rows[0]["Consumer_id"]); // Информация о потребителе
-            DataTable data6 = db.Query("SELECT * FROM \"Controller\" WHERE \"id\"=" + data2.Rows[0]["Controller_id"]); // Информация о контроллере
+            DataTable data4 = db.Query("SELECT * FROM \"Group\" WHERE \"id\"=@id", new Npgsql.NpgsqlParameter("id", data2.Rows[0]["Address_id"])); // Информация о адресе
+            DataTable data5 = db.Query("SELECT * FROM \"Consumer\" WHERE \"id\"=@id", new Npgsql.NpgsqlParameter("id", data2.Rows[0]["Consumer_id"])); // Информация о потребителе
+            DataTable data6 = db.Query("SELECT * FROM \"Controller\" WHERE \"id\"=@id", new Npgsql.NpgsqlParameter("id", data2.Rows[0]["Controller_id"])); // Информация о контроллере
             // An account point without a Counter row is deleted outright and the meters list is
-            // reloaded by calling its selection handler with null arguments. Of the related
-            // lookups, only this one is checked for an empty result.
+            // reloaded by calling its selection handler with null arguments. An address, consumer
+            // or controller that is not set or not found is shown empty with Tag 0, as for a new
+            // meter.
             if (data3.Rows.Count == 0)
             {
                 System.Windows.MessageBox.Show("Параметры точки учета заполнены с ошибкой, эта информация будет удалена");
@@ -339,8 +342,8 @@ namespace RenvaTec
 
             // Составление полного пути
 
-            String name = data4.Rows[0]["Name"].ToString();
-            int parent = int.Parse(data4.Rows[0]["id"].ToString());
+            String name = data4.Rows.Count == 0 ? "" : data4.Rows[0]["Name"].ToString();
+            int parent = data4.Rows.Count == 0 ? 0 : int.Parse(data4.Rows[0]["id"].ToString());
 
             DataTable data7 = db.Query("select \"SuperGroup_id\", (select \"Name\" from \"Group\" where \"id\"=\"Group_Group\".\"SuperGroup_id\") as \"Name\" from \"Group_Group\" where \"SubGroup_id\"=" + parent + " and \"Relation\"=0");
             while (data7.Rows.Count != 0)
@@ -352,11 +355,11 @@ namespace RenvaTec
 
             PropertiesPane.CEAddressEdt.Text = name;
             PropertiesPane.CEAddressCommentEdt.Text = data2.Rows[0]["Address_Comment"].ToString();
-            PropertiesPane.CEAddressEdt.Tag = (int)data4.Rows[0]["id"];
-            PropertiesPane.CEConsumerEdt.Text = data5.Rows[0]["Name"].ToString();
-            PropertiesPane.CEConsumerEdt.Tag = (int)data5.Rows[0]["id"];
-            PropertiesPane.CEControllerEdt.Text = data6.Rows[0]["Serial"].ToString();
-            PropertiesPane.CEControllerEdt.Tag = (int)data6.Rows[0]["id"];
+            PropertiesPane.CEAddressEdt.Tag = data4.Rows.Count == 0 ? 0 : (int)data4.Rows[0]["id"];
+            PropertiesPane.CEConsumerEdt.Text = data5.Rows.Count == 0 ? "" : data5.Rows[0]["Name"].ToString();
+            PropertiesPane.CEConsumerEdt.Tag = data5.Rows.Count == 0 ? 0 : (int)data5.Rows[0]["id"];
+            PropertiesPane.CEControllerEdt.Text = data6.Rows.Count == 0 ? "" : data6.Rows[0]["Serial"].ToString();
+            PropertiesPane.CEControllerEdt.Tag = data6.Rows.Count == 0 ? 0 : (int)data6.Rows[0]["id"];
             PropertiesPane.CECommentsEdt.Text = data2.Rows[0]["Comment"].ToString();
             PropertiesPane.CESerialEdt.Text = data3.Rows[0]["Serial"].ToString();
             PropertiesPane.CEModelCombo.Text = data3.Rows[0]["Model"].ToString();
@@ -468,9 +471,9 @@ namespace RenvaTec
 				this.MessagesPane.ShowName.Content = "Ни чего не выбрано";
 				return false;
 			}
-			// Messages are matched by the controller's serial, not its id. The serial is inserted
-			// into the SQL without quotes, so it only works while Serial is numeric.
-			this.MessagesPane.MessagesList.DataContext = db.Query("SELECT * FROM \"Messages\" WHERE \"Serial\"=" + dtContoller.Rows[0]["Serial"]);
+			// Messages are matched by the controller's serial, not its id. The serial is passed as
+			// a parameter; a controller without a serial matches no messages.
+			this.MessagesPane.MessagesList.DataContext = db.Query("SELECT * FROM \"Messages\" WHERE \"Serial\"=@serial", new Npgsql.NpgsqlParameter("serial", dtContoller.Rows[0]["Serial"]));
 			this.MessagesPane.ShowName.Content = "Контроллер: " + dtContoller.Rows[0]["Serial"];
 			return true;
 		}

@@ -46,9 +46,13 @@ namespace RenvaTec
                 // cover anything that fails inside this callback.
                 Dispatcher.BeginInvoke((MethodInvoker)(() =>
                 {
-                    // Assumes the event's task exists. With no row, Rows[0] throws inside the
-                    // dispatcher callback.
+                    // With no task row (the task and its events were deleted) or a failed query,
+                    // the notification is dropped.
                     DataTable dt = db.Query("select * from \"Task\" where \"id\"=(select \"Task\" from \"TaskEvent\" where \"id\"=" + id + ")");
+                    if (dt == null || dt.Rows.Count == 0)
+                    {
+                        return;
+                    }
                     DataTable FullList;
                     int i;
                     
@@ -134,6 +138,11 @@ FROM ""TaskEvent"" WHERE ""id""=" + id);
                                 // The finished event leaves the running list and is appended to
                                 // the results list.
                                 FullList = (DataTable)TasksPane.ResultsList.DataContext;
+                                if (FullList == null)
+                                {
+                                    TasksPane.ShowType_SelectionChanged(null, null);
+                                    return;
+                                }
                                 FullList.Rows.Add(Result.Rows[0][0], Result.Rows[0][1], Result.Rows[0][2], Result.Rows[0][3], Result.Rows[0][4], Result.Rows[0][5], Result.Rows[0][6], Result.Rows[0][7], Result.Rows[0][8]);
                                 return;
                             }

@@ -557,7 +557,7 @@ namespace RenvaTec
             {
                 // Changing a metering point needs alter rights on the point, on its address group
                 // and on its consumer. Any refusal stops the method before anything is written.
-                if(!Main.HaveARightOnObject("rAlter", Main.MyUserId, Main.MyUserRoleId, 1, (int)CEAddressEdt.Tag, true)){return;}
+                if(!Main.HaveARightOnObject("rAlter", Main.MyUserId, Main.MyUserRoleId, 1, Main.LastCounter, true)){return;}
                 if (!Main.HaveARightOnGroup("rAlter", Main.MyUserId, Main.MyUserRoleId, (int)CEAddressEdt.Tag, true)) { return; }
                 if (!Main.HaveARightOnObject("rAlter", Main.MyUserId, Main.MyUserRoleId, 0, (int)CEConsumerEdt.Tag, true)) { return; }
                 Main.db.Silent = true;

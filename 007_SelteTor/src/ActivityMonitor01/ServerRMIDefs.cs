@@ -757,6 +757,8 @@ namespace ActivityMonitor01
                         SLib._ReleasePGMSRVRouter( RouterHandle );
                         SLib._DestroyPGMSRVRouter( RouterHandle );
                         }
+                    // a local PG client closing its connection is no loss of the server: no restart
+                    return;
                     }
 
 

@@ -1251,7 +1251,7 @@ namespace SelteTor
 				Dispatcher.BeginInvoke (new MethodInvoker(delegate (){
 					DataTable dts = db.Query ("select * from \"Task\" where \"id\"=(select \"Task\" from \"ServiceTaskEvent\" where \"id\"="+id+")");
 					
-					if (dts.Rows.Count == 0) return;
+					if (dts == null || dts.Rows.Count == 0) return;
 					
 					// For tasks with Activation 0, the Active flag in the task list is refreshed,
 					// because an update can switch such a task back on.
@@ -1312,9 +1312,12 @@ namespace SelteTor
 								DataTable d2 = db.Query("SELECT\r\n\t\"id\",\r\n\t\"Time\",\r\n\t(SELECT \"Activation\" FROM \"Task\" WHERE \"id\"=\"ServiceTaskEvent\".\"Task\") AS \"Activation\",\r\n\t(SELECT \"TargetType\" FROM \"Task\" WHERE \"id\"=\"ServiceTaskEvent\".\"Task\") AS \"TargetType\",\r\n\t(SELECT \"Serial\" FROM \"Controller\" WHERE \"id\"=\"ServiceTaskEvent\".\"Controller_id\") AS \"Controller\",\r\n\t(SELECT \"ControllerGroup_id\" FROM \"Task\" WHERE \"id\"=\"ServiceTaskEvent\".\"Task\") AS \"ControllerGroup\",\r\n\t(SELECT \"Comment\" FROM \"Task\" WHERE \"id\"=\"ServiceTaskEvent\".\"Task\") AS \"Comment\",\r\n\t(SELECT \"MeasureName\" FROM \"Task\" WHERE \"id\"=\"ServiceTaskEvent\".\"Task\") AS \"MeasureName\",\r\n\t\"Text\"\r\nFROM \"ServiceTaskEvent\" WHERE \"id\"="+id);
 								dt2.Rows.RemoveAt(i);
 								DataTable dt3 = (DataTable)TasksPane.ResultsList.DataContext;
-								// dt3 is used without a null check. If ResultsList was never
-								// bound, the exception is swallowed by the outer catch and the row
-								// is lost from both lists.
+								// If ResultsList was never bound, both lists are reloaded instead.
+								if (dt3 == null)
+								{
+									TasksPane.ShowType_SelectionChanged(null, null);
+									return;
+								}
 								dt3.Rows.Add(new Object [] {d2.Rows[0][0], d2.Rows[0][1], d2.Rows[0][2], d2.Rows[0][3], d2.Rows[0][4], d2.Rows[0][5], d2.Rows[0][6], d2.Rows[0][7], d2.Rows[0][8]});
 								return;
 							}
@@ -1902,8 +1905,8 @@ namespace SelteTor
 				return false;
 			}
 			
-			// The serial is concatenated unquoted, so this assumes Serial is numeric text.
-			MessagesPane.MessagesList.DataContext = db.Query(@"SELECT * FROM ""Messages"" WHERE ""Serial""=" + dt.Rows[0]["Serial"].ToString());
+			// The serial is passed as a parameter; a controller without a serial matches no messages.
+			MessagesPane.MessagesList.DataContext = db.Query(@"SELECT * FROM ""Messages"" WHERE ""Serial""=@serial", new Npgsql.NpgsqlParameter("serial", dt.Rows[0]["Serial"]));
 
 			MessagesPane.ShowName.Content = "Контроллер: " + dt.Rows[0]["Serial"];
 			
